@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace FeelGood.Dev;
+
+public partial class SelfTest : MonoBehaviour
+{
+}

@@ -86,7 +86,7 @@ namespace FeelGood
         {
             // The null check covers the case where Awake threw before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -362,8 +362,8 @@ public static class CampItems
         Transform brokenTf = CampUtil.Child(pf.transform, "fg_broken", Vector3.zero);
         if (!headless)
         {
-            TentModel.Build(newTf, k, damaged: false, icon: false);
-            TentModel.Build(brokenTf, k, damaged: true, icon: false);
+            TentModel.Build(newTf, k, broken: false, icon: false);
+            TentModel.Build(brokenTf, k, broken: true, icon: false);
         }
 
         // CampRopes is added even with no graphics, and only to the intact model.

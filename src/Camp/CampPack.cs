@@ -15,7 +15,7 @@ namespace FeelGood.Camp
 
         /// <summary>the owner removes the piece and tells the asking player,
         /// who plays the sound and gets the item</summary>
-        public static void Register(ZNetView nview, string item, Func<bool> blockedOnOwner)
+        public static void Register(ZNetView nview, string item, Func<bool> blockedOnOwner = null)
         {
             bool packing = false;
             nview.Register<long>(RpcPack, delegate(long sender, long playerId)
@@ -33,7 +33,7 @@ namespace FeelGood.Camp
 
         /// <summary>asked by the player who wants to pack it; the owner
         /// does the removal</summary>
-        public static void Request(Component piece, ZNetView nview, Player p, string blocked)
+        public static void Request(Component piece, ZNetView nview, Player p, string blocked = null)
         {
             if (nview == null || !nview.IsValid()) return;
             if (!PrivateArea.CheckAccess(piece.transform.position, 0f, true, false))

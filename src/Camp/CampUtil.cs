@@ -16,6 +16,7 @@ namespace FeelGood.Camp
             go.layer = layer;
             foreach (Transform t in go.transform) SetLayer(t.gameObject, layer);
         }
+        public static Transform Child(Transform parent, string name, Vector3 pos) => Child(parent, name, pos, Quaternion.identity);
         public static Transform Child(Transform parent, string name, Vector3 pos, Quaternion rot)
         {
             var go = new GameObject(name) { layer = parent.gameObject.layer };

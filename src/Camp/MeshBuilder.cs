@@ -42,7 +42,7 @@ namespace FeelGood.Camp
         /// <summary>A parametric surface over the unit square (u,v), optionally
         /// emitted on both sides.</summary>
         public void Grid(int nu, int nv, Func<float, float, Vector3> P,
-            Func<float, float, Vector3, Vector2> uv, bool twoSided)
+            Func<float, float, Vector3, Vector2> uv, bool twoSided = false)
         {
             // Both sides share the same positions. Side 1 has negated normals and reversed
             // winding, so the back is lit as its own surface.

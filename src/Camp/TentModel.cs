@@ -433,7 +433,7 @@ namespace FeelGood.Camp
                                  + outn * (0.006f + 0.040f * v);
                         },
                         (u, v, p) => new Vector2(p.z / 0.80f + pr * 0.37f, Mathf.Abs(p.x) * slen / 0.80f),
-                        heavy: true);
+                        twoSided: true);
                 }
             }
             // Ridge cover and lashings run 2 cm past both gable overhangs. The cover has a radius

@@ -2,8 +2,8 @@
  * Screenshot and probe helpers for a self-test behaviour. The capture coroutines share one
  * pattern: pose the camera or view, wait frames so the change is rendered, call ScreenCapture at
  * end of frame into _out, then wait two more frames before restoring state. The static helpers
- * find newly spawned components, test spawn points through a private game method, build a held
- * fishing float and count quiver-fitting ammunition. The nested classes at the end only hold
+ * find newly spawned components, test spawn points through a private game method, gather flying
+ * projectiles and count quiver-fitting ammunition. The nested classes at the end only hold
  * per-run measurements.
  */
 using System;
@@ -145,7 +145,7 @@ namespace FeelGood.Dev
 
         // what the icon IS, not what the inventory grid did with it: blit the sprite's texture and
         // save it as a png named after `name`
-        private void WriteIcon(Sprite sp, string name)
+        private void SaveIcon(Sprite sp, string name)
         {
             if (sp == null) return;
             var src = sp.texture;
@@ -183,34 +183,19 @@ namespace FeelGood.Dev
         /// Looks up a prefab by name in ZNetScene and returns its Piece component.
         /// </summary>
         internal static Piece mc(string prefab) => ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
-        private static FishingFloat md(ItemDrop.ItemData with, ref fw rig)
-        {
-            // The float is created at rig.air, and its network data gets the owner ID of rig.p and
-            // the bait prefab name from the given item.
-            var go = Object.Instantiate(ZNetScene.instance.GetPrefab("FishingRodFloat"), rig.air, Quaternion.identity);
-            var f = go.GetComponent<FishingFloat>();
-            f.m_nview.GetZDO().Set(ZDOVars.s_rodOwner, rig.p.GetZDOID().UserID);
-            f.m_nview.GetZDO().Set(ZDOVars.s_bait, with.m_dropPrefab.name);
-            go.GetComponent<Rigidbody>().isKinematic = true;     // hold it in the air
-            // Disabling the FishingFloat component stops its per-frame logic, so together with the
-            // kinematic body the float stays where it was placed.
-            f.enabled = false;
-            return f;
-        }
-
-        private static void mh(ref ek state)
+        private static void Flying(HashSet<Projectile> seen)
         {
             // With no seen collection this does nothing; otherwise every Projectile currently in
             // the scene is added to it.
-            if (state.seen == null) return;
-            foreach (var pr in Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None)) state.seen.Add(pr);
+            if (seen == null) return;
+            foreach (var pr in Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None)) seen.Add(pr);
         }
-        private static int mi(ref ek state)
+        private static int Fitting(Inventory inv)
         {
             // Adds the stack sizes of all inventory items that QuiverStore.Fits accepts: stacks of
             // 20 and 35 give 55.
             int eFits = 0;
-            foreach (var i in state.inv.GetAllItems()) if (QuiverStore.Fits(i)) eFits += i.m_stack;
+            foreach (var i in inv.GetAllItems()) if (QuiverStore.Fits(i)) eFits += i.m_stack;
             return eFits;
         }
 
@@ -226,7 +211,7 @@ namespace FeelGood.Dev
             /// </summary>
             public float AnimErr = -1, MaxRatio = 1; public string Split = ""; public bool Fast; public float FastSpeed; }
         private sealed class Reeled { public float Seconds, Stamina; public bool Caught; public float Left; public float FloatShake, FishShake, LagMean, LagMax, Chatter; }
-        private sealed class OkStat { public int Tris; public readonly List<(float, float, float, bool, int)> T = new List<(float, float, float, bool, int)>(); public string Tex = ""; }
+        private sealed class OkStat { public int Tris; public readonly List<(float a, float px, float tex, bool wide, int dir)> T = new List<(float a, float px, float tex, bool wide, int dir)>(); public string Tex = ""; }
         private sealed class StabItem { public string Name; public GameObject Go; public Vector3 Pos; public float Health; public WearNTear Wnt; public bool Ground; public StabItem Lower; }
     }
 }

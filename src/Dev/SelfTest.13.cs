@@ -194,12 +194,27 @@ namespace FeelGood.Dev
             this._campFires = new[] { fa, sa, b1, ob, fb, unlit };
             yield return new WaitForSeconds(1f);
         }
+
+        /// <summary>
+        /// Spawns a piece at the point, turned yaw degrees about the vertical axis, and marks it as
+        /// built by the local player in its ZDO and its Piece.
+        /// </summary>
+        private GameObject PlacePiece(string prefab, Vector3 at, float yaw)
+        {
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.Euler(0f, yaw, 0f));
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
+            go.GetComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
+            return go;
+        }
+
+        // One puff for the log: its name and where it is.
+        private string DescribeSmoke(Smoke s) => s.name + " at " + s.transform.position.ToString("0.00");
         #region herd (follow) craft measurement
         /// <summary>
         /// Drive the player for one run and log the creature against the player each physics step, along with
         /// the animator speed, the brain's boost state, grounding and facing, then fill in the run's figures.
         /// </summary>
-        private IEnumerator Chase(Player p, FRun r, StatusEffect slow)
+        private IEnumerator Chase(Player p, FRun r, StatusEffect slow = null)
         {
             // The run's Mod flag switches the follow feature on or off, so the same loop measures
             // both cases.

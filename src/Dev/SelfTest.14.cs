@@ -227,7 +227,7 @@ namespace FeelGood.Dev
                 yield return new WaitForSecondsRealtime(6f);
                 RandEventSystem.instance.ResetRandomEvent();
                 yield return new WaitForSecondsRealtime(4.5f);
-                Check(day.Events.Any(e => e.Cat == "raid" && e.F(0) == raid.m_name && e.F(1) == DiaryLog.World()),
+                Check(day.Events.Any(e => e.Cat == "raid" && e.F(0) == raid.m_name && e.F(1) == DiaryLog.WorldName),
                       $"log: raid {raid.m_name} around the player, survived");
                 // The wider 60 m clear removes whatever the raid spawned before later stages place
                 // objects.

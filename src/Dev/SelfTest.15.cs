@@ -95,7 +95,7 @@ namespace FeelGood.Dev
                 false, false, false, false, false);
 
             Vector3 at = BuildSpot(c, 2f, c + Vector3.right * 100f, 8f);
-            RStand(p, at + new Vector3(0f, 0f, -5f));
+            Stand(p, at + new Vector3(0f, 0f, -5f));
             bool ok = p.SetSelectedPiece(piece);
             yield return new WaitForSeconds(0.4f);
             // Three rotation steps of 22.5 degrees give the 67.5 degrees checked on the placed
@@ -159,17 +159,17 @@ namespace FeelGood.Dev
             // and not only as the local transform.
             Check(Mathf.Abs(Mathf.DeltaAngle(pond.m_nview.GetZDO().GetRotation().eulerAngles.y, 67.5f)) < 1f,
                 "POND turn stored in the ZDO");
-            // Counts every transform under the pond, the root included, that has no PickablePiece
-            // above it, and expects exactly ten.
+            // Counts the snap points under the pond, inactive ones included, and expects exactly
+            // ten.
             var pick = pond.GetComponentsInChildren<Transform>(true)
-                .Count(z => z.GetComponentInParent<PickablePiece>() == null);
+                .Count(z => z.CompareTag("snappoint"));
             Check(pick == 10, "POND 10 snap points");
 
             // feed it, drop fish in and watch breeding over networked day transitions
             p.UnequipItem(hammer);
             if (ctrl != null) { ctrl.enabled = true; }
             var pc0 = pond.transform.position;
-            RStand(p, pc0 + new Vector3(0f, 0f, -2.6f));
+            Stand(p, pc0 + new Vector3(0f, 0f, -2.6f));
             // Existing perch and both bait kinds are removed first so the counts below start from
             // known amounts.
             foreach (var item in p.GetInventory().GetAllItems().Where(i =>
@@ -236,7 +236,7 @@ namespace FeelGood.Dev
             EnvMan.instance.m_debugTime = 0.5f;
 
             // the hover text, in English and in German
-            RStand(p, pc0 + new Vector3(0f, 0f, -2.6f));
+            Stand(p, pc0 + new Vector3(0f, 0f, -2.6f));
             yield return StartCoroutine(HudShot("farm_hover", p, pc0 + Vector3.up * 0.34f, 1.2f));
             string hover = Plain(pond.GetHoverText());
             // The hover text is checked in plain form for the title, "3 of 12", the food line and
@@ -324,7 +324,7 @@ namespace FeelGood.Dev
             yield return new WaitForSeconds(0.6f);
             // The player stands 2.2 m south of the pond centre facing +Z, which puts the pond in
             // front of the swing.
-            RStand(p, pc0 - pond.transform.forward * 0f + new Vector3(0f, 0f, -2.2f));
+            Stand(p, pc0 - pond.transform.forward * 0f + new Vector3(0f, 0f, -2.2f));
             p.transform.rotation = Quaternion.LookRotation(Vector3.forward);
             float skill = p.GetSkills().GetSkill(Skills.SkillType.Fishing).m_accumulator;
             int there = pond.State.Total;
@@ -383,7 +383,7 @@ namespace FeelGood.Dev
             Check(wear.m_new.activeSelf, "POND repaired: the whole state shows");
 
             // the removal: every cost item, every fish and the food come back
-            RStand(p, pc0 + new Vector3(0f, 0f, -12f));
+            Stand(p, pc0 + new Vector3(0f, 0f, -12f));
             // Drops that already exist are recorded so that only what the removal spawns is
             // counted.
             var before2 = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToList();

@@ -11,15 +11,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using FeelGood.Delivery;
 using FeelGood.Follow;
-using FeelGood.Log;
-using FeelGood.Sheath;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static FeelGood.Delivery.DeliveryGraph;
-using static FeelGood.Delivery.DeliveryTapeKeys;
 
 namespace FeelGood.Dev
 {

@@ -38,11 +38,10 @@ public partial class SelfTest : MonoBehaviour
         string only = Environment.GetEnvironmentVariable("FEELGOOD_OPTIK_FORM");
         string onlyTier = Environment.GetEnvironmentVariable("FEELGOOD_OPTIK_TIER");
         // FEELGOOD_OPTIK_FORM matches either the whole Id or the Id without its first three
-        // characters, so "fg_wall" and "wall" both select "fg_wall". Pieces with an empty Tier
-        // pass every tier filter.
+        // characters, so "fg_wall" and "wall" both select "fg_wall".
         List<Pieces.Def> todo = (from d in Pieces.Defs
                                  where only == null || d.Id == only || d.Id.Substring(3) == only
-                                 where onlyTier == null || d.Tier == "" || d.Tier == onlyTier
+                                 where onlyTier == null || d.Tier.ToString() == onlyTier
                                  select d).ToList();
         Directory.CreateDirectory(Path.Combine(_out, "optik"));
         foreach (var def in todo)
@@ -75,7 +74,7 @@ public partial class SelfTest : MonoBehaviour
             Note(OptikRow(def.Id, "ALL", mineAll));
             Dictionary<string, OkStat> vAll = new Dictionary<string, OkStat>();
             // Keeps one tuple per stock piece for each material key: median density, 5% density,
-            // and the percentage of triangle weight flagged max. A material with zero weight gets
+            // and the percentage of triangle weight stretched more than twice. A material with zero weight gets
             // 0% stretched.
             Dictionary<string, List<(float med, float min, float stretched)>> pool = new Dictionary<string, List<(float, float, float)>>();
             for (int v = 0; v < vanilla.Count; v++)
@@ -87,24 +86,24 @@ public partial class SelfTest : MonoBehaviour
                     if (!vAll.ContainsKey(byTex.Key)) vAll[byTex.Key] = new OkStat { Tex = byTex.Value.Tex };
                     vAll[byTex.Key].T.AddRange(byTex.Value.T);
                     vAll[byTex.Key].Tris += byTex.Value.Tris;
-                    float den = byTex.Value.T.Sum(x => x.tris);
+                    float den = byTex.Value.T.Sum(x => x.a);
                     if (!pool.TryGetValue(byTex.Key, out List<(float, float, float)> pl))
                         pool[byTex.Key] = pl = new List<(float, float, float)>();
                     pl.Add((Pct(byTex.Value.T, 0.5f), Pct(byTex.Value.T, 0.05f),
-                        den > 0 ? byTex.Value.T.Where(x => x.max).Sum(x => x.tris) / den * 100 : 0));
+                        den > 0 ? byTex.Value.T.Where(x => !x.wide && x.tex > 2f).Sum(x => x.a) / den * 100 : 0));
                 }
             }
             foreach (KeyValuePair<string, OkStat> byTex in me)
             {
                 // Skips materials whose total triangle weight is under 0.02.
-                if (byTex.Value.T.Sum(x => x.tris) < 0.02f) continue; // wafer chips, not readable detail
+                if (byTex.Value.T.Sum(x => x.a) < 0.02f) continue; // wafer chips, not readable detail
                 float don = Pct(byTex.Value.T, 0.5f), dmin = Pct(byTex.Value.T, 0.05f);
-                float oben = byTex.Value.T.Where(x => x.max).Sum(x => x.tris) / byTex.Value.T.Sum(x => x.tris) * 100;
-                float zero = byTex.Value.T.Where(x => x.zeroUv > 0).Sum(x => x.tris) / byTex.Value.T.Sum(x => x.tris) * 100;
+                float oben = byTex.Value.T.Where(x => !x.wide && x.tex > 2f).Sum(x => x.a) / byTex.Value.T.Sum(x => x.a) * 100;
+                float zero = byTex.Value.T.Where(x => x.wide).Sum(x => x.a) / byTex.Value.T.Sum(x => x.a) * 100;
                 string name = byTex.Key.Replace("(Instance)", "").Trim();
                 // Pairs the custom material with the first stock material whose Baseline name
                 // matches, after "(Instance)" is stripped from the custom material's name.
-                OkStat vs = vAll.FirstOrDefault(x => Baseline(x.Value.Tex) == Baseline(name)).Value;
+                OkStat vs = vAll.FirstOrDefault(x => Baseline(x.Key) == Baseline(name)).Value;
                 string tag = $"A12 {def.Id} {name}";
                 if (vs != null && vs.T.Count > 0)
                 {
@@ -181,4 +180,22 @@ public partial class SelfTest : MonoBehaviour
             yield return null;
         }
     }
+
+    /// <summary>
+    /// A stock piece to compare against, spawned at the point with its wear switched off; null when
+    /// the game has no prefab of that name.
+    /// </summary>
+    private static GameObject VanillaPiece(string prefab, Vector3 at)
+    {
+        GameObject pf = ZNetScene.instance.GetPrefab(prefab);
+        if (pf == null) return null;
+        GameObject go = UnityEngine.Object.Instantiate(pf, at, Quaternion.identity);
+        WearNTear wear = go.GetComponent<WearNTear>();
+        if (wear != null) wear.enabled = false;
+        return go;
+    }
+
+    // A material name without the "(Instance)" that copies of it carry, so a piece's material and
+    // the stock one it was taken from compare equal.
+    private static string Baseline(string name) => name.Replace("(Instance)", "").Trim();
 }

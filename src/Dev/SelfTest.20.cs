@@ -190,5 +190,39 @@ namespace FeelGood.Dev
             yield return EqWait(() => p.IsItemEquiped(worn), 5f);
             foreach (var item in inv.GetAllItems().Where(i => QuiverItems.TierOf(i) >= 2).ToList()) inv.RemoveItem(item);
         }
+
+        // Midday in clear weather, so every quiver reading and shot is lit the same.
+        private static void QuiverNoon()
+        {
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0.5f;
+            EnvMan.instance.SetForceEnvironment("Clear");
+        }
+
+        /// <summary>
+        /// Lowest and highest point, along the model's own y, of the meshes under the children of
+        /// parts whose name starts with name (the emitted "fg_tube_..." parts, the placed
+        /// "fg_arrow0".."fg_arrow4"). With none, lo stays above hi.
+        /// </summary>
+        private static void Span(Transform parts, string name, out float lo, out float hi)
+        {
+            lo = float.MaxValue; hi = float.MinValue;
+            foreach (Transform c in parts)
+            {
+                if (!c.name.StartsWith(name)) continue;
+                foreach (MeshFilter mf in c.GetComponentsInChildren<MeshFilter>(true))
+                {
+                    if (mf.sharedMesh == null) continue;
+                    Bounds mb = mf.sharedMesh.bounds;
+                    // Each bit of k picks the sign on one axis, as in MeshBounds.
+                    for (int k = 0; k < 8; k++)
+                    {
+                        Vector3 v = mb.center + Vector3.Scale(mb.extents, new Vector3((k & 1) == 0 ? -1 : 1, (k & 2) == 0 ? -1 : 1, (k & 4) == 0 ? -1 : 1));
+                        float y = parts.InverseTransformPoint(mf.transform.TransformPoint(v)).y;
+                        lo = Mathf.Min(lo, y); hi = Mathf.Max(hi, y);
+                    }
+                }
+            }
+        }
     }
 }

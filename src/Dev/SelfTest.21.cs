@@ -309,5 +309,93 @@ namespace FeelGood.Dev
             yield return StartCoroutine(Safe(QuiverLooks(p, inv)));
             yield return StartCoroutine(Safe(QuiverDeath()));
         }
+
+        // Arrows of one prefab in the quiver row, in the grid rows, and in both together.
+        private static int RowArrows(Inventory inv, string prefab) =>
+            inv.GetAllItems().Where(i => Name(i) == prefab && i.m_gridPos.y == EquipSlots.QuiverRow).Sum(i => i.m_stack);
+        private static int GridArrows(Inventory inv, string prefab) =>
+            inv.GetAllItems().Where(i => Name(i) == prefab && i.m_gridPos.y < EquipSlots.Row).Sum(i => i.m_stack);
+        private static int Arrows(Inventory inv, string prefab) => RowArrows(inv, prefab) + GridArrows(inv, prefab);
+
+        /// <summary>
+        /// Five shots with the bow: the wood arrows come out of the quiver row, leftmost first, the
+        /// grid keeps its own, and every shot flies.
+        /// </summary>
+        private IEnumerator QuiverShots(Player p, Inventory inv, ItemDrop.ItemData bow)
+        {
+            if (!p.IsItemEquiped(bow)) p.UseItem(inv, bow, true);
+            yield return EqWait(() => p.IsItemEquiped(bow), 5f);
+            var seen = new HashSet<Projectile>();
+            int row0 = RowArrows(inv, "ArrowWood"), grid0 = GridArrows(inv, "ArrowWood"), all0 = Fitting(inv);
+            for (int i = 0; i < 5; i++)
+            {
+                yield return StartCoroutine(Shoot(p, seen));
+                Flying(seen);
+            }
+            Check(RowArrows(inv, "ArrowWood") == row0 - 5 && GridArrows(inv, "ArrowWood") == grid0
+                  && Fitting(inv) == all0 - 5 && seen.Count >= 5,
+              string.Format("shots: 5 shots took 5 wood arrows from the quiver row ({0} -> {1}), "
+              + "none from the grid ({2} -> {3}), {4} arrows flew", row0, RowArrows(inv, "ArrowWood"),
+              grid0, GridArrows(inv, "ArrowWood"), seen.Count));
+        }
+
+        /// <summary>
+        /// Saving with the quiver worn: read like vanilla (8x4), the file holds every arrow of the
+        /// quiver row inside the normal grid, marked with the quiver's id so loading sends it home,
+        /// and the live row is as it was.
+        /// </summary>
+        private IEnumerator QuiverSave(Player p, Inventory inv)
+        {
+            string id = QuiverStore.IdOf(QuiverStore.Live(p));
+            int row = QuiverStore.RowItems(inv).Where(QuiverStore.Fits).Sum(i => i.m_stack);
+            ZPackage pkg = new ZPackage();
+            p.Save(pkg);
+            Inventory saved = ReadSavedInventory(pkg);
+            int marked = saved.GetAllItems().Where(i => i.m_customData.TryGetValue(QuiverStore.KeyMark, out string m)
+                && m.StartsWith(id + ":")).Sum(i => i.m_stack);
+            Check(marked == row && saved.GetAllItems().All(i => i.m_gridPos.y < 4)
+                  && QuiverStore.RowItems(inv).Where(QuiverStore.Fits).Sum(i => i.m_stack) == row,
+              $"save: the file holds all {marked}/{row} arrows of the quiver row, marked for the quiver, inside the normal grid; the row keeps them");
+            yield return null;
+        }
+
+        /// <summary>
+        /// Logout and back in with the quiver worn: the same quiver is worn again and its row holds
+        /// the same arrows.
+        /// </summary>
+        private IEnumerator QuiverRelog()
+        {
+            Player p = Player.m_localPlayer;
+            string id = QuiverStore.IdOf(QuiverStore.Live(p));
+            List<string> before = QuiverStore.RowItems(p.GetInventory()).Select(i => Name(i) + " x" + i.m_stack).OrderBy(s => s).ToList();
+            yield return StartCoroutine(EquipRelog());
+            p = Player.m_localPlayer;
+            if (p == null) { Check(false, "relog: player back"); yield break; }
+            yield return EqWait(() => QuiverStore.Live(p) != null, 5f);
+            List<string> after = QuiverStore.RowItems(p.GetInventory()).Select(i => Name(i) + " x" + i.m_stack).OrderBy(s => s).ToList();
+            Check(QuiverStore.Live(p) != null && QuiverStore.IdOf(QuiverStore.Live(p)) == id && after.SequenceEqual(before),
+                $"relog: the same quiver is worn again, its row {string.Join(", ", after)} (before {string.Join(", ", before)})");
+        }
+
+        /// <summary>
+        /// Taking the quiver off packs its row into it, and the packed quiver weighs its arrows times
+        /// the tier's factor; wearing it again puts them back into the row.
+        /// </summary>
+        private IEnumerator QuiverPacked(Player p, Inventory inv, ItemDrop.ItemData quiver)
+        {
+            List<ItemDrop.ItemData> riding = QuiverStore.RowItems(inv).Where(QuiverStore.Fits).ToList();
+            int row = riding.Sum(i => i.m_stack);
+            float want = quiver.GetWeight(-1) + riding.Sum(i => i.GetWeight(-1))
+                * QuiverItems.ArrowWeightFactor(QuiverItems.TierOf(quiver));
+            p.UnequipItem(quiver, true);
+            yield return EqWait(() => QuiverStore.Live(p) == null && !QuiverStore.RowItems(inv).Any(QuiverStore.Fits), 5f);
+            int packed = QuiverStore.Read(quiver).Sum(i => i.m_stack);
+            Check(packed == row && Mathf.Abs(quiver.GetWeight(-1) - want) < 0.01f,
+                $"packed: taken off, the quiver holds its {packed}/{row} arrows and weighs {quiver.GetWeight(-1):0.00} kg (expected {want:0.00})");
+            p.UseItem(inv, quiver, true);
+            yield return EqWait(() => QuiverStore.Live(p) == quiver, 5f);
+            int back = QuiverStore.RowItems(inv).Where(QuiverStore.Fits).Sum(i => i.m_stack);
+            Check(QuiverStore.Live(p) == quiver && back == row, $"packed: worn again, {back}/{row} arrows back in the quiver row");
+        }
     }
 }

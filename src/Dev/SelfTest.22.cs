@@ -44,7 +44,7 @@ namespace FeelGood.Dev
             yield return new WaitForSeconds(4f);
 
             ClearArea(ground, 60f);
-            RStand(player, ground + new Vector3(0f, 0f, -7f));
+            Stand(player, ground + new Vector3(0f, 0f, -7f));
 
             GameObject rune = ZNetScene.instance.GetPrefab("fg_runecircle");
             Check(rune != null, "RUNE prefab registered");
@@ -93,7 +93,7 @@ namespace FeelGood.Dev
             Vector3[] spots = { spotOne, spotTwo };
             for (int n = 0; n < spots.Length; n++)
             {
-                RStand(player, spots[n] + new Vector3(0f, 0f, -5f));
+                Stand(player, spots[n] + new Vector3(0f, 0f, -5f));
                 // The returned bool is kept and checked as "ghost shown" together with the ghost
                 // itself.
                 bool ghostUp = player.SetSelectedPiece(pieceInfo);
@@ -134,7 +134,7 @@ namespace FeelGood.Dev
             // Only a tag both carry connects the two. Anything that simply
             // has a portal's name on it keeps working as a portal and the
             // circle waits on.
-            RStand(player, ground + new Vector3(0f, 0f, -12f));
+            Stand(player, ground + new Vector3(0f, 0f, -12f));
             // The wooden portal stands 9 m aside and gets the same tag as the first circle.
             GameObject portal = Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), Ground(ground + new Vector3(-9f, 0f, 3f)), Quaternion.identity);
             TeleportWorld lonePortal = portal.GetComponent<TeleportWorld>();
@@ -166,18 +166,18 @@ namespace FeelGood.Dev
 
             // Hovering tells the name, the tag and that a step on it is
             // what runs the journey.
-            RStand(player, spotOne + new Vector3(0f, 0f, -2.6f));
+            Stand(player, spotOne + new Vector3(0f, 0f, -2.6f));
             yield return StartCoroutine(HudShot("rune_hover", player, spotOne + Vector3.up * 0.08f, 1.2f));
             string hover = Plain(marker.GetHoverText());
             Check(hover.Contains("Rune Circle") && hover.Contains("rt") && hover.Contains("Stand on it"), "RUNE hover: " + hover);
-            RStand(player, spotOne + new Vector3(0f, 0f, -3f));
+            Stand(player, spotOne + new Vector3(0f, 0f, -3f));
             yield return new WaitForSeconds(2.5f);
 
             // A short step across does nothing. It has to be walked onto
             // and then stood on until the journey begins.
-            RStand(player, spotOne);
+            Stand(player, spotOne);
             yield return new WaitForSeconds(0.4f);
-            RStand(player, spotOne + new Vector3(0f, 0f, -3f));
+            Stand(player, spotOne + new Vector3(0f, 0f, -3f));
             yield return new WaitForSeconds(1.5f);
             Check(!player.IsTeleporting() && Vector3.Distance(player.transform.position, spotOne) < 5f, "RUNE a short step across does nothing");
             // The player faces +Z with a level pitch, so forward input walks from 3 m south
@@ -211,9 +211,9 @@ namespace FeelGood.Dev
             yield return StartCoroutine(HudShot("rune_arrived", player, spotTwo + new Vector3(0f, 0f, 1.5f), 1.2f));
             // Stepping off and back onto the partner must carry the player back to the first
             // circle.
-            RStand(player, spotTwo + new Vector3(0f, 0f, -3f));
+            Stand(player, spotTwo + new Vector3(0f, 0f, -3f));
             yield return new WaitForSeconds(1f);
-            RStand(player, spotTwo);
+            Stand(player, spotTwo);
             yield return new WaitForSeconds(8f);
             Check(Utils.DistanceXZ(player.transform.position, spotOne) < 1f, "RUNE stepping off and on again goes back");
 
@@ -235,7 +235,7 @@ namespace FeelGood.Dev
             ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
             yield return new WaitForSeconds(1f);
 
-            RStand(player, spotOne + new Vector3(0f, 0f, -2.6f));
+            Stand(player, spotOne + new Vector3(0f, 0f, -2.6f));
             // English is restored after the German hover is read, so later hover text stays
             // English.
             Localization.instance.SetLanguage("German");
@@ -259,7 +259,7 @@ namespace FeelGood.Dev
             yield return new WaitForSeconds(60f);
             WearNTear wear2 = xmas.GetComponent<WearNTear>();
             Check(wear.GetHealthPercentage() > 0.99f && wear2.GetHealthPercentage() > 0.99f, "RUNE both stand after 60 s (" + wear.GetHealthPercentage().ToString("0.00") + " / " + wear2.GetHealthPercentage().ToString("0.00") + ")");
-            RStand(player, spotOne + new Vector3(0f, 0f, -15f));
+            Stand(player, spotOne + new Vector3(0f, 0f, -15f));
             List<ItemDrop> before = FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToList();
             Dictionary<string, int> cost = bonded.GetComponent<Piece>().m_resources.ToDictionary(r => r.m_resItem.m_itemData.m_shared.m_name, r => r.m_amount);
             Vector3 gone = bonded.transform.position;
@@ -281,6 +281,20 @@ namespace FeelGood.Dev
             if (controller != null) controller.enabled = true;
             player.SetNoPlacementCost(false);
         }
+
+        // Onto the circle from 3 m off and standing on it, as long as a journey back takes, so the
+        // caller can tell whether one started.
+        private IEnumerator RStepOn(Player p, Vector3 at)
+        {
+            Stand(p, at + new Vector3(0f, 0f, -3f));
+            yield return new WaitForSeconds(1f);
+            Stand(p, at);
+            yield return new WaitForSeconds(8f);
+        }
+
+        // The message in the middle of the screen, or "" without a message HUD.
+        private static string RMessage() =>
+            Localization.instance.Localize(MessageHud.instance != null ? MessageHud.instance.m_messageCenterText.text : "");
 
         // A coroutine that throws is recorded in the report as a failure
         // and ends only itself, not the stage that runs it.

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FeelGood.Gameplay;
 using UnityEngine;
-using static FeelGood.Plugin;
 
 namespace FeelGood.Dev
 {
@@ -167,8 +166,8 @@ namespace FeelGood.Dev
             dummy.GetComponent<Piece>().m_creator = player.GetPlayerID();
             yield return new WaitForSeconds(1.5f);
 
-            // Collects every transform named Transmorph.SnapPoint, inactive ones included.
-            var snaps = dummy.GetComponentsInChildren<Transform>(true).Where(t => t.name == Transmorph.SnapPoint).ToList();
+            // Collects every transform tagged as a snap point, inactive ones included.
+            var snaps = dummy.GetComponentsInChildren<Transform>(true).Where(t => t.CompareTag("snappoint")).ToList();
             // Only enabled renderers in active objects count toward the model's size, and particle
             // renderers are left out so effects do not widen the bounds.
             List<Renderer> segments = dummy.GetComponentsInChildren<Renderer>()
@@ -659,7 +658,7 @@ namespace FeelGood.Dev
                 .ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
             Check(cost.All(c => got.TryGetValue(c.Key, out int n) && n >= c.Value),
                 "TM station removal returns " + string.Join(", ", got.Select(g => g.Key + " " + g.Value)) + " (want " + string.Join(", ", cost.Select(g => g.Key + " " + g.Value)) + ")");
-            WriteIcon(piece.m_icon, "tm_icon");
+            SaveIcon(piece.m_icon, "tm_icon");
         }
     }
 }

@@ -359,7 +359,7 @@ namespace FeelGood.Dev
             while (p.IsTeleporting() && Time.realtimeSinceStartup < tl) yield return null;
             yield return new WaitForSeconds(4f);
             ClearArea(home, 40f);
-            RStand(p, home + new Vector3(0f, 0f, -7f));
+            Stand(p, home + new Vector3(0f, 0f, -7f));
             // Auto pickup stays off while the three sub-tests run, each wrapped in Safe, and is
             // turned on again after them.
             Player.m_enableAutoPickup = false;

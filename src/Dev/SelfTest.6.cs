@@ -9,13 +9,7 @@
  * game behaviour and once with mod behaviour.
  */
 using BepInEx.Bootstrap;
-using FeelGood.Agriculture;
-using FeelGood.Collection;
-using FeelGood.Cooking;
 using FeelGood.Fishing;
-using FeelGood.Maintenance;
-using FeelGood.Monsters;
-using FeelGood.Stack;
 using FeelGood.UI;
 using System;
 using System.Collections;

@@ -27,7 +27,7 @@ namespace FeelGood.Dev
 		/// the loop ends when the float is destroyed or after 120 game seconds.
 		/// </summary>
 		IEnumerator Reel(Player p, Shore shore, string prefab,
-			int quality, bool pullAlways, int seed, Reeled r, bool calm = false)
+			int quality, bool pullAlways, int seed, Reeled r, bool wait = false)
 		{
 			ClearFish();
 			p.m_blocking = false;
@@ -68,7 +68,7 @@ namespace FeelGood.Dev
 					r.Left = Vector3.Distance(fish.m_body.position, tip.position);
 				}
 				// the calm reel keeps the fish from ever fighting back
-				if (calm && fish != null)
+				if (wait && fish != null)
 				{
 					fish.m_escapeTime = 0f;
 					fish.m_nextEscape = Time.time + 600f;

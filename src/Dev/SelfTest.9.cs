@@ -144,6 +144,29 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(MainShot("lineupB", Look(center + new Vector3(4, 1, 0), 180, 8, 1.5f), 50f, false));
     }
 
+    // The calm posts in rows, tier along x and form along z, with the size of each noted, and one
+    // shot of them all.
+    private IEnumerator Totems()
+    {
+        var player = Player.m_localPlayer;
+        EnvMan.instance.m_debugTimeOfDay = true;
+        EnvMan.instance.m_debugTime = 0.5f;
+        EnvMan.instance.SetForceEnvironment("Clear");
+        var center = FlatSpot(player.transform.position);
+        ClearArea(center, 25f);
+        Stand(player, center + new Vector3(0, 0, -12));
+        foreach (var d in Pieces.Defs)
+        {
+            var pre = ZNetScene.instance.GetPrefab(d.Id);
+            if (pre == null) { Note("totems: missing " + d.Id); continue; }
+            var go = UnityEngine.Object.Instantiate(pre, Ground(center + new Vector3(-4.8f + d.Tier * 1.6f, 0, d.Form * 2f)), Quaternion.identity);
+            var b = RenderBounds(go);
+            Note($"{d.Id}: size {b.size.x:0.00}x{b.size.y:0.00}x{b.size.z:0.00}");
+        }
+        yield return new WaitForSeconds(2f);
+        yield return StartCoroutine(MainShot("totems", Look(center + new Vector3(0, 1, 2), 180, 10, 2f), 50f, false));
+    }
+
     private static Dictionary<string, OkStat> OptikStats(GameObject go)
     {
         var dict = new Dictionary<string, OkStat>();
@@ -355,5 +378,15 @@ public partial class SelfTest : MonoBehaviour
         Note("--- " + label);
         DumpRec(t, depth, 0);
         Flush();
+    }
+
+    // One line per transform, indented two spaces a level, with its active flag and components
+    // (Transform left out), then its children while level is below depth.
+    private void DumpRec(Transform t, int depth, int level)
+    {
+        Note(new string(' ', level * 2) + t.name + (t.gameObject.activeSelf ? "" : " (off)") + " ["
+             + string.Join(",", t.GetComponents<Component>().Select(c => c.GetType().Name).Where(c => c != "Transform")) + "]");
+        if (level >= depth) return;
+        foreach (Transform c in t) DumpRec(c, depth, level + 1);
     }
 }

@@ -68,6 +68,20 @@ namespace FeelGood.Dev
       ItemDrop.ItemData primeBait = p.GetInventory().AddItem("fg_bait_meadows", 20, 1, 0, 0L, "", false, false);
       ItemDrop.ItemData vanillaBait = p.GetInventory().AddItem("FishingBait", 20, 1, 0, 0L, "", false, false);
       Vector3 air = c + new Vector3(20, FishWater, 20);
+      FishingFloat Rod(ItemDrop.ItemData with)
+      {
+        // The float is created at air, and its network data gets the owner ID of p and the bait
+        // prefab name from the given item.
+        var go = Object.Instantiate(ZNetScene.instance.GetPrefab("FishingRodFloat"), air, Quaternion.identity);
+        var f = go.GetComponent<FishingFloat>();
+        f.m_nview.GetZDO().Set(ZDOVars.s_rodOwner, p.GetZDOID().UserID);
+        f.m_nview.GetZDO().Set(ZDOVars.s_bait, with.m_dropPrefab.name);
+        go.GetComponent<Rigidbody>().isKinematic = true;     // hold it in the air
+        // Disabling the FishingFloat component stops its per-frame logic, so together with the
+        // kinematic body the float stays where it was placed.
+        f.enabled = false;
+        return f;
+      }
       FishingFloat bobber = Rod(primeBait);
       Fish fish = SpawnFish("Fish1", air + Vector3.right * 2f, 1, true);
       yield return new WaitForSeconds(0.8f);

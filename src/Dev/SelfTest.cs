@@ -207,7 +207,7 @@ namespace FeelGood.Dev
         /// points 22.5° apart on each ring, up to 305 candidates. It returns the first point that
         /// is clear of the taken spots, flat and dry, and free of obstacles.
         /// </summary>
-        static Vector3 EvenSpot(Vector3 want, float hx, float hz, float tol, List<(Vector3, float)> taken, float r)
+        static Vector3 EvenSpot(Vector3 want, float hx, float hz, float tol, List<(Vector3, float)> taken, float r = 0f)
         {
             for (float dist = 0f; dist < 40f; dist += 2f)
             {

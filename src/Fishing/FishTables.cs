@@ -12,6 +12,9 @@ using System.Linq;
 
 namespace FeelGood.Fishing
 {
+    /// <summary>Which food bar a dish mainly fills: health, stamina or eitr.</summary>
+    public enum FoodRole { Red, Yellow, Blue }
+
     /// <summary>
     /// Canonical fish dish and bait catalogue.
     /// </summary>

@@ -284,6 +284,12 @@ namespace FeelGood.Fishing
         }
     }
 
+    /// <summary>What the fishing panel tells the player to do.</summary>
+    public enum Advice { Wait, Bite, Pull, LetGo, Tired, Reel }
+
+    /// <summary>Why the dip net may not take a fish; a fish that fits is Ok.</summary>
+    public enum NetVerdict { Ok, OnALine, TooBig, TooDeepWater, TooFarBelow, Fits = Ok }
+
     public static class FishingRules
     {
         public const float TiredShare = 0.18f;

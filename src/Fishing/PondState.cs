@@ -14,6 +14,14 @@ using System.Text;
 
 namespace FeelGood.Fishing
 {
+    /// <summary>What one Advance brought: fish born, fish grown, and whether food ran short.</summary>
+    public struct PondEvents
+    {
+        public int Born;
+        public int Grown;
+        public bool Hungry;
+    }
+
     /// <summary>
     /// The contents of a fish tank. Deterministic: time only comes in through
     /// <see cref="Advance"/>'s now parameter.

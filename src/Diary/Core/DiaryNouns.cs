@@ -365,7 +365,7 @@ namespace FeelGood.Diary.Core
         }
 
         /// <summary>Joins the non-empty parts: "a, b and c" / "a, b und c", plus "more"/"anderes" when <paramref name="more"/>.</summary>
-        public static string List(IDiaryLang L, IList<string> parts, bool more)
+        public static string List(IDiaryLang L, IList<string> parts, bool more = false)
         {
             string and = L.German ? " und " : " and ";
             var all = parts.Where(s => !string.IsNullOrEmpty(s)).ToList();

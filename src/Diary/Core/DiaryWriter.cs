@@ -15,6 +15,17 @@ using System.Text;
 
 namespace FeelGood.Diary.Core
 {
+    /// <summary>The game's language as the writer sees it.</summary>
+    public interface IDiaryLang
+    {
+        bool German { get; }
+        string Localize(string token);
+        string PlayerName { get; }
+    }
+
+    /// <summary>The tones a diary entry is written in, by their DiaryPhrases index.</summary>
+    public enum DiaryTone { Cheerful, Serious, Gloomy, Heroic, Terse }
+
     /// <summary>Pure mapping of a day's facts onto phrases.</summary>
     public static class DiaryWriter
     {

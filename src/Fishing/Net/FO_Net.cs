@@ -199,9 +199,9 @@ namespace FeelGood.Fishing.Net
                 // Undoes attach's scale: with attach at 0.5 the held model gets 2, so it shows at
                 // its built size; a scale near zero is left alone to avoid dividing by it.
                 if (s > 0.0001f) held.transform.localScale = Vector3.one / s;
-                NetModel.Build(held.transform, vertical: false);
+                NetModel.Build(held.transform, icon: false);
 
-                Transform iobj = NetModel.Build(inv.transform, vertical: false);
+                Transform iobj = NetModel.Build(inv.transform, icon: false);
                 // The inventory copy is laid with its forward pointing up and shifted along x.
                 iobj.localRotation = Quaternion.LookRotation(Vector3.up, Vector3.right);
                 iobj.localPosition = new Vector3(-0.62f, 0.04f, 0f);
@@ -349,7 +349,7 @@ namespace FeelGood.Fishing.Net
                 m.transform.SetParent(root.transform, false);
                 // Turned 45 degrees about z so that the net lies diagonally in the square icon.
                 m.transform.localRotation = Quaternion.Euler(0f, 0f, -45f);
-                NetModel.Build(m.transform, vertical: true);
+                NetModel.Build(m.transform, icon: true);
                 // A 128 by 128 render, turned slightly, with caching off so a fresh image is made
                 // each time.
                 return Jotunn.Managers.RenderManager.Instance.Render(new Jotunn.Managers.RenderManager.RenderRequest(root)

@@ -6,6 +6,9 @@
  */
 namespace FeelGood.Runes.Core
 {
+    /// <summary>Where a point lies against the circle; the centre is the inside zone.</summary>
+    public enum Zone { Outside, Edge, Inside, Centre = Inside }
+
     /// <summary>
     /// Where the watched player stands against the circle, and whether that has gone on long enough. Leaving the circle arms it;
     /// standing inside while armed accumulates time until the need is met.

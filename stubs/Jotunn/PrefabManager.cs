@@ -1,0 +1,73 @@
+// Stand-in for Jotunn's prefab manager (Jotunn.Managers.PrefabManager): finds prefabs by name,
+// clones prefabs, and raises OnVanillaPrefabsAvailable once the game's prefabs exist.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        public static PrefabManager Instance { get; } = new PrefabManager();
+
+        public static event Action OnVanillaPrefabsAvailable;
+
+        // Prefabs made or added through the managers, by name.
+        public Dictionary<string, GameObject> Prefabs { get; } = new Dictionary<string, GameObject>();
+
+        // Clones and new prefabs sit under this inactive object, so their components stay asleep
+        // (no Awake) as prefabs do; Instantiate of such a prefab gives a live object.
+        GameObject container;
+        public Transform PrefabContainer
+        {
+            get
+            {
+                if (container == null)
+                {
+                    container = new GameObject("JotunnPrefabs");
+                    container.SetActive(false);
+                }
+                return container.transform;
+            }
+        }
+
+        // The host raises this once ZNetScene and ObjectDB are up (as the game's start does);
+        // afterwards the items and pieces added during the event are registered into them.
+        public static void RaiseVanillaPrefabsAvailable()
+        {
+            OnVanillaPrefabsAvailable?.Invoke();
+            ItemManager.Instance.Register();
+            PieceManager.Instance.Register();
+        }
+
+        // Looks in the managers' own prefabs, then ZNetScene, then ObjectDB, then every root
+        // GameObject alive.
+        public GameObject GetPrefab(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (Prefabs.TryGetValue(name, out GameObject own) && own != null) return own;
+            GameObject found = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.m_items.Find(p => p != null && p.name == name);
+            if (found == null)
+                foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+                    if (go.name == name && go.transform.parent == null) return go;
+            return found;
+        }
+
+        public GameObject CreateClonedPrefab(string name, GameObject baseObject)
+        {
+            GameObject clone = UnityEngine.Object.Instantiate(baseObject, PrefabContainer);
+            clone.name = name;
+            return clone;
+        }
+
+        public GameObject CreateEmptyPrefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(PrefabContainer, false);
+            return go;
+        }
+
+        public void AddPrefab(GameObject prefab) => Prefabs[prefab.name] = prefab;
+    }
+}

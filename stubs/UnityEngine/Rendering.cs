@@ -1,0 +1,113 @@
+// Stand-in for the Unity engine's renderers, mesh filters, lights, LOD groups and cameras: data
+// holders; nothing is drawn. UnityEngine.Rendering's ShadowCastingMode and IndexFormat.
+using System;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
+namespace UnityEngine
+{
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true, receiveShadows = true;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public Material[] m_materials = new Material[0];
+        [NonSerialized] public bool m_ownMaterials;
+
+        public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
+        public Material sharedMaterial { get => m_materials.FirstOrDefault(); set => m_materials = m_materials.Length == 0 ? new[] { value } : m_materials.Select((m, i) => i == 0 ? value : m).ToArray(); }
+
+        // The first read of material(s) gives this renderer its own copies, as the engine does.
+        public Material[] materials
+        {
+            get
+            {
+                if (!m_ownMaterials) { m_materials = m_materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); m_ownMaterials = true; }
+                return (Material[])m_materials.Clone();
+            }
+            set { m_materials = (Material[])value.Clone(); m_ownMaterials = true; }
+        }
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+
+        public virtual Bounds localBounds => default;
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds l = localBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                var b = new Bounds(m.MultiplyPoint3x4(l.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public override Bounds localBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh;
+        public override Bounds localBounds => sharedMesh != null ? sharedMesh.bounds : default;
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        [NonSerialized] public bool m_ownMesh;
+
+        // The first read of mesh gives this filter its own copy, as the engine does.
+        public Mesh mesh
+        {
+            get
+            {
+                if (!m_ownMesh && sharedMesh != null) { Mesh m = Instantiate(sharedMesh); m.name = sharedMesh.name + " Instance"; sharedMesh = m; }
+                m_ownMesh = true;
+                return sharedMesh;
+            }
+            set { sharedMesh = value; m_ownMesh = true; }
+        }
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float intensity = 1f, range = 10f;
+        public LightShadows shadows;
+    }
+
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Renderer[] renderers;
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
+    }
+
+    public class LODGroup : Component
+    {
+        public bool enabled = true;
+        public LOD[] m_lods = new LOD[0];
+        public int lodCount => m_lods.Length;
+        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
+        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
+        public void RecalculateBounds() { }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        public readonly System.Collections.Generic.Dictionary<string, object> m_props = new System.Collections.Generic.Dictionary<string, object>();
+    }
+}

@@ -1,0 +1,107 @@
+// Stand-in for the game's combat types: HitData (damage, hit kind, attacker), Attack (a weapon's
+// swing, which triggers at once: no animation) and Projectile (a shot flying in a straight line).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class HitData
+{
+    public enum HitType
+    {
+        Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld,
+        Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean,
+        AshlandsLava, Incinerator, DrawBridge,
+    }
+
+    public struct DamageTypes
+    {
+        public float m_damage;
+        public float m_blunt;
+        public float m_slash;
+        public float m_pierce;
+
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce;
+
+        public void Add(DamageTypes other, int multiplier = 1)
+        {
+            m_damage += other.m_damage * multiplier;
+            m_blunt += other.m_blunt * multiplier;
+            m_slash += other.m_slash * multiplier;
+            m_pierce += other.m_pierce * multiplier;
+        }
+    }
+
+    public DamageTypes m_damage;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public HitType m_hitType;
+    public int m_toolTier;
+    public Character m_attacker;
+
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+    public Character GetAttacker() => m_attacker;
+    public void SetAttacker(Character attacker) => m_attacker = attacker;
+}
+
+public class Attack
+{
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public string m_attackAnimation = "";
+    public float m_attackStamina = 10f;
+    public float m_drawStaminaDrain;
+    public float m_attackStartNoise = 10f;
+    public bool m_hitTerrain = true;
+    public GameObject m_spawnOnTrigger;
+    public GameObject m_spawnOnHit;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+
+    public Attack Clone() => (Attack)MemberwiseClone();
+
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        if (!character.HaveStamina(m_attackStamina)) return false;
+        m_character = character;
+        m_weapon = weapon;
+        character.UseStamina(m_attackStamina);
+        OnAttackTrigger();
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnAttackTrigger()
+    {
+        var t = m_character.transform;
+        if (m_spawnOnTrigger != null) Object.Instantiate(m_spawnOnTrigger, t.position, t.rotation);
+        if (m_attackProjectile != null)
+        {
+            var go = Object.Instantiate(m_attackProjectile, m_character.GetCenterPoint() + t.forward, t.rotation);
+            var projectile = go.GetComponent<Projectile>();
+            if (projectile != null)
+                projectile.Setup(m_character, t.forward * m_projectileVel, m_attackStartNoise,
+                    new HitData { m_damage = m_weapon.GetDamage(), m_attacker = m_character }, m_weapon, m_character.m_ammoItem);
+        }
+        if (m_weapon.m_shared.m_useDurability)
+            m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);
+    }
+}
+
+public class Projectile : MonoBehaviour
+{
+    public Character m_owner;
+    public Vector3 m_vel;
+    public HitData m_originalHitData;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammo;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_originalHitData = hitData;
+        m_weapon = item;
+        m_ammo = ammo;
+    }
+
+    public void FixedUpdate() => transform.position += m_vel * Time.fixedDeltaTime;
+}

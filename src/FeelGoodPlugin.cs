@@ -74,8 +74,8 @@ namespace FeelGood
             Fishing.Recipes.DishItems.Init();
             Fishing.Farm.FishPondPiece.Init();
 
-            // The Harmony id is the plugin GUID, so UnpatchSelf later removes only patches made
-            // under this id.
+            // The Harmony id is the plugin GUID, so UnpatchAll with it later removes only patches
+            // made under this id.
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll(typeof(FeelGoodPlugin).Assembly);
 

@@ -51,7 +51,7 @@ public partial class SelfTest : MonoBehaviour
 
         if (!Alive(p, "before the stability test")) yield break;
         long me = p.GetPlayerID();
-        // This Harmony ID differs from the one HoldForeign uses, so the UnpatchSelf calls below
+        // This Harmony ID differs from the one HoldForeign uses, so the UnpatchAll calls below
         // remove only these two hooks.
         Harmony diag = new Harmony("zap.feelgood.bstabdiag");         // patch blow reading, removed at the end
 
@@ -199,7 +199,7 @@ public partial class SelfTest : MonoBehaviour
                 // pieces stay in the world.
                 if (!Alive(p, "during the stability wait"))
                 {
-                    diag.UnpatchSelf();
+                    diag.UnpatchAll(diag.Id);
                     yield break;
                 }
             }
@@ -283,7 +283,7 @@ public partial class SelfTest : MonoBehaviour
         }
 
         // Reached only after all three groups have finished.
-        diag.UnpatchSelf();
+        diag.UnpatchAll(diag.Id);
         _report.Add("BSTAB done, BS geladen: " + (bs ? "ja" : "nein"));
     }
 

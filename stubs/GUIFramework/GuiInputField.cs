@@ -6,8 +6,8 @@ namespace GUIFramework
 {
     public class GuiInputField : TMP_InputField
     {
-        public bool VirtualKeyboardOnActivate { get; set; }
-        public bool CaretOnGamepadUsage { get; set; }
-        public string VirtualKeyboardTitle { get; set; }
+        public bool VirtualKeyboardOnActivate;
+        public bool CaretOnGamepadUsage;
+        public string VirtualKeyboardTitle;
     }
 }

@@ -54,7 +54,6 @@ namespace Jotunn.Managers
             if (db == null) return;
             foreach (CustomStatusEffect fx in StatusEffects)
                 if (!db.m_StatusEffects.Contains(fx.StatusEffect)) db.m_StatusEffects.Add(fx.StatusEffect);
-            db.UpdateRegisters();
         }
     }
 }

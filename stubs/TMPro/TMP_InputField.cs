@@ -1,6 +1,7 @@
 // Stand-in for TextMeshPro's TMPro.TMP_InputField: the text with its events and the focus as plain
 // state. Setting `text` raises onValueChanged; selecting the field's object focuses it, deselecting
 // it ends the edit.
+using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -12,30 +13,30 @@ namespace TMPro
         public enum LineType { SingleLine, MultiLineNewline }
 
         public string m_Text = "";
-        public bool m_IsFocused;
+        [NonSerialized] public bool m_IsFocused;
+        [NonSerialized] public int caretPosition;
 
-        public UnityEvent<string> onValueChanged { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onSelect { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onDeselect { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onSubmit { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
+        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
+        public UnityEvent<string> onSelect = new UnityEvent<string>();
+        public UnityEvent<string> onDeselect = new UnityEvent<string>();
+        public UnityEvent<string> onSubmit = new UnityEvent<string>();
+        public UnityEvent<string> onEndEdit = new UnityEvent<string>();
 
-        public TMP_Text textComponent { get; set; }
-        public RectTransform textViewport { get; set; }
-        public Graphic placeholder { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
-        public LineType lineType { get; set; }
-        public int characterLimit { get; set; }
-        public bool readOnly { get; set; }
-        public bool richText { get; set; }
-        public bool restoreOriginalTextOnEscape { get; set; }
-        public bool resetOnDeActivation { get; set; }
-        public Color caretColor { get; set; }
-        public bool customCaretColor { get; set; }
-        public int caretWidth { get; set; }
-        public Color selectionColor { get; set; }
-        public float scrollSensitivity { get; set; }
-        public int caretPosition { get; set; }
+        public TMP_Text textComponent;
+        public RectTransform textViewport;
+        public Graphic placeholder;
+        public Scrollbar verticalScrollbar;
+        public LineType lineType;
+        public int characterLimit;
+        public bool readOnly;
+        public bool richText;
+        public bool restoreOriginalTextOnEscape;
+        public bool resetOnDeActivation;
+        public Color caretColor;
+        public bool customCaretColor;
+        public int caretWidth;
+        public Color selectionColor;
+        public float scrollSensitivity;
 
         public bool isFocused => m_IsFocused;
 

@@ -20,17 +20,17 @@ namespace TMPro
 
     public class TMP_Text : MaskableGraphic
     {
-        public string text { get; set; } = "";
-        public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
-        public float fontSize { get; set; }
-        public FontStyles fontStyle { get; set; }
-        public TextAlignmentOptions alignment { get; set; }
-        public bool richText { get; set; }
-        public TextWrappingModes textWrappingMode { get; set; }
-        public TextOverflowModes overflowMode { get; set; }
-        public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
+        public string text = "";
+        public TMP_FontAsset font;
+        public Material fontSharedMaterial;
+        public float fontSize;
+        public FontStyles fontStyle;
+        public TextAlignmentOptions alignment;
+        public bool richText;
+        public TextWrappingModes textWrappingMode;
+        public TextOverflowModes overflowMode;
+        public float lineSpacing;
+        public float paragraphSpacing;
 
         // The older switch for the same setting as textWrappingMode.
         public bool enableWordWrapping

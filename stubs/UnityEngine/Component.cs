@@ -74,19 +74,20 @@ namespace UnityEngine
         public static MethodInfo FindMessage(Type type, string message)
         {
             if (s_messages.TryGetValue((type, message), out MethodInfo m)) return m;
-            for (Type t = type; m == null && t != typeof(MonoBehaviour); t = t.BaseType)
+            for (Type t = type; m == null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != null; t = t.BaseType)
                 m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return s_messages[(type, message)] = m;
         }
 
         public bool HasMessage(string message) => FindMessage(GetType(), message) != null;
+        public object Message(string message) => Call(this, message);
 
         // Calls a message as the engine does: an exception is logged and the frame goes on.
-        public object SendMessage(string message)
+        public static object Call(Object target, string message)
         {
-            MethodInfo m = FindMessage(GetType(), message);
+            MethodInfo m = FindMessage(target.GetType(), message);
             if (m == null) return null;
-            try { return m.Invoke(this, null); }
+            try { return m.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return null; }
         }
 
@@ -95,35 +96,35 @@ namespace UnityEngine
             if (!m_awoken)
             {
                 m_awoken = true;
-                SendMessage("Awake");
+                Message("Awake");
                 if (m_destroyed || !m_gameObject.activeInHierarchy) return;
             }
-            if (m_enabled && !m_onEnabled) { m_onEnabled = true; SendMessage("OnEnable"); }
+            if (m_enabled && !m_onEnabled) { m_onEnabled = true; Message("OnEnable"); }
         }
 
         public override void OnDeactivated()
         {
-            if (m_onEnabled) { m_onEnabled = false; SendMessage("OnDisable"); }
+            if (m_onEnabled) { m_onEnabled = false; Message("OnDisable"); }
             StopAllCoroutines();
         }
 
         public override void OnEnabledChanged()
         {
-            if (m_enabled && m_awoken && !m_onEnabled && m_gameObject.activeInHierarchy) { m_onEnabled = true; SendMessage("OnEnable"); }
-            else if (!m_enabled && m_onEnabled) { m_onEnabled = false; SendMessage("OnDisable"); }
+            if (m_enabled && m_awoken && !m_onEnabled && m_gameObject.activeInHierarchy) { m_onEnabled = true; Message("OnEnable"); }
+            else if (!m_enabled && m_onEnabled) { m_onEnabled = false; Message("OnDisable"); }
         }
 
         public override void OnDestroyed()
         {
             StopAllCoroutines();
             CancelInvoke();
-            if (m_awoken) SendMessage("OnDestroy");
+            if (m_awoken) Message("OnDestroy");
         }
 
         public void Start_()
         {
             m_started = true;
-            if (SendMessage("Start") is IEnumerator routine) StartCoroutine(routine);
+            if (Message("Start") is IEnumerator routine) StartCoroutine(routine);
         }
 
         // ---- coroutines ----

@@ -110,7 +110,7 @@ namespace UnityEngine
 
         // The engine copies the fields it serializes: public or [SerializeField], not static, readonly or
         // [NonSerialized]; no delegates or dictionaries. Object references inside the tree point at the copies.
-        static void CopyFields(object src, object dst, Type type, Dictionary<object, object> map)
+        public static void CopyFields(object src, object dst, Type type, Dictionary<object, object> map)
         {
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

@@ -44,7 +44,7 @@ namespace UnityEngine
         static void Call(string message)
         {
             foreach (MonoBehaviour b in Running())
-                if (b.m_onEnabled && b.m_started && !b.m_destroyed && b.HasMessage(message)) b.SendMessage(message);
+                if (b.m_onEnabled && b.m_started && !b.m_destroyed && b.HasMessage(message)) b.Message(message);
         }
 
         static void RunCoroutines(Phase phase)
@@ -82,7 +82,7 @@ namespace UnityEngine
                 if (i.due > Time.time || !s_invokes.Contains(i)) continue;
                 if (i.repeat > 0f) i.due += i.repeat; else s_invokes.Remove(i);
                 if (i.owner == null) { s_invokes.Remove(i); continue; }
-                if (i.owner.isActiveAndEnabled || i.repeat <= 0f) i.owner.SendMessage(i.method);
+                if (i.owner.isActiveAndEnabled || i.repeat <= 0f) i.owner.Message(i.method);
             }
             Call("LateUpdate");
             RunCoroutines(Phase.EndOfFrame);

@@ -53,7 +53,7 @@ public class Character : MonoBehaviour
         m_collider = GetComponent<CapsuleCollider>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this);
-        m_skills.m_player = this;
+        m_skills = new Skills { m_player = this };
     }
 
     public virtual void OnDestroy() => s_characters.Remove(this);

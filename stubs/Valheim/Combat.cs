@@ -42,6 +42,7 @@ public class HitData
     public void SetAttacker(Character attacker) => m_attacker = attacker;
 }
 
+[System.Serializable]
 public class Attack
 {
     public Humanoid m_character;

@@ -24,6 +24,7 @@ public class Humanoid : Character
     public override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         m_visEquipment = GetComponent<VisEquipment>();
     }
 

@@ -12,11 +12,7 @@ public class TerrainModifier : MonoBehaviour
     public bool m_paintHeightCheck;
     public float m_paintStrength = 0.5f;
     public bool m_level;
-    public float m_levelRadius = 2f;
-    public float m_levelOffset;
     public bool m_smooth;
-    public float m_smoothRadius = 2f;
-    public float m_smoothPower = 3f;
     public bool m_square = true;
     public bool m_paintCleared = true;
     public PaintType m_paintType;

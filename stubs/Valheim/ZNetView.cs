@@ -1,5 +1,6 @@
 // Stand-in for the game's ZNetView: ties a GameObject to its ZDO. It gets one on Awake when a
-// ZNetScene runs; RPCs to this peer run the registered handler at once.
+// ZNetScene runs and m_forceDisableInit is off (it is on for a placement ghost); RPCs to this peer
+// run the registered handler at once.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,6 +8,7 @@ using UnityEngine;
 public class ZNetView : MonoBehaviour
 {
     public static readonly long Everybody = 0L;
+    public static bool m_forceDisableInit;
 
     public static bool m_forceDisableInit;
     public bool m_persistent;

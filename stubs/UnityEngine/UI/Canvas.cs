@@ -5,6 +5,6 @@ namespace UnityEngine
 
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
+        public RenderMode renderMode;
     }
 }

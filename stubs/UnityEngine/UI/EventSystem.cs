@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UnityEngine.EventSystems.EventSystem: the enabled one is
 // `current` and keeps the selected object, telling its controls when they gain or lose the selection.
+using System;
 using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
@@ -8,7 +9,7 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
 
-        public GameObject m_CurrentSelected;
+        [NonSerialized] public GameObject m_CurrentSelected;
 
         public GameObject currentSelectedGameObject => m_CurrentSelected;
 

@@ -4,9 +4,10 @@ namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
-        public Material material { get; set; }
+        public Color color = Color.white;
+        public bool raycastTarget = true;
+        public Material material;
+
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -18,10 +19,10 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple }
 
-        public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public Sprite sprite;
+        public Type type;
+        public bool preserveAspect;
+        public float pixelsPerUnitMultiplier = 1f;
     }
 
     public class RectMask2D : MonoBehaviour

@@ -1,7 +1,10 @@
 // Stand-in for the Unity engine's UI layout (UnityEngine.UI.LayoutElement, VerticalLayoutGroup,
 // ContentSizeFitter, UnityEngine.RectOffset): the settings only, no layout is computed.
+using System;
+
 namespace UnityEngine
 {
+    [Serializable]
     public class RectOffset
     {
         public int left, right, top, bottom;
@@ -17,23 +20,23 @@ namespace UnityEngine.UI
 {
     public class LayoutElement : MonoBehaviour
     {
-        public float minHeight { get; set; }
-        public float preferredHeight { get; set; }
+        public float minHeight;
+        public float preferredHeight;
     }
 
     public class VerticalLayoutGroup : MonoBehaviour
     {
-        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
-        public float spacing { get; set; }
-        public bool childControlWidth { get; set; }
-        public bool childControlHeight { get; set; }
-        public bool childForceExpandHeight { get; set; }
+        public RectOffset padding = new RectOffset(0, 0, 0, 0);
+        public float spacing;
+        public bool childControlWidth;
+        public bool childControlHeight;
+        public bool childForceExpandHeight;
     }
 
     public class ContentSizeFitter : MonoBehaviour
     {
         public enum FitMode { PreferredSize }
 
-        public FitMode verticalFit { get; set; }
+        public FitMode verticalFit;
     }
 }

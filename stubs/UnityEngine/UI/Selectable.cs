@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UI controls (UnityEngine.UI.Selectable, Navigation, Button,
 // Scrollbar, ScrollRect): data holders with working events; no input, no layout maths.
+using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
@@ -8,16 +9,16 @@ namespace UnityEngine.UI
     {
         public enum Mode { None }
 
-        public Mode mode { get; set; }
+        public Mode mode;
     }
 
     public class Selectable : MonoBehaviour
     {
         public enum Transition { None }
 
-        public bool interactable { get; set; } = true;
-        public Transition transition { get; set; }
-        public Navigation navigation { get; set; }
+        public bool interactable = true;
+        public Transition transition;
+        public Navigation navigation;
 
         // Called by EventSystem.SetSelectedGameObject when this control's object gains or loses the selection.
         public virtual void OnSelect() { }
@@ -27,25 +28,26 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
+        [Serializable]
         public class ButtonClickedEvent : UnityEvent
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
     }
 
     public class Scrollbar : Selectable
     {
+        [Serializable]
         public class ScrollEvent : UnityEvent<float>
         {
         }
 
         public enum Direction { BottomToTop }
 
+        public ScrollEvent onValueChanged = new ScrollEvent();
+        public Direction direction;
         public float m_Value;
-
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public Direction direction { get; set; }
 
         // The value lies between 0 and 1; a change raises onValueChanged.
         public float value
@@ -67,16 +69,16 @@ namespace UnityEngine.UI
 
         public enum ScrollbarVisibility { AutoHide }
 
-        public RectTransform viewport { get; set; }
-        public RectTransform content { get; set; }
-        public bool horizontal { get; set; }
-        public bool vertical { get; set; }
-        public MovementType movementType { get; set; }
-        public float scrollSensitivity { get; set; }
-        public bool inertia { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public RectTransform viewport;
+        public RectTransform content;
+        public bool horizontal;
+        public bool vertical;
+        public MovementType movementType;
+        public float scrollSensitivity;
+        public bool inertia;
+        public Scrollbar verticalScrollbar;
+        public ScrollbarVisibility verticalScrollbarVisibility;
         // 1 is the top of the content, 0 its bottom; a new list shows its top.
-        public float verticalNormalizedPosition { get; set; } = 1f;
+        public float verticalNormalizedPosition = 1f;
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine's UnityEngine.Events (UnityAction, UnityEvent, UnityEvent<T0>):
-// a list of listeners that Invoke calls in the order they were added.
+// a list of listeners that Invoke calls in the order they were added. Listeners added at run time
+// are not copied by Instantiate: a copied control starts with an empty event, as in the engine.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -8,9 +10,10 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
+    [Serializable]
     public class UnityEvent
     {
-        public List<UnityAction> m_Calls = new List<UnityAction>();
+        [NonSerialized] public List<UnityAction> m_Calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_Calls.Add(call);
 
@@ -23,9 +26,10 @@ namespace UnityEngine.Events
         }
     }
 
+    [Serializable]
     public class UnityEvent<T0>
     {
-        public List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
+        [NonSerialized] public List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
 

@@ -1,0 +1,67 @@
+// Stand-in for the Unity engine's Animator, ParticleSystem and ScriptableObject: the animator keeps
+// its parameters, the particle system records emissions; nothing is animated or simulated.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    public class Animator : Behaviour
+    {
+        public AnimatorCullingMode cullingMode;
+        public float speed = 1f;
+        public Dictionary<string, object> m_params = new Dictionary<string, object>();
+
+        T Get<T>(string name) => m_params.TryGetValue(name, out object v) && v is T t ? t : default;
+        public void SetFloat(string name, float value) => m_params[name] = value;
+        public float GetFloat(string name) => Get<float>(name);
+        public void SetBool(string name, bool value) => m_params[name] = value;
+        public bool GetBool(string name) => Get<bool>(name);
+        public void SetInteger(string name, int value) => m_params[name] = value;
+        public int GetInteger(string name) => Get<int>(name);
+        public void SetTrigger(string name) => m_params[name] = true;
+        public void ResetTrigger(string name) => m_params.Remove(name);
+    }
+
+    public class ParticleSystem : Component
+    {
+        public int m_emitted;
+        public bool m_playing;
+        public bool isPlaying => m_playing;
+        public void Emit(int count) => m_emitted += count;
+        public void Play() => m_playing = true;
+        public void Stop() => m_playing = false;
+    }
+
+    public class ParticleSystemRenderer : Renderer { }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.name = "";
+            MonoBehaviour.Call(so, "Awake");
+            MonoBehaviour.Call(so, "OnEnable");
+            return so;
+        }
+
+        // A copy as the engine makes one: the serialized fields, lists and [Serializable] classes copied.
+        public override Object CopyAsset()
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(GetType(), true);
+            CopyFields(this, so, GetType(), new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
+            return so;
+        }
+    }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public RenderTexture targetTexture;
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+    }
+}

@@ -85,7 +85,7 @@ namespace FeelGood.Fishing
 
         /// <summary>Takes the biggest fish of the most numerous kind; with keepPair a
         /// kind keeps at least two. Null when there is nothing to take.</summary>
-        public ValueTuple<string, int>? Take(bool keepPair, string only = null)
+        public (string prefab, int size)? Take(bool keepPair, string only = null)
         {
             PondKind prefer = null;
             foreach (var k in Kinds)

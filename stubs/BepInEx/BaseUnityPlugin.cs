@@ -22,18 +22,18 @@ namespace BepInEx
     // (on an inactive GameObject); otherwise Config is <Paths.ConfigPath>/<GUID>.cfg.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        ConfigFile config;
+        public ConfigFile configFile;
 
         public PluginInfo Info { get; set; }
         public ManualLogSource Logger { get; set; }
 
         public ConfigFile Config
         {
-            get => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), true, Info.Metadata);
-            set => config = value;
+            get => configFile ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), true, Info.Metadata);
+            set => configFile = value;
         }
 
-        protected BaseUnityPlugin()
+        public BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, Instance = this };

@@ -15,7 +15,7 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        public ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
@@ -38,15 +38,15 @@ namespace BepInEx.Configuration
             if (TryFromText(text, SettingType, out object v)) Load(v);
         }
 
-        protected abstract void Load(object value);
+        public abstract void Load(object value);
 
-        static bool TryFromText(string text, Type type, out object value)
+        public static bool TryFromText(string text, Type type, out object value)
         {
             try { value = FromText(text, type); return true; }
             catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException) { value = null; return false; }
         }
 
-        protected object ClampValue(object value)
+        public object ClampValue(object value)
         {
             var acceptable = Description.AcceptableValues;
             return acceptable != null && !acceptable.IsValid(value) ? acceptable.Clamp(value) : value;
@@ -84,7 +84,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        T typedValue;
+        public T typedValue;
 
         public event EventHandler SettingChanged;
 
@@ -107,7 +107,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        protected override void Load(object value) => typedValue = (T)ClampValue(value);
+        public override void Load(object value) => typedValue = (T)ClampValue(value);
 
         public override object BoxedValue
         {

@@ -29,7 +29,7 @@ namespace BepInEx.Configuration
         public Dictionary<ConfigDefinition, ConfigEntryBase> Entries { get; } = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         // Values read from the file whose keys are not bound (yet); they are kept when the file is written.
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        readonly bool saveOnInit;
+        public readonly bool SaveOnInit;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
@@ -38,7 +38,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
-            this.saveOnInit = saveOnInit;
+            SaveOnInit = saveOnInit;
             OwnerMetadata = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
@@ -79,7 +79,7 @@ namespace BepInEx.Configuration
                 entry.LoadSerializedValue(text);
                 OrphanedEntries.Remove(configDefinition);
             }
-            if (saveOnInit) Save();
+            if (SaveOnInit) Save();
             return entry;
         }
 

@@ -22,7 +22,7 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
+        public void Log(LogLevel level, object data) => System.Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
 
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);

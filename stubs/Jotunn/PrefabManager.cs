@@ -17,17 +17,17 @@ namespace Jotunn.Managers
 
         // Clones and new prefabs sit under this inactive object, so their components stay asleep
         // (no Awake) as prefabs do; Instantiate of such a prefab gives a live object.
-        GameObject container;
+        public GameObject containerObject;
         public Transform PrefabContainer
         {
             get
             {
-                if (container == null)
+                if (containerObject == null)
                 {
-                    container = new GameObject("JotunnPrefabs");
-                    container.SetActive(false);
+                    containerObject = new GameObject("JotunnPrefabs");
+                    containerObject.SetActive(false);
                 }
-                return container.transform;
+                return containerObject.transform;
             }
         }
 
@@ -40,18 +40,18 @@ namespace Jotunn.Managers
             PieceManager.Instance.Register();
         }
 
-        // Looks in the managers' own prefabs, then ZNetScene, then ObjectDB, then every root
-        // GameObject alive.
+        // Looks in the managers' own prefabs, then ZNetScene, then ObjectDB, then among all
+        // GameObjects alive for one of that name that is a root or asleep (a held prefab).
         public GameObject GetPrefab(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             if (Prefabs.TryGetValue(name, out GameObject own) && own != null) return own;
             GameObject found = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
-            if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.m_items.Find(p => p != null && p.name == name);
-            if (found == null)
-                foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
-                    if (go.name == name && go.transform.parent == null) return go;
-            return found;
+            if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.GetItemPrefab(name);
+            if (found != null) return found;
+            GameObject[] all = Resources.FindObjectsOfTypeAll<GameObject>();
+            return Array.Find(all, go => go.name == name && go.transform.parent == null)
+                ?? Array.Find(all, go => go.name == name && !go.activeInHierarchy);
         }
 
         public GameObject CreateClonedPrefab(string name, GameObject baseObject)

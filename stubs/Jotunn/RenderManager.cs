@@ -24,7 +24,7 @@ namespace Jotunn.Managers
 
         public Sprite Render(RenderRequest renderRequest)
         {
-            var tex = new Texture2D(renderRequest.Width, renderRequest.Height, TextureFormat.RGBA32, false, false) { name = renderRequest.Target.name };
+            var tex = new Texture2D(renderRequest.Width, renderRequest.Height) { name = renderRequest.Target.name };
             Sprite sprite = Sprite.Create(tex, new Rect(0, 0, renderRequest.Width, renderRequest.Height), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
             sprite.name = renderRequest.Target.name;
             return sprite;

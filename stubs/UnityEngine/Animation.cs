@@ -15,25 +15,14 @@ namespace UnityEngine
         public Dictionary<string, object> m_params = new Dictionary<string, object>();
 
         T Get<T>(string name) => m_params.TryGetValue(name, out object v) && v is T t ? t : default;
-        public void SetFloat(string name, float value) => m_params[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetBool(string name, bool value) => m_params[name] = value;
         public bool GetBool(string name) => Get<bool>(name);
         public void SetInteger(string name, int value) => m_params[name] = value;
-        public int GetInteger(string name) => Get<int>(name);
-        public void SetTrigger(string name) => m_params[name] = true;
-        public void ResetTrigger(string name) => m_params.Remove(name);
+        public string m_state;
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => m_state = stateName;
     }
 
-    public class ParticleSystem : Component
-    {
-        public int m_emitted;
-        public bool m_playing;
-        public bool isPlaying => m_playing;
-        public void Emit(int count) => m_emitted += count;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
-    }
+    public class ParticleSystem : Component { }
 
     public class ParticleSystemRenderer : Renderer { }
 
@@ -60,8 +49,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
-        public RenderTexture targetTexture;
+        public float fieldOfView = 60f;
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
     }
 }

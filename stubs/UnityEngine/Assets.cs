@@ -12,6 +12,7 @@ namespace UnityEngine
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
+    public enum SpriteMeshType { FullRect, Tight }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
@@ -46,13 +47,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public TextureFormat format;
         public bool isReadable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            m_width = width; m_height = height; format = textureFormat;
+            m_width = width; m_height = height;
             m_pixels = new Color[width * height];
         }
 
@@ -69,15 +70,12 @@ namespace UnityEngine
         }
 
         void CheckReadable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable."); }
-        public Color[] GetPixels() { CheckReadable(); return (Color[])m_pixels.Clone(); }
-        public Color GetPixel(int x, int y) { CheckReadable(); return m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)]; }
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
             if (colors.Length != m_pixels.Length) throw new UnityException("SetPixels: the array has the wrong size.");
             Array.Copy(colors, m_pixels, colors.Length);
         }
-        public void SetPixel(int x, int y, Color color) { CheckReadable(); m_pixels[y * m_width + x] = color; }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 
@@ -145,6 +143,7 @@ namespace UnityEngine
     {
         public static RenderTexture active;
         public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; m_pixels = new Color[width * height]; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => temp.m_destroyed = true;
     }
@@ -162,12 +161,19 @@ namespace UnityEngine
         }
     }
 
+    // Nothing is drawn, so a screenshot is a blank image of the screen's size.
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, new Texture2D(Screen.width, Screen.height).EncodeToPNG());
+    }
+
     public sealed class Sprite : Object
     {
         public Texture2D texture;
         public Rect rect;
         public Vector2 pivot;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
     }
 
@@ -207,26 +213,22 @@ namespace UnityEngine
         public override Object CopyAsset() => new Material(this);
 
         T Get<T>(string n, T fallback) => m_props.TryGetValue(n, out object v) && v is T t ? t : fallback;
+        static string N(int nameID) => Shader.IDToName(nameID);
         public bool HasProperty(string name) => m_props.ContainsKey(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID));
         public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetColor(string name, Color value) => m_props[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
         public Color GetColor(string name) => Get(name, Color.white);
         public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
-        public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST.scale"] = value;
-        public void SetTextureScale(int nameID, Vector2 value) => SetTextureScale(Shader.IDToName(nameID), value);
-        public void SetTextureOffset(string name, Vector2 value) => m_props[name + "_ST.offset"] = value;
-        public void SetTextureOffset(int nameID, Vector2 value) => SetTextureOffset(Shader.IDToName(nameID), value);
+        public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
+        public void SetTextureScale(int nameID, Vector2 value) => m_props[N(nameID) + "_ST.scale"] = value;
+        public void SetTextureOffset(int nameID, Vector2 value) => m_props[N(nameID) + "_ST.offset"] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => Get("_MainTex_ST.scale", Vector2.one); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => Get("_MainTex_ST.offset", Vector2.zero); set => SetTextureOffset("_MainTex", value); }
+        public Texture mainTexture { get => Get<Texture>("_MainTex", null); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale => Get("_MainTex_ST.scale", Vector2.one);
+        public Vector2 mainTextureOffset => Get("_MainTex_ST.offset", Vector2.zero);
     }
 }

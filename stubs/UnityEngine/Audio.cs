@@ -28,16 +28,11 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
-        public bool playOnAwake = true, loop;
-        public float volume = 1f, pitch = 1f, spatialBlend;
+        public bool playOnAwake = true;
+        public float spatialBlend;
         public List<(AudioClip clip, float volume)> m_oneShots = new List<(AudioClip, float)>();
-        public bool m_playing;
 
-        public bool isPlaying => m_playing && clip != null;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
         public void PlayOneShot(AudioClip clip, float volumeScale) => m_oneShots.Add((clip, volumeScale));
     }
 }

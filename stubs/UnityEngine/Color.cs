@@ -11,7 +11,8 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
+        public static Color red => new Color(1f, 0f, 0f, 1f);
+        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -20,10 +21,6 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;

@@ -19,8 +19,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
@@ -28,8 +26,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
 
         public virtual void OnActivated() { }
         public virtual void OnDeactivated() { }
@@ -117,11 +113,10 @@ namespace UnityEngine
         public override void OnDestroyed()
         {
             StopAllCoroutines();
-            CancelInvoke();
             if (m_awoken) Message("OnDestroy");
         }
 
-        public void Start_()
+        public void RunStart()
         {
             m_started = true;
             if (Message("Start") is IEnumerator routine) StartCoroutine(routine);
@@ -140,24 +135,11 @@ namespace UnityEngine
             co.Run();
             return co;
         }
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in StandInLoop.s_coroutines.ToArray())
-                if (c.m_owner == this && c.m_stack.Count > 0 && c.m_stack.ToArray()[^1] == routine) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in StandInLoop.s_coroutines.ToArray())
                 if (c.m_owner == this) c.Stop();
         }
-
-        // ---- Invoke ----
-        public void Invoke(string methodName, float time) => StandInLoop.s_invokes.Add(new StandInLoop.Invocation { owner = this, method = methodName, due = Time.time + time, repeat = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StandInLoop.s_invokes.Add(new StandInLoop.Invocation { owner = this, method = methodName, due = Time.time + time, repeat = repeatRate });
-        public void CancelInvoke() => StandInLoop.s_invokes.RemoveAll(i => i.owner == this);
-        public void CancelInvoke(string methodName) => StandInLoop.s_invokes.RemoveAll(i => i.owner == this && i.method == methodName);
-        public bool IsInvoking(string methodName) => StandInLoop.s_invokes.Exists(i => i.owner == this && i.method == methodName);
     }
 
     public class YieldInstruction { }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -35,7 +34,6 @@ namespace UnityEngine
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value; }
         public bool CompareTag(string tag) => m_tag == tag;
-        public Scene scene => SceneManager.GetActiveScene();
 
         public void SetActive(bool value)
         {
@@ -80,8 +78,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault(c => ((Object)(object)c) != null);
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && c != null);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => m_components.Where(c => c != null).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
@@ -89,23 +85,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => transform.GetComponentsInParent<T>(includeInactive);
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject g in StandInLoop.LiveObjects())
-            {
-                if (!g.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    Transform t = g.transform.m_parent == null ? g.transform.Find(name.Substring(name.IndexOf('/') + 1)) : null;
-                    if (t != null && name.StartsWith(g.name + "/") && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                else if (g.name == name) return g;
-            }
-            return null;
-        }
 
         public override void DestroyNow()
         {

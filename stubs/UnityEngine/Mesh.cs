@@ -30,7 +30,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = (Color[])value.Clone(); }
-        public int[] triangles { get => m_submeshes.SelectMany(s => s).ToArray(); set { m_submeshes = new List<int[]> { (int[])value.Clone() }; } }
         public int vertexCount => m_vertices.Length;
         public Bounds bounds { get => m_bounds; set => m_bounds = value; }
         public int subMeshCount
@@ -47,6 +46,7 @@ namespace UnityEngine
             if (triangles.Any(i => i < 0 || i >= m_vertices.Length)) throw new UnityException("Mesh.SetTriangles: an index is out of the vertex range.");
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             m_submeshes[submesh] = (int[])triangles.Clone();
+            RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
@@ -58,20 +58,6 @@ namespace UnityEngine
             var b = new Bounds(m_vertices[0], Vector3.zero);
             foreach (Vector3 v in m_vertices) b.Encapsulate(v);
             m_bounds = b;
-        }
-
-        // Each vertex gets the normalized sum of the (area-weighted) normals of its triangles.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            foreach (int[] tris in m_submeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    Vector3 a = m_vertices[tris[i]], b = m_vertices[tris[i + 1]], c = m_vertices[tris[i + 2]];
-                    Vector3 f = Vector3.Cross(b - a, c - a);
-                    n[tris[i]] += f; n[tris[i + 1]] += f; n[tris[i + 2]] += f;
-                }
-            m_normals = n.Select(v => v.normalized).ToArray();
         }
 
         public void RecalculateTangents() { }

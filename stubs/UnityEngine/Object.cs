@@ -11,8 +11,10 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsSortMode { None }
+
+    // Marks a non-public field that Instantiate copies.
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
     public class Object
     {
@@ -115,7 +117,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
+                    if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType) || IsOtherCollection(f.FieldType)) continue;
                     f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
@@ -160,7 +162,7 @@ namespace UnityEngine
                 foreach (object e in l) nl.Add(CopyValue(e, map));
                 return nl;
             }
-            if (!t.IsSerializable) return v;
+            if ((t.Attributes & TypeAttributes.Serializable) == 0) return v;
             object copy = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(t, true) : RuntimeHelpers.GetUninitializedObject(t);
             map[v] = copy;
@@ -184,19 +186,10 @@ namespace UnityEngine
 
         public virtual void DestroyNow() => m_destroyed = true;
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         // ---- Find ----
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            bool all = findObjectsInactive == FindObjectsInactive.Include;
-            IEnumerable<T> found = StandInLoop.LiveObjects().Where(g => all || g.activeInHierarchy)
-                .SelectMany(g => typeof(T) == typeof(GameObject) ? new Object[] { g } : g.m_components.Cast<Object>()).OfType<T>().Where(o => o != null);
-            if (sortMode == FindObjectsSortMode.InstanceID) found = found.OrderBy(o => o.m_instanceId);
-            return found.ToArray();
-        }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
+        // The components of type T on the active objects.
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
+            StandInLoop.LiveObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.m_components).OfType<T>().Where(o => o != null).ToArray();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 }

@@ -8,7 +8,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, VelocityChange = 2 }
 
     public struct LayerMask
     {
@@ -106,24 +106,20 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
-        public float mass = 1f;
-        public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public bool isKinematic;
+        public Vector3 linearVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        // Only VelocityChange/Impulse change the velocity at once; forces would need a simulation.
+        // A velocity change applies at once; a force would need a simulation.
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (mode == ForceMode.VelocityChange) linearVelocity += force;
-            else if (mode == ForceMode.Impulse) linearVelocity += force / mass;
         }
     }
 
     public static class Physics
     {
-        public static bool queriesHitTriggers = true;
         public static GameObject s_ground;
 
         // The ground: a wide slab whose top is at height 0, on layer "terrain".
@@ -140,7 +136,7 @@ namespace UnityEngine
         static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
             Ground();
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             return StandInLoop.LiveObjects().Where(g => g.activeInHierarchy && (layerMask & (1 << g.layer)) != 0)
                 .SelectMany(g => g.m_components.OfType<Collider>()).Where(c => c != null && c.enabled && (triggers || !c.isTrigger)).ToList();
         }

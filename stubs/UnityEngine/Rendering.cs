@@ -25,17 +25,18 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
         public Material sharedMaterial { get => m_materials.FirstOrDefault(); set => m_materials = m_materials.Length == 0 ? new[] { value } : m_materials.Select((m, i) => i == 0 ? value : m).ToArray(); }
 
-        // The first read of material(s) gives this renderer its own copies, as the engine does.
-        public Material[] materials
+        // The first read of material gives this renderer its own copies, as the engine does.
+        public Material material
         {
             get
             {
                 if (!m_ownMaterials) { m_materials = m_materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); m_ownMaterials = true; }
-                return (Material[])m_materials.Clone();
+                return m_materials.FirstOrDefault();
             }
-            set { m_materials = (Material[])value.Clone(); m_ownMaterials = true; }
         }
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+
+        // No per-renderer overrides are ever set here, so the block comes back empty.
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.m_props.Clear();
 
         public virtual Bounds localBounds => default;
         public Bounds bounds
@@ -66,19 +67,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] public bool m_ownMesh;
-
-        // The first read of mesh gives this filter its own copy, as the engine does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_ownMesh && sharedMesh != null) { Mesh m = Instantiate(sharedMesh); m.name = sharedMesh.name + " Instance"; sharedMesh = m; }
-                m_ownMesh = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; m_ownMesh = true; }
-        }
     }
 
     public class Light : Behaviour
@@ -91,23 +79,19 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public class LODGroup : Component
     {
-        public bool enabled = true;
         public LOD[] m_lods = new LOD[0];
         public int lodCount => m_lods.Length;
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
-        public void RecalculateBounds() { }
     }
 
     public class MaterialPropertyBlock
     {
         public readonly System.Collections.Generic.Dictionary<string, object> m_props = new System.Collections.Generic.Dictionary<string, object>();
+        public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
     }
 }

@@ -1,18 +1,6 @@
-// Stand-in for the Unity engine's UnityEngine.SceneManagement: one scene whose roots are the
-// root objects StandInLoop keeps.
-using System.Collections.Generic;
-
+// Stand-in for the Unity engine's UnityEngine.SceneManagement: the mod's files import the namespace
+// but call nothing in it; there is one scene, the root objects StandInLoop keeps.
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name => "main";
-        public bool isLoaded => true;
-        public GameObject[] GetRootGameObjects() => StandInLoop.Roots().ToArray();
-    }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
-    }
+    public static class SceneManager { }
 }

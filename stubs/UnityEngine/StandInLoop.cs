@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's player loop (no such class in the engine): the registry of live
 // GameObjects and one method, Step, that runs a frame: Start, FixedUpdate, Update, coroutines,
-// Invoke timers, LateUpdate, end-of-frame coroutines, then the Destroy calls that came due.
+// LateUpdate, end-of-frame coroutines, then the Destroy calls that came due.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,11 +11,8 @@ namespace UnityEngine
     {
         public enum Phase { Fixed, Update, EndOfFrame }
 
-        public class Invocation { public MonoBehaviour owner; public string method; public float due, repeat; }
-
         public static readonly List<GameObject> s_live = new List<GameObject>();
         public static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        public static readonly List<Invocation> s_invokes = new List<Invocation>();
         public static readonly List<(Object obj, float due)> s_pendingDestroy = new List<(Object, float)>();
         public static readonly List<WeakReference<Object>> s_assets = new List<WeakReference<Object>>();
         public static int FixedSteps;
@@ -63,13 +60,12 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
 
             foreach (MonoBehaviour b in Running())
-                if (b.m_onEnabled && !b.m_started && !b.m_destroyed) b.Start_();
+                if (b.m_onEnabled && !b.m_started && !b.m_destroyed) b.RunStart();
 
             s_fixedAccum += Time.deltaTime;
             while (s_fixedAccum >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 s_fixedAccum -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Call("FixedUpdate");
                 FixedSteps++;
                 RunCoroutines(Phase.Fixed);
@@ -77,17 +73,9 @@ namespace UnityEngine
 
             Call("Update");
             RunCoroutines(Phase.Update);
-            foreach (Invocation i in s_invokes.ToArray())
-            {
-                if (i.due > Time.time || !s_invokes.Contains(i)) continue;
-                if (i.repeat > 0f) i.due += i.repeat; else s_invokes.Remove(i);
-                if (i.owner == null) { s_invokes.Remove(i); continue; }
-                if (i.owner.isActiveAndEnabled || i.repeat <= 0f) i.owner.Message(i.method);
-            }
             Call("LateUpdate");
             RunCoroutines(Phase.EndOfFrame);
 
-            Input.EndFrame();
             foreach (var p in s_pendingDestroy.ToArray())
             {
                 if (p.due > Time.time) continue;

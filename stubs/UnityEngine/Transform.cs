@@ -34,7 +34,7 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
@@ -53,16 +53,7 @@ namespace UnityEngine
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         // ---- hierarchy ----
         public Transform parent { get => m_parent; set => SetParent(value, true); }
@@ -108,7 +99,6 @@ namespace UnityEngine
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Transform Find(string n)
@@ -179,17 +169,12 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = this; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
     }
 
     public class RectTransform : Transform
     {
+        public enum Axis { Horizontal, Vertical }
+
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition, sizeDelta = new Vector2(100f, 100f), pivot = new Vector2(0.5f, 0.5f);
 
@@ -202,6 +187,24 @@ namespace UnityEngine
                 if (m_parent is RectTransform p) size += Vector2.Scale(anchorMax - anchorMin, p.rect.size);
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
+        }
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            float parent = m_parent is RectTransform p ? p.rect.size[i] : 0f;
+            sizeDelta[i] = size - parent * (anchorMax[i] - anchorMin[i]);
         }
 
         public void GetWorldCorners(Vector3[] fourCornersArray)

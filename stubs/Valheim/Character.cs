@@ -15,7 +15,12 @@ public class Character : MonoBehaviour
     public CapsuleCollider m_collider;
     public Animator m_animator;
     public Transform m_eye;
-    public Transform m_visual;
+    public GameObject m_visual;
+    public enum Faction { Players, Monsters }
+
+    public Faction m_faction = Faction.Monsters;
+    public bool m_boss;
+    public int m_level = 1;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
@@ -65,6 +70,7 @@ public class Character : MonoBehaviour
         m_seman.Update(dt);
         float speed = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
         if (m_swimming) speed = m_swimSpeed;
+        foreach (var se in m_seman.m_statusEffects) if (se is SE_Stats stats) speed *= 1f + stats.m_speedModifier;
         speed = ApplyLiquidResistance(speed);
         m_currentVel = m_moveDir * speed;
         if (m_moveDir.sqrMagnitude > 0f && CanMove())
@@ -80,9 +86,27 @@ public class Character : MonoBehaviour
         return m_inWater && !m_swimming ? speed * 0.8f : speed;
     }
 
+    public void SetLevel(int level) => m_level = level;
+
+    public virtual void Damage(HitData hit)
+    {
+        if (m_dead) return;
+        m_lastHit = hit;
+        m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f) OnDeath();
+    }
+
+    public virtual void OnDeath() => m_dead = true;
+
     public virtual bool IsPlayer() => false;
     public virtual bool HaveRider() => false;
     public bool IsTamed() => m_tamed;
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed);
+    }
     public bool IsDead() => m_dead;
     public bool InAttack() => m_inAttack;
     public bool InMinorAction() => false;
@@ -99,12 +123,12 @@ public class Character : MonoBehaviour
     public virtual bool IsTeleporting() => false;
     public Vector3 GetVelocity() => m_currentVel;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public Vector3 GetHeadPoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.8f;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
     public void Jump(bool force = false) { }
     public float GetHealth() => m_health;
-    public float GetMaxHealth() => m_maxHealth;
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;

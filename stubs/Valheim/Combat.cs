@@ -16,30 +16,31 @@ public class HitData
     {
         public float m_damage;
         public float m_blunt;
-        public float m_slash;
-        public float m_pierce;
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce;
+        public float GetTotalDamage() => m_damage + m_blunt;
 
         public void Add(DamageTypes other, int multiplier = 1)
         {
             m_damage += other.m_damage * multiplier;
             m_blunt += other.m_blunt * multiplier;
-            m_slash += other.m_slash * multiplier;
-            m_pierce += other.m_pierce * multiplier;
         }
     }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public HitType m_hitType;
     public int m_toolTier;
-    public Character m_attacker;
+    public ZDOID m_attacker;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public Character GetAttacker() => m_attacker;
-    public void SetAttacker(Character attacker) => m_attacker = attacker;
+
+    public Character GetAttacker()
+    {
+        var go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(m_attacker) : null;
+        return go != null ? go.GetComponent<Character>() : null;
+    }
+
+    public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
 }
 
 [System.Serializable]
@@ -80,7 +81,7 @@ public class Attack
             var projectile = go.GetComponent<Projectile>();
             if (projectile != null)
                 projectile.Setup(m_character, t.forward * m_projectileVel, m_attackStartNoise,
-                    new HitData { m_damage = m_weapon.GetDamage(), m_attacker = m_character }, m_weapon, m_character.m_ammoItem);
+                    new HitData { m_damage = m_weapon.GetDamage(), m_attacker = m_character.GetZDOID() }, m_weapon, m_character.m_ammoItem);
         }
         if (m_weapon.m_shared.m_useDurability)
             m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);

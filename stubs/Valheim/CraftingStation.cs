@@ -10,7 +10,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Sprite m_icon;
     public float m_rangeBuild = 10f;
-    public float m_useDistance = 2f;
     public int m_level = 1;
 
     public void Awake() => m_allStations.Add(this);

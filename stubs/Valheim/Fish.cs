@@ -1,6 +1,6 @@
 // Stand-in for the game's Fish and IMonoUpdater: a fish in the water. Each physics step the owner's
 // fish thinks now and then about the floats near it, swims to one, tries the bait and nibbles;
-// once hooked it fights for a while and swims away from the rod.
+// once hooked it rests and fights by turns.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -25,6 +25,9 @@ public class Fish : MonoBehaviour, IMonoUpdater
     public float m_baseHookChance = 0.5f;
     public List<BaitSetting> m_baits = new List<BaitSetting>();
     public float m_staminaUse = 1f;
+    public float m_escapeStaminaUse = 2f;
+    public float m_minDepth = 0.5f;
+    public float m_maxDepth = 3f;
     public float m_escapeMax = 2f;
     public float m_escapeMaxPerLevel = 1f;
     public GameObject m_pickupItem;
@@ -33,14 +36,17 @@ public class Fish : MonoBehaviour, IMonoUpdater
     public DropTable m_extraDrops = new DropTable();
 
     public ZNetView m_nview;
+    public Rigidbody m_body;
     public FishingFloat m_waypointFF;
     public FishingFloat m_failedBait;
     public float m_swimTimer;
     public float m_escapeTime;
+    public float m_nextEscape;
 
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
     }
 
     public void OnEnable() => Instances.Add(this);
@@ -53,10 +59,17 @@ public class Fish : MonoBehaviour, IMonoUpdater
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || IsOutOfWater()) return;
 
+        // On the hook it rests until m_nextEscape, then fights for its escape time, swimming away
+        // from the rod, and rests again.
         FishingFloat hookedOn = FishingFloat.FindFloat(this);
         if (hookedOn != null)
         {
-            if (m_escapeTime <= 0f) return;
+            if (m_escapeTime <= 0f)
+            {
+                if (Time.time < m_nextEscape) return;
+                m_escapeTime = Random.Range(1f, MaxEscapeTime());
+                m_nextEscape = Time.time + m_escapeTime + Random.Range(3f, 8f);
+            }
             m_escapeTime -= fixedDeltaTime;
             Character owner = hookedOn.GetOwner();
             Vector3 away = owner != null ? transform.position - owner.transform.position : transform.forward;
@@ -122,13 +135,20 @@ public class Fish : MonoBehaviour, IMonoUpdater
     {
         m_waypointFF = null;
         if (m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_hooked, 1);
+        m_escapeTime = 0f;
+        m_nextEscape = Time.time + 2f;
+    }
+
+    public float MaxEscapeTime()
+    {
         ItemDrop drop = GetComponent<ItemDrop>();
-        int quality = drop != null ? drop.m_itemData.m_quality : 1;
-        m_escapeTime = m_escapeMax + quality * m_escapeMaxPerLevel;
+        return m_escapeMax + (drop != null ? drop.m_itemData.m_quality : 1) * m_escapeMaxPerLevel;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetStaminaUse() => m_staminaUse;
+    public float GetStaminaUse() => IsEscaping() ? m_escapeStaminaUse : m_staminaUse;
+
+    public ZDOID GetZDOID() => m_nview.GetZDO().m_uid;
 
     public bool IsHooked() => FishingFloat.FindFloat(this) != null;
     public bool IsEscaping() => m_escapeTime > 0f && IsHooked();

@@ -1,6 +1,6 @@
-// Stand-in for the game's FishingFloat: the float on a fishing line. Its ZDO names the rod's owner
-// and the bait. A fish's nibble opens a short bite; hooking it in time catches the fish on the line,
-// the owner reels it in while blocking, and a fish near the rod is caught.
+// Stand-in for the game's FishingFloat: the float on a fishing line. Its ZDO names the rod's owner,
+// the bait and the fish on the hook. A fish's nibble opens a half-second bite; pulling (blocking)
+// in time hooks it, pulling reels it in, and a fish near the rod is caught.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -66,6 +66,23 @@ public class FishingFloat : MonoBehaviour
 
     public Transform GetRodTop(Character owner) => Utils.FindChild(owner.transform, "_RodTop");
 
+    // Cast by the owner's rod with a bait: the line reaches to where the float is.
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_rodOwner, owner.GetZDOID().UserID);
+        zdo.Set(ZDOVars.s_bait, ammo.m_dropPrefab.name);
+        if (m_body != null) m_body.linearVelocity = velocity;
+        Transform rodTop = GetRodTop(owner);
+        m_lineLength = Vector3.Distance(rodTop != null ? rodTop.position : owner.GetCenterPoint(), transform.position);
+    }
+
+    public void SetCatch(Fish fish)
+    {
+        m_nview.GetZDO().Set(ZDOVars.s_catchID, fish != null ? fish.GetZDOID() : ZDOID.None);
+        m_nibbler = null;
+    }
+
     public string GetBait() => m_nview.GetZDO().GetString(ZDOVars.s_bait, "");
 
     public bool IsInWater() => Floating.GetLiquidLevel(transform.position, 1f) - transform.position.y > -0.3f;
@@ -87,8 +104,10 @@ public class FishingFloat : MonoBehaviour
             owner.RaiseSkill(Skills.SkillType.Fishing, m_fishingSkillImproveHookedMultiplier * dt);
         }
 
-        // Blocking reels the line in, at half speed while the fish fights.
+        // Blocking reels the line in, at half speed while the fish fights; pulling on a nibble
+        // tries to hook it.
         bool pulling = owner.IsBlocking() && owner.HaveStamina(0f);
+        if (pulling && fish == null && m_nibbler != null) TryToHook();
         if (pulling)
         {
             float speed = Mathf.Lerp(m_pullLineSpeed, m_pullLineSpeedMaxSkill, skill) * (fish != null && fish.IsEscaping() ? 0.5f : 1f);
@@ -128,8 +147,9 @@ public class FishingFloat : MonoBehaviour
     {
         if (m_nibbler != null && m_nibbler.m_nview.IsValid() && Time.time - m_nibbleTime < 0.5f && GetCatch() == null)
         {
-            m_nview.GetZDO().Set(ZDOVars.s_catchID, m_nibbler.m_nview.GetZDO().m_uid);
-            m_nibbler.OnHooked(this);
+            Fish fish = m_nibbler;
+            SetCatch(fish);
+            fish.OnHooked(this);
             Message("$msg_fishing_hooked", true);
         }
         m_nibbler = null;
@@ -138,7 +158,7 @@ public class FishingFloat : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Nibble(long sender, ZDOID fishID, bool correctBait)
     {
-        if (!correctBait || m_nibbler != null || GetCatch() != null) return;
+        if (!correctBait || GetCatch() != null) return;
         GameObject go = ZNetScene.instance.FindInstance(fishID);
         if (go == null) return;
         m_nibbler = go.GetComponent<Fish>();

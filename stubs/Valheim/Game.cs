@@ -16,7 +16,6 @@ public class Game : MonoBehaviour
 
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) => m_profile = new PlayerProfile(filename, fileSource);
     public static bool IsPaused() => m_paused;
-    public static void Pause() => m_paused = true;
     public static void Unpause() => m_paused = false;
 
     public void Awake()

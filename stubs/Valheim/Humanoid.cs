@@ -31,7 +31,6 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
@@ -136,15 +135,15 @@ public class Humanoid : Character
     {
         if (!isRagdoll)
         {
-            visEq.SetLeftItem(m_leftItem != null && m_leftItem.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name : "", m_leftItem != null ? m_leftItem.m_variant : 0);
-            visEq.SetRightItem(m_rightItem != null && m_rightItem.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+            visEq.SetLeftItem(m_leftItem != null && m_leftItem.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name.GetStableHashCode() : 0, m_leftItem != null ? m_leftItem.m_variant : 0);
+            visEq.SetRightItem(m_rightItem != null && m_rightItem.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name.GetStableHashCode() : 0);
         }
-        visEq.SetChestItem(m_chestItem != null && m_chestItem.m_dropPrefab != null ? m_chestItem.m_dropPrefab.name : "");
-        visEq.SetLegItem(m_legItem != null && m_legItem.m_dropPrefab != null ? m_legItem.m_dropPrefab.name : "");
-        visEq.SetHelmetItem(m_helmetItem != null && m_helmetItem.m_dropPrefab != null ? m_helmetItem.m_dropPrefab.name : "");
-        visEq.SetShoulderItem(m_shoulderItem != null && m_shoulderItem.m_dropPrefab != null ? m_shoulderItem.m_dropPrefab.name : "", m_shoulderItem != null ? m_shoulderItem.m_variant : 0);
-        visEq.SetUtilityItem(m_utilityItem != null && m_utilityItem.m_dropPrefab != null ? m_utilityItem.m_dropPrefab.name : "");
-        visEq.SetTrinketItem(m_trinketItem != null && m_trinketItem.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
+        visEq.SetChestItem(m_chestItem != null && m_chestItem.m_dropPrefab != null ? m_chestItem.m_dropPrefab.name.GetStableHashCode() : 0);
+        visEq.SetLegItem(m_legItem != null && m_legItem.m_dropPrefab != null ? m_legItem.m_dropPrefab.name.GetStableHashCode() : 0);
+        visEq.SetHelmetItem(m_helmetItem != null && m_helmetItem.m_dropPrefab != null ? m_helmetItem.m_dropPrefab.name.GetStableHashCode() : 0);
+        visEq.SetShoulderItem(m_shoulderItem != null && m_shoulderItem.m_dropPrefab != null ? m_shoulderItem.m_dropPrefab.name.GetStableHashCode() : 0, m_shoulderItem != null ? m_shoulderItem.m_variant : 0);
+        visEq.SetUtilityItem(m_utilityItem != null && m_utilityItem.m_dropPrefab != null ? m_utilityItem.m_dropPrefab.name.GetStableHashCode() : 0);
+        visEq.SetTrinketItem(m_trinketItem != null && m_trinketItem.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name.GetStableHashCode() : 0);
     }
 
     // Equipable items are put on or taken off, food is eaten; anything else is not used.

@@ -28,6 +28,8 @@ public class Inventory
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public float GetTotalWeight() => m_totalWeight;
@@ -281,8 +283,6 @@ public class Inventory
                 return it;
         return null;
     }
-
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTotalWeight()

@@ -10,6 +10,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
     public bool m_autoDestroy = true;
+    public bool m_autoPickup = true;
     public ZNetView m_nview;
 
     public void Awake()
@@ -193,7 +194,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public bool m_scaleByQuality;
+            public float m_scaleByQuality;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;

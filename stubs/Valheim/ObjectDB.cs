@@ -16,6 +16,8 @@ public class ObjectDB : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // Jotunn's hook: the custom items, recipes and status effects go in as the database wakes.
+        Jotunn.Managers.ItemManager.Instance.Register();
     }
 
     public void OnDestroy()
@@ -60,6 +62,4 @@ public class Recipe : ScriptableObject
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + quality - 1;
 }

@@ -61,6 +61,17 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_creator;
+
+    // What the piece cost comes back as items lying where it stood.
+    public void DropResources()
+    {
+        foreach (var req in m_resources)
+        {
+            if (req.m_resItem == null || !req.m_recover || req.m_amount <= 0) continue;
+            var drop = Instantiate(req.m_resItem.gameObject, transform.position + Vector3.up * 0.5f, Quaternion.identity).GetComponent<ItemDrop>();
+            drop.SetStack(req.m_amount);
+        }
+    }
     public int GetComfort() => m_comfort;
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)

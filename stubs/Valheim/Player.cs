@@ -5,6 +5,11 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+// The player's own input: it turns pressed keys into the player's controls.
+public class PlayerController : MonoBehaviour
+{
+}
+
 public class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, NoBuildZone }
@@ -28,6 +33,7 @@ public class Player : Humanoid
     public bool m_noPlacementCost;
     public bool m_teleporting;
     public bool m_sleeping;
+    public bool m_crouching;
     public bool m_intro;
     public bool m_inBed;
     public bool m_attachedToShip;
@@ -69,7 +75,9 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
-        m_inventory.m_onChanged = () => { if (!m_isLoading) UpdateKnownRecipesList(); };
+        if (m_placeRayMask == 0) m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "vehicle");
+        if (m_interactMask == 0) m_interactMask = LayerMask.GetMask("Default", "static_solid", "piece", "item", "character", "vehicle");
+        m_inventory.m_onChanged = OnInventoryChanged;
     }
 
     public override void OnDestroy()
@@ -125,6 +133,15 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public override bool IsPlayer() => true;
     public override bool IsTeleporting() => m_teleporting;
+
+    // Portals take a player only when every carried item may go through them.
+    public bool IsTeleportable()
+    {
+        if (m_noPlacementCost) return true;
+        foreach (var item in m_inventory.GetAllItems())
+            if (!item.m_shared.m_teleportable) return false;
+        return true;
+    }
     public override bool InInterior() => base.InInterior();
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -180,6 +197,7 @@ public class Player : Humanoid
         m_moveDir = m_lookYaw * movedir;
         m_run = run;
         m_blocking = block || blockHold;
+        m_crouching = crouch;
         if (attack) StartAttack(null, false);
         if (secondaryAttack) StartAttack(null, true);
     }
@@ -224,16 +242,13 @@ public class Player : Humanoid
         return m_currentAttack.Start(this, weapon);
     }
 
-    public void Damage(HitData hit)
+    public override void Damage(HitData hit)
     {
-        if (m_dead || m_godMode) return;
-        m_lastHit = hit;
-        m_health -= hit.GetTotalDamage();
-        if (m_health <= 0f) OnDeath();
+        if (!m_godMode) base.Damage(hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDeath()
+    public override void OnDeath()
     {
         m_dead = true;
         if (m_tombstone != null)
@@ -274,7 +289,7 @@ public class Player : Humanoid
         m_attachPoint = null;
         m_inBed = false;
         m_attachedToShip = false;
-        m_sleeping = false;
+        SetSleeping(false);
         ShowHandItems();
     }
 
@@ -283,6 +298,7 @@ public class Player : Humanoid
     public Transform GetAttachPoint() => m_attachPoint;
     public bool InBed() => m_attached && m_inBed;
     public bool IsRiding() => false;
+    public bool IsCrouching() => m_crouching;
     public Ship GetStandingOnShip() => null;
 
     // Comfort: one for the player, plus the best piece of each comfort group within reach.
@@ -354,6 +370,15 @@ public class Player : Humanoid
         int level = station.GetLevel();
         if (!m_knownStations.TryGetValue(station.m_name, out int known) || known < level)
             m_knownStations[station.m_name] = level;
+    }
+
+    // What the player carries becomes known.
+    public void OnInventoryChanged()
+    {
+        if (m_isLoading) return;
+        foreach (var item in m_inventory.GetAllItems().ToArray())
+            if (!m_knownMaterial.Contains(item.m_shared.m_name)) AddKnownItem(item);
+        UpdateKnownRecipesList();
     }
 
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
@@ -459,11 +484,12 @@ public class Player : Humanoid
     public bool InPlaceMode() => m_buildPieces != null;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
 
-    public void SetSelectedPiece(Piece piece)
+    public bool SetSelectedPiece(Piece piece)
     {
-        if (m_buildPieces == null || !m_buildPieces.SetSelected(piece)) return;
+        if (m_buildPieces == null || !m_buildPieces.SetSelected(piece)) return false;
         if (m_placementGhost != null) Destroy(m_placementGhost);
         m_placementGhost = null;
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -86,12 +86,6 @@ public class PlayerProfile
         m_playerData = pkg.GetArray();
     }
 
-    public void LoadPlayerData(Player player)
-    {
-        player.SetPlayerID(m_playerID, m_playerName);
-        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
-    }
-
     public bool Save()
     {
         if (Player.m_localPlayer != null) SavePlayerData(Player.m_localPlayer);

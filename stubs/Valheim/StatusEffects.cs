@@ -25,6 +25,7 @@ public class SE_Stats : StatusEffect
     public float m_skillLevelModifier;
     public Skills.SkillType m_skillLevel2 = Skills.SkillType.None;
     public float m_skillLevelModifier2;
+    public float m_speedModifier;
 
     public void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
@@ -94,5 +95,4 @@ public class SEMan
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0;
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 }

@@ -9,7 +9,7 @@ public static class StringExtensionMethods
             uint h = 2166136261;
             foreach (char c in str)
             {
-                h = (h ^ (c & 0xFF)) * 16777619;
+                h = (h ^ (uint)(c & 0xFF)) * 16777619;
                 h = (h ^ (uint)(c >> 8)) * 16777619;
             }
             return (int)h;

@@ -7,7 +7,7 @@ public class EffectFade : MonoBehaviour
 {
 }
 
-public class TeleportWorld : MonoBehaviour
+public class TeleportWorld : MonoBehaviour, Hoverable
 {
     public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
@@ -37,6 +37,16 @@ public class TeleportWorld : MonoBehaviour
         if (m_target_found != null) m_target_found.gameObject.SetActive(TargetFound());
         if (m_model != null) m_model.material.SetColor("_EmissionColor", Color.Lerp(m_colorUnconnected, m_colorTargetfound, m_colorAlpha));
     }
+
+    public string GetHoverName()
+    {
+        Piece piece = GetComponent<Piece>();
+        return piece != null ? piece.m_name : "$piece_portal";
+    }
+
+    // Its name and tag, and how to set the tag.
+    public string GetHoverText()
+        => Localization.instance.Localize(GetHoverName() + " \"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");
 
     public string GetText() => m_nview.GetZDO().GetString(ZDOVars.s_tag, "");
 

@@ -19,6 +19,7 @@ public class WearNTear : MonoBehaviour
     public Vector3 m_comOffset = Vector3.zero;
     public MaterialType m_materialType;
     public float m_health = 100f;
+    public float m_support = 100f;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_switchEffect = new EffectList();
@@ -37,6 +38,29 @@ public class WearNTear : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return 1f;
         return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
+    }
+
+    // The flat ground carries every piece: support is not worked out.
+    public float GetMinSupport() => 0f;
+
+    // Rain falls on it unless a roof is over it.
+    public bool IsWet()
+    {
+        if (!EnvMan.IsWet()) return false;
+        Cover.GetCoverForPoint(GetCOM(), out float cover, out bool underRoof);
+        return !underRoof;
+    }
+
+    public void Damage(HitData hit) => ApplyDamage(hit.GetTotalDamage(), hit);
+
+    public void ApplyDamage(float damage, HitData hitData)
+    {
+        if (!m_nview.IsValid() || damage <= 0f) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        m_hitEffect.Create(hitData != null ? hitData.m_point : GetCOM(), transform.rotation);
+        if (health <= 0f) Destroy();
+        else m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", health);
     }
 
     public Vector3 GetCOM() => transform.position + transform.rotation * m_comOffset;

@@ -21,6 +21,11 @@ public class World
         m_seedName = seed;
         m_uid = new System.Random().NextInt64(1L, long.MaxValue);
     }
+
+    // Worlds live in memory only: there is no world file to write.
+    public void SaveWorldFWLData(DateTime now)
+    {
+    }
 }
 
 public class ZNet : MonoBehaviour

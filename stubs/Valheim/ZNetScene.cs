@@ -16,6 +16,9 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         if (ZDOMan.instance == null) new ZDOMan();
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        // Jotunn's hook: the custom item and piece prefabs go in as the scene wakes.
+        Jotunn.Managers.ItemManager.Instance.Register();
+        Jotunn.Managers.PieceManager.Instance.Register();
     }
 
     public void OnDestroy()

@@ -10,10 +10,9 @@ public class ZNetView : MonoBehaviour
     public static readonly long Everybody = 0L;
     public static bool m_forceDisableInit;
 
-    public static bool m_forceDisableInit;
     public bool m_persistent;
     public bool m_distant;
-    public ZDO m_zdo;
+    [NonSerialized] public ZDO m_zdo;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public void Awake()
@@ -40,6 +39,8 @@ public class ZNetView : MonoBehaviour
         if (!IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
     public void ResetZDO() => m_zdo = null;
+
+    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;

@@ -3,6 +3,8 @@
  * tent gets one comfort level more for Rested on waking, never more than one, and only while the
  * WarmTogether option is on.
  */
+using HarmonyLib;
+
 namespace FeelGood.Camp
 {
     internal static class TentWarmth
@@ -24,6 +26,28 @@ namespace FeelGood.Camp
                 if (o != null && o != p) with = o;
             }
             return with != null ? 1 : 0;
+        }
+
+        /// <summary>waking up: the bonus is read while still lying down, and
+        /// Rested then lasts one comfort level longer than the level itself</summary>
+        [HarmonyPatch(typeof(Player), "SetSleeping")]
+        static class Wake
+        {
+            static void Prefix(Player __instance, bool sleep, out Player __state)
+            {
+                __state = null;
+                if (!__instance.m_sleeping || sleep) return;
+                LastBonus = BonusFor(__instance, out __state);
+            }
+
+            static void Postfix(Player __instance, Player __state)
+            {
+                if (__state == null) return;
+                var rested = __instance.GetSEMan().GetStatusEffect(SEMan.s_statusEffectRested) as SE_Rested;
+                if (rested == null) return;
+                rested.m_ttl = rested.m_baseTTL + __instance.GetComfortLevel() * rested.m_TTLPerComfortLevel;
+                __instance.Message(MessageHud.MessageType.Center, Lang.T("fg_tent_warm", __state.GetPlayerName(), 1));
+            }
         }
     }
 }

@@ -21,7 +21,7 @@ public class Fish : MonoBehaviour, IMonoUpdater
     public static List<IMonoUpdater> Instances = new List<IMonoUpdater>();
 
     public string m_name = "Fish";
-    public float m_speed = 3f;
+    public float m_speed = 1.5f;
     public float m_baseHookChance = 0.5f;
     public List<BaitSetting> m_baits = new List<BaitSetting>();
     public float m_staminaUse = 1f;

@@ -1,6 +1,7 @@
 // Stand-in for the game's FishingFloat: the float on a fishing line. Its ZDO names the rod's owner,
 // the bait and the fish on the hook. A fish's nibble opens a half-second bite; pulling (blocking)
-// in time hooks it, pulling reels it in, and a fish near the rod is caught.
+// in time hooks it, pulling reels it in (letting go gives line), a fish near the rod is caught and
+// pulling against a fighting fish can break the line.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,10 +12,10 @@ public class FishingFloat : MonoBehaviour
 
     public float m_range = 10f;
     public float m_lineLength = 10f;
-    public float m_moveForce = 2f;
+    public float m_moveForce = 3f;
     public float m_breakDistance = 4f;
-    public float m_pullLineSpeed = 1f;
-    public float m_pullLineSpeedMaxSkill = 4f;
+    public float m_pullLineSpeed = 2f;
+    public float m_pullLineSpeedMaxSkill = 6f;
     public float m_pullStaminaUse = 10f;
     public float m_hookedStaminaPerSec = 1f;
     public float m_hookedStaminaPerSecMaxSkill = 0.2f;
@@ -115,11 +116,13 @@ public class FishingFloat : MonoBehaviour
             owner.UseStamina((m_pullStaminaUse + (fish != null ? fish.GetStaminaUse() : 0f)) * dt);
         }
 
-        // A taut line draws the float, and the fish on it, toward the rod.
+        // Without a pull the reel lets line out; a taut line draws the float, and the fish on it,
+        // toward the rod.
         Transform rodTop = GetRodTop(owner);
         Vector3 rod = rodTop != null ? rodTop.position : owner.GetCenterPoint();
         Vector3 toRod = rod - transform.position;
         float distance = toRod.magnitude;
+        if (!pulling) m_lineLength = Mathf.Max(m_lineLength, distance);
         if (distance > m_lineLength && distance > 0.001f)
         {
             transform.position += toRod / distance * Mathf.Min(m_moveForce * dt, distance - m_lineLength);

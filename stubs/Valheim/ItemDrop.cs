@@ -102,7 +102,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos;
         public bool m_equipped;
         public bool m_pickedUp;
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
 
         public ItemData Clone()
         {

@@ -1,6 +1,6 @@
-// Stand-in for the game's Player: the local player, what it knows (materials, recipes, pieces,
-// stations, biomes), building (selected piece, placement ghost, placing), crafting station, food,
-// sleep and attaching, hotbar, saving, and messages to the HUD.
+// Stand-in for the game's Player and PlayerController: the local player, what it knows (materials,
+// recipes, pieces, stations, biomes), building (selected piece, placement ghost, placing), crafting
+// station, food, sleep and attaching, hotbar, saving, and messages to the HUD.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -76,7 +76,7 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         if (m_placeRayMask == 0) m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "vehicle");
-        if (m_interactMask == 0) m_interactMask = LayerMask.GetMask("Default", "static_solid", "piece", "item", "character", "vehicle");
+        if (m_interactMask == 0) m_interactMask = LayerMask.GetMask("Default", "static_solid", "piece", "item", "vehicle");
         m_inventory.m_onChanged = OnInventoryChanged;
     }
 
@@ -97,8 +97,7 @@ public class Player : Humanoid
     public void Update()
     {
         if (this != m_localPlayer || m_dead) return;
-        m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
-        if (IsOnGround()) m_maxAirAltitude = transform.position.y;
+        if (InBed() && !m_sleeping && EnvMan.CanSleep()) SetSleeping(true);
         UpdatePlacement(TakeInput(), Time.deltaTime);
         for (int i = m_foods.Count - 1; i >= 0; i--)
             if ((m_foods[i].m_time -= Time.deltaTime) <= 0f) m_foods.RemoveAt(i);
@@ -125,7 +124,7 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.GetZDO().Set("playerID", playerID);
-            m_nview.GetZDO().Set("playerName", name);
+            m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
         }
     }
 
@@ -142,7 +141,6 @@ public class Player : Humanoid
             if (!item.m_shared.m_teleportable) return false;
         return true;
     }
-    public override bool InInterior() => base.InInterior();
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -167,6 +165,7 @@ public class Player : Humanoid
     public int GetCurrentAnimHash() => m_currentAnimHash;
 
     // Waking up rests the player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSleeping(bool sleep)
     {
         if (m_sleeping && !sleep) m_seman.AddStatusEffect(SEMan.s_statusEffectRested, true);

@@ -16,7 +16,6 @@ public class Trader : MonoBehaviour
     }
 
     public string m_name = "";
-    public List<TradeItem> m_items = new List<TradeItem>();
 }
 
 // Buying takes the price in coins and gives the item; selling gives the item's value in coins.

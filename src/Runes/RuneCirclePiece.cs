@@ -533,16 +533,59 @@ namespace FeelGood.Runes
         }
 
         /// <summary>
-        /// Re-applies the configuration when a world starts.
+        /// Counts the circle among the game's portals and re-applies the configuration when a world starts.
         /// </summary>
         [HarmonyPatch(typeof(Game), "Start")]
         private static class ApplyOnWorldStart
         {
             private static void Postfix()
             {
+                Game.instance.PortalPrefabHash.Add(Hash);
                 // If ObjectDB is still empty at this point, the guard in ApplyConfig turns this
                 // call into a no-op.
                 ApplyConfig();
+            }
+        }
+
+        /// <summary>
+        /// Circles pair with circles only, never with portals: a partner of the other kind is passed over for the first free one
+        /// of the same kind and tag.
+        /// </summary>
+        [HarmonyPatch(typeof(TeleportWorld), "FindPortalPartner")]
+        private static class CirclesWithCircles
+        {
+            private static void Postfix(ZDO portal, string tag, ref ZDO __result)
+            {
+                bool circle = portal.GetPrefab() == Hash;
+                if (__result == null || (__result.GetPrefab() == Hash) == circle)
+                {
+                    return;
+                }
+                __result = null;
+                foreach (ZDO other in ZDOMan.instance.m_objectsByID.Values)
+                {
+                    if (other != portal && (other.GetPrefab() == Hash) == circle && Game.instance.PortalPrefabHash.Contains(other.GetPrefab())
+                        && other.GetString(ZDOVars.s_tag, "") == tag && other.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone())
+                    {
+                        __result = other;
+                        return;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The portal's hover (name and tag) tells to stand on a circle.
+        /// </summary>
+        [HarmonyPatch(typeof(TeleportWorld), "GetHoverText")]
+        private static class StandOnItHint
+        {
+            private static void Postfix(TeleportWorld __instance, ref string __result)
+            {
+                if (__instance.GetComponent<RuneCircle>() != null)
+                {
+                    __result += "\n" + Lang.T("fg_runecircle_hint");
+                }
             }
         }
     }

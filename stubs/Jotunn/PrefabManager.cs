@@ -69,5 +69,13 @@ namespace Jotunn.Managers
         }
 
         public void AddPrefab(GameObject prefab) => Prefabs[prefab.name] = prefab;
+
+        // For a host that starts the game again in the same process: forgets the handlers and prefabs.
+        public static void Reset()
+        {
+            OnVanillaPrefabsAvailable = null;
+            Instance.Prefabs.Clear();
+            Instance.containerObject = null;
+        }
     }
 }

@@ -20,5 +20,8 @@ namespace Jotunn.Managers
 
         public static void RaiseConfigurationSynchronized(ConfigurationSynchronizationEventArgs args)
             => OnConfigurationSynchronized?.Invoke(Instance, args);
+
+        // For a host that starts the game again in the same process: forgets the handlers.
+        public static void Reset() => OnConfigurationSynchronized = null;
     }
 }

@@ -24,8 +24,8 @@ public class BaseAI : MonoBehaviour
     {
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
-        if (m_solidRayMask == 0) m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-        if (m_viewBlockMask == 0) m_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        if (m_solidRayMask == 0) m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+        if (m_viewBlockMask == 0) m_viewBlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "viewblock");
     }
 
     public void FixedUpdate()

@@ -7,6 +7,7 @@ public static class Cover
 {
     const float RayLength = 30f;
     static Vector3[] s_rays;
+    static int s_coverRayMask;
 
     static Vector3[] Rays()
     {
@@ -23,11 +24,12 @@ public static class Cover
     public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float testRadius = 0.5f)
     {
         Vector3[] rays = Rays();
+        if (s_coverRayMask == 0) s_coverRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
         int hits = 0;
         underRoof = false;
         foreach (Vector3 dir in rays)
         {
-            if (!Physics.Raycast(startPos + dir * testRadius, dir, RayLength, -1, QueryTriggerInteraction.Ignore)) continue;
+            if (!Physics.Raycast(startPos + dir * testRadius, dir, RayLength, s_coverRayMask, QueryTriggerInteraction.Ignore)) continue;
             hits++;
             if (dir == Vector3.up) underRoof = true;
         }

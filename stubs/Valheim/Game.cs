@@ -29,14 +29,16 @@ public class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // The world starts: every prefab with a portal component counts as a portal.
+    // The world starts: every prefab of the game's own with a portal component counts as a portal;
+    // a mod's portal (added through Jotunn) is counted only when the mod adds it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         PortalPrefabHash.Clear();
         if (ZNetScene.instance == null) return;
         foreach (var prefab in ZNetScene.instance.m_prefabs)
-            if (prefab != null && prefab.GetComponent<TeleportWorld>() != null) PortalPrefabHash.Add(prefab.name.GetStableHashCode());
+            if (prefab != null && prefab.GetComponent<TeleportWorld>() != null && !Jotunn.Managers.PrefabManager.Instance.Prefabs.ContainsKey(prefab.name))
+                PortalPrefabHash.Add(prefab.name.GetStableHashCode());
     }
 
     public PlayerProfile GetPlayerProfile() => m_profile;

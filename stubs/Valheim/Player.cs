@@ -32,6 +32,7 @@ public class Player : Humanoid
     public bool m_godMode;
     public bool m_noPlacementCost;
     public bool m_teleporting;
+    public float m_teleportTimer;
     public bool m_sleeping;
     public bool m_crouching;
     public bool m_intro;
@@ -96,6 +97,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        // A distant teleport (fade, load, fade) lasts a second here, the area being always ready.
+        if (m_teleporting && (m_teleportTimer += Time.deltaTime) >= 1f) m_teleporting = false;
         if (this != m_localPlayer || m_dead) return;
         if (InBed() && !m_sleeping && EnvMan.CanSleep()) SetSleeping(true);
         UpdatePlacement(TakeInput(), Time.deltaTime);
@@ -223,6 +226,7 @@ public class Player : Humanoid
 
     public void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
+        if (distantTeleport) { m_teleporting = true; m_teleportTimer = 0f; }
         transform.position = pos;
         transform.rotation = rot;
         if (m_body != null) m_body.position = pos;

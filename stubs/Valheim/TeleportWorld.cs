@@ -45,6 +45,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable
     }
 
     // Its name and tag, and how to set the tag.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
         => Localization.instance.Localize(GetHoverName() + " \"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");
 

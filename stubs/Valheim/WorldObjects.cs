@@ -15,7 +15,7 @@ public class Location : MonoBehaviour
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
         foreach (Location l in s_allLocations)
-            if (l.m_noBuild && Utils.DistanceXZ(l.transform.position, point) < l.m_exteriorRadius) return true;
+            if (l.isActiveAndEnabled && l.m_noBuild && Utils.DistanceXZ(l.transform.position, point) < l.m_exteriorRadius) return true;
         return false;
     }
 }

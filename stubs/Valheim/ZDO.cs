@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static class ZDOExtraData
 {
-    public enum ConnectionType { None, Portal }
+    public enum ConnectionType { Portal }
 }
 
 public class ZDO
@@ -21,8 +21,6 @@ public class ZDO
     public readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    public readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    public readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     public readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     public readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
     public readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
@@ -32,7 +30,6 @@ public class ZDO
     public bool IsValid() => !m_destroyed;
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
@@ -40,7 +37,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     static T Get<T>(Dictionary<int, T> d, int hash, T defaultValue) => d.TryGetValue(hash, out T v) ? v : defaultValue;
@@ -55,11 +51,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vec3, hash, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
 
     public ZDOID GetZDOID(int hash) => Get(m_zdoids, hash, ZDOID.None);
@@ -74,11 +65,6 @@ public class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => m_strings[hash] = value;
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
     public void Set(int hash, ZDOID id) => m_zdoids[hash] = id;
 

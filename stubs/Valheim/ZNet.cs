@@ -53,7 +53,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         if (ZDOMan.instance == null) new ZDOMan();
-        if (ZRoutedRpc.instance == null) new ZRoutedRpc(m_isServer);
+        if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
 
     public void Update()
@@ -66,8 +66,6 @@ public class ZNet : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public string GetWorldName() => m_world != null ? m_world.m_name : null;
 
     public double GetTimeSeconds() => m_netTime;

@@ -10,8 +10,6 @@ public class ZNetView : MonoBehaviour
     public static readonly long Everybody = 0L;
     public static bool m_forceDisableInit;
 
-    public bool m_persistent;
-    public bool m_distant;
     [NonSerialized] public ZDO m_zdo;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 

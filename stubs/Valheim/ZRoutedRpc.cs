@@ -8,23 +8,16 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     public static readonly long Everybody = 0L;
 
-    public bool m_server;
     public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
-    public ZRoutedRpc(bool server)
+    public ZRoutedRpc()
     {
-        m_server = server;
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -39,6 +32,10 @@ public class ZRoutedRpc
         var args = new object[parameters.Length + 1];
         args[0] = sender;
         parameters.CopyTo(args, 1);
-        f.DynamicInvoke(args);
+        try { f.DynamicInvoke(args); }
+        catch (System.Reflection.TargetInvocationException e)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
     }
 }

@@ -33,6 +33,7 @@ static class Content
         ("ArmorLeatherLegs", ItemDrop.ItemData.ItemType.Legs), ("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder),
         ("BeltStrength", ItemDrop.ItemData.ItemType.Utility), ("TrinketBronzeHealth", ItemDrop.ItemData.ItemType.Trinket),
         ("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon),
+        ("ArmorBronzeChest", ItemDrop.ItemData.ItemType.Chest), ("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder),
     };
 
     // Pieces with their model's size: the stations, the bases and model parts of the posts,
@@ -82,7 +83,12 @@ static class Content
         }
         foreach (string n in Arrows) Item(n, ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f).m_ammoType = "$ammo_arrows";
         foreach (string n in Baits) Item(n, ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f).m_ammoType = "$item_fishingbait";
-        foreach (var (n, type) in Gear) Item(n, type, 1, 2f).m_useDurability = type == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        foreach (var (n, type) in Gear)
+        {
+            Item(n, type, 1, 2f).m_useDurability = type == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            // The worn model: a tool is held ("attach"), clothes go on the body ("attach_skin").
+            Child(s_made[n], type == ItemDrop.ItemData.ItemType.TwoHandedWeapon ? "attach" : "attach_skin", Vector3.zero);
+        }
         var rod = Item("FishingRod", ItemDrop.ItemData.ItemType.Bow, 1, 1f);
         rod.m_ammoType = "$item_fishingbait";
         rod.m_skillType = Skills.SkillType.Fishing;
@@ -204,6 +210,10 @@ static class Content
         support.m_supports.Add(Model(stand, "support", new Vector3(0.1f, 0.5f, 0.1f)).gameObject);
         armor.m_supports.Add(support);
         Child(stand, "slot_helmet", new Vector3(0f, 1.8f, 0f)).AddComponent<Switch>();
+
+        // The hot tub's water, which the pond takes its water material from.
+        var water = new Material(Shader.Find("Custom/Water")) { name = "water_mat" };
+        Model(s_made["piece_bathtub"], "water", new Vector3(1.8f, 0.05f, 1.2f)).sharedMaterials = new[] { water };
 
         GameObject portal = s_made["portal_wood"];
         var tp = portal.AddComponent<TeleportWorld>();

@@ -86,11 +86,13 @@ public static class Host
     }
 
     static World s_world;
+    static string s_tempDir;
+    static readonly string[] s_processArgs = Environment.GetCommandLineArgs();
 
     public static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "-config");
-        World w = Boot(at >= 0 && at + 1 < args.Length ? args[at + 1] : null);
+        World w = Boot(at >= 0 && at + 1 < args.Length ? args[at + 1] : null, args);
         w.Run(1f);
 
         BepInPlugin meta = w.Plugin.Info.Metadata;
@@ -118,13 +120,14 @@ public static class Host
     static int Count(HarmonyLib.Patches p) => p.Prefixes.Count + p.Postfixes.Count + p.Transpilers.Count + p.Finalizers.Count;
 
     // Starts the mod in a fresh game: the previous world, if any, is shut down first. The config file
-    // goes to configDir (a new temp folder when null); args, when given, are the game process's
-    // command line (e.g. -savedir <dir>).
+    // goes to configDir (a new temp folder, removed again at shutdown, when null); args are the game
+    // process's command line (e.g. -savedir <dir>), this process's own when null.
     public static World Boot(string configDir = null, string[] args = null)
     {
         Shutdown();
-        if (args != null) SetCommandLine(args);
-        var w = s_world = new World { ConfigDir = configDir ?? Directory.CreateTempSubdirectory("feelgood-").FullName };
+        SetCommandLine(args ?? s_processArgs.Skip(1).ToArray());
+        if (configDir == null) configDir = s_tempDir = Directory.CreateTempSubdirectory("feelgood-").FullName;
+        var w = s_world = new World { ConfigDir = configDir };
 
         // The game's prefabs, asleep under an inactive holder.
         w.Vanilla = new GameObject("_VanillaPrefabs");
@@ -210,17 +213,20 @@ public static class Host
         ZDOMan.instance = null;
         ZRoutedRpc.instance = null;
         ZNet.m_world = null;
+        WorldGenerator.instance = null;
         Game.m_profile = null;
         Game.m_paused = false;
         ZInput.m_buttonsDown.Clear();
         ZInput.m_keysDown.Clear();
         Utils.m_saveDataPath = "";
+        if (s_tempDir != null) Directory.Delete(s_tempDir, true);
+        s_tempDir = null;
     }
 
     // The game process's command line, which the mod reads through Environment.GetCommandLineArgs.
     static void SetCommandLine(string[] args)
     {
         FieldInfo f = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
-        f.SetValue(null, new[] { Environment.GetCommandLineArgs()[0] }.Concat(args).ToArray());
+        f.SetValue(null, new[] { s_processArgs[0] }.Concat(args).ToArray());
     }
 }

@@ -7,7 +7,7 @@ using HarmonyLib;
 
 namespace FeelGood.Camp
 {
-    internal static class TentWarmth
+    public static class TentWarmth
     {
         /// <summary>The bonus given at the last wake: 1, or 0 when alone or switched off.</summary>
         public static int LastBonus;

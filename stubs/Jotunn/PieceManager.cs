@@ -38,7 +38,6 @@ namespace Jotunn.Managers
             if (customPiece.PiecePrefab == null || Pieces.Exists(p => p.PiecePrefab.name == customPiece.PiecePrefab.name)) return false;
             Pieces.Add(customPiece);
             PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
-            Register();
             return true;
         }
 
@@ -55,7 +54,8 @@ namespace Jotunn.Managers
         }
 
         // Puts every custom piece into its table and the current ZNetScene where it is missing.
-        // Runs on each add and when the host raises OnVanillaPrefabsAvailable.
+        // Runs when the host raises OnVanillaPrefabsAvailable (after the items of that event are
+        // added, so a piece may cost a mod item) and as ZNetScene wakes.
         public void Register()
         {
             ZNetScene scene = ZNetScene.instance;

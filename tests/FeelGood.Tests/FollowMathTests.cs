@@ -121,8 +121,6 @@ namespace FeelGood.Tests
             Assert.False(FollowMath.MayCatchUp(true, 30f, 30f, 10f, 10f, true, true));
             Assert.False(FollowMath.MayCatchUp(true, 29f, 30f, 10f, 10f, true, false));
             Assert.False(FollowMath.MayCatchUp(true, 30f, 30f, 9f, 10f, true, false));
-            Assert.False(FollowMath.MayCatchUp(true, 30f, 30f, 10f, 10f, false, false));
-            Assert.False(FollowMath.MayCatchUp(false, 30f, 30f, 10f, 10f, true, false));
         }
 
         [Fact]

@@ -92,13 +92,22 @@ static class Content
         var rod = Item("FishingRod", ItemDrop.ItemData.ItemType.Bow, 1, 1f);
         rod.m_ammoType = "$item_fishingbait";
         rod.m_skillType = Skills.SkillType.Fishing;
+        // The rod's model in the hand ends in its tip; its attack casts the float.
+        Child(Child(s_made["FishingRod"], "attach", Vector3.zero), "_RodTop", new Vector3(0f, 0.6f, 1.4f));
+        GameObject bobber = Prefab("FishingRodFloat", "item");
+        bobber.AddComponent<ZNetView>();
+        bobber.AddComponent<Rigidbody>();
+        bobber.AddComponent<FishingFloat>();
+        rod.m_attack = new Attack { m_attackProjectile = bobber };
         for (int i = 0; i < Fish.Length; i++)
         {
-            Item(Fish[i], ItemDrop.ItemData.ItemType.Misc, 1, 2f);
+            Item(Fish[i], ItemDrop.ItemData.ItemType.Misc, 1, 2f).m_maxQuality = 5;
             GameObject go = s_made[Fish[i]];
             var fish = go.AddComponent<global::Fish>();
             fish.m_name = "$animal_" + Fish[i].ToLowerInvariant();
             fish.m_pickupItem = go;
+            fish.m_extraDrops.m_drops.Add(new DropTable.DropData { m_item = s_made["Feathers"], m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+            fish.m_extraDrops.m_dropChance = 0.1f;
             fish.m_baits.Add(new global::Fish.BaitSetting { m_bait = s_made[Baits[i % Baits.Length]].GetComponent<ItemDrop>(), m_chance = 1f });
         }
 
@@ -210,6 +219,7 @@ static class Content
         support.m_supports.Add(Model(stand, "support", new Vector3(0.1f, 0.5f, 0.1f)).gameObject);
         armor.m_supports.Add(support);
         Child(stand, "slot_helmet", new Vector3(0f, 1.8f, 0f)).AddComponent<Switch>();
+        Child(stand, "body", Vector3.zero).AddComponent<VisEquipment>();
 
         // The hot tub's water, which the pond takes its water material from.
         var water = new Material(Shader.Find("Custom/Water")) { name = "water_mat" };
@@ -227,6 +237,12 @@ static class Content
         area.isTrigger = true;
         area.radius = 5f;
         playerBase.AddComponent<EffectArea>().m_type = EffectArea.Type.PlayerBase;
+
+        // The player's grave, which takes the dead player's items.
+        GameObject grave = Prefab("Player_tombstone", "Default");
+        grave.AddComponent<ZNetView>();
+        grave.AddComponent<Container>();
+        grave.AddComponent<TombStone>();
     }
 
     static GameObject Child(GameObject parent, string name, Vector3 at)

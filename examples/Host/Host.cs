@@ -26,6 +26,8 @@ public static class Host
         public ZNetScene Scene;
         public ObjectDB Db;
         public Game Game;
+        public ZoneSystem Zone;
+        public EnvMan Env;
         public Hud Hud;
         public MessageHud Messages;
         public InventoryGui Gui;
@@ -143,8 +145,9 @@ public static class Host
         w.PluginObject = new GameObject("BepInEx_Manager");
         w.Plugin = w.PluginObject.AddComponent<FeelGoodPlugin>();
 
-        // The game's main scene wakes: network, prefab table, item database, the world session,
-        // HUD and inventory screen; then Jotunn adds the mod's items and pieces.
+        // The game's main scene wakes: network, prefab table, item database, the world session
+        // with its zones, day cycle and navigation, HUD and inventory screen; then Jotunn adds the
+        // mod's items and pieces.
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         w.Net = main.AddComponent<ZNet>();
@@ -152,7 +155,13 @@ public static class Host
         w.Scene.m_prefabs.AddRange(prefabs);
         w.Db = main.AddComponent<ObjectDB>();
         w.Db.m_items.AddRange(items);
+        var rested = ScriptableObject.CreateInstance<SE_Rested>();
+        rested.name = "Rested";
+        w.Db.m_StatusEffects.Add(rested);
         w.Game = main.AddComponent<Game>();
+        w.Zone = main.AddComponent<ZoneSystem>();
+        w.Env = main.AddComponent<EnvMan>();
+        main.AddComponent<Pathfinding>();
         main.SetActive(true);
         w.Events = new GameObject("EventSystem").AddComponent<EventSystem>();
         var hud = new GameObject("Hud");
@@ -171,12 +180,22 @@ public static class Host
         player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
         player.AddComponent<VisEquipment>();
         w.Player = player.AddComponent<Player>();
+        w.Player.m_tombstone = w.Prefab("Player_tombstone");
         var eye = new GameObject("EyePos");
         eye.transform.SetParent(player.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         w.Player.m_eye = eye.transform;
+        var vis = player.GetComponent<VisEquipment>();
+        vis.m_rightHand = new GameObject("RightHand").transform;
+        vis.m_rightHand.SetParent(player.transform, false);
+        vis.m_rightHand.localPosition = new Vector3(0.3f, 1.2f, 0.2f);
+        vis.m_leftHand = new GameObject("LeftHand").transform;
+        vis.m_leftHand.SetParent(player.transform, false);
+        vis.m_leftHand.localPosition = new Vector3(-0.3f, 1.2f, 0.2f);
         player.SetActive(true);
-        w.Player.SetPlayerID(1L, "Tester");
+        PlayerProfile profile = w.Game.GetPlayerProfile();
+        profile.SetName("Tester");
+        w.Player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
         w.Player.SetLocalPlayer();
         w.Step(2);
         return w;
@@ -197,7 +216,6 @@ public static class Host
         StandInLoop.FixedSteps = 0;
         Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
         Time.timeScale = 1f;
-        Time.frameCount = 0;
 
         PrefabManager.Reset();
         SynchronizationManager.Reset();

@@ -107,10 +107,10 @@ namespace FeelGood.Diary
             long uid = WorldUid;
             // Closed pages without text of their own go, unless they are today's.
             _days.RemoveAll(d => d.Closed && d.OwnText == null && (d.WorldUid != uid || d.Day != today));
-            // Past 30 pages the lowest day number goes first, whatever its world.
+            // Past 30 pages the lowest day number goes first, whatever its world; today's pages go last.
             while (_days.Count > MaxDays)
             {
-                var old = _days.OrderBy(d => d.Day).First();
+                var old = _days.OrderBy(d => d.WorldUid == uid && d.Day == today).ThenBy(d => d.Day).First();
                 _days.Remove(old);
             }
         }

@@ -36,7 +36,7 @@ internal static class TransmorphPanel
     /// </summary>
     private static readonly Color Orange = new(1f, 0.631f, 0.235f, 1f);
     /// <summary>
-    /// Filled once by Build with up to four copied requirement slots; UpdateDetails shows as many
+    /// Filled by each Build with up to four copied requirement slots; UpdateDetails shows as many
     /// as the current cost has entries and hides the rest.
     /// </summary>
     private static readonly List<GameObject> _costSlots = [];
@@ -689,6 +689,7 @@ internal static class TransmorphPanel
             TextAlignmentOptions.TopLeft, new Color(0.8f, 0.8f, 0.8f, 1f));
 
         // Cost slots: copies of the vanilla requirement slot of the crafting panel.
+        _costSlots.Clear();
         float costY = -pan + Margin + 46f;
         var slotPrefab = gui.m_recipeRequirementList != null && gui.m_recipeRequirementList.Length > 0 ? gui.m_recipeRequirementList[0] : null;
         if (slotPrefab != null)

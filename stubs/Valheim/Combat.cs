@@ -82,6 +82,8 @@ public class Attack
             if (projectile != null)
                 projectile.Setup(m_character, t.forward * m_projectileVel, m_attackStartNoise,
                     new HitData { m_damage = m_weapon.GetDamage(), m_attacker = m_character.GetZDOID() }, m_weapon, m_character.m_ammoItem);
+            var bobber = go.GetComponent<FishingFloat>();
+            if (bobber != null) bobber.Setup(m_character, t.forward * m_projectileVel, m_attackStartNoise, null, m_weapon, m_character.m_ammoItem);
         }
         if (m_weapon.m_shared.m_useDurability)
             m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);

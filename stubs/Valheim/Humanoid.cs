@@ -173,6 +173,7 @@ public class Humanoid : Character
         if (!m_inventory.CanAddItem(item)) return false;
         if (this is Player p) p.AddKnownItem(item);
         if (!m_inventory.AddItem(item)) return false;
+        if (this == Player.m_localPlayer) Game.instance?.GetPlayerProfile()?.IncrementStatItemPickup(item.m_shared.m_name, item.m_stack);
         if (drop.m_nview != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
         else Destroy(go);
         if (autoequip && item.IsEquipable() && m_inventory.ContainsItem(item) && item.IsWeapon() && m_rightItem == null) EquipItem(item);

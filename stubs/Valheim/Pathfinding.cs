@@ -1,5 +1,6 @@
 // Stand-in for the game's Pathfinding: the navmesh of this world is the open flat ground, so a path
-// is the free straight line between its ends and every point lies on the mesh.
+// is the free straight line between its ends (none where something solid of m_layers stands across
+// it, knee-high) and every point lies on the mesh.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -22,7 +23,7 @@ public class Pathfinding : MonoBehaviour
 
     public static Pathfinding instance;
 
-    public LayerMask m_layers;
+    public LayerMask m_layers = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
     public float m_tileSize = 64f;
     public Dictionary<Vector3Int, NavMeshTile> m_tiles = new Dictionary<Vector3Int, NavMeshTile>();
     public Dictionary<AgentType, AgentSettings> m_agentSettings = new Dictionary<AgentType, AgentSettings>();
@@ -56,12 +57,17 @@ public class Pathfinding : MonoBehaviour
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
     {
         path.Clear();
+        if (!HavePath(from, to, agentType)) return false;
         path.Add(from);
         path.Add(to);
         return true;
     }
 
-    public bool HavePath(Vector3 from, Vector3 to, AgentType agentType) => true;
+    public bool HavePath(Vector3 from, Vector3 to, AgentType agentType)
+    {
+        Vector3 d = to - from;
+        return !Physics.Raycast(from + Vector3.up * 0.5f, d.normalized, d.magnitude, m_layers, QueryTriggerInteraction.Ignore);
+    }
 
     public bool FindValidPoint(out Vector3 point, Vector3 center, float range, AgentType agentType)
     {

@@ -254,6 +254,7 @@ public class Player : Humanoid
     public override void OnDeath()
     {
         m_dead = true;
+        UnequipAllItems();
         if (m_tombstone != null)
         {
             var grave = Instantiate(m_tombstone, GetCenterPoint(), transform.rotation);
@@ -262,7 +263,6 @@ public class Player : Humanoid
             var stone = grave.GetComponent<TombStone>();
             if (stone != null) stone.Setup(m_playerName, m_playerID);
         }
-        UnequipAllItems();
         m_foods.Clear();
     }
 
@@ -507,7 +507,7 @@ public class Player : Humanoid
         UpdatePlacementGhost(false);
     }
 
-    // The ghost stands where the player looks at the ground, within reach.
+    // The ghost, on the ghost layer, stands where the player looks at the ground, within reach.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
@@ -518,6 +518,7 @@ public class Player : Humanoid
             try { m_placementGhost = Instantiate(selected.gameObject); }
             finally { ZNetView.m_forceDisableInit = false; }
             m_placementGhost.name = selected.gameObject.name;
+            foreach (var part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = LayerMask.NameToLayer("ghost");
         }
         if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
         if (Physics.Raycast(EyePoint(), EyeDir(), out var hit, m_maxPlaceDistance, m_placeRayMask))

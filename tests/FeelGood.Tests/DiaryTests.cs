@@ -19,16 +19,23 @@ namespace FeelGood.Tests
         // one. The world has its day cycle and the meadows.
         static Host.World Boot()
         {
-            Type log = typeof(DiaryItem).Assembly.GetType("FeelGood.Diary.DiaryLog");
-            foreach (var (field, value) in new (string, object)[] { ("_days", null), ("_player", null), ("_nextSample", 0f), ("_nextFlush", 0f) })
-                log.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            foreach (var (type, field, value) in new (string, string, object)[] {
+                ("DiaryLog", "_days", null), ("DiaryLog", "_player", null), ("DiaryLog", "_nextSample", 0f), ("DiaryLog", "_nextFlush", 0f),
+                ("DiaryPanel", "_focusFrame", -10), ("DiaryPanel", "_popupFrame", -10) })
+                typeof(DiaryItem).Assembly.GetType("FeelGood.Diary." + type).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
             var w = Host.Boot();
             new GameObject("EnvMan").AddComponent<EnvMan>();
             new WorldGenerator();
             return w;
         }
 
-        public void Dispose() => WorldGenerator.instance = null;
+        // The book is shut and the world's generator gone before the next test's game.
+        public void Dispose()
+        {
+            typeof(DiaryItem).Assembly.GetType("FeelGood.Diary.DiaryPanel").GetMethod("Close").Invoke(null, null);
+            WorldGenerator.instance = null;
+            ZInput.m_gamepadActive = false;
+        }
 
         // A diary the player made, as the workbench hands it over.
         static ItemDrop.ItemData OwnBook(Host.World w)
@@ -54,7 +61,6 @@ namespace FeelGood.Tests
             w.Gui.m_availableRecipes.Single(p => p.Recipe.m_item.name == "fg_diary").InterfaceElement.GetComponent<Button>().onClick.Invoke();
             w.Gui.m_craftButton.onClick.Invoke();
             w.Run(3f);
-            Assert.Fail($"{w.Gui.m_craftTimer} {InventoryGui.IsVisible()} {string.Join(",", w.Player.GetInventory().GetAllItems().Select(i=>i.m_shared.m_name))} {string.Join("|", w.Messages.m_log)} {ObjectDB.instance.GetItemPrefab("fg_diary")}");
 
             var book = w.Player.GetInventory().GetAllItems().Single(DiaryItem.IsDiary);
             Assert.Equal(0, w.Player.GetInventory().CountItems("$item_deerhide"));
@@ -75,7 +81,8 @@ namespace FeelGood.Tests
         {
             var w = Boot();
             w.Run(5f);                                                        // out in the meadows, clear skies
-            var food = w.Give("CarrotSoup");                                  // a new item
+            w.Player.Pickup(UnityEngine.Object.Instantiate(w.Prefab("Wood"), new Vector3(0f, 0f, 1f), Quaternion.identity));
+            var food = w.Give("CarrotSoup");
             w.Player.UseItem(null, food, true);                               // eaten
             w.Game.RPC_RegisterKill(0L, "$enemy_boar", 0, 1, 2, true);        // a boar brought down together
 
@@ -83,7 +90,8 @@ namespace FeelGood.Tests
             Assert.Equal((0, false), (day.Day, day.Closed));
             Assert.Equal(4, day.Get("biome", "$biome_meadows"));
             Assert.Equal(4, day.Get("wx", "Clear"));
-            Assert.Equal(1, day.Get("newi", "$item_carrotsoup"));
+            Assert.Equal((1, 1), (day.Get("pick", "$item_wood"), day.Get("newi", "$item_wood")));
+            Assert.Equal(2, day.Get("newi", "$item_carrotsoup"));             // the second new item of the day
             Assert.Equal(1, day.Get("eat", "$item_carrotsoup"));
             Assert.Equal((1, 1, 1), (day.Get("first", "$enemy_boar"), day.Get("kill", "$enemy_boar"), day.Get("gkill", "$enemy_boar")));
         }
@@ -124,11 +132,139 @@ namespace FeelGood.Tests
             Assert.Equal((0, 1, field.text), (page.Day, page.Tone, page.Text));
             Assert.True(Saved(w).Single(d => d.Part == 0).Closed);           // the day is closed, a later part opens
 
+            w.Step(3);
             ZInput.m_keysDown.Add(KeyCode.Escape);
             w.Step();
             ZInput.m_keysDown.Clear();
             Assert.False(panel.activeSelf);
             Assert.False(TextInput.IsVisible());
+        }
+
+        [Fact]
+        public void PruningKeepsTodaysPageOverOlderWorldsLaterDays()
+        {
+            var w = Boot();
+            // A character who lived days 100 to 129 in another world, none written in, comes here.
+            w.Player.m_customData[KeyDays] = DiaryStore.WriteDays(Enumerable.Range(100, 30).Select(d => new DiaryDay("Elsewhere", 99L, d)).ToList());
+            w.Player.SetPlayerID(2L, "Tester");
+            w.Run(12f);
+
+            var days = Saved(w);
+            Assert.Equal(30, days.Length);
+            Assert.Contains(days, d => d.WorldUid == 0L && d.Day == 0 && d.Get("biome", "$biome_meadows") > 0);
+            Assert.DoesNotContain(days, d => d.Day == 100);
+        }
+
+        [Fact]
+        public void TheRecipeFollowsTheConfig()
+        {
+            var w = Boot();
+            var recipe = w.Db.m_recipes.Single(r => r.m_item != null && r.m_item.name == "fg_diary");
+            Cfg.DiaryRecipe.Value = "Wood:3,NoSuchThing:2";                   // an unknown item is left out
+            Cfg.DiaryStation.Value = "forge";
+            Cfg.DiaryStationLevel.Value = 0;                                  // raised to 1
+            Assert.Equal(("Wood", 3), (recipe.m_resources.Single().m_resItem.name, recipe.m_resources.Single().m_amount));
+            Assert.Equal(("$piece_forge", 1), (recipe.m_craftingStation.m_name, recipe.m_minStationLevel));
+
+            Cfg.DiaryRecipe.Value = "NoSuchThing:2";                          // nothing known: the last recipe stays
+            Cfg.DiaryStation.Value = " ";                                     // blank: made by hand
+            Assert.Equal("Wood", recipe.m_resources.Single().m_resItem.name);
+            Assert.Null(recipe.m_craftingStation);
+        }
+
+        [Fact]
+        public void DyingToAnotherPlayerLogsTheDeathAndTellsTheKiller()
+        {
+            var w = Boot();
+            w.Run(3f);
+            var go = new GameObject("Freya");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            var freya = go.AddComponent<Player>();
+            go.SetActive(true);
+            freya.SetPlayerID(2L, "Freya");
+            var hit = new HitData { m_hitType = HitData.HitType.PlayerHit };
+            hit.m_damage.m_damage = 500f;
+            hit.SetAttacker(freya);
+            w.Player.Damage(hit);
+
+            var day = Saved(w).Single();
+            Assert.Equal(new[] { "PlayerHit", "Freya", "p", "$biome_meadows" }, day.Events.Single(e => e.Cat == "death").Fields);
+            Assert.Equal(new[] { "Tester" }, day.Events.Single(e => e.Cat == "pvp").Fields);   // the killer's client, this one peer
+        }
+
+        // The writer's view of the game's language, as the game gives it.
+        sealed class GameWords : IDiaryLang
+        {
+            public bool German { get; set; }
+            public string PlayerName => "Tester";
+            public string Localize(string token) => Localization.instance.Localize(token);
+        }
+
+        [Fact]
+        public void TheDraftIsWrittenInTheDefaultToneAndTheGamesLanguage()
+        {
+            var w = Boot();
+            Cfg.DiaryTone.Value = "Gloomy";
+            Localization.instance.SetLanguage("German");
+            var book = OwnBook(w);
+            w.Run(5f);
+            w.Player.UseItem(null, book, true);
+
+            var day = Saved(w).Single();
+            string text = Panel(w).GetComponentInChildren<GuiInputField>().text;
+            Assert.Equal(DiaryWriter.Write(day, (int)DiaryTone.Gloomy, day.Seed, new GameWords { German = true }), text);
+            Assert.NotEqual(DiaryWriter.Write(day, (int)DiaryTone.Gloomy, day.Seed, new GameWords()), text);
+        }
+
+        [Fact]
+        public void AnotherPlayersDiaryStaysShutUnlessOthersMayRead()
+        {
+            var w = Boot();
+            var book = w.Player.GetInventory().AddItem("fg_diary", 1, 1, 0, 2L, "Freya");
+            Cfg.DiaryOthersRead.Value = false;
+            w.Player.UseItem(null, book, true);
+            Assert.Null(w.Gui.transform.Find("FG_DiaryPanel"));
+            Assert.Contains(Lang.T("fg_diary_private", "Freya"), w.Messages.m_log);
+
+            Cfg.DiaryOthersRead.Value = true;
+            w.Player.UseItem(null, book, true);
+            var panel = Panel(w);
+            Assert.True(panel.activeSelf);
+            Assert.Contains(Lang.T("fg_diary_not_yours", "Freya"), w.Messages.m_log);
+            Assert.True(panel.GetComponentInChildren<GuiInputField>().readOnly);   // read, never written in
+            Assert.False(Button(panel, "confirm").gameObject.activeSelf);
+            Assert.False(Button(panel, "newOwn").gameObject.activeSelf);
+        }
+
+        static void Pad(Host.World w, string button)
+        {
+            ZInput.m_buttonsDown.Add(button);
+            w.Step();
+            ZInput.m_buttonsDown.Clear();
+            w.Step(15);
+        }
+
+        [Fact]
+        public void TheGamepadMovesThroughTheRowsStartsAnOwnPageAndCloses()
+        {
+            var w = Boot();
+            var book = OwnBook(w);
+            w.Run(3f);
+            w.Player.UseItem(null, book, true);
+            var panel = Panel(w);
+            var field = panel.GetComponentInChildren<GuiInputField>();
+            var heading = panel.GetComponentsInChildren<TMPro.TMP_Text>(true).First(t => t.name == "heading");
+            Assert.Equal(Lang.T("fg_diary_day", 0), heading.text);            // today's draft is chosen
+
+            ZInput.m_gamepadActive = true;
+            Pad(w, "JoyDPadUp");                                              // up to "new own entry"
+            Assert.Equal("", heading.text);
+            Pad(w, "JoyButtonA");                                             // starts today's own page
+            Assert.Equal((Lang.T("fg_diary_day", 0), false, ""), (heading.text, field.readOnly, field.text));
+            Assert.Equal("", Saved(w).Single().OwnText);
+            Pad(w, "JoyButtonB");
+            Assert.False(panel.activeSelf);
         }
     }
 }

@@ -10,11 +10,11 @@ namespace FeelGood.Tests
     {
         // The player stands at the sea's edge with a rod and bait, casts, and the float lands 8 m out;
         // a perch swims 2 m beyond it.
-        static (FishingFloat bobber, Fish fish) CastAndWait(Host.World w)
+        internal static (FishingFloat bobber, Fish fish) CastAndWait(Host.World w, string baitName = "FishingBait")
         {
             ZoneSystem.instance.m_waterLevel = 0f;
             var rod = w.Give("FishingRod");
-            var bait = w.Give("FishingBait", 20);
+            var bait = w.Give(baitName, 20);
             w.Player.EquipItem(rod);
             w.Player.EquipItem(bait);
             Assert.True(w.Player.StartAttack(null, false));
@@ -24,10 +24,10 @@ namespace FeelGood.Tests
             return (bobber, fish);
         }
 
-        static void Block(Player p, bool hold) =>
+        internal static void Block(Player p, bool hold) =>
             p.SetControls(Vector3.zero, false, false, false, false, hold, hold, false, false, false, false, false);
 
-        static void RunUntilNibble(Host.World w, FishingFloat bobber)
+        internal static void RunUntilNibble(Host.World w, FishingFloat bobber)
         {
             for (int i = 0; i < 600 && bobber.m_nibbler == null; i++) w.Step();
             Assert.NotNull(bobber.m_nibbler);
@@ -37,13 +37,14 @@ namespace FeelGood.Tests
         public void WithComfortALateBiteHeldIsHookedAndReeledInForLessStamina()
         {
             Host.World w = Host.Boot();
+            var game = w.Prefab("FishingRodFloat").GetComponent<FishingFloat>();
             var (bobber, fish) = CastAndWait(w);
             w.Step(3);
             // the game's own values scaled, step after step
-            Assert.Equal(1.5f, bobber.m_pullLineSpeed, 4);
-            Assert.Equal(0.5f, bobber.m_hookedStaminaPerSec, 4);
+            Assert.Equal(game.m_pullLineSpeed * 1.5f, bobber.m_pullLineSpeed, 4);
+            Assert.Equal(game.m_hookedStaminaPerSec * 0.5f, bobber.m_hookedStaminaPerSec, 4);
             w.Step(3);
-            Assert.Equal(1.5f, bobber.m_pullLineSpeed, 4);
+            Assert.Equal(game.m_pullLineSpeed * 1.5f, bobber.m_pullLineSpeed, 4);
 
             RunUntilNibble(w, bobber);
             // 0.8 s after the nibble, past the game's half second, the player holds block
@@ -53,13 +54,14 @@ namespace FeelGood.Tests
             w.Step(2);
             Assert.Same(fish, bobber.GetCatch());
 
-            // reeling in a resting fish: the line comes in and costs 0.5 + (10 + 1) × 0.75 a second
+            // reeling in a resting fish: the line comes in; the hook costs half, the pull and the fish three quarters
+            float perSecond = game.m_hookedStaminaPerSec * 0.5f + (game.m_pullStaminaUse + fish.m_staminaUse) * 0.75f;
             float line = bobber.m_lineLength, stamina = w.Player.GetStamina();
             int steps = StandInLoop.FixedSteps;
             w.Run(0.5f);
             float seconds = (StandInLoop.FixedSteps - steps) * Time.fixedDeltaTime;
             Assert.True(bobber.m_lineLength < line - 0.5f);
-            Assert.Equal(8.75f * seconds, stamina - w.Player.GetStamina(), 2);
+            Assert.Equal(perSecond * seconds, stamina - w.Player.GetStamina(), 2);
 
             // a fish that fights pulls the line past its length; the rod pulls the float back toward its tip
             for (int i = 0; i < 400 && !fish.IsEscaping(); i++) w.Step();
@@ -73,10 +75,11 @@ namespace FeelGood.Tests
         {
             Host.World w = Host.Boot();
             FishingCfg.Comfort.Value = false;
+            var game = w.Prefab("FishingRodFloat").GetComponent<FishingFloat>();
             var (bobber, fish) = CastAndWait(w);
             w.Step(3);
-            Assert.Equal(1f, bobber.m_pullLineSpeed, 4);
-            Assert.Equal(1f, bobber.m_hookedStaminaPerSec, 4);
+            Assert.Equal(game.m_pullLineSpeed, bobber.m_pullLineSpeed);
+            Assert.Equal(game.m_hookedStaminaPerSec, bobber.m_hookedStaminaPerSec);
             Assert.Equal(fish.m_staminaUse, fish.GetStaminaUse());
 
             RunUntilNibble(w, bobber);
@@ -103,7 +106,8 @@ namespace FeelGood.Tests
             fish.m_waypointFF = bobber;
             Vector3 from = fish.transform.position;
             steps = StandInLoop.FixedSteps;
-            w.Step();
+            w.Step(3);
+            Assert.True(StandInLoop.FixedSteps > steps);
             float moved = Vector3.Distance(from, fish.transform.position);
             Assert.Equal(2f * fish.m_speed * (StandInLoop.FixedSteps - steps) * Time.fixedDeltaTime, moved, 3);
         }

@@ -250,6 +250,7 @@ public class Player : Humanoid
         if (!m_godMode) base.Damage(hit);
     }
 
+    // Worn gear comes off, then every item goes into the grave.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {

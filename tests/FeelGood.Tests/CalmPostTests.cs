@@ -78,10 +78,18 @@ namespace FeelGood.Tests
         public void WithThePostsSwitchedOffTheHammerHasNone()
         {
             string dir = Directory.CreateTempSubdirectory("fg_posts_").FullName;
-            File.WriteAllText(Path.Combine(dir, FeelGoodPlugin.PluginGuid + ".cfg"), "[4 - Calm posts]\nEnabled = false\n");
-            Host.World w = Host.Boot(dir);
-            Assert.DoesNotContain(Hammer(w).m_pieces, p => p.GetComponent<CalmPost>() != null);
-            Assert.DoesNotContain(PieceManager.Instance.Pieces, p => p.PiecePrefab.name.StartsWith("fg_totem_"));
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, FeelGoodPlugin.PluginGuid + ".cfg"), "[4 - Calm posts]\nEnabled = false\n");
+                Host.World w = Host.Boot(dir);
+                Assert.DoesNotContain(Hammer(w).m_pieces, p => p.GetComponent<CalmPost>() != null);
+                Assert.DoesNotContain(PieceManager.Instance.Pieces, p => p.PiecePrefab.name.StartsWith("fg_totem_"));
+            }
+            finally
+            {
+                Host.Shutdown();
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

@@ -125,14 +125,14 @@ namespace FeelGood.Tests
             Button(panel, "toneRight").onClick.Invoke();
             Assert.NotEqual(cheerful, field.text);
 
-            Button(panel, "confirm").onClick.Invoke();                                // asks first
+            Button(panel, "confirm").onClick.Invoke();                        // asks first
             Assert.Empty(DiaryItem.Pages(book));
             UnifiedPopup.instance.buttonRight.onClick.Invoke();               // yes
             var page = Assert.Single(DiaryItem.Pages(book));
             Assert.Equal((0, 1, field.text), (page.Day, page.Tone, page.Text));
-            Assert.True(Saved(w).Single(d => d.Part == 0).Closed);           // the day is closed, a later part opens
+            Assert.True(Saved(w).Single(d => d.Part == 0).Closed);            // the day is closed, a later part opens
 
-            w.Step(3);
+            w.Step(3);                                                        // Esc a moment after the popup
             ZInput.m_keysDown.Add(KeyCode.Escape);
             w.Step();
             ZInput.m_keysDown.Clear();
@@ -172,21 +172,34 @@ namespace FeelGood.Tests
             Assert.Null(recipe.m_craftingStation);
         }
 
+        // Another player of the world, in the game with a network view of her own.
+        static Player Freya(Vector3 at)
+        {
+            var go = new GameObject("Freya");
+            go.SetActive(false);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            var freya = go.AddComponent<Player>();
+            go.SetActive(true);
+            freya.SetPlayerID(2L, "Freya");
+            return freya;
+        }
+
+        // A deadly hit, from the attacker when there is one.
+        static HitData Blow(Character attacker)
+        {
+            var hit = new HitData { m_hitType = HitData.HitType.PlayerHit };
+            hit.m_damage.m_damage = 500f;
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
         [Fact]
         public void DyingToAnotherPlayerLogsTheDeathAndTellsTheKiller()
         {
             var w = Boot();
             w.Run(3f);
-            var go = new GameObject("Freya");
-            go.SetActive(false);
-            go.AddComponent<ZNetView>();
-            var freya = go.AddComponent<Player>();
-            go.SetActive(true);
-            freya.SetPlayerID(2L, "Freya");
-            var hit = new HitData { m_hitType = HitData.HitType.PlayerHit };
-            hit.m_damage.m_damage = 500f;
-            hit.SetAttacker(freya);
-            w.Player.Damage(hit);
+            w.Player.Damage(Blow(Freya(new Vector3(0f, 0f, 2f))));
 
             var day = Saved(w).Single();
             Assert.Equal(new[] { "PlayerHit", "Freya", "p", "$biome_meadows" }, day.Events.Single(e => e.Cat == "death").Fields);
@@ -232,11 +245,12 @@ namespace FeelGood.Tests
             var panel = Panel(w);
             Assert.True(panel.activeSelf);
             Assert.Contains(Lang.T("fg_diary_not_yours", "Freya"), w.Messages.m_log);
-            Assert.True(panel.GetComponentInChildren<GuiInputField>().readOnly);   // read, never written in
+            Assert.True(panel.GetComponentInChildren<GuiInputField>().readOnly); // read, never written in
             Assert.False(Button(panel, "confirm").gameObject.activeSelf);
             Assert.False(Button(panel, "newOwn").gameObject.activeSelf);
         }
 
+        // One press of a gamepad button, then a moment.
         static void Pad(Host.World w, string button)
         {
             ZInput.m_buttonsDown.Add(button);
@@ -246,7 +260,7 @@ namespace FeelGood.Tests
         }
 
         [Fact]
-        public void TheGamepadMovesThroughTheRowsStartsAnOwnPageAndCloses()
+        public void TheGamepadRewordsDiscardsStartsAnOwnPageAndCloses()
         {
             var w = Boot();
             var book = OwnBook(w);
@@ -256,15 +270,47 @@ namespace FeelGood.Tests
             var field = panel.GetComponentInChildren<GuiInputField>();
             var heading = panel.GetComponentsInChildren<TMPro.TMP_Text>(true).First(t => t.name == "heading");
             Assert.Equal(Lang.T("fg_diary_day", 0), heading.text);            // today's draft is chosen
+            int seed = Saved(w).Single().Seed;
 
             ZInput.m_gamepadActive = true;
+            Pad(w, "JoyButtonX");                                             // reword
+            var day = Saved(w).Single();
+            Assert.Equal(seed % 999983 + 7919, day.Seed);
+            Assert.Equal(DiaryWriter.Write(day, 0, day.Seed, new GameWords()), field.text);
+            Pad(w, "JoyLTrigger");                                            // discard: the day closes unwritten
+            Assert.Empty(DiaryItem.Pages(book));
+            Assert.True(Saved(w).Single(d => d.Part == 0).Closed);
+            Assert.Equal(Lang.T("fg_diary_day_later", 0), heading.text);      // the day's later part is chosen
             Pad(w, "JoyDPadUp");                                              // up to "new own entry"
             Assert.Equal("", heading.text);
-            Pad(w, "JoyButtonA");                                             // starts today's own page
-            Assert.Equal((Lang.T("fg_diary_day", 0), false, ""), (heading.text, field.readOnly, field.text));
-            Assert.Equal("", Saved(w).Single().OwnText);
+            Pad(w, "JoyButtonA");                                             // starts an own page for today
+            Assert.Equal((Lang.T("fg_diary_day_later", 0), false, ""), (heading.text, field.readOnly, field.text));
+            Assert.Equal("", Saved(w).Single(d => !d.Closed).OwnText);
             Pad(w, "JoyButtonB");
             Assert.False(panel.activeSelf);
+        }
+
+        [Fact]
+        public void ABossKilledWithAFriendHerDeathNearbyAndARaidLivedThroughAreLogged()
+        {
+            var w = Boot();
+            var raids = new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
+            raids.m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_startMessage = "$event_eikthyr_start" });
+            var freya = Freya(new Vector3(0f, 0f, 10f));
+            w.Run(3f);
+            w.Game.RPC_RegisterKill(0L, "$enemy_eikthyr", 1, 1, 1, true);
+            raids.SetRandomEventByName("army_eikthyr", Vector3.zero);
+            w.Run(3f);
+            freya.Damage(Blow(null));
+            w.Run(3f);
+            raids.ResetRandomEvent();
+            w.Run(3f);
+
+            var day = Saved(w).Single();
+            Assert.Equal(4, day.Get("with", "Freya"));                        // alive beside the player for two samples
+            Assert.Equal(new[] { "$enemy_eikthyr", "0", "Freya" }, day.Events.Single(e => e.Cat == "boss").Fields);
+            Assert.Equal(new[] { "Freya" }, day.Events.Single(e => e.Cat == "fdeath").Fields);
+            Assert.Equal(new[] { "army_eikthyr", "$event_eikthyr_start", "1" }, day.Events.Single(e => e.Cat == "raid").Fields);
         }
     }
 }

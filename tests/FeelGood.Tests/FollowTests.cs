@@ -13,16 +13,6 @@ namespace FeelGood.Tests
             Host.Shutdown();
         }
 
-        // The world the creature walks in: its navigation and its zones, as the game's main scene has them.
-        static Host.World World()
-        {
-            Host.World w = Host.Boot();
-            var world = new GameObject("_World");
-            world.AddComponent<Pathfinding>();
-            world.AddComponent<ZoneSystem>();
-            return w;
-        }
-
         // A tamed wolf, told to follow the player, with its legs' animator.
         static MonsterAI Wolf(Host.World w, Vector3 at, params Type[] more)
         {
@@ -62,7 +52,7 @@ namespace FeelGood.Tests
         [Fact]
         public void AFollowerWalksRoundARockToThePlayerAndStopsShortOfHim()
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             w.Player.transform.position = new Vector3(0f, 0f, 20f);
             MonsterAI wolf = Wolf(w, Vector3.zero);
             Bounds rock = Rock(new Vector3(0f, 1f, 9f), new Vector3(3f, 2f, 1f)).GetComponent<BoxCollider>().bounds;
@@ -85,7 +75,7 @@ namespace FeelGood.Tests
         [Fact]
         public void AFollowerKeepsUpWithARunningPlayerOnFasterLegs()
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             MonsterAI wolf = Wolf(w, new Vector3(0f, 0f, -3f));
             w.Player.SetLookDir(Vector3.forward);
             w.Player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, true, false, false);
@@ -102,7 +92,7 @@ namespace FeelGood.Tests
         [Fact]
         public void AFollowerStuckBehindACliffIsPutBehindThePlayerOutOfSight()
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             FollowCfg.CatchUpDistance.Value = 15f;
             FollowCfg.CatchUpAfter.Value = 3f;
             w.Player.transform.position = new Vector3(0f, 0f, 30f);
@@ -123,7 +113,7 @@ namespace FeelGood.Tests
         [Fact]
         public void OtherModsFollowersAreLeftAloneAndTheirDistanceIsKept()
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             w.Player.transform.position = new Vector3(0f, 0f, 20f);
             MonsterAI thrall = Wolf(w, Vector3.zero, typeof(Thrallhold.Thrall));
             MonsterAI leashed = Wolf(w, new Vector3(5f, 0f, 0f), typeof(AnimalLeash.Gameplay.Leash));
@@ -145,7 +135,7 @@ namespace FeelGood.Tests
         [InlineData("indoors")]
         public void AFlyingSwimmingAttachedOrIndoorCreatureIsLeftToTheGame(string how)
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             w.Player.transform.position = new Vector3(0f, 0f, 20f);
             MonsterAI wolf = Wolf(w, how == "indoors" ? new Vector3(0f, 5000f, 0f) : Vector3.zero);
             Character c = wolf.m_character;
@@ -159,7 +149,7 @@ namespace FeelGood.Tests
         [Fact]
         public void AFollowerThatCannotGetAnywhereBacksOffToASide()
         {
-            Host.World w = World();
+            Host.World w = Host.Boot();
             w.Player.transform.position = new Vector3(0f, 0f, 20f);
             MonsterAI wolf = Wolf(w, Vector3.zero);
             SE_Stats tar = ScriptableObject.CreateInstance<SE_Stats>();

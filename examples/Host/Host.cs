@@ -236,6 +236,7 @@ public static class Host
         Game.m_paused = false;
         ZInput.m_buttonsDown.Clear();
         ZInput.m_keysDown.Clear();
+        ZInput.m_gamepadActive = false;
         Utils.m_saveDataPath = "";
         if (s_tempDir != null) Directory.Delete(s_tempDir, true);
         s_tempDir = null;

@@ -10,11 +10,7 @@ namespace FeelGood.Tests
     // Crafting search: the bar above the recipe list of the crafting panel.
     public class CraftSearchTests : IDisposable
     {
-        public void Dispose()
-        {
-            ZInput.m_gamepadActive = false;
-            Host.Shutdown();
-        }
+        public void Dispose() => Host.Shutdown();
 
         // Learns the workbench recipes (Hide Tent, Fire Awning, Diary, Dip Net) from their
         // materials, builds a workbench and uses it: the crafting panel opens on it.

@@ -146,8 +146,8 @@ public static class Host
         w.Plugin = w.PluginObject.AddComponent<FeelGoodPlugin>();
 
         // The game's main scene wakes: network, prefab table, item database, the world session
-        // with its zones, day cycle and navigation, HUD and inventory screen; then Jotunn adds the
-        // mod's items and pieces.
+        // with its zones, land, day cycle and navigation, HUD and inventory screen; then Jotunn adds
+        // the mod's items and pieces.
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         w.Net = main.AddComponent<ZNet>();
@@ -161,6 +161,7 @@ public static class Host
         w.Game = main.AddComponent<Game>();
         w.Zone = main.AddComponent<ZoneSystem>();
         w.Env = main.AddComponent<EnvMan>();
+        new WorldGenerator();
         main.AddComponent<Pathfinding>();
         main.SetActive(true);
         w.Events = new GameObject("EventSystem").AddComponent<EventSystem>();

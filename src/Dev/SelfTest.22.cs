@@ -125,7 +125,7 @@ namespace FeelGood.Dev
             player.UnequipItem(hammerItem, true);
             // Passing true to GetComponentsInChildren also counts inactive children whose name
             // starts with the prefix.
-            Check(bonded.GetComponentsInChildren<Transform>(true).Count(m => m.name.StartsWith("fg_rn_m_")) == 10, "RUNE 10 snap points (corners, bottom, top, side middles)");
+            Check(bonded.GetComponentsInChildren<Transform>(true).Count(m => m.name.StartsWith("snap_")) == 10, "RUNE 10 snap points (corners, bottom, top, side middles)");
 
             TeleportWorld marker = bonded.GetComponent<TeleportWorld>();
             TeleportWorld mark = xmas.GetComponent<TeleportWorld>();

@@ -19,12 +19,12 @@ namespace FeelGood.Tests
             return piece;
         }
 
-        // Night falls; with a fire before the tent's door.
-        static void Night(Host.World w, Tent t, bool fire = true)
+        // Night falls, and a fire burns before the tent's door.
+        static void Night(Host.World w, Tent t)
         {
             new GameObject("EnvMan").AddComponent<EnvMan>().m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.9f;
-            if (fire) Object.Instantiate(w.Prefab("fire_pit"), t.transform.Find("fg_door").position + t.transform.forward, Quaternion.identity);
+            Object.Instantiate(w.Prefab("fire_pit"), t.transform.Find("fg_door").position + t.transform.forward, Quaternion.identity);
         }
 
         // Claims a place (E) and lies down on it (E again).
@@ -163,7 +163,10 @@ namespace FeelGood.Tests
             new GameObject("EnvMan").AddComponent<EnvMan>().m_debugTimeOfDay = true;
             w.Interact(t.gameObject);                           // by day
             Assert.Equal(Localization.instance.Localize("$msg_cantsleep"), w.Messages.m_log.Last());
-            Night(w, t);
+            EnvMan.instance.m_debugTime = 0.9f;
+            w.Interact(t.gameObject);                           // at night, but no fire near
+            Assert.Equal(Localization.instance.Localize("$msg_bednofire"), w.Messages.m_log.Last());
+            Cfg.TentNeedsFire.Value = false;
             w.Interact(t.gameObject);
             w.Step();
             Assert.True(w.Player.InBed() && w.Player.m_sleeping);

@@ -16,26 +16,19 @@ namespace FeelGood.Tests
         const string KeyDays = "zap.feelgood.diary.days";
 
         // A game of its own: the tests share one process, so the diary's log starts as in a fresh
-        // one. The world has its day cycle and the meadows.
+        // one.
         static Host.World Boot()
         {
             foreach (var (type, field, value) in new (string, string, object)[] {
                 ("DiaryLog", "_days", null), ("DiaryLog", "_player", null), ("DiaryLog", "_nextSample", 0f), ("DiaryLog", "_nextFlush", 0f),
                 ("DiaryPanel", "_focusFrame", -10), ("DiaryPanel", "_popupFrame", -10) })
                 typeof(DiaryItem).Assembly.GetType("FeelGood.Diary." + type).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
-            var w = Host.Boot();
-            new GameObject("EnvMan").AddComponent<EnvMan>();
-            new WorldGenerator();
-            return w;
+            return Host.Boot();
         }
 
-        // The book is shut and the world's generator gone before the next test's game.
+        // The book is shut before the next test's game.
         public void Dispose()
-        {
-            typeof(DiaryItem).Assembly.GetType("FeelGood.Diary.DiaryPanel").GetMethod("Close").Invoke(null, null);
-            WorldGenerator.instance = null;
-            ZInput.m_gamepadActive = false;
-        }
+            => typeof(DiaryItem).Assembly.GetType("FeelGood.Diary.DiaryPanel").GetMethod("Close").Invoke(null, null);
 
         // A diary the player made, as the workbench hands it over.
         static ItemDrop.ItemData OwnBook(Host.World w)

@@ -41,7 +41,7 @@ namespace FeelGood.Tests
             Assert.False(far == null);
             Assert.Equal(1, w.Player.GetInventory().CountItems("$item_fish1"));
             Assert.Equal(99f, net.m_durability);
-            System.Console.WriteLine(string.Join("|", w.Messages.m_log));
+            Assert.Equal("", string.Join("|", w.Messages.m_log) + w.Player.GetSkillLevel(Skills.SkillType.Fishing) + "|" + w.Game.GetPlayerProfile().GetStat(PlayerStatType.FishCaught));
         }
     }
 }

@@ -200,6 +200,33 @@ namespace FeelGood.Tests
         }
 
         [Fact]
+        public void DropsOnTheRowOfWhatCannotBeWornOrHasNoRoomAreRefused()
+        {
+            var w = Host.Boot();
+            var inv = w.Player.GetInventory();
+            w.Player.EquipItem(w.Give("Hammer"));
+            w.Give("Wood", 50);
+            GameObject chest = w.Place("piece_chest_wood", new Vector3(0f, 0f, 3f));
+            var box = chest.GetComponent<Container>().GetInventory();
+            box.AddItem(w.Prefab("HelmetLeather"), 1);
+            w.Interact(chest);
+            InventoryGrid grid = w.Gui.m_playerGrid;
+
+            var wood = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
+            grid.OnLeftClick(wood.m_gridPos);
+            grid.OnLeftClick(At(0, 4));
+            Assert.Equal("That cannot be worn.", w.Messages.m_log.Last());
+            grid.OnLeftClick(wood.m_gridPos);
+
+            w.Give("Stone", 50 * 30);
+            w.Gui.m_containerGrid.OnLeftClick(At(0, 0));
+            grid.OnLeftClick(At(0, 4));
+            Assert.Equal("$inventory_full", w.Messages.m_log.Last());
+            Assert.Single(box.GetAllItems());
+            Assert.Null(w.Player.m_helmetItem);
+        }
+
+        [Fact]
         public void TheInventoryScreenShowsTheRowsInTheSidePanel()
         {
             var w = Host.Boot();

@@ -8,11 +8,11 @@ namespace FeelGood.Tests
 {
     public class FishingTests
     {
-        // The player stands at the sea's edge with a rod and bait, casts, and the float lands 8 m out;
-        // a perch swims 2 m beyond it.
+        // The sea comes up to the player's feet; the player takes a rod and bait and casts, the float
+        // lands 8 m out (the stand-in does not fly it there) and a perch swims 2 m beyond it.
         internal static (FishingFloat bobber, Fish fish) CastAndWait(Host.World w, string baitName = "FishingBait")
         {
-            ZoneSystem.instance.m_waterLevel = 0f;
+            w.Zone.m_waterLevel = 0f;
             var rod = w.Give("FishingRod");
             var bait = w.Give(baitName, 20);
             w.Player.EquipItem(rod);

@@ -89,6 +89,11 @@ static class Content
             // The worn model: a tool is held ("attach"), clothes go on the body ("attach_skin").
             Child(s_made[n], type == ItemDrop.ItemData.ItemType.TwoHandedWeapon ? "attach" : "attach_skin", Vector3.zero);
         }
+        // The bow shoots arrows and costs stamina while drawn.
+        var bow = Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f);
+        bow.m_ammoType = "$ammo_arrows";
+        bow.m_skillType = Skills.SkillType.Bows;
+        bow.m_attack.m_drawStaminaDrain = 10f;
         var rod = Item("FishingRod", ItemDrop.ItemData.ItemType.Bow, 1, 1f);
         rod.m_ammoType = "$item_fishingbait";
         rod.m_skillType = Skills.SkillType.Fishing;

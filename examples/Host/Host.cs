@@ -193,6 +193,9 @@ public static class Host
         vis.m_leftHand = new GameObject("LeftHand").transform;
         vis.m_leftHand.SetParent(player.transform, false);
         vis.m_leftHand.localPosition = new Vector3(-0.3f, 1.2f, 0.2f);
+        var spine = new GameObject("Spine2").transform;
+        spine.SetParent(player.transform, false);
+        spine.localPosition = new Vector3(0f, 1.3f, 0f);
         player.SetActive(true);
         PlayerProfile profile = w.Game.GetPlayerProfile();
         profile.SetName("Tester");

@@ -15,7 +15,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name; set => m_gameObject.name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();

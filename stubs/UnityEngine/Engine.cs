@@ -48,7 +48,6 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             StandInLoop.LiveObjects().SelectMany(g => g.m_components.Cast<Object>().Prepend(g)).Concat(StandInLoop.Assets()).OfType<T>().Where(o => o != null).ToArray();
-        public static void UnloadUnusedAssets() { }
     }
 
     public enum KeyCode { None = 0, Escape = 27 }

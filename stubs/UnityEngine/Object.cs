@@ -47,7 +47,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Copy(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Copy(original, null, false, (position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Copy(original, parent, false, (position, rotation));
-        public static Object Instantiate(Object original) => Copy(original, null, false, null);
 
         // Assets (meshes, materials...) copy themselves; Mesh and Texture2D copy their arrays.
         public virtual Object CopyAsset() => (Object)MemberwiseClone();

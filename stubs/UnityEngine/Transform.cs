@@ -36,7 +36,6 @@ namespace UnityEngine
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -67,7 +66,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == m_parent) return;

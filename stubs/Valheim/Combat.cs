@@ -64,10 +64,28 @@ public class Attack
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         if (!character.HaveStamina(m_attackStamina)) return false;
+        ItemDrop.ItemData ammo = null;
+        if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
+        {
+            // A weapon with an ammo type shoots one of it: of the equipped kind when the inventory
+            // has it, else the first it finds, which is then equipped. None: no attack.
+            Inventory inv = character.GetInventory();
+            ItemDrop.ItemData worn = character.m_ammoItem;
+            if (worn != null && worn.m_dropPrefab != null)
+                ammo = inv.GetAmmoItem(weapon.m_shared.m_ammoType, worn.m_dropPrefab.name);
+            if (ammo == null) ammo = inv.GetAmmoItem(weapon.m_shared.m_ammoType);
+            if (ammo == null) return false;
+            if (ammo != worn) character.EquipItem(ammo, false);
+        }
         m_character = character;
         m_weapon = weapon;
         character.UseStamina(m_attackStamina);
         OnAttackTrigger();
+        if (ammo != null)
+        {
+            character.GetInventory().RemoveItem(ammo, 1);
+            if (ammo.m_stack <= 0) character.UnequipItem(ammo, false);
+        }
         return true;
     }
 

@@ -88,7 +88,6 @@ namespace UnityEngine
         public override void DestroyNow()
         {
             if (m_destroyed) return;
-            if (activeInHierarchy) Activate(false);
             foreach (Transform child in transform.m_children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in m_components.ToArray()) c.DestroyComponent();
             transform.SetParentRaw(null);

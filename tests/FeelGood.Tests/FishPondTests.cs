@@ -45,7 +45,7 @@ namespace FeelGood.Tests
             Inventory inv = w.Player.GetInventory();
             Assert.Equal(0, inv.CountItems("$item_stone") + inv.CountItems("$item_wood") + inv.CountItems("$item_resin"));
             Assert.NotNull(pond.transform.Find("fg_water"));
-            Assert.Equal(6, pond.GetComponentsInChildren<Transform>(true).Count(t => t.CompareTag("snappoint")));
+            Assert.Equal(10, pond.GetComponentsInChildren<Transform>(true).Count(t => t.CompareTag("snappoint")));
             var wear = pond.GetComponent<WearNTear>();
             Assert.True(wear.m_new.activeSelf && !wear.m_worn.activeSelf && !wear.m_broken.activeSelf);
             Assert.Equal("Fish Pond", pond.GetHoverName());

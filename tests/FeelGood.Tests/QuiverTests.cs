@@ -118,8 +118,10 @@ namespace FeelGood.Tests
         {
             var w = Host.Boot();
             var inv = w.Player.GetInventory();
-            w.Give("ArrowWood", 20);                       // in the bag before the quiver
             Wear(w, 1, ("ArrowWood", 10), ("ArrowFlint", 10));
+            Cfg.QuiverPickup.Value = false;                // these go into the bag
+            w.Give("ArrowWood", 20);
+            var bagFlint = w.Give("ArrowFlint", 5);
             var bow = w.Give("Bow");
             w.Player.UseItem(inv, bow, true);
             Assert.Equal((20, 10, 10), (Grid(inv, "ArrowWood"), Row(inv, "ArrowWood"), Row(inv, "ArrowFlint")));
@@ -128,8 +130,6 @@ namespace FeelGood.Tests
             Assert.Equal((20, 9, 10), (Grid(inv, "ArrowWood"), Row(inv, "ArrowWood"), Row(inv, "ArrowFlint")));
 
             // Right-clicking the flint arrows in the bag makes them the kind to shoot: the quiver's come first.
-            w.Give("ArrowFlint", 5);
-            var bagFlint = inv.GetAllItems().Single(i => i.m_gridPos.y < EquipSlots.Row && i.m_dropPrefab.name == "ArrowFlint");
             w.Player.UseItem(inv, bagFlint, true);
             w.Player.m_currentAttack = null;
             Assert.True(w.Player.StartAttack(null, false));

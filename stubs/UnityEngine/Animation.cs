@@ -1,8 +1,7 @@
-// Stand-in for the Unity engine's Animator, ParticleSystem and ScriptableObject: the animator keeps
-// its parameters, the particle system records emissions; nothing is animated or simulated.
+// Stand-in for the Unity engine's Animator, ParticleSystem(Renderer) and ScriptableObject: the animator
+// keeps its parameters; nothing is animated or simulated.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -13,12 +12,12 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode;
         public float speed = 1f;
         public Dictionary<string, object> m_params = new Dictionary<string, object>();
+        public string m_state;
 
         T Get<T>(string name) => m_params.TryGetValue(name, out object v) && v is T t ? t : default;
         public void SetBool(string name, bool value) => m_params[name] = value;
         public bool GetBool(string name) => Get<bool>(name);
         public void SetInteger(string name, int value) => m_params[name] = value;
-        public string m_state;
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => m_state = stateName;
     }
 
@@ -45,11 +44,5 @@ namespace UnityEngine
             CopyFields(this, so, GetType(), new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
             return so;
         }
-    }
-
-    public class Camera : Behaviour
-    {
-        public float fieldOfView = 60f;
-        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
     }
 }

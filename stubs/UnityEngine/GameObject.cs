@@ -14,7 +14,6 @@ namespace UnityEngine
         [NonSerialized] public int m_layer;
         [NonSerialized] public string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false)
         {
             AddRaw(new Transform());
@@ -27,7 +26,6 @@ namespace UnityEngine
         // The bare node Instantiate fills in: no transform yet, not registered.
         public GameObject(string name, bool bare) { m_name = name; }
 
-        public GameObject gameObject => this;
         public Transform transform => m_transform ??= (Transform)m_components.Find(c => c is Transform);
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !m_destroyed && (transform?.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);

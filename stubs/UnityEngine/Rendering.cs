@@ -94,4 +94,10 @@ namespace UnityEngine
         public readonly System.Collections.Generic.Dictionary<string, object> m_props = new System.Collections.Generic.Dictionary<string, object>();
         public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
     }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView = 60f;
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+    }
 }

@@ -9,12 +9,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum SpriteMeshType { FullRect }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB = 2 }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -172,6 +172,7 @@ namespace UnityEngine
         public Texture2D texture;
         public Rect rect;
         public Vector2 pivot;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.FullRect);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
     }

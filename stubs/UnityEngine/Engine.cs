@@ -14,7 +14,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => unscaledTime;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error = 0, Log = 3, Exception = 4 }
 
     public static class Debug
     {

@@ -77,6 +77,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault(c => ((Object)(object)c) != null);
         public T[] GetComponents<T>() => m_components.Where(c => c != null).OfType<T>().ToArray();
+        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);

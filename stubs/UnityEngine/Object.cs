@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None }
 
     // Marks a non-public field that Instantiate copies.
@@ -170,17 +170,13 @@ namespace UnityEngine
         }
 
         // ---- Destroy ----
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
-            if (obj == null) return;
-            StandInLoop.ScheduleDestroy(obj, Time.time + t);
+            if (obj != null) StandInLoop.ScheduleDestroy(obj);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
-            if (obj == null) return;
-            obj.DestroyNow();
+            if (obj != null) obj.DestroyNow();
         }
 
         public virtual void DestroyNow() => m_destroyed = true;

@@ -7,8 +7,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, VelocityChange = 2 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum ForceMode { VelocityChange = 2 }
 
     public struct LayerMask
     {

@@ -6,14 +6,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
 
     public class Renderer : Component
     {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's player loop (no such class in the engine): the registry of live
 // GameObjects and one method, Step, that runs a frame: Start, FixedUpdate, Update, coroutines,
-// LateUpdate, end-of-frame coroutines, then the Destroy calls that came due.
+// LateUpdate, end-of-frame coroutines, then the Destroy calls of the frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace UnityEngine
 
         public static readonly List<GameObject> s_live = new List<GameObject>();
         public static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        public static readonly List<(Object obj, float due)> s_pendingDestroy = new List<(Object, float)>();
+        public static readonly List<Object> s_pendingDestroy = new List<Object>();
         public static readonly List<WeakReference<Object>> s_assets = new List<WeakReference<Object>>();
         public static int FixedSteps;
         static float s_fixedAccum;
@@ -30,9 +30,9 @@ namespace UnityEngine
             return s_assets.Select(w => w.TryGetTarget(out Object o) ? o : null).Where(o => o != null).ToArray();
         }
 
-        public static void ScheduleDestroy(Object obj, float due)
+        public static void ScheduleDestroy(Object obj)
         {
-            if (!s_pendingDestroy.Exists(p => ReferenceEquals(p.obj, obj))) s_pendingDestroy.Add((obj, due));
+            if (!s_pendingDestroy.Exists(p => ReferenceEquals(p, obj))) s_pendingDestroy.Add(obj);
         }
 
         static IEnumerable<MonoBehaviour> Running() =>
@@ -76,12 +76,9 @@ namespace UnityEngine
             Call("LateUpdate");
             RunCoroutines(Phase.EndOfFrame);
 
-            foreach (var p in s_pendingDestroy.ToArray())
-            {
-                if (p.due > Time.time) continue;
-                s_pendingDestroy.Remove(p);
-                if (p.obj != null) p.obj.DestroyNow();
-            }
+            Object[] pending = s_pendingDestroy.ToArray();
+            s_pendingDestroy.Clear();
+            foreach (Object o in pending) if (o != null) o.DestroyNow();
         }
 
         // Steps as many frames of deltaTime as make the given seconds.

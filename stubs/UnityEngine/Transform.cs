@@ -7,8 +7,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         public Vector3 m_localPosition;
@@ -66,6 +64,7 @@ namespace UnityEngine
             return false;
         }
 
+        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == m_parent) return;

@@ -81,7 +81,8 @@ public class Attack
         m_weapon = weapon;
         character.UseStamina(m_attackStamina);
         OnAttackTrigger();
-        if (ammo != null)
+        // An arrow flies off with the shot; a cast float keeps its bait on the line.
+        if (ammo != null && (m_attackProjectile == null || m_attackProjectile.GetComponent<FishingFloat>() == null))
         {
             character.GetInventory().RemoveItem(ammo, 1);
             if (ammo.m_stack <= 0) character.UnequipItem(ammo, false);

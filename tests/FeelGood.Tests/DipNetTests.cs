@@ -56,6 +56,8 @@ namespace FeelGood.Tests
             Assert.Equal(Skills.SkillType.Fishing, net.m_shared.m_skillType);
             Assert.Equal((100f, 100f), (net.m_durability, net.m_shared.m_maxDurability));
             Assert.Equal(0f, net.GetDamage().GetTotalDamage());
+            // the pickaxe's model gave way to the net's
+            Assert.NotNull(w.Prefab("fg_net").transform.Find("attach/held"));
 
             Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "fg_net");
             FishingCfg.NetRecipe.Value = "Wood:4,Flint:2";
@@ -91,9 +93,10 @@ namespace FeelGood.Tests
             var net = NetInHand(w);
             Fish big = FishAt(w, new Vector3(0f, 1.5f, 2.2f), quality: 3);
             Swing(w);
-            Assert.Equal("$fg_net_toobig", LastMessage(w));
+            Assert.Equal("That one is too big for the net.", LastMessage(w));
             Assert.False(big == null);
             Object.Destroy(big.gameObject);
+            w.Step();
 
             // Another player's float has it on its line: no word, it stays.
             Fish hooked = FishAt(w, new Vector3(0f, 1.5f, 2.2f));
@@ -106,11 +109,12 @@ namespace FeelGood.Tests
             Assert.Equal(said, w.Messages.m_log.Count);
             Object.Destroy(bobber.gameObject);
             Object.Destroy(hooked.gameObject);
+            w.Step();
 
             w.Zone.m_waterLevel = 5f;
-            Fish deep = FishAt(w, new Vector3(0f, 4.5f, 2.2f));
+            Fish deep = FishAt(w, new Vector3(0f, 3f, 2.2f));
             Swing(w);
-            Assert.Equal("$fg_net_toodeep", LastMessage(w));
+            Assert.Equal("Too deep for the net.", LastMessage(w));
             Assert.False(deep == null);
 
             // Switched off, the swing only wears the net.

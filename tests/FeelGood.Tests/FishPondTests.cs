@@ -11,7 +11,7 @@ namespace FeelGood.Tests
         // Builds a pond with the hammer beside a workbench, as the player does.
         internal static FishPond BuildPond(Host.World w, Vector3 at)
         {
-            w.Give("Wood", 6);
+            w.Give("Wood", 7);  // one for the workbench
             w.Give("Stone", 20);
             w.Give("Resin", 4);
             w.Player.EquipItem(w.Give("Hammer"));

@@ -63,7 +63,7 @@ namespace FeelGood.Tests
             Assert.DoesNotContain(w.Gui.m_availableRecipes, p => p.Recipe == Of(0));   // the bench is level 1
 
             Cfg.QuiverStationLevel[0].Value = 1;
-            w.Gui.UpdateCraftingPanel();
+            Assert.True(w.Interact(bench));
             w.Gui.m_availableRecipes.Single(p => p.Recipe == Of(0)).InterfaceElement.GetComponent<Button>().onClick.Invoke();
             w.Gui.m_craftButton.onClick.Invoke();
             w.Run(w.Gui.m_craftDuration + 0.1f);
@@ -131,9 +131,148 @@ namespace FeelGood.Tests
 
             // Right-clicking the flint arrows in the bag makes them the kind to shoot: the quiver's come first.
             w.Player.UseItem(inv, bagFlint, true);
-            w.Player.m_currentAttack = null;
             Assert.True(w.Player.StartAttack(null, false));
             Assert.Equal((5, 9, 9), (Grid(inv, "ArrowFlint"), Row(inv, "ArrowFlint") , Row(inv, "ArrowWood")));
+        }
+
+        [Fact]
+        public void APackedQuiverWeighsItsArrowsByTheFactorTheWornRowLessAndTheBowDrawsForLessStamina()
+        {
+            var w = Host.Boot();
+            var inv = w.Player.GetInventory();
+            var bow = w.Give("Bow");
+            w.Player.UseItem(inv, bow, true);
+            Assert.Equal(10f, bow.GetDrawStaminaDrain());
+
+            // The iron-banded quiver: arrows 40 % lighter, drawing 10 % cheaper.
+            var quiver = Wear(w, 1, ("ArrowWood", 50));
+            Assert.Equal(1f + 1.5f + 50 * 0.1f * 0.6f, inv.GetTotalWeight(), 4);
+            Assert.Equal(9f, bow.GetDrawStaminaDrain(), 4);
+
+            w.Player.UseItem(inv, quiver, true);
+            w.Step();
+            Assert.Equal(1.5f + 50 * 0.1f * 0.6f, quiver.GetWeight(), 4);
+            Assert.Equal(1f + 1.5f + 50 * 0.1f * 0.6f, inv.GetTotalWeight(), 4);
+            Assert.Equal(10f, bow.GetDrawStaminaDrain());
+        }
+
+        [Fact]
+        public void ArrowsPickedUpGoIntoTheQuiverRowWhileItHasRoomOrWhenSwitchedOffIntoTheBag()
+        {
+            var w = Host.Boot();
+            var inv = w.Player.GetInventory();
+            Wear(w, 0);
+            ItemDrop.ItemData Drop(string arrow, int n) => Inventory.NewItem(w.Prefab(arrow), n);
+            void PickUp(string arrow, int n) =>
+                Assert.True(w.Player.Pickup(ItemDrop.DropItem(Drop(arrow, n), n, new Vector3(0f, 0f, 1f), Quaternion.identity).gameObject));
+
+            PickUp("ArrowWood", 30);
+            PickUp("ArrowFlint", 20);
+            PickUp("ArrowWood", 10);
+            Assert.Equal((40, 20), (Row(inv, "ArrowWood"), Row(inv, "ArrowFlint")));
+            PickUp("ArrowIron", 5);                        // the hunter's quiver holds two stacks
+            Assert.Equal((0, 5), (Row(inv, "ArrowIron"), Grid(inv, "ArrowIron")));
+
+            Cfg.QuiverPickup.Value = false;
+            PickUp("ArrowFlint", 7);
+            Assert.Equal((20, 7), (Row(inv, "ArrowFlint"), Grid(inv, "ArrowFlint")));
+        }
+
+        [Fact]
+        public void TheTooltipListsTheQuiverAndTheRowRefusesWhatDoesNotBelong()
+        {
+            var w = Host.Boot();
+            var inv = w.Player.GetInventory();
+            var wood = w.Give("Wood", 10);
+            var iron = w.Give("ArrowIron", 10);
+            w.Gui.Show(null);
+
+            Drag(w, iron, At(0, 5));
+            Assert.Equal("Put on a quiver first (utility slot).", w.Messages.m_log.Last());
+            w.Gui.SetupDragItem(null, null, 1);
+
+            var quiver = Wear(w, 0, ("ArrowWood", 50));
+            Drag(w, iron, At(2, 5));
+            Assert.Equal("This quiver has no more room.", w.Messages.m_log.Last());
+            w.Gui.SetupDragItem(null, null, 1);
+            Drag(w, wood, At(1, 5));
+            Assert.Equal("Only arrows and bolts go into a quiver.", w.Messages.m_log.Last());
+            Assert.True(wood.m_gridPos.y < EquipSlots.Row);
+            w.Gui.SetupDragItem(null, null, 1);
+
+            string tip = Plain(quiver.GetTooltip());
+            Assert.Contains("Holds 2 stacks of arrows or bolts\nArrows inside weigh 25 % less\nHolds:\n  50 × Arrow wood", tip);
+            Assert.DoesNotContain("stamina", tip);
+
+            Cfg.Quivers.Value = false;
+            Assert.EndsWith("Quivers are switched off on this server; the arrows inside stay safe.", Plain(quiver.GetTooltip()));
+        }
+
+        [Fact]
+        public void SavingDyingAndLoadingKeepEveryArrowWithItsQuiver()
+        {
+            var w = Host.Boot();
+            var inv = w.Player.GetInventory();
+            var packed = Wear(w, 1, ("ArrowFlint", 30));
+            var worn = Wear(w, 0, ("ArrowWood", 50), ("ArrowIron", 5));
+            Assert.Equal(new[] { "ArrowFlint 30" }, QuiverStore.Read(packed).Select(i => i.m_dropPrefab.name + " " + i.m_stack));
+
+            var pkg = new ZPackage();
+            w.Player.Save(pkg);
+            Assert.Equal((50, 5), (Row(inv, "ArrowWood"), Row(inv, "ArrowIron")));
+            Assert.Equal(new[] { "ArrowFlint 30" }, QuiverStore.Read(packed).Select(i => i.m_dropPrefab.name + " " + i.m_stack));
+
+            w.Player.Load(new ZPackage(pkg.GetArray()));
+            w.Step();
+            var again = w.Player.m_utilityItem;
+            Assert.Equal("$fg_quiver_1", again.m_shared.m_name);
+            Assert.Same(again, QuiverStore.Live(w.Player));
+            Assert.Equal((50, 5, 0), (Row(inv, "ArrowWood"), Row(inv, "ArrowIron"), inv.CountItems("$item_arrowflint")));
+            var other = inv.GetAllItems().Single(i => i.m_shared.m_name == "$fg_quiver_2");
+            Assert.Equal(new[] { "ArrowFlint 30" }, QuiverStore.Read(other).Select(i => i.m_dropPrefab.name + " " + i.m_stack));
+
+            w.Player.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f } });
+            var grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single().GetComponent<Container>().GetInventory();
+            Assert.Equal(new[] { "fg_quiver_1", "fg_quiver_2" }, grave.GetAllItems().Select(i => i.m_dropPrefab.name).OrderBy(n => n));
+            Assert.Equal(new[] { "ArrowWood 50", "ArrowIron 5" },
+                QuiverStore.Read(grave.GetAllItems().Single(i => i.m_shared.m_name == "$fg_quiver_1")).Select(i => i.m_dropPrefab.name + " " + i.m_stack));
+        }
+
+        [Fact]
+        public void TheWornQuiverHangsOnTheBackAtItsOffset()
+        {
+            var w = Host.Boot();
+            Transform body = w.Player.transform;
+            body.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Wear(w, 2);
+            w.Step();
+            Transform spine = body.Find("Spine2");
+            QuiverOnBack back = spine.GetComponentInChildren<QuiverOnBack>();
+            Assert.True(back.gameObject.activeInHierarchy);
+            Assert.True((back.transform.position - (spine.position + body.TransformDirection(QuiverOnBack.Offset))).magnitude < 1e-4f);
+            Assert.True(Quaternion.Angle(body.rotation * Quaternion.Euler(QuiverOnBack.Lean), back.transform.rotation) < 0.01f);
+        }
+
+        [Fact]
+        public void PackingKeepsEachStacksCellGivesAClashTheFirstFreeOneAndWidensPastEight()
+        {
+            var w = Host.Boot();
+            var quiver = w.Give("fg_quiver_4");
+            ItemDrop.ItemData Arrow(string prefab, int x)
+            {
+                var a = Inventory.NewItem(w.Prefab(prefab), 10);
+                a.m_gridPos = At(x, 5);
+                return a;
+            }
+            var stacks = new[] { ("ArrowWood", 2), ("ArrowFlint", 2), ("ArrowIron", 11), ("ArrowBronze", 4), ("ArrowNeedle", 5),
+                ("ArrowObsidian", 6), ("ArrowCarapace", 7), ("ArrowCharred", 8), ("ArrowWood", 3) }.Select(a => Arrow(a.Item1, a.Item2)).ToList();
+            QuiverStore.Write(quiver, stacks);
+            Assert.Equal(new[] { "ArrowWood 2", "ArrowFlint 0", "ArrowWood 3", "ArrowBronze 4", "ArrowNeedle 5", "ArrowObsidian 6", "ArrowCarapace 7", "ArrowCharred 1", "ArrowIron 8" },
+                QuiverStore.Read(quiver).Select(i => i.m_dropPrefab.name + " " + i.m_gridPos.x));
+            Assert.Equal(9 * 10 * 0.1f * QuiverItems.ArrowWeightFactor(3), QuiverStore.ContentWeight(quiver), 4);
+
+            QuiverStore.Write(quiver, new System.Collections.Generic.List<ItemDrop.ItemData>());
+            Assert.False(quiver.m_customData.ContainsKey(QuiverStore.KeyContent));
         }
     }
 }

@@ -308,7 +308,9 @@ namespace FeelGood.Fishing.Farm
                     break;
                 case Reply.Full:
                 case Reply.Off:
-                    Give(p, item, 1, amount, at);
+                    // A fish comes back as one of its size; bait (feeding an off pond) as its count.
+                    if ((ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(item) : null)?.GetComponent<Fish>() != null) Give(p, item, 1, amount, at);
+                    else Give(p, item, amount, 1, at);
                     p.Message(MessageHud.MessageType.Center,
                         code == (int)Reply.Full ? Lang.T("fg_pond_full") : Lang.T("fg_pond_off"));
                     break;

@@ -64,15 +64,15 @@ internal sealed class PondFishLook : MonoBehaviour
     }
 
     /// <summary>
-    /// Example: kind "A" with sizes [1,3] and kind "B" with [2] give "A3,A1,B2". The key keeps only
-    /// the first MaxShown entries in kind order.
+    /// Example: kind "A" with sizes [1,3] and kind "B" with [2] give "A3,A1,B2". The key holds every
+    /// fish, since Rebuild takes them in turn from each kind.
     /// </summary>
     private static string Signature(PondState s)
     {
         var parts = new List<string>();
         foreach (var k in s.Kinds)
             foreach (var sz in k.Sizes.OrderByDescending(x => x)) parts.Add(k.Prefab + sz);
-        return string.Join(",", parts.Take(MaxShown));
+        return string.Join(",", parts);
     }
 
     private void Rebuild(PondState s)

@@ -98,7 +98,7 @@ namespace FeelGood.Tests
             Object.Destroy(big.gameObject);
             w.Step();
 
-            // Another player's float has it on its line: no word, it stays.
+            // Another player's float has it on its line: no word, it stays; off the line, it is scooped.
             Fish hooked = FishAt(w, new Vector3(0f, 1.5f, 2.2f));
             var bobber = Object.Instantiate(w.Prefab("FishingRodFloat"), hooked.transform.position, Quaternion.identity).GetComponent<FishingFloat>();
             bobber.SetCatch(hooked);
@@ -108,8 +108,9 @@ namespace FeelGood.Tests
             Assert.False(hooked == null);
             Assert.Equal(said, w.Messages.m_log.Count);
             Object.Destroy(bobber.gameObject);
-            Object.Destroy(hooked.gameObject);
             w.Step();
+            Swing(w);
+            Assert.True(hooked == null);
 
             w.Zone.m_waterLevel = 5f;
             Fish deep = FishAt(w, new Vector3(0f, 3f, 2.2f));
@@ -125,7 +126,7 @@ namespace FeelGood.Tests
             Swing(w);
             Assert.False(deep == null);
             Assert.Equal(before - 1f, net.m_durability);
-            Assert.Equal(0, w.Player.GetInventory().CountItems("$item_fish1"));
+            Assert.Equal(1, w.Player.GetInventory().CountItems("$item_fish1"));
         }
 
         [Fact]

@@ -118,10 +118,13 @@ namespace FeelGood.Tests
         {
             var w = Host.Boot();
             var inv = w.Player.GetInventory();
-            Wear(w, 1, ("ArrowWood", 10), ("ArrowFlint", 10));
-            Cfg.QuiverPickup.Value = false;                // these go into the bag
+            var quiver = Wear(w, 1, ("ArrowWood", 10), ("ArrowFlint", 10));
+            w.Player.UseItem(inv, quiver, true);          // packed away while these go into the bag
+            w.Step();
             w.Give("ArrowWood", 20);
             var bagFlint = w.Give("ArrowFlint", 5);
+            w.Player.UseItem(inv, quiver, true);
+            w.Step();
             var bow = w.Give("Bow");
             w.Player.UseItem(inv, bow, true);
             Assert.Equal((20, 10, 10), (Grid(inv, "ArrowWood"), Row(inv, "ArrowWood"), Row(inv, "ArrowFlint")));
@@ -132,7 +135,7 @@ namespace FeelGood.Tests
             // Right-clicking the flint arrows in the bag makes them the kind to shoot: the quiver's come first.
             w.Player.UseItem(inv, bagFlint, true);
             Assert.True(w.Player.StartAttack(null, false));
-            Assert.Equal((5, 9, 9), (Grid(inv, "ArrowFlint"), Row(inv, "ArrowFlint") , Row(inv, "ArrowWood")));
+            Assert.Equal((5, 9, 9), (Grid(inv, "ArrowFlint"), Row(inv, "ArrowFlint"), Row(inv, "ArrowWood")));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace UnityEngine
     {
         static void Write(LogType type, string text, string stackTrace)
         {
-            System.Console.WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + text);
+            System.Console.WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + text + (type == LogType.Exception ? "\n" + stackTrace : ""));
             Application.Raise(text, stackTrace, type);
         }
         public static void Log(object message) => Write(LogType.Log, message?.ToString(), Environment.StackTrace);

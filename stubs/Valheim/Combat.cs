@@ -1,6 +1,6 @@
 // Stand-in for the game's combat types: HitData (damage, hit kind, attacker), Attack (a weapon's
-// swing, which triggers at once: no animation; a rod's shot is its float) and Projectile (a shot
-// flying in a straight line).
+// swing, which triggers at once: no animation; a bow's shot uses one of its ammo, a rod's shot is
+// its float) and Projectile (a shot flying in a straight line).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

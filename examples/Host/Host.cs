@@ -128,6 +128,8 @@ public static class Host
     {
         Shutdown();
         SetCommandLine(args ?? s_processArgs.Skip(1).ToArray());
+        // A fixed seed, so that a run of the world repeats.
+        UnityEngine.Random.InitState(1);
         if (configDir == null) configDir = s_tempDir = Directory.CreateTempSubdirectory("feelgood-").FullName;
         var w = s_world = new World { ConfigDir = configDir };
 

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's Time, Debug, Application, Screen, Resources and KeyCode:
 // the clock StandInLoop advances and log lines on the console.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's Mesh: vertices, normals, UVs, colours and triangles per submesh,
 // with bounds and normals computed as plain maths.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;

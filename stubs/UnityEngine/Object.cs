@@ -116,7 +116,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType) || IsOtherCollection(f.FieldType)) continue;
                     f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
@@ -161,7 +161,7 @@ namespace UnityEngine
                 foreach (object e in l) nl.Add(CopyValue(e, map));
                 return nl;
             }
-            if ((t.Attributes & TypeAttributes.Serializable) == 0) return v;
+            if (!t.IsDefined(typeof(SerializableAttribute), false)) return v;
             object copy = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(t, true) : RuntimeHelpers.GetUninitializedObject(t);
             map[v] = copy;

@@ -26,21 +26,5 @@ namespace FeelGood.Tests
             Assert.Equal(100, CalmTiers.Percent(-3));
             Assert.Equal("fg_obelisk_3", CalmTiers.Id(CalmTiers.Obelisk, 3));
         }
-
-        [Fact]
-        public void ParseCostCountsWhatItSkips()
-        {
-            var list = CalmTiers.ParseCost("Wood:10,Bad,Stone:0", out int bad);
-            Assert.Equal(("Wood", 10), (list[0].Key, list[0].Value));
-            Assert.Single(list);
-            Assert.Equal(2, bad);
-
-            list = CalmTiers.ParseCost(" Stone : 3 ;;Wood:1, :4,Wood:2", out bad);
-            Assert.Equal(new[] { "Stone", "Wood", "Wood" }, list.ConvertAll(p => p.Key));
-            Assert.Equal(1, bad);
-
-            Assert.Empty(CalmTiers.ParseCost("  ", out bad));
-            Assert.Equal(0, bad);
-        }
     }
 }

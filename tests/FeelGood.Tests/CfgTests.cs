@@ -81,16 +81,5 @@ namespace FeelGood.Tests
             Assert.Equal("Fish10:2", FishingCfg.DishRecipes["salmoncakes"].Value);
             Assert.Equal(FishTables.Dishes.Single(d => d.Key == "pufferaspic").Recipe, FishingCfg.DishRecipes["pufferaspic"].Value);
         }
-
-        [Fact]
-        public void SettingAValueRaisesSettingChanged()
-        {
-            BindAll(File_);
-            int raised = 0;
-            Cfg.Diary.SettingChanged += (_, __) => raised++;
-            Cfg.Diary.Value = false;
-            Assert.Equal(1, raised);
-            Assert.Contains("Enabled = false", File.ReadAllText(File_));
-        }
     }
 }

@@ -103,8 +103,16 @@ namespace FeelGood.Tests
             string report = Path.Combine(Path.GetTempPath(), "fg_selftest_" + Guid.NewGuid().ToString("N"));
             string save = report + "_save";
             Environment.SetEnvironmentVariable("FEELGOOD_SELFTEST", report);
+            TextWriter console = System.Console.Out;
             try
             {
+                var log = new StringWriter();
+                System.Console.SetOut(log);
+                w = Host.Boot(args: new[] { "-other" });
+                System.Console.SetOut(console);
+                Assert.Null(w.PluginObject.GetComponent<SelfTest>());
+                Assert.Contains("Self test needs -savedir", log.ToString());
+
                 w = Host.Boot(args: new[] { "-savedir", save });
                 var test = w.PluginObject.GetComponent<SelfTest>();
                 Assert.NotNull(test);
@@ -116,6 +124,7 @@ namespace FeelGood.Tests
             }
             finally
             {
+                System.Console.SetOut(console);
                 Host.Shutdown();
                 foreach (string d in new[] { report, save }) if (Directory.Exists(d)) Directory.Delete(d, true);
             }

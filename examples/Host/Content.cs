@@ -89,6 +89,11 @@ static class Content
             // The worn model: a tool is held ("attach"), clothes go on the body ("attach_skin").
             Child(s_made[n], type == ItemDrop.ItemData.ItemType.TwoHandedWeapon ? "attach" : "attach_skin", Vector3.zero);
         }
+        // The deer hide cape comes in two variants, an icon each.
+        var cape = s_made["CapeDeerHide"].GetComponent<ItemDrop>().m_itemData.m_shared;
+        var capeIcon = Sprite.Create(s_iconTex, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+        capeIcon.name = "CapeDeerHide_1";
+        cape.m_icons = new[] { cape.m_icons[0], capeIcon };
         // The bow shoots arrows and costs stamina while drawn.
         var bow = Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f);
         bow.m_ammoType = "$ammo_arrows";

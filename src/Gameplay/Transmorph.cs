@@ -153,15 +153,14 @@ namespace FeelGood.Gameplay
 
         /// <summary>
         /// When VisualPrefab falls back to the item's own prefab, the item's own variant is
-        /// returned and any stored variant is ignored. Otherwise the stored string is parsed: "2"
-        /// gives 2, "-1" gives 0 and text that is not a number gives 0.
+        /// returned and any stored variant is ignored; a stored look of the item's own prefab
+        /// keeps its stored variant. Otherwise the stored string is parsed: "2" gives 2, "-1"
+        /// gives 0 and text that is not a number gives 0.
         /// </summary>
         public static int VisualVariant(ItemDrop.ItemData item)
         {
             if (item == null) return 0;
-            if (VisualPrefab(item) == item.m_dropPrefab) return item.m_variant;
-            // m_customData is non-null here, because VisualPrefab returns a foreign look only
-            // after its custom-data checks have passed.
+            if (!Enabled || !HasLook(item) || VisualPrefab(item)?.name != item.m_customData[KeyLook]) return item.m_variant;
             return item.m_customData.TryGetValue(KeyVariant, out string v) && int.TryParse(v, out int n) ? Mathf.Max(0, n) : 0;
         }
 
@@ -443,13 +442,13 @@ namespace FeelGood.Gameplay
         {
             /// <summary>
             /// The game's icon is replaced only when a stored look resolves to a different prefab
-            /// that has an icon; the early checks skip all of this for plain items.
+            /// or variant that has an icon; the early checks skip all of this for plain items.
             /// </summary>
             static void Postfix(ItemDrop.ItemData __instance, ref Sprite __result)
             {
                 if (__instance.m_customData == null || __instance.m_customData.Count == 0 || !Transmorph.HasLook(__instance)) return;
                 var look = Transmorph.VisualPrefab(__instance);
-                if (look == null || look == __instance.m_dropPrefab) return;
+                if (look == null || (look == __instance.m_dropPrefab && Transmorph.VisualVariant(__instance) == __instance.m_variant)) return;
                 var icon = Transmorph.LookIcon(look, Transmorph.VisualVariant(__instance));
                 if (icon != null) __result = icon;
             }
@@ -466,7 +465,7 @@ namespace FeelGood.Gameplay
             {
                 if (item == null || !Transmorph.HasLook(item)) return;
                 var look = Transmorph.VisualPrefab(item);
-                if (look == null || look == item.m_dropPrefab) return;
+                if (look == null || (look == item.m_dropPrefab && Transmorph.VisualVariant(item) == item.m_variant)) return;
                 __result += "\n" + Lang.T("fg_tm_tooltip", Transmorph.LookName(look));
             }
         }

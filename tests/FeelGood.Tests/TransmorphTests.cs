@@ -163,6 +163,34 @@ namespace FeelGood.Tests
         }
 
         [Fact]
+        public void ALookInAnotherVariantOfTheOwnKindShowsAndResetTakesItOff()
+        {
+            Host.World w = Host.Boot();
+            var (dummy, _, _) = Dummy(w);
+            Cfg.TransmorphCost.Value = "Resin:2";
+            w.Give("Resin", 2);
+            ItemDrop.ItemData cape = w.Give("CapeDeerHide");
+            w.Player.EquipItem(cape);
+            w.Give("CapeDeerHide").m_variant = 1;
+            Open(w, dummy);
+
+            Click(w, Rows(w, "targetlist")[0]);
+            Click(w, Rows(w, "sourcelist")[0]);
+            Click(w, Panel(w).Find("apply"));
+            Assert.Equal(0, w.Player.GetInventory().CountItems("$item_resin"));
+            VisEquipment vis = w.Player.GetComponent<VisEquipment>();
+            Assert.Equal(1, vis.m_currentShoulderItemVariant);
+            Assert.Equal("CapeDeerHide_1", cape.GetIcon().name);
+            Assert.EndsWith("\nLook: Cape deer hide", cape.GetTooltip());
+
+            Click(w, Panel(w).Find("reset"));
+            Assert.Equal("Cape deer hide has its own look again.", w.Messages.m_messageCenterText.text);
+            Assert.False(Transmorph.HasLook(cape));
+            Assert.Equal(0, vis.m_currentShoulderItemVariant);
+            Assert.Equal("CapeDeerHide", cape.GetIcon().name);
+        }
+
+        [Fact]
         public void ALookIsRefusedForAnotherKindAnAbsentItemTheSameLookOrMissingCost()
         {
             Host.World w = Host.Boot();

@@ -236,6 +236,7 @@ static class Content
         Model(s_made["piece_bathtub"], "water", new Vector3(1.8f, 0.05f, 1.2f)).sharedMaterials = new[] { water };
 
         GameObject portal = s_made["portal_wood"];
+        Words["piece_portal"] = "Portal";
         var tp = portal.AddComponent<TeleportWorld>();
         tp.m_model = portal.transform.Find("new").GetComponent<MeshRenderer>();
         tp.m_proximityRoot = Child(portal, "proximity", new Vector3(0f, 1.5f, 0f)).transform;

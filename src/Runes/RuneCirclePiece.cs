@@ -6,7 +6,9 @@
  * kept, but it is rewired to the new rune renderer and proximity root. ApplyConfig rewrites the
  * enabled flag, requirements and crafting station on Registered. It runs on setting changes, on
  * sync and after each Game.Start. It does nothing until both Registered and a filled ObjectDB
- * exist.
+ * exist. Its Harmony patches: Game.Awake adds the circle to the game's portal prefabs,
+ * Game.FindRandomUnconnectedPortal lets circles pair only with circles, and
+ * TeleportWorld.GetHoverText names the circle and tells to stand on it.
  */
 using System;
 using System.Collections.Generic;
@@ -533,14 +535,22 @@ namespace FeelGood.Runes
         }
 
         /// <summary>
-        /// Counts the circle among the game's portals and re-applies the configuration when a world starts.
+        /// Counts the circle among the game's portals when the game builds their list, before the world's objects are read.
+        /// </summary>
+        [HarmonyPatch(typeof(Game), "Awake")]
+        private static class CountAsPortal
+        {
+            private static void Postfix(Game __instance) => __instance.PortalPrefabHash.Add(Hash);
+        }
+
+        /// <summary>
+        /// Re-applies the configuration when a world starts.
         /// </summary>
         [HarmonyPatch(typeof(Game), "Start")]
         private static class ApplyOnWorldStart
         {
             private static void Postfix()
             {
-                Game.instance.PortalPrefabHash.Add(Hash);
                 // If ObjectDB is still empty at this point, the guard in ApplyConfig turns this
                 // call into a no-op.
                 ApplyConfig();
@@ -548,34 +558,21 @@ namespace FeelGood.Runes
         }
 
         /// <summary>
-        /// Circles pair with circles only, never with portals: a partner of the other kind is passed over for the first free one
-        /// of the same kind and tag.
+        /// Circles pair with circles only, portals with portals: the server's candidates are narrowed to those of the kind being
+        /// paired.
         /// </summary>
-        [HarmonyPatch(typeof(TeleportWorld), "FindPortalPartner")]
+        [HarmonyPatch(typeof(Game), "FindRandomUnconnectedPortal")]
         private static class CirclesWithCircles
         {
-            private static void Postfix(ZDO portal, string tag, ref ZDO __result)
+            private static void Prefix(ref List<ZDO> portals, ZDO skip)
             {
-                bool circle = portal.GetPrefab() == Hash;
-                if (__result == null || (__result.GetPrefab() == Hash) == circle)
-                {
-                    return;
-                }
-                __result = null;
-                foreach (ZDO other in ZDOMan.instance.m_objectsByID.Values)
-                {
-                    if (other != portal && (other.GetPrefab() == Hash) == circle && Game.instance.PortalPrefabHash.Contains(other.GetPrefab())
-                        && other.GetString(ZDOVars.s_tag, "") == tag && other.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone())
-                    {
-                        __result = other;
-                        return;
-                    }
-                }
+                bool circle = skip.GetPrefab() == Hash;
+                portals = portals.FindAll(p => (p.GetPrefab() == Hash) == circle);
             }
         }
 
         /// <summary>
-        /// The portal's hover (name and tag) tells to stand on a circle.
+        /// The portal's hover names the circle in the portal's place and tells to stand on it.
         /// </summary>
         [HarmonyPatch(typeof(TeleportWorld), "GetHoverText")]
         private static class StandOnItHint
@@ -584,6 +581,12 @@ namespace FeelGood.Runes
             {
                 if (__instance.GetComponent<RuneCircle>() != null)
                 {
+                    string portal = Localization.instance.Localize("$piece_portal");
+                    int at = __result.IndexOf(portal, StringComparison.Ordinal);
+                    if (at >= 0)
+                    {
+                        __result = __result.Remove(at, portal.Length).Insert(at, Lang.T("fg_runecircle"));
+                    }
                     __result += "\n" + Lang.T("fg_runecircle_hint");
                 }
             }

@@ -1,5 +1,6 @@
 // Stand-in for the game's TeleportWorld and EffectFade: a portal. Its ZDO keeps its tag; portals
-// with the same tag are paired (ZDO connections both ways) and one sends a player to its partner.
+// with the same tag are paired by the server (Game.ConnectPortals) and one sends a player to its
+// partner.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -27,27 +28,23 @@ public class TeleportWorld : MonoBehaviour, Hoverable
         if (m_proximityRoot == null) m_proximityRoot = transform;
     }
 
-    // Pairs the portals each frame, then glows while a partner is found and a player is near.
+    // Glows while a partner is found and a player is near.
     public void Update()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        if (m_nview.IsOwner()) ConnectPortals(m_nview.GetZDO());
         bool glow = TargetFound() && Player.GetClosestPlayer(m_proximityRoot.position, m_activationRange) != null;
         m_colorAlpha = Mathf.MoveTowards(m_colorAlpha, glow ? 1f : 0f, Time.deltaTime);
         if (m_target_found != null) m_target_found.gameObject.SetActive(TargetFound());
         if (m_model != null) m_model.material.SetColor("_EmissionColor", Color.Lerp(m_colorUnconnected, m_colorTargetfound, m_colorAlpha));
     }
 
-    public string GetHoverName()
-    {
-        Piece piece = GetComponent<Piece>();
-        return piece != null ? piece.m_name : "$piece_portal";
-    }
+    public string GetHoverName() => "Teleport";
 
-    // Its name and tag, and how to set the tag.
+    // The word portal, its tag and whether it is connected, and how to set the tag.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
-        => Localization.instance.Localize(GetHoverName() + " \"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");
+        => Localization.instance.Localize("$piece_portal \"" + GetText() + "\" " + (TargetFound() ? "$piece_portal_connected" : "$piece_portal_unconnected")
+            + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");
 
     public string GetText() => m_nview.GetZDO().GetString(ZDOVars.s_tag, "");
 
@@ -81,41 +78,5 @@ public class TeleportWorld : MonoBehaviour, Hoverable
         Quaternion rot = target.GetRotation();
         Vector3 pos = target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up;
         player.TeleportTo(pos, rot, true);
-    }
-
-    // A portal whose partner is gone or carries another tag is let go; an unpaired portal with a
-    // tag pairs with the first other unpaired portal carrying the same tag.
-    public static void ConnectPortals(ZDO portal)
-    {
-        ZDOMan man = ZDOMan.instance;
-        string tag = portal.GetString(ZDOVars.s_tag, "");
-        ZDOID targetID = portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
-        if (!targetID.IsNone())
-        {
-            ZDO target = man.GetZDO(targetID);
-            if (target != null && tag != "" && target.GetString(ZDOVars.s_tag, "") == tag
-                && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == portal.m_uid) return;
-            portal.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
-            if (target != null && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == portal.m_uid)
-                target.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
-        }
-        if (tag == "" || Game.instance == null || !Game.instance.PortalPrefabHash.Contains(portal.GetPrefab())) return;
-        ZDO partner = FindPortalPartner(portal, tag);
-        if (partner == null) return;
-        portal.SetConnection(ZDOExtraData.ConnectionType.Portal, partner.m_uid);
-        partner.SetConnection(ZDOExtraData.ConnectionType.Portal, portal.m_uid);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static ZDO FindPortalPartner(ZDO portal, string tag)
-    {
-        foreach (ZDO other in ZDOMan.instance.m_objectsByID.Values)
-        {
-            if (other == portal || !Game.instance.PortalPrefabHash.Contains(other.GetPrefab())) continue;
-            if (other.GetString(ZDOVars.s_tag, "") != tag) continue;
-            if (!other.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone()) continue;
-            return other;
-        }
-        return null;
     }
 }

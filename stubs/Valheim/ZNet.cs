@@ -66,6 +66,8 @@ public class ZNet : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    public bool IsServer() => m_isServer;
+
     public string GetWorldName() => m_world != null ? m_world.m_name : null;
 
     public double GetTimeSeconds() => m_netTime;

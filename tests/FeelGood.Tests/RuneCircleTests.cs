@@ -68,6 +68,16 @@ namespace FeelGood.Tests
             w.Run(0.5f);
             Assert.True(one.TargetFound() && two.TargetFound());
             Assert.False(portal.HaveTarget());
+
+            TeleportWorld other = w.Place("portal_wood", new Vector3(0f, 0f, -12f)).GetComponent<TeleportWorld>();
+            other.SetText("rt");
+            w.Run(0.5f);
+            Assert.True(portal.TargetFound() && other.TargetFound());
+
+            // A new session counts the circle as a portal as soon as it wakes, before the world's objects are read.
+            GameObject main = w.Game.gameObject;
+            UnityEngine.Object.DestroyImmediate(w.Game);
+            Assert.Contains(RuneCirclePiece.Hash, main.AddComponent<Game>().PortalPrefabHash);
         }
 
         [Fact]

@@ -448,8 +448,9 @@ namespace FeelGood.Gameplay
             {
                 if (__instance.m_customData == null || __instance.m_customData.Count == 0 || !Transmorph.HasLook(__instance)) return;
                 var look = Transmorph.VisualPrefab(__instance);
-                if (look == null || (look == __instance.m_dropPrefab && Transmorph.VisualVariant(__instance) == __instance.m_variant)) return;
-                var icon = Transmorph.LookIcon(look, Transmorph.VisualVariant(__instance));
+                int variant = Transmorph.VisualVariant(__instance);
+                if (look == null || (look == __instance.m_dropPrefab && variant == __instance.m_variant)) return;
+                var icon = Transmorph.LookIcon(look, variant);
                 if (icon != null) __result = icon;
             }
         }

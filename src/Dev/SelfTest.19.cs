@@ -163,12 +163,15 @@ public partial class SelfTest : MonoBehaviour
                 foreach (var cond in new[] { ("worn", wear.m_worn), ("broken", wear.m_broken) })
                 {
                     if (cond.Item2 == null) continue;
-                    wear.m_new.SetActive(false); wear.m_worn.SetActive(false); wear.m_broken.SetActive(false);
+                    wear.m_new.SetActive(false);
+                    if (wear.m_worn != null) wear.m_worn.SetActive(false);
+                    if (wear.m_broken != null) wear.m_broken.SetActive(false);
                     cond.Item2.SetActive(true);
                     yield return StartCoroutine(MainShot(Path.Combine("optik", slug + "_" + cond.Item1), Look(center - Vector3.up * 0.4f, 20, 2.8f, 0.8f), 45f, false));
                 }
                 // Puts the piece back into its new state before the next pass.
-                wear.m_worn.SetActive(false); wear.m_broken.SetActive(false);
+                if (wear.m_worn != null) wear.m_worn.SetActive(false);
+                if (wear.m_broken != null) wear.m_broken.SetActive(false);
                 wear.m_new.SetActive(true);
             }
             EnvMan.instance.m_debugTime = 0.5f;

@@ -244,7 +244,8 @@ namespace FeelGood.Dev
             GameObject whole = FPlace(wall, pen, Quaternion.identity, 0.3f, out Vector3 ws, true);
             float step = Mathf.Max(2f, ws.x);
             _fScene.Remove(whole);
-            UnityEngine.Object.Destroy(whole);
+            ZNetView wnv = whole.GetComponent<ZNetView>();
+            if (wnv != null && wnv.IsValid()) wnv.Destroy(); else UnityEngine.Object.Destroy(whole);
             // Each wall is turned 90 degrees more and pushed out half a length from the centre:
             // with step 4, every wall stands 2 m out, forming a square about one wall wide.
             for (int i = 0; i < 4; i++)

@@ -301,7 +301,7 @@ namespace FeelGood
                     UnityEngine.Object.DestroyImmediate(ch.gameObject);
             }
             // Distinct ensures a shared root is cleared only once.
-            foreach (GameObject r in roots.Distinct())
+            foreach (GameObject r in roots.Where(x => x != null).Distinct())
             {
                 for (int i = r.transform.childCount - 1; i >= 0; i--)
                     UnityEngine.Object.DestroyImmediate(r.transform.GetChild(i).gameObject);

@@ -278,7 +278,7 @@ public partial class SelfTest : MonoBehaviour
             // The next group uses the same positions, so everything left is destroyed, with a
             // second's pause before it starts.
             foreach (StabItem i in items)
-                if (i.Go != null) UnityEngine.Object.Destroy(i.Go);
+                if (i.Go != null) Remove(i.Go.transform);
             yield return new WaitForSeconds(1f);
         }
 

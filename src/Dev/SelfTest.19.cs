@@ -178,8 +178,8 @@ public partial class SelfTest : MonoBehaviour
 
             // Removes the custom piece and the stock pieces before the next piece spawns at the
             // same place.
-            UnityEngine.Object.Destroy(mine);
-            foreach (GameObject v in vanilla) if (v != null) UnityEngine.Object.Destroy(v);
+            Remove(mine.transform);
+            foreach (GameObject v in vanilla) if (v != null) Remove(v.transform);
             yield return null;
         }
     }

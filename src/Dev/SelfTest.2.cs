@@ -70,7 +70,7 @@ namespace FeelGood.Dev
             Check(Newest<Piece>(wallAt, 4f, x => x.name.StartsWith(k.Piece), before) == null
                 && inv.GetAllItems().Any(i => i.m_shared.m_name == "$" + k.Item),
                 "a click on the red ghost builds nothing, the tent stays in the hand");
-            Object.Destroy(wall);
+            Remove(wall.transform);
 
             // Searches rings of radius 20, 24, … 72 m around c, 24 directions 15° apart;
             // Vector3.zero means not found and also ends the outer loop.

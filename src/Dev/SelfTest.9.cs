@@ -106,8 +106,8 @@ public partial class SelfTest : MonoBehaviour
             // the up hint instead.
             yield return StartCoroutine(MainShot("dummy6/" + name, new Pose(mid + dir.normalized * dist, Quaternion.LookRotation(-dir.normalized, name == "top" || name == "bottom" ? Vector3.forward : Vector3.up)), 40f, false));
         }
-        UnityEngine.Object.Destroy(ours);
-        UnityEngine.Object.Destroy(van);
+        Remove(ours.transform);
+        Remove(van.transform);
     }
 
     private IEnumerator Lineup()

@@ -1,7 +1,0 @@
-using UnityEngine;
-
-namespace FeelGood.Dev;
-
-public partial class SelfTest : MonoBehaviour
-{
-}

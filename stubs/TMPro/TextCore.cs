@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UnityEngine.TextCore namespace, which SelfTest.22.cs names in a
+// Stand-in for the Unity engine's UnityEngine.TextCore namespace, which SelfTest.Rune.cs names in a
 // using and takes nothing from; the namespace only has to exist.
 namespace UnityEngine.TextCore
 {

@@ -178,12 +178,12 @@ namespace FeelGood.Diary
                 if ( bossNumber > 0 )
                 {
                     // босс в одиночку: не больше одного атакующего и никого рядом
-                    List< string > missing = DiaryLog.PlayersNear( 80 );
+                    List< string > near = DiaryLog.PlayersNear( 80 );
                     // Example: attackers 1 with nobody returned by PlayersNear(80) gives "1";
                     // attackers 2, or one listed name, gives "0". The listed names are joined with
                     // "|" into the event.
-                    bool solo = attackers <= 1 && missing.Count == 0;
-                    DiaryLog.Event( "boss", enemyName, solo ? "1" : "0", string.Join( "|", missing ) );
+                    bool solo = attackers <= 1 && near.Count == 0;
+                    DiaryLog.Event( "boss", enemyName, solo ? "1" : "0", string.Join( "|", near ) );
                     return;
                 }
                 // Every non-boss kill counts under "kill", and a kill with more than one attacker
@@ -346,18 +346,18 @@ namespace FeelGood.Diary
         [HarmonyPatch( typeof( StoreGui ), "BuySelectedItem" )]
         static class BuyPatch
         {
-            static void Prefix( StoreGui __instance, out (int both, string name) __state )
+            static void Prefix( StoreGui __instance, out (int coins, string name) __state )
             {
                 // The coin count and the selected item's name are captured before the original
                 // runs.
                 __state = ( Coins( __instance ), __instance.m_selectedItem?.m_prefab?.m_itemData?.m_shared?.m_name );
             }
 
-            static void Postfix( StoreGui __instance, (int both, string name) __state )
+            static void Postfix( StoreGui __instance, (int coins, string name) __state )
             {
                 // A purchase counts only if coins fell, e.g. 100 before and 80 after. The trader,
                 // when present, is counted too.
-                if ( !DiaryLog.Enabled || __state.name == null || Coins( __instance ) >= __state.both )
+                if ( !DiaryLog.Enabled || __state.name == null || Coins( __instance ) >= __state.coins )
                     return;
                 DiaryLog.Count( "buy", __state.name, 1 );
                 if ( __instance.m_trader != null )
@@ -368,18 +368,18 @@ namespace FeelGood.Diary
         [HarmonyPatch( typeof( StoreGui ), "SellItem" )]
         static class SellPatch
         {
-            static void Prefix( StoreGui __instance, out (int both, string name) __state )
+            static void Prefix( StoreGui __instance, out (int coins, string name) __state )
             {
                 // The coin count and the sellable item's name are captured before the original
                 // runs.
                 __state = ( Coins( __instance ), __instance.GetSellableItem()?.m_shared?.m_name );
             }
 
-            static void Postfix( StoreGui __instance, (int both, string name) __state )
+            static void Postfix( StoreGui __instance, (int coins, string name) __state )
             {
                 // A sale counts only if coins rose, e.g. 80 before and 95 after, and the trader is
                 // counted as with purchases.
-                if ( !DiaryLog.Enabled || __state.name == null || Coins( __instance ) <= __state.both )
+                if ( !DiaryLog.Enabled || __state.name == null || Coins( __instance ) <= __state.coins )
                     return;
                 DiaryLog.Count( "sell", __state.name, 1 );
                 if ( __instance.m_trader != null )

@@ -219,7 +219,7 @@ namespace FeelGood.Diary
             var reqs = Pieces.ParseRecipe(Cfg.DiaryRecipe.Value, Prefab);
             if (reqs.Count > 0) return reqs;
             FeelGoodPlugin.Log.LogWarning("No valid entry in the recipe of fg_diary; using the default.");
-            return Pieces.ParseRecipe("DeerHide:2,LeatherScraps:4,Resin:2,Feathers:1", Prefab);
+            return Pieces.ParseRecipe(Cfg.DiaryDefaultRecipe, Prefab);
         }
 
         private static void Add()
@@ -377,8 +377,7 @@ namespace FeelGood.Diary
                 // Omitted when neither a stored owner name nor a crafter name exists.
                 if (!string.IsNullOrEmpty(owner)) sb.Append("\n").Append(Lang.T("fg_diary_tip_owner", owner));
 
-                int pages = PageCount(item);
-                sb.Append("\n").Append(Lang.T("fg_diary_tip_pages", pages));
+                sb.Append("\n").Append(Lang.T("fg_diary_tip_pages", PageCount(item)));
 
                 var me = Player.m_localPlayer;
                 if (me != null && IsOwner(item, me))

@@ -176,11 +176,11 @@ namespace FeelGood.Diary
             // notice is shown, and the book stays read-only because _canWrite needs ownership.
             if (!mine && !Cfg.DiaryOthersRead.Value)
             {
-                ((Character)player).Message((MessageHud.MessageType)2,
+                player.Message(MessageHud.MessageType.Center,
                     Lang.T("fg_diary_private", DiaryItem.OwnerName(book)));
                 return;
             }
-            if (!mine) ((Character)player).Message((MessageHud.MessageType)1,
+            if (!mine) player.Message(MessageHud.MessageType.TopLeft,
                 Lang.T("fg_diary_not_yours", DiaryItem.OwnerName(book)));
 
             // The widgets are built on the first Open only; later opens reuse them and just refill
@@ -212,7 +212,7 @@ namespace FeelGood.Diary
             Fill(-1);
 
             if (mine && !Cfg.Diary.Value)
-                ((Character)player).Message((MessageHud.MessageType)1, Lang.T("fg_diary_off"));
+                player.Message(MessageHud.MessageType.TopLeft, Lang.T("fg_diary_off"));
         }
 
         public static void Close()
@@ -222,7 +222,7 @@ namespace FeelGood.Diary
             if (!_open) return;
             Save();
             _open = false;
-            if (_field != null && ((TMP_InputField)_field).isFocused) ((TMP_InputField)_field).DeactivateInputField(false);
+            if (_field != null && _field.isFocused) _field.DeactivateInputField(false);
             if (_root != null) _root.gameObject.SetActive(false);
             _book = null;
             if (Player.m_localPlayer != null) DiaryLog.Flush(Player.m_localPlayer);
@@ -337,7 +337,7 @@ namespace FeelGood.Diary
                         ? " · " + Lang.T("fg_diary_today") : "") + WorldNote(r.Day.World);
                 case Kind.OwnDraft: return Lang.T("fg_diary_draft_own") + WorldNote(r.Day.World);
                 default:
-                    return (r.Page.Kind == "o" ? Lang.T("fg_diary_own")
+                    return (r.Page.Kind == DiaryEntry.KindOwn ? Lang.T("fg_diary_own")
                                                : Lang.T("fg_diary_tone_" + Mathf.Clamp(r.Page.Tone, 0, 4)))
                            + WorldNote(r.Page.World);
             }
@@ -396,7 +396,7 @@ namespace FeelGood.Diary
             var r = _sel >= 0 && _sel < _rows.Count ? _rows[_sel] : null;
             // Focus is dropped before the text is replaced, so the old caret and selection do not
             // carry over.
-            if (((TMP_InputField)_field).isFocused) ((TMP_InputField)_field).DeactivateInputField(false);
+            if (_field.isFocused) _field.DeactivateInputField(false);
             _refilling = true;
             bool draft = r != null && (r.Kind == Kind.Draft || r.Kind == Kind.OwnDraft);
 
@@ -404,24 +404,24 @@ namespace FeelGood.Diary
             if (r == null || r.Kind == Kind.NewOwn)
             {
                 _heading.text = "";
-                ((TMP_InputField)_field).text = "";
+                _field.text = "";
             }
             else if (r.Kind == Kind.Page)
             {
                 _heading.text = DayName(r.Page.Day, r.Page.Part) + WorldHead(r.Page.World);
-                ((TMP_InputField)_field).text = r.Page.Text;
+                _field.text = r.Page.Text;
             }
             else
             {
                 // An automatic draft shows the stored hand-edited text if there is one, or else
                 // freshly generated text. The generated text itself is not stored here.
                 _heading.text = DayName(r.Day.Day, r.Day.Part) + WorldHead(r.Day.World);
-                ((TMP_InputField)_field).text = r.Kind == Kind.OwnDraft ? (r.Day.OwnText ?? "") : (r.Day.AutoText ?? Generate(r.Day));
+                _field.text = r.Kind == Kind.OwnDraft ? (r.Day.OwnText ?? "") : (r.Day.AutoText ?? Generate(r.Day));
             }
-            ((TMP_InputField)_field).readOnly = !draft;
-            ((Selectable)_field).interactable = draft;
-            ((Graphic)((TMP_InputField)_field).textComponent).color = Ink;
-            ((TMP_InputField)_field).textComponent.rectTransform.anchoredPosition = Vector2.zero;
+            _field.readOnly = !draft;
+            _field.interactable = draft;
+            _field.textComponent.color = Ink;
+            _field.textComponent.rectTransform.anchoredPosition = Vector2.zero;
             _refilling = false;
 
             // Tone and reroll apply only to automatic drafts. Confirm and discard apply to both
@@ -491,7 +491,7 @@ namespace FeelGood.Diary
             // being left cannot write into the old record.
             Save();
             _sel = -1;
-            if (_field != null && ((TMP_InputField)_field).isFocused) ((TMP_InputField)_field).DeactivateInputField(false);
+            if (_field != null && _field.isFocused) _field.DeactivateInputField(false);
         }
 
         private static void Save() { }
@@ -552,13 +552,13 @@ namespace FeelGood.Diary
             Save();
             // Cleans the field text with the same 2000-character limit the field enforces. Text
             // that is empty after cleaning is refused with a message.
-            string txt = DiaryStore.Clean(((TMP_InputField)_field).text, 2000);
+            string txt = DiaryStore.Clean(_field.text, DiaryItem.MaxChars);
             if (txt.Length == 0)
-                { ((Character)(Player.m_localPlayer))?.Message((MessageHud.MessageType)2, Lang.T("fg_diary_empty_text")); return; }
+                { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Lang.T("fg_diary_empty_text")); return; }
             // A book with 120 or more pages is refused before any question is asked; WriteIn still
             // handles a refusal from Write itself.
-            if (DiaryItem.PageCount(_book) >= 120)
-                { ((Character)(Player.m_localPlayer))?.Message((MessageHud.MessageType)2, Lang.T("fg_diary_full")); return; }
+            if (DiaryItem.PageCount(_book) >= DiaryItem.MaxEntries)
+                { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Lang.T("fg_diary_full")); return; }
 
             // Writes without asking when the caller skips the question or no popup is available.
             if (skipQuestion || !UnifiedPopup.IsAvailable())
@@ -585,12 +585,12 @@ namespace FeelGood.Diary
             var e = new DiaryEntry
             {
                 Day = d.Day, Part = d.Part, World = d.World,
-                Kind = r.Kind == Kind.OwnDraft ? "o" : "a", Tone = r.Kind == Kind.OwnDraft ? 0 : ToneOf(d),
+                Kind = r.Kind == Kind.OwnDraft ? DiaryEntry.KindOwn : DiaryEntry.KindAuto, Tone = r.Kind == Kind.OwnDraft ? 0 : ToneOf(d),
                 Text = text,
             };
             // If Write refuses, the full-book message is shown and the day record stays as it was.
             if (!DiaryItem.Write(_book, e))
-                { ((Character)(Player.m_localPlayer))?.Message((MessageHud.MessageType)2, Lang.T("fg_diary_full")); return; }
+                { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Lang.T("fg_diary_full")); return; }
 
             // An own draft only loses its text; an automatic draft closes the whole day record.
             if (r.Kind == Kind.OwnDraft) d.OwnText = null; else CloseRecord(d);
@@ -600,7 +600,7 @@ namespace FeelGood.Diary
                 // Flushes the log before the confirmation message, and only when a local player
                 // exists.
                 DiaryLog.Flush(Player.m_localPlayer);
-                ((Character)(Player.m_localPlayer)).Message((MessageHud.MessageType)1, Lang.T("fg_diary_written", e.Day));
+                Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, Lang.T("fg_diary_written", e.Day));
             }
             // After the refill, the new page is found by the Written and Day of this same entry
             // object; if it is not found, row 0 is selected.
@@ -668,13 +668,13 @@ namespace FeelGood.Diary
         private static void Focus()
         {
             // Read-only fields are never focused, so pages and NewOwn cannot take keyboard input.
-            if (_field == null || ((TMP_InputField)_field).readOnly) return;
+            if (_field == null || _field.readOnly) return;
             // The field is made the EventSystem's selection before it is activated, so input
             // events go to it.
-            EventSystem.current?.SetSelectedGameObject(((Component)_field).gameObject);
+            EventSystem.current?.SetSelectedGameObject(_field.gameObject);
             _field.ActivateInputField();
             // Ans Ende: wer eine Seite oeffnet, will weiterschreiben.
-            ((TMP_InputField)_field).MoveTextEnd(false);
+            _field.MoveTextEnd(false);
         }
 
         // --- Per-Frame ----------------------------------------------------------
@@ -686,12 +686,12 @@ namespace FeelGood.Diary
             var player = Player.m_localPlayer;
             // Closes the book when the player is gone or dead, or when the book has left the
             // player's inventory, for example after dropping it.
-            if (player == null || ((Character)player).IsDead() || _book == null || !((Humanoid)player).GetInventory().ContainsItem(_book))
+            if (player == null || player.IsDead() || _book == null || !player.GetInventory().ContainsItem(_book))
                 { Close(); return; }
 
             // Records the last focused frame; the typing test below gives a 3-frame grace after
             // focus ends.
-            if (((TMP_InputField)_field).isFocused) _focusFrame = Time.frameCount;
+            if (_field.isFocused) _focusFrame = Time.frameCount;
 
             // Ein offenes Bestaetigungsfenster ist modal; danach eine kurze Sperre.
             bool popup = UnifiedPopup.IsVisible();
@@ -708,8 +708,8 @@ namespace FeelGood.Diary
                 if (ZInput.GetKeyDown(KeyCode.Escape, true) || Pressed("JoyButtonB")) { Close(); return; }
             // While the field is focused, B only leaves the field. Because typing stays true for 3
             // more frames, that same B cannot also close the book.
-            if (((TMP_InputField)_field).isFocused && Pressed("JoyButtonB"))
-                { ((TMP_InputField)_field).DeactivateInputField(false); return; }   // B verlaesst erst das Feld
+            if (_field.isFocused && Pressed("JoyButtonB"))
+                { _field.DeactivateInputField(false); return; }   // B verlaesst erst das Feld
 
             // The rest of Tick is gamepad navigation, which is skipped with mouse and keyboard or
             // while typing.
@@ -750,7 +750,7 @@ namespace FeelGood.Diary
             if (Pressed("JoyTabRight")) PressTone(+1);
             if (Pressed("JoyButtonX")) PressReroll();
             if (Pressed("JoyLTrigger")) PressDiscard();
-            if (Pressed("JoyButtonY") && !((TMP_InputField)_field).readOnly) Focus();
+            if (Pressed("JoyButtonY") && !_field.readOnly) Focus();
             // A on NewOwn creates today's page through Select. On any other row it confirms, and
             // PressConfirm itself ignores non-draft rows.
             if (Pressed("JoyButtonA"))
@@ -761,9 +761,9 @@ namespace FeelGood.Diary
 
             // Der rechte Stick blaettert im Textfeld.
             float r = PadPressed != null ? 0f : ZInput.GetJoyRightStickY();
-            if (Mathf.Abs(r) > 0.2f && ((TMP_InputField)_field).verticalScrollbar != null)
-                ((TMP_InputField)_field).verticalScrollbar.value = Mathf.Clamp01(
-                    ((TMP_InputField)_field).verticalScrollbar.value + r * Time.unscaledDeltaTime * 0.8f);
+            if (Mathf.Abs(r) > 0.2f && _field.verticalScrollbar != null)
+                _field.verticalScrollbar.value = Mathf.Clamp01(
+                    _field.verticalScrollbar.value + r * Time.unscaledDeltaTime * 0.8f);
         }
 
         /// <summary>
@@ -859,13 +859,13 @@ namespace FeelGood.Diary
 
             // Body text uses the recipe description font, and headings the recipe name font,
             // falling back to the description font.
-            var crafting = gui.m_recipeDecription != null ? gui.m_recipeDecription.font : null;
-            var pressed = gui.m_recipeName != null ? gui.m_recipeName.font : crafting;
+            var bodyFont = gui.m_recipeDecription != null ? gui.m_recipeDecription.font : null;
+            var headingFont = gui.m_recipeName != null ? gui.m_recipeName.font : bodyFont;
             // Fuer den Titel eine Norse-Schrift des Spiels, sonst die der Rezeptnamen.
-            var title = Resources.FindObjectsOfTypeAll<TMP_FontAsset>()
-                .FirstOrDefault(f => f != null && f.name.IndexOf("Norse", StringComparison.OrdinalIgnoreCase) >= 0) ?? pressed;
+            var titleFont = Resources.FindObjectsOfTypeAll<TMP_FontAsset>()
+                .FirstOrDefault(f => f != null && f.name.IndexOf("Norse", StringComparison.OrdinalIgnoreCase) >= 0) ?? headingFont;
 
-            _title = Text(_root, title, "title", new Vector2(M, -12f), new Vector2(W - 2 * M, 44f),
+            _title = Text(_root, titleFont, "title", new Vector2(M, -12f), new Vector2(W - 2 * M, 44f),
                 34f, TextAlignmentOptions.Center, Orange);
 
             // Die Seiten: links das Verzeichnis, rechts der Text.
@@ -874,7 +874,7 @@ namespace FeelGood.Diary
             var left = Page(_root, "left", new Vector2(M, -PageTop), new Vector2(ListW, PageH), parchment);
             _list = List(left, gui);
 
-            _empty = Text(left, crafting, "empty", new Vector2(18f, -18f), new Vector2(ListW - 36f, 60f), 18f,
+            _empty = Text(left, bodyFont, "empty", new Vector2(18f, -18f), new Vector2(ListW - 36f, 60f), 18f,
                 TextAlignmentOptions.TopLeft, InkSoft);
             _empty.text = Lang.T("fg_diary_empty");
 
@@ -883,7 +883,7 @@ namespace FeelGood.Diary
             var rightPage = Page(_root, "right", new Vector2(right0, -PageTop), new Vector2(rightW, PageH), parchment);
 
             // The heading's font size is M, which is 24.
-            _heading = Text(rightPage, pressed, "heading", new Vector2(28f, -16f),
+            _heading = Text(rightPage, headingFont, "heading", new Vector2(28f, -16f),
                 new Vector2(rightW - 56f, 34f), M, TextAlignmentOptions.Left, Ink);
 
             // Feine Linie unter der Ueberschrift — dieselbe Tinte, schwach.
@@ -895,11 +895,11 @@ namespace FeelGood.Diary
             // heading.
             rule.anchoredPosition = new Vector2(M + 2, -54f);
             rule.sizeDelta = new Vector2(rightW - 2 * M - 4, 2f);
-            ((MaskableGraphic)rule.gameObject.AddComponent<Image>()).color = new Color(Ink.r, Ink.g, Ink.b, 0.35f);
+            rule.gameObject.AddComponent<Image>().color = new Color(Ink.r, Ink.g, Ink.b, 0.35f);
 
             // The field is 652 wide and 450 tall, starting 62 below the page top, so it ends 16
             // above the page bottom.
-            _field = MakeField(rightPage, crafting, gui, new Vector2(26f, -62f), new Vector2(rightW - 52f, PageH - 78f));
+            _field = MakeField(rightPage, bodyFont, gui, new Vector2(26f, -62f), new Vector2(rightW - 52f, PageH - 78f));
 
             // Knoepfe unten: links Neue Seite und Schliessen, rechts Tonwahl, Neu wuerfeln, Verwerfen und OK.
             float by = -(PageTop + PageH + 12f), bh = 42f;
@@ -921,7 +921,7 @@ namespace FeelGood.Diary
             tb.sizeDelta = new Vector2(250f, bh);
             _toneLeft = MakeButton(gui, "toneLeft", Vector2.zero, new Vector2(40f, bh), tb);
             _toneLeft.onClick.AddListener(() => PressTone(-1));
-            _toneLabel = Text(tb, pressed, "toneLabel", new Vector2(44f, -9f), new Vector2(162f, 26f),
+            _toneLabel = Text(tb, headingFont, "toneLabel", new Vector2(44f, -9f), new Vector2(162f, 26f),
                 17f, TextAlignmentOptions.Center, Color.white);
             _toneRight = MakeButton(gui, "toneRight", new Vector2(210f, 0f), new Vector2(40f, bh), tb);
             _toneRight.onClick.AddListener(() => PressTone(+1));
@@ -938,7 +938,7 @@ namespace FeelGood.Diary
 
             // The hint line sits at -604 - 42 - 6 = -652 and is 22 tall, so it ends inside the
             // 700-high panel.
-            _hint = Text(_root, crafting, "hint", new Vector2(M, by - bh - 6f), new Vector2(W - 2 * M, 22f),
+            _hint = Text(_root, bodyFont, "hint", new Vector2(M, by - bh - 6f), new Vector2(W - 2 * M, 22f),
                 14f, TextAlignmentOptions.Center, new Color(0.85f, 0.8f, 0.72f, 1f));
 
             Labels();
@@ -1047,7 +1047,7 @@ namespace FeelGood.Diary
             viewport.offsetMin = new Vector2(8f, 10f);
             viewport.offsetMax = new Vector2(-20f, -10f);
             area.AddComponent<RectMask2D>();
-            ((MaskableGraphic)area.AddComponent<Image>()).color = new Color(0f, 0f, 0f, 0f);   // Maske fuellt die Flaeche
+            area.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);   // Maske fuellt die Flaeche
 
             // The content is anchored to the top; Fill sets its height from the number of rows.
             var content = (RectTransform)new GameObject("content", typeof(RectTransform)).transform;
@@ -1079,7 +1079,7 @@ namespace FeelGood.Diary
         }
 
         /// <summary>Eine Kopie des Schiebers aus der Rezeptliste, am rechten Rand.</summary>
-        private static Scrollbar Bar(RectTransform page, InventoryGui gui, float right)
+        private static Scrollbar Bar(RectTransform page, InventoryGui gui, float width)
         {
             // Without the recipe list's scrollbar, null is returned and the list or field has no
             // scrollbar.
@@ -1092,9 +1092,9 @@ namespace FeelGood.Diary
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(1f, 0.5f);
             rt.anchoredPosition = new Vector2(-6f, 0f);
-            // Stretched along the parent's right edge, 12 wide (the right argument), and 12
+            // Stretched along the parent's right edge, 12 wide (the width argument), and 12
             // shorter at each end.
-            rt.sizeDelta = new Vector2(right, -24f);
+            rt.sizeDelta = new Vector2(width, -24f);
             var sb = go.GetComponent<Scrollbar>();
             // A fresh event drops the listeners copied from the recipe list, so the copy never
             // moves that list.
@@ -1160,7 +1160,7 @@ namespace FeelGood.Diary
             input.textComponent = text;
             input.lineType = TMP_InputField.LineType.MultiLineNewline;
             // The same 2000-character limit is applied again by the cleaning step in PressConfirm.
-            input.characterLimit = 2000;
+            input.characterLimit = DiaryItem.MaxChars;
             input.richText = false;
             // Escape and losing focus keep the typed text instead of restoring or clearing it.
             input.restoreOriginalTextOnEscape = false;
@@ -1316,9 +1316,8 @@ namespace FeelGood.Diary
                 // longer be read back.
                 tex.SetPixels(px); tex.Apply(true, true);
                 // 100 pixels per unit with a full-rectangle mesh.
-                var sprite = Sprite.Create(tex, new Rect(0, 0, 512, 512),
+                return Sprite.Create(tex, new Rect(0, 0, 512, 512),
                     new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
-                return sprite;
             }
             catch (Exception e)
             {

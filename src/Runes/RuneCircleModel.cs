@@ -270,11 +270,11 @@ internal static class RuneCircleModel
         // Raising each stroke by (index mod 5) * 0.0003, at most 0.0012, keeps crossing bars from
         // sharing one top plane.
         float y = RuneY + (index % 5) * 0.0003f;
-        Vector2 tip = (a + b) * 0.5f;
+        Vector2 mid = (a + b) * 0.5f;
         // The 0.012-tall box is centred 0.006 below y, so its top is at y. Its length gains 0.7 of
         // the width so that bar ends overlap. The yaw is negated because a positive Unity Y
         // rotation turns +x toward -z, while v.y maps to +z.
-        m.Box(new Vector3(tip.x, y - 0.006f, tip.y), new Vector3(len + width * 0.7f, 0.012f, width),
+        m.Box(new Vector3(mid.x, y - 0.006f, mid.y), new Vector3(len + width * 0.7f, 0.012f, width),
             Quaternion.Euler(0, -Mathf.Atan2(v.y, x: v.x) * Mathf.Rad2Deg, 0), 1f);
     }
 
@@ -320,7 +320,7 @@ internal static class RuneCircleModel
         float u = 0f;
         for (int i = 0; i < n; i++)
         {
-            Vector2 p = poly[i], q = poly[(i + 1) % n], th = hi[i], hiq = hi[(i + 1) % n];
+            Vector2 p = poly[i], q = poly[(i + 1) % n], hip = hi[i], hiq = hi[(i + 1) % n];
             float span = (q - p).magnitude;
             Vector2 along = (q - p) / Mathf.Max(span, 1e-5f);
             Vector2 normal = new(along.y, -along.x);
@@ -335,7 +335,7 @@ internal static class RuneCircleModel
             // The band's v is given the slant length, about bevel times √2 at 45 degrees, so bevel
             // texels keep roughly the wall's scale.
             float band = bevel * 1.41f;
-            Quad(m, V(p, row), V(q, row), V(hiq, y1), V(th, y1), roofNormal,
+            Quad(m, V(p, row), V(q, row), V(hiq, y1), V(hip, y1), roofNormal,
                 new Vector2(u, row), new Vector2(u + span, row), new Vector2(u + span, row + band), new Vector2(u, row + band));
             u += span;
         }

@@ -74,7 +74,7 @@ namespace FeelGood.Runes
                 return list;
             }
             FeelGoodPlugin.Log.LogWarning("No valid entry in the recipe of " + Prefab + "; using the default.");
-            return Pieces.ParseRecipe("Stone:15,GreydwarfEye:10,SurtlingCore:2", Prefab);
+            return Pieces.ParseRecipe(RuneCircleCfg.DefaultRecipe, Prefab);
         }
 
         /// <summary>
@@ -226,8 +226,8 @@ namespace FeelGood.Runes
             TeleportWorld portal = prefab.GetComponent<TeleportWorld>();
             // Read before the children are destroyed, because the portal's model renderer may sit
             // on one of them; InitMaterials receives this material.
-            Material mapping = portal.m_model != null ? portal.m_model.sharedMaterial : null;
-            EffectFade clear = portal.m_target_found;
+            Material portalMaterial = portal.m_model != null ? portal.m_model.sharedMaterial : null;
+            EffectFade targetFound = portal.m_target_found;
             Transform proximity = portal.m_proximityRoot;
             Transform playerBase = prefab.transform.Find("PlayerBase");
 
@@ -237,7 +237,7 @@ namespace FeelGood.Runes
                 // The loop walks backwards so that destroying a child does not shift the indices
                 // of the children still to visit.
                 Transform child = prefab.transform.GetChild(i);
-                if (child == proximity || child == playerBase || (clear != null && child == clear.transform))
+                if (child == proximity || child == playerBase || (targetFound != null && child == targetFound.transform))
                 {
                     continue;
                 }
@@ -257,7 +257,7 @@ namespace FeelGood.Runes
 
             // Must run before State and the rune renderer read RuneCircleModel.Stone, Bed and
             // Rune.
-            RuneCircleModel.InitMaterials(mapping);
+            RuneCircleModel.InitMaterials(portalMaterial);
 
             Transform fresh = State(prefab.transform, "fg_new", worn: false, broken: false);
             Transform worn = State(prefab.transform, "fg_worn", worn: true, broken: false);
@@ -298,13 +298,13 @@ namespace FeelGood.Runes
             portal.m_exitDistance = 0f;
             portal.m_allowAllItems = false;
 
-            if (clear != null)
+            if (targetFound != null)
             {
-                LayFlat(clear.transform);
+                LayFlat(targetFound.transform);
             }
 
             // corners, bottom and top, and the edge midpoints
-            float pillar = 1.14f;
+            float pillar = RuneCircleModel.Radius;
             (string name, Vector3 position)[] snapPoints =
             {
                 ("snap_c0", new Vector3(-pillar, 0f, -pillar)),
@@ -312,7 +312,7 @@ namespace FeelGood.Runes
                 ("snap_c2", new Vector3(pillar, 0f, pillar)),
                 ("snap_c3", new Vector3(-pillar, 0f, pillar)),
                 ("snap_bottom", new Vector3(0f, 0f, 0f)),
-                ("snap_top", new Vector3(0f, 0.095f, 0f)),
+                ("snap_top", new Vector3(0f, RuneCircleModel.Height, 0f)),
                 ("snap_s0", new Vector3(0f, 0f, -pillar)),
                 ("snap_s1", new Vector3(pillar, 0f, 0f)),
                 ("snap_s2", new Vector3(0f, 0f, pillar)),
@@ -411,29 +411,29 @@ namespace FeelGood.Runes
             // Resets the effect root so the offsets below are measured from the circle's centre.
             fade.localPosition = Vector3.zero;
             fade.localRotation = Quaternion.identity;
-            foreach (Transform piece in fade)
+            foreach (Transform child in fade)
             {
-                if (piece.GetComponent<ParticleSystem>() != null)
+                if (child.GetComponent<ParticleSystem>() != null)
                 {
-                    piece.localPosition = new Vector3(0f, 0.15f, 0f);
+                    child.localPosition = new Vector3(0f, 0.15f, 0f);
                     // A rotation of -90 degrees about x turns local forward (+z) into +y, so the
                     // particles point up.
-                    piece.localRotation = Quaternion.Euler(-90f, 0f, 0f);
-                    Transform black = piece.Find("Black_suck");
+                    child.localRotation = Quaternion.Euler(-90f, 0f, 0f);
+                    Transform black = child.Find("Black_suck");
                     if (black != null)
                     {
                         UnityEngine.Object.DestroyImmediate(black.gameObject);
                     }
                 }
-                else if (piece.GetComponent<Light>() != null)
+                else if (child.GetComponent<Light>() != null)
                 {
-                    piece.localPosition = new Vector3(0f, 0.7f, 0f);
-                    piece.GetComponent<Light>().range = 6f;
+                    child.localPosition = new Vector3(0f, 0.7f, 0f);
+                    child.GetComponent<Light>().range = 6f;
                 }
                 else
                 {
                     // Children that are neither particles nor lights are only raised to 0.5.
-                    piece.localPosition = new Vector3(0f, 0.5f, 0f);
+                    child.localPosition = new Vector3(0f, 0.5f, 0f);
                 }
             }
         }
@@ -492,9 +492,9 @@ namespace FeelGood.Runes
                     Add(part.sharedMesh, CampMats.IconTwin(part.GetComponent<MeshRenderer>().sharedMaterial));
                 }
                 MeshFilter runes = prefab.transform.Find("fg_runes").GetComponent<MeshFilter>();
-                Material uncovered = CampMats.IconTwin(RuneCircleModel.Rune);
+                Material runeTwin = CampMats.IconTwin(RuneCircleModel.Rune);
                 // A copy is tinted, so the colour change never reaches the twin.
-                icontint = uncovered != null ? new Material(uncovered) { color = new Color(1f, 0.55f, 0.12f) } : null;
+                icontint = runeTwin != null ? new Material(runeTwin) { color = new Color(1f, 0.55f, 0.12f) } : null;
                 if (icontint != null)
                 {
                     // A plain white texture lets the orange colour alone decide how the runes

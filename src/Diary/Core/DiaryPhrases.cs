@@ -958,15 +958,13 @@ namespace FeelGood.Diary.Core
         /// The way a death is described, by Valheim's own cause names. byPlayer marks an enemy hit that came
         /// from another player rather than from a creature.
         /// </summary>
-        public static (string en, string de, string comE, string comD, string log)
+        public static (string en, string enTerse, string dePerfect, string dePast, string deTerse)
             Death(string cause, bool byPlayer)
         {
             // Matches cause against exact, case-sensitive string labels, and a null or unlisted
             // cause falls to default. Each branch returns five strings in the same order: a full
             // English sentence, a short English label, a German sentence in the perfect tense, a
-            // German sentence in the simple past, and a short German label. The element named de
-            // therefore holds the short English label, and the one named log holds the short
-            // German label.
+            // German sentence in the simple past, and a short German label.
             switch (cause)
             {
                 case "EnemyHit":

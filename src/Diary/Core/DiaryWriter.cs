@@ -69,7 +69,7 @@ namespace FeelGood.Diary.Core
             }
             // Clamps tone into 0..4, so 7 behaves as 4 and -1 as 0; tone 4 is the terse mode
             // throughout.
-            tone = Math.Max(0, Math.Min(4, tone));
+            tone = Math.Max(0, Math.Min((int)DiaryTone.Terse, tone));
             // Mixes seed, day, tone and part so different parts of the same day read differently.
             // The multiplication can exceed int range and wraps under default unchecked
             // arithmetic.
@@ -78,7 +78,7 @@ namespace FeelGood.Diary.Core
             var facts = Collect(w);
             // Facts scoring 80 or more bypass the cap. With eight such facts and a cap of 6, all
             // eight are kept and the loop below adds nothing.
-            var cap = tone == 4 ? 9 : 6;
+            var cap = tone == (int)DiaryTone.Terse ? 9 : 6;
             var keep = facts.Where(f => f.Score >= 80).ToList();
             // OrderByDescending is stable, so facts with equal scores are taken in collection
             // order.
@@ -147,7 +147,7 @@ namespace FeelGood.Diary.Core
                 }
             }
 
-            if (tone == 4)
+            if (tone == (int)DiaryTone.Terse)
             {
                 // Terse tone puts each sentence on its own line, with no paragraph gaps.
                 return string.Join("\n", paragraphs.SelectMany(p => p).Where(s => !string.IsNullOrEmpty(s)));
@@ -209,10 +209,10 @@ namespace FeelGood.Diary.Core
             // Biomes need a value of at least 90, and keys ending in _none are ignored.
             var biomes = d.Of("biome").Where(kv => kv.Value >= 90 && !kv.Key.EndsWith("_none", StringComparison.Ordinal)).Select(kv => kv.Key).ToList();
             var land = biomes.Where(b => !DiaryNouns.IsOcean(b)).ToList();
-            var swam = d.Get("stat", "DistanceSail");
+            var sailed = d.Get("stat", "DistanceSail");
             // Meadows plus Ocean with a DistanceSail of 300 gives travel.many. With 800, the else
             // branch runs instead and the sail fact is added.
-            if (land.Count >= 2 || (land.Count == 1 && biomes.Count >= 2 && swam < 500))
+            if (land.Count >= 2 || (land.Count == 1 && biomes.Count >= 2 && sailed < 500))
             {
                 Add("travel.many", 45, 25).Slots["route"] = DiaryNouns.Route(L, biomes);
             }
@@ -222,9 +222,9 @@ namespace FeelGood.Diary.Core
                 Add("travel.one", 25, 25).Slots["biome_in"] = DiaryNouns.Biome(L, land[0], DiaryNouns.BiomeForm.In);
             }
 
-            if (swam >= 500)
+            if (sailed >= 500)
             {
-                Add("sail", 45, 26).Slots["km"] = DiaryNouns.Km(L, swam);
+                Add("sail", 45, 26).Slots["km"] = DiaryNouns.Km(L, sailed);
             }
             // Walking and running are summed: 1800 + 1500 = 3300 passes the 3000 threshold.
             var walked = d.Get("stat", "DistanceWalk") + d.Get("stat", "DistanceRun");
@@ -316,13 +316,13 @@ namespace FeelGood.Diary.Core
             var trader = d.Of("trader").OrderByDescending(kv => kv.Value).Select(kv => kv.Key).FirstOrDefault();
             foreach (var (cat, key) in new[] { ("trade.buy", "buy"), ("trade.sell", "sell") })
             {
-                var gone = d.Of(key).OrderByDescending(kv => kv.Value).Select(kv => DiaryNouns.Label(L, kv.Key)).Distinct().ToList();
-                if (gone.Count == 0)
+                var traded = d.Of(key).OrderByDescending(kv => kv.Value).Select(kv => DiaryNouns.Label(L, kv.Key)).Distinct().ToList();
+                if (traded.Count == 0)
                 {
                     continue;
                 }
                 var f = Add(cat, 50, 60);
-                f.Slots["items"] = DiaryNouns.List(L, gone.Take(3).ToList(), gone.Count > 3);
+                f.Slots["items"] = DiaryNouns.List(L, traded.Take(3).ToList(), traded.Count > 3);
                 f.Slots["trader_nom"] = DiaryNouns.Trader(L, trader, DiaryNouns.Case.Nom);
                 f.Slots["trader_acc"] = DiaryNouns.Trader(L, trader, DiaryNouns.Case.Acc);
                 f.Slots["trader_dat"] = DiaryNouns.Trader(L, trader, DiaryNouns.Case.Dat);
@@ -482,18 +482,18 @@ namespace FeelGood.Diary.Core
             {
                 return;
             }
-            var tone = w.Tone == 4;
+            var terse = w.Tone == (int)DiaryTone.Terse;
             var first = deaths[0];
             var what = DeathClause(w, first);
             var text = new StringBuilder();
             if (deaths.Count == 1)
             {
                 text.Append(what);
-                var cc = "death.comment." + first.F(0);
+                var causeKey = "death.comment." + first.F(0);
                 // A cause-specific comment is used with 70% chance when one exists for this tone,
                 // otherwise the generic one. NextDouble is drawn only when Has succeeds, which
                 // affects later random picks.
-                var extra = DiaryPhrases.Has(cc, w.Tone) && w.Rng.NextDouble() < 0.7 ? Phrase(w, cc, null) : Phrase(w, "death.comment", null);
+                var extra = DiaryPhrases.Has(causeKey, w.Tone) && w.Rng.NextDouble() < 0.7 ? Phrase(w, causeKey, null) : Phrase(w, "death.comment", null);
                 if (!string.IsNullOrEmpty(extra))
                 {
                     text.Append(' ').Append(extra);
@@ -505,7 +505,7 @@ namespace FeelGood.Diary.Core
                 text.Append(Phrase(w, "death.many", slots));
                 // Several deaths read as a count, then death.first and the first clause; terse
                 // tone breaks the line between them.
-                text.Append(tone ? "\n" : " ").Append(Phrase(w, "death.first", null)).Append(' ').Append(what);
+                text.Append(terse ? "\n" : " ").Append(Phrase(w, "death.first", null)).Append(' ').Append(what);
             }
             facts.Add(new Fact { Key = "death", Score = 95, Order = 88, Raw = text.ToString() });
         }
@@ -516,23 +516,23 @@ namespace FeelGood.Diary.Core
         /// </summary>
         private static string DeathClause(Ctx w, DiaryEvent e)
         {
-            var pve = e.F(2) == "p";
-            var p = DiaryPhrases.Death(e.F(0), pve);
-            var tone = w.Tone == 4;
+            var byPlayer = e.F(2) == "p";
+            var p = DiaryPhrases.Death(e.F(0), byPlayer);
+            var terse = w.Tone == (int)DiaryTone.Terse;
             string line;
             if (w.De)
             {
                 // German has three variants: Item5 for tone 4, Item4 for tones 1 and 3, Item3 for
                 // the rest. English uses Item2 for tone 4 and Item1 for the rest.
-                line = tone ? p.Item5 : (w.Tone == 1 || w.Tone == 3 ? p.Item4 : p.Item3);
+                line = terse ? p.Item5 : (w.Tone == 1 || w.Tone == 3 ? p.Item4 : p.Item3);
             }
             else
             {
-                line = tone ? p.Item2 : p.Item1;
+                line = terse ? p.Item2 : p.Item1;
             }
             var slots = new Dictionary<string, string>();
             var name = e.F(1);
-            if (pve)
+            if (byPlayer)
             {
                 slots["killer"] = name;
             }
@@ -545,7 +545,7 @@ namespace FeelGood.Diary.Core
             {
                 // With no killer name and cause EnemyHit, a fixed sentence replaces the table
                 // line, so no empty killer slot is printed.
-                line = w.De ? (tone ? "Im Kampf gefallen." : (w.Tone == 1 || w.Tone == 3 ? "Ich fiel im Kampf." : "Ich bin im Kampf gefallen.")) : (tone ? "Fell in battle." : "I fell in battle.");
+                line = w.De ? (terse ? "Im Kampf gefallen." : (w.Tone == 1 || w.Tone == 3 ? "Ich fiel im Kampf." : "Ich bin im Kampf gefallen.")) : (terse ? "Fell in battle." : "I fell in battle.");
             }
             return Fill(line, slots, w);
         }
@@ -555,7 +555,7 @@ namespace FeelGood.Diary.Core
         /// </summary>
         private static string Closing(Ctx w)
         {
-            if (w.Tone == 4)
+            if (w.Tone == (int)DiaryTone.Terse)
             {
                 return null;
             }

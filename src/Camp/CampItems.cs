@@ -286,17 +286,17 @@ public static class CampItems
         {
             itemConfig.AddRequirement(rq);
         }
-        CustomItem export = new CustomItem(k.Item, ItemBase, itemConfig);
-        if (export.ItemPrefab == null)
+        CustomItem customItem = new CustomItem(k.Item, ItemBase, itemConfig);
+        if (customItem.ItemPrefab == null)
         {
             FeelGoodPlugin.Log.LogError("Cloning " + ItemBase + " failed; no " + k.Item + ".");
             return;
         }
 
-        GameObject ip = export.ItemPrefab;
+        GameObject ip = customItem.ItemPrefab;
         SetupItem(ip, k, headless);
 
-        ItemDrop.ItemData.SharedData shared = export.ItemDrop.m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData shared = customItem.ItemDrop.m_itemData.m_shared;
         // Setting the build table makes the bundle act as a building tool for its one piece.
         shared.m_buildPieces = table.PieceTable;
         shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
@@ -323,7 +323,7 @@ public static class CampItems
             }
         }
 
-        ItemManager.Instance.AddItem(export);
+        ItemManager.Instance.AddItem(customItem);
         _items[k.Index] = ip;
     }
 
@@ -384,9 +384,9 @@ public static class CampItems
         CampUtil.SetLayer(brokenTf.gameObject, pf.layer);
         // This expects TentModel.Colliders to have made an fg_col child; each of its direct
         // children gets the piece layer.
-        foreach (Transform post in pf.transform.Find("fg_col"))
+        foreach (Transform child in pf.transform.Find("fg_col"))
         {
-            post.gameObject.layer = pf.layer;
+            child.gameObject.layer = pf.layer;
         }
 
         Piece piece = pf.GetComponent<Piece>();

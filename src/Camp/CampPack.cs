@@ -59,10 +59,10 @@ namespace FeelGood.Camp
             //a sound on the spot, from the item's kind
             TentKind kind = null;
             foreach (var k in TentKind.All) if (k.Item == item) kind = k;
-            var trig = kind != null && ZNetScene.instance != null
+            var piece = kind != null && ZNetScene.instance != null
                 ? ZNetScene.instance.GetPrefab(kind.Piece)?.GetComponent<Piece>()
                 : null;
-            trig?.m_placeEffect.Create(pos, rot, null, 1f);
+            piece?.m_placeEffect.Create(pos, rot, null, 1f);
 
             string name = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             if (p.GetInventory().CanAddItem(prefab, 1) && p.GetInventory().AddItem(prefab, 1))

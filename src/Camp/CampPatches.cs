@@ -188,7 +188,7 @@ namespace FeelGood.Camp
             if (blocked != null) return blocked;
 
             var fp = TentModel.Footprint(k);
-            float keep = k.Awning ? 0.45f : 0.3f; //an awning allows a little more slope
+            float maxRise = k.Awning ? 0.45f : 0.3f; //an awning allows a little more slope
             float dip = k.Awning ? 0.7f : 0.5f;
             int n = k.Awning ? 1 : (k.W > 3f ? 3 : 2);
             for (int ix = -n; ix <= n; ix++)
@@ -200,7 +200,7 @@ namespace FeelGood.Camp
                     float ground;
                     if (!GroundAt(w, out ground)) return "fg_camp_ground";
                     float d = ground - w.y;
-                    if (d > keep || d < -dip) return "fg_camp_steep";
+                    if (d > maxRise || d < -dip) return "fg_camp_steep";
                 }
             return null;
         }

@@ -63,11 +63,11 @@ namespace FeelGood.Camp
             // Only the centre is tested, so the surface is taken to face one way consistently
             // across the whole square.
             int s = Vector3.Dot(nrm, o) >= 0 ? 0 : 1;    // side whose face already points outward
-            var sgn = s == 0 ? nrm : -nrm;
+            var outNormal = s == 0 ? nrm : -nrm;
             Sheet(nu, nv, P, uv, s, Vector3.zero);
             // The lining uses the opposite side and is moved 0.004 along the inward normal, so it
             // lies just inside the outer sheet and does not flicker against it.
-            inner.Sheet(nu, nv, P, uv, 1 - s, -sgn * .004f);
+            inner.Sheet(nu, nv, P, uv, 1 - s, -outNormal * .004f);
         }
 
         private void Sheet(int nu, int nv, Func<float, float, Vector3> P,
@@ -271,8 +271,8 @@ namespace FeelGood.Camp
                     // U is multiplied by height/width. On a 1024×512 texture, sy = 0.5, so one
                     // unit of UV covers 512 texels both ways. The build's UVs are changed in
                     // place.
-                    float sy = (float)mt.height / mt.width;
-                    for (int k = 0; k < mb.UV.Count; k++) mb.UV[k] = new Vector2(mb.UV[k].x * sy, mb.UV[k].y);
+                    float uScale = (float)mt.height / mt.width;
+                    for (int k = 0; k < mb.UV.Count; k++) mb.UV[k] = new Vector2(mb.UV[k].x * uScale, mb.UV[k].y);
                 }
                 go.AddComponent<MeshFilter>().sharedMesh = mb.ToMesh(go.name);
                 // With icon set, the renderer gets the twin from CampMats.IconTwin.

@@ -226,7 +226,7 @@ namespace FeelGood.Camp
         public string HoverText()
         {
             var me = Player.m_localPlayer;
-            var sb = HoverName();
+            var text = HoverName();
 
             int taken = 0; var names = new List<string>();
             for (int i = 0; i < Count; i++)
@@ -240,20 +240,20 @@ namespace FeelGood.Camp
             // Several spots show "taken of Count: names". A single spot shows just its owner's
             // name.
             if (Count > 1)
-                sb += "\n" + Lang.T("fg_tent_places", taken, Count) + (names.Count > 0 ? ": " + string.Join(", ", names) : "");
+                text += "\n" + Lang.T("fg_tent_places", taken, Count) + (names.Count > 0 ? ": " + string.Join(", ", names) : "");
             else if (names.Count > 0)
-                sb += "\n" + names[0];
+                text += "\n" + names[0];
 
             if (Kind != null)
-                sb += "\n" + Lang.T("fg_tent_comfort", Kind.Comfort)
+                text += "\n" + Lang.T("fg_tent_comfort", Kind.Comfort)
                     + (Count > 1 && Cfg.TentWarmTogether.Value ? ", " + Lang.T("fg_tent_warm_hint", 1) : "");
 
             // The prompt mirrors Interact's stages: sleep, set spawn, claim, or full.
-            if (MySpot() >= 0) sb += "\n" + Use + " " + (IsCurrent() ? "$piece_bed_sleep" : "$piece_bed_setspawn");
-            else if (FreeSpotNear(me) >= 0) sb += "\n" + Use + " " + Lang.T("fg_tent_claim");
-            else sb += "\n" + Lang.T("fg_tent_full");
-            sb += "\n" + AltUse + " " + Lang.T("fg_camp_pack");
-            return Localization.instance.Localize(sb);
+            if (MySpot() >= 0) text += "\n" + Use + " " + (IsCurrent() ? "$piece_bed_sleep" : "$piece_bed_setspawn");
+            else if (FreeSpotNear(me) >= 0) text += "\n" + Use + " " + Lang.T("fg_tent_claim");
+            else text += "\n" + Lang.T("fg_tent_full");
+            text += "\n" + AltUse + " " + Lang.T("fg_camp_pack");
+            return Localization.instance.Localize(text);
         }
 
         public bool Interact(Humanoid human, bool repeat, bool alt)

@@ -183,16 +183,16 @@ namespace FeelGood.Camp
             float slope = (H - h) / a;      // rise per metre of width
             // Sag depth is 0.18 m when broken, else 0.035 + 0.008·L; for example, 0.059 m for a 3
             // m tent.
-            float @short = broken ? 0.18f : 0.035f + 0.008f * k.L;
+            float sagDepth = broken ? 0.18f : 0.035f + 0.008f * k.L;
             // Runs from 0 at the back edge of the gable overhang to 1 at the front edge. The sag
             // factor built from it goes from 0.55 at both ends to 1.0 midway.
-            float inner = Mathf.Clamp01((z + b + ov) / (k.L + 2f * ov));
+            float lengthT = Mathf.Clamp01((z + b + ov) / (k.L + 2f * ov));
             float along = Mathf.Clamp01(x / a);          // 0 at ridge, 1 at the side
-            float sag = @short * Mathf.Sin(Mathf.PI * along) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * inner));
+            float sag = sagDepth * Mathf.Sin(Mathf.PI * along) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * lengthT));
             // Broken cloth sags unevenly along its length, between 0.5 and 1.5 times as deep.
             // Standing wall tents instead get an extra ripple of up to 1.4 cm, repeating every
             // 0.85 m along z.
-            if (broken) sag *= 1f + 0.5f * Mathf.Sin(inner * 9f);
+            if (broken) sag *= 1f + 0.5f * Mathf.Sin(lengthT * 9f);
             else if (h > 0) sag += 0.014f * Mathf.Sin(Mathf.PI * along) * Mathf.Abs(Mathf.Sin(Mathf.PI * z / 0.85f));
             Vector3 n = new Vector3(sd * slope, 1f, 0f).normalized;
             return new Vector3(sd * x, H - slope * x, z) - n * sag;
@@ -213,17 +213,17 @@ namespace FeelGood.Camp
             float tile = k.Index == 2 ? 1f : k.Index == 0 ? 0.8f : 1.1f;
 
             // Two sides: outside (dyed cloth) and inside (lining).
-            int open = Mathf.CeilToInt((k.L + 2f * gz) / 0.14f);
+            int rows = Mathf.CeilToInt((k.L + 2f * gz) / 0.14f);
             // Rows are about 0.14 m apart over the full length including overhangs, with at least
             // four columns about 0.20 m apart from ridge to eave edge.
             int across = Mathf.Max(4, Mathf.CeilToInt((a + ov) / 0.20f));
-            for (int sd2 = -1; sd2 <= 1; sd2 += 2)
+            for (int side = -1; side <= 1; side += 2)
             {
                 // Copied into a per-iteration local so each lambda captures its own side value.
-                float sd = sd2;
+                float sd = side;
                 // u runs from the ridge (0) out to the eave edge a + ov, and v runs from the back
                 // overhang edge to the front one.
-                m.Lined(inner, across, open,
+                m.Lined(inner, across, rows,
                     (u, v) => RoofPoint(k, H, h, sd, u * (a + ov), -b - gz + v * (k.L + 2f * gz), broken),
                     (u, v, p) =>
                     {
@@ -355,19 +355,19 @@ namespace FeelGood.Camp
             // local -z the head end.
             Quaternion ro = Quaternion.Euler(0f, s.Yaw, 0f);
             Vector3 c = s.Bed;
-            MeshBuild tcklike = m.Of(CampMats.Ticking);
+            MeshBuild ticking = m.Of(CampMats.Ticking);
             // Mattress and pillow are the only parts a broken tent keeps; the fur is skipped.
-            tcklike.Box(c + new Vector3(0f, 0.05f, 0f), new Vector3(0.82f, 0.07f, 1.98f), ro, 1.1f);
+            ticking.Box(c + new Vector3(0f, 0.05f, 0f), new Vector3(0.82f, 0.07f, 1.98f), ro, 1.1f);
             Vector3 head = c + ro * new Vector3(0f, 0.15f, -0.78f);
-            tcklike.Rod(head + ro * new Vector3(-0.34f, 0f, 0f), head + ro * new Vector3(0.34f, 0f, 0f), 0.075f, 0.075f, 12, 1f, 1.2f, true); // pillow
+            ticking.Rod(head + ro * new Vector3(-0.34f, 0f, 0f), head + ro * new Vector3(0.34f, 0f, 0f), 0.075f, 0.075f, 12, 1f, 1.2f, true); // pillow
             if (broken) return;
 
-            MeshBuild u = m.Of(pelt);
+            MeshBuild fur = m.Of(pelt);
             // Seed taken from the bed position gives each fur its own wobble, so beds in one tent
             // differ.
             float seed = s.Bed.x * 3.1f + s.Bed.z * 1.7f;
             int rows = 10, along = 40;
-            u.Grid(rows, along,
+            fur.Grid(rows, along,
                 (uu, vv) =>
                 {
                     // Two Gaussian bumps near 13% and 84% of the length widen the fur by up to 9
@@ -377,14 +377,14 @@ namespace FeelGood.Camp
                     float px = (uu - 0.5f) * 2f * halfw;
                     // Local z runs from -0.55 at vv = 0 to 0.95 at vv = 1, with the ends shifted
                     // by up to 5.5 cm. The fur therefore leaves the pillow at -0.78 uncovered.
-                    float sink = -0.55f + vv * 1.5f + (vv - 0.5f) * 0.11f * Mathf.Abs(Mathf.Sin(uu * 13f + seed));
+                    float z = -0.55f + vv * 1.5f + (vv - 0.5f) * 0.11f * Mathf.Abs(Mathf.Sin(uu * 13f + seed));
                     // edges laid down
                     float ax = Mathf.Abs(px);
                     float drop = 0.102f + 0.012f * Mathf.Sin(uu * 11f + vv * 7f) * Mathf.Sin(vv * 23f);
                     // Beyond 0.41 m from the centre line the height falls linearly over 10 cm,
                     // from about 10 cm down to 2.4 cm, so the fur edges lie lower than its top.
                     if (ax > 0.41f) drop = Mathf.Lerp(drop, 0.024f, Mathf.Clamp01((ax - 0.41f) / 0.10f));
-                    return c + ro * new Vector3(px, drop, sink);
+                    return c + ro * new Vector3(px, drop, z);
                 },
                 (uu, vv, p) =>
                 {
@@ -442,8 +442,8 @@ namespace FeelGood.Camp
             m.Of(CampMats.Leather).Rod(new Vector3(0f, H + 0.022f, -seamX), new Vector3(0f, H + 0.022f, seamX), 0.058f, 0.058f, 12, 1f, 0.9f, true); // ridge cover
             // Lashings start 16 cm in from the back end and repeat every 27 cm while they are more
             // than 10 cm from the front end.
-            for (float sdz = -seamX + 0.16f; sdz < seamX - 0.1f; sdz += 0.27f)
-                m.Of(CampMats.Rope).Rod(new Vector3(0f, H + 0.022f, sdz), new Vector3(0f, H + 0.022f, sdz + 0.03f), 0.066f, 0.066f, 12, 1f, 4f, false);
+            for (float z = -seamX + 0.16f; z < seamX - 0.1f; z += 0.27f)
+                m.Of(CampMats.Rope).Rod(new Vector3(0f, H + 0.022f, z), new Vector3(0f, H + 0.022f, z + 0.03f), 0.066f, 0.066f, 12, 1f, 4f, false);
         }
 
         // scalloped trim along the gable edges, the wall bottoms, the back and over the door
@@ -457,22 +457,21 @@ namespace FeelGood.Camp
             float gz = GableOverhang;
             float slope = (H - h) / a;
             float slen = Mathf.Sqrt(1f + slope * slope);
-            float run = wide;
-            MeshBuild m2 = m.Of(k.Trim);
+            MeshBuild trim = m.Of(k.Trim);
             for (int edge = -1; edge <= 1; edge += 2)
                 for (int sd = -1; sd <= 1; sd += 2)
                 {
                     // Loops over front and back gable (edge) and left and right half (sd); the
                     // values are copied into locals so each lambda keeps its own.
                     int end = edge, sign = sd;
-                    m2.Grid(Mathf.CeilToInt(run * slen / 0.035f), 3,
+                    trim.Grid(Mathf.CeilToInt(wide * slen / 0.035f), 3,
                         (u, v) =>
                         {
-                            float along = u * run;
+                            float along = u * wide;
                             // Scallop depth ranges from 10 to 19 cm, with one scallop every 0.30 m
                             // of slant length.
-                            float mj = Mathf.Abs(Mathf.Sin(Mathf.PI * along * slen / 0.30f));
-                            float down = 0.10f + 0.09f * Mathf.Sqrt(mj);
+                            float scallop = Mathf.Abs(Mathf.Sin(Mathf.PI * along * slen / 0.30f));
+                            float down = 0.10f + 0.09f * Mathf.Sqrt(scallop);
                             return new Vector3(sign * along, H - slope * along - 0.012f - v * down, end * (b + gz + 0.004f + 0.008f * v));
                         },
                         (u, v, p) =>
@@ -488,39 +487,39 @@ namespace FeelGood.Camp
             for (int sd = -1; sd <= 1; sd += 2)
             {
                 int sign = sd;
-                m2.Grid(Mathf.CeilToInt(k.L / 0.10f), 2,
+                trim.Grid(Mathf.CeilToInt(k.L / 0.10f), 2,
                     (u, v) =>
                     {
-                        float plane = -b + u * k.L;
+                        float z = -b + u * k.L;
                         float height = 0.22f - v * 0.22f;
                         // Same bulge formula as the side wall in Cloth plus 1.2 cm outward, so the
                         // 22 cm band follows the standing wall surface.
                         float bulge = Mathf.Sin(Mathf.PI * (height + 0.06f) / (h + 0.06f));
-                        float extra = a - 0.025f * bulge + 0.016f * bulge * Mathf.Sin(plane * 2f * Mathf.PI / 0.55f) + 0.012f;
-                        return new Vector3(sign * extra, height, plane);
+                        float x = a - 0.025f * bulge + 0.016f * bulge * Mathf.Sin(z * 2f * Mathf.PI / 0.55f) + 0.012f;
+                        return new Vector3(sign * x, height, z);
                     },
                     (u, v, p) => new Vector2(p.z / 0.32f, 1f - (0.22f - p.y) / 0.32f), true);
             }
             // along the bottom of the back gable
-            m2.Grid(Mathf.CeilToInt(k.W / 0.2f), 2,
+            trim.Grid(Mathf.CeilToInt(k.W / 0.2f), 2,
                 (u, v) => new Vector3(Mathf.Lerp(-a, a, u), 0.22f - v * 0.22f, -b - 0.018f),
                 (u, v, p) => new Vector2(p.x / 0.32f, 1f - (0.22f - p.y) / 0.32f), true);
             // over the door
-            float cu = k.DoorHalf + 0.06f;
+            float stripHalf = k.DoorHalf + 0.06f;
             // Strip top sits 17 cm above the lower of DoorTop and the roof height at DoorHalf + 6
             // cm. The next line narrows the strip so its ends stay 2 cm inside the roof line at
             // that height. For a = 1.5, H = 2.4, h = 1.2, DoorHalf 0.5 and DoorTop 1.9, top = 2.07
             // and half = min(0.56, 0.3925) = 0.3925.
-            float top = Mathf.Min(k.DoorTop, H - cu * slope) + 0.17f;
-            float half = Mathf.Min(cu, (H - top) / slope - 0.02f);
-            m2.Grid(Mathf.CeilToInt(2f * half / 0.035f), 3,
+            float top = Mathf.Min(k.DoorTop, H - stripHalf * slope) + 0.17f;
+            float half = Mathf.Min(stripHalf, (H - top) / slope - 0.02f);
+            trim.Grid(Mathf.CeilToInt(2f * half / 0.035f), 3,
                 (u, v) =>
                 {
                     float xx = Mathf.Lerp(-half, half, u);
                     // Scallops repeat every 0.26 m, 12 cm deep plus up to GableOverhang, so up to
                     // 20 cm.
-                    float cord = 0.12f + GableOverhang * Mathf.Sqrt(Mathf.Abs(Mathf.Sin(Mathf.PI * (xx + half) / 0.26f)));
-                    return new Vector3(xx, top - v * cord, b + 0.045f);
+                    float depth = 0.12f + GableOverhang * Mathf.Sqrt(Mathf.Abs(Mathf.Sin(Mathf.PI * (xx + half) / 0.26f)));
+                    return new Vector3(xx, top - v * depth, b + 0.045f);
                 },
                 (u, v, p) => new Vector2(p.x / 0.32f, 1f - (top - p.y) / 0.32f), true);
 
@@ -555,8 +554,8 @@ namespace FeelGood.Camp
                     // Side shields sit at the middle and at 62% of the half-length either way. The
                     // colour test gives red, blue, red on the left and blue, red, blue on the
                     // right, so facing shields always differ.
-                    foreach (float ea in new[] { -b * 0.62f, 0f, b * 0.62f })
-                        Shield(m, new Vector3(sd * (a + 0.002f), 0.95f, ea), new Vector3(sd, 0f, 0f), 0.34f, (bi++ % 2 == 0) == (sd < 0) ? CampMats.RedDye : CampMats.BlueDye, CampMats.Lining);
+                    foreach (float z in new[] { -b * 0.62f, 0f, b * 0.62f })
+                        Shield(m, new Vector3(sd * (a + 0.002f), 0.95f, z), new Vector3(sd, 0f, 0f), 0.34f, (bi++ % 2 == 0) == (sd < 0) ? CampMats.RedDye : CampMats.BlueDye, CampMats.Lining);
                 }
             }
         }
@@ -584,11 +583,11 @@ namespace FeelGood.Camp
                     (u, v) => c + n * (0.036f + 0.022f * (1f - v)) + Rim((seg + u) * Mathf.PI / 4f) * Mathf.Lerp(0.07f, r - 0.012f, v),
                     faceUv ?? (faceUv = (u, v, p) => new Vector2(Vector3.Dot(p - c, right) / 0.8f, (p.y - c.y) / 0.8f)), true);
             }
-            MeshBuild m2 = m.Of(CampMats.Tarred);
+            MeshBuild tarred = m.Of(CampMats.Tarred);
             // Rim is made of 24 straight pieces, each spanning 15 degrees of the circle.
-            for (int hew = 0; hew < 24; hew++)
-                m2.Rod(c + n * 0.035f + Rim(hew * Mathf.PI / 12f) * r, c + n * 0.035f + Rim((hew + 1) * Mathf.PI / 12f) * r, 0.022f, 0.022f, 7, 1f, 1.2f, false); // rim
-            m2.Ellipsoid(c + n * 0.055f, new Vector3(0.085f, 0.085f, 0.05f), Quaternion.LookRotation(n), 14, 8); // boss
+            for (int i = 0; i < 24; i++)
+                tarred.Rod(c + n * 0.035f + Rim(i * Mathf.PI / 12f) * r, c + n * 0.035f + Rim((i + 1) * Mathf.PI / 12f) * r, 0.022f, 0.022f, 7, 1f, 1.2f, false); // rim
+            tarred.Ellipsoid(c + n * 0.055f, new Vector3(0.085f, 0.085f, 0.05f), Quaternion.LookRotation(n), 14, 8); // boss
         }
 
         /// <summary>
@@ -609,43 +608,43 @@ namespace FeelGood.Camp
             if (k.Hw <= 0)
             {
                 // crossed poles at each end, lashed above the ridge
-                foreach (float ty in new[] { -1f, 1f })
+                foreach (float endSign in new[] { -1f, 1f })
                 {
-                    float ey = ty * (b + gz + 0.035f);
-                    foreach (float tz in new[] { -1f, 1f })
+                    float endZ = endSign * (b + gz + 0.035f);
+                    foreach (float side in new[] { -1f, 1f })
                     {
-                        float ez = ey + tz * 0.03f; // 6 cm apart
+                        float ez = endZ + side * 0.03f; // 6 cm apart
                         // LerpUnclamped with 1.24 carries each pole 24% past the lashing point (0,
                         // H + 0.1). For H = 1.6 the top ends at y = -0.1 + 1.24·1.8 = 2.132, on
                         // the far side of the centre line, so the two poles cross above the ridge.
-                        Vector3 eave = new Vector3(tz * (a + ov + 0.05f), -0.1f, ez), staked = Vector3.LerpUnclamped(eave, new Vector3(0f, H + 0.1f, ez), 1.24f);
+                        Vector3 eave = new Vector3(side * (a + ov + 0.05f), -0.1f, ez), staked = Vector3.LerpUnclamped(eave, new Vector3(0f, H + 0.1f, ez), 1.24f);
                         wood.Rod(eave, staked, gw * 1.15f, gw * 0.85f, 10, 1f, 0.5f, true);
                         wood.Ellipsoid(staked, new Vector3(gw * 1.25f, gw * 1.25f, gw * 1.25f), Quaternion.identity, 10, 6);
                     }
                     // A 15 cm lashing at each end's crossing point.
-                    m.Of(CampMats.Rope).Rod(new Vector3(0f, H + 0.1f, ey - 0.075f), new Vector3(0f, H + 0.1f, ey + 0.075f), 0.062f, 0.062f, 12, 1f, 4f, true);
+                    m.Of(CampMats.Rope).Rod(new Vector3(0f, H + 0.1f, endZ - 0.075f), new Vector3(0f, H + 0.1f, endZ + 0.075f), 0.062f, 0.062f, 12, 1f, 4f, true);
                 }
                 return;
             }
             // Barge boards are Tarred for index 1 and Plank otherwise.
-            Material cord = k.Index == 1 ? CampMats.Tarred : CampMats.Plank;
-            MeshBuild cm = m.Of(cord);
+            Material boardMat = k.Index == 1 ? CampMats.Tarred : CampMats.Plank;
+            MeshBuild boards = m.Of(boardMat);
             float slope = (H - h) / a;
-            float lowerRidge = EaveY(k, H, h);
+            float eaveY = EaveY(k, H, h);
             foreach (float sd in new[] { -1f, 1f })
             {
                 // In this loop sd picks the front or back end (z) and end picks the side (x).
-                float ey = sd * (b + 0.04f);
+                float endZ = sd * (b + 0.04f);
                 for (int end = -1; end <= 1; end += 2)
                 {
                     // corner post from the ground to the wall top
-                    wood.Rod(new Vector3(end * (a + 0.04f), -0.1f, ey), new Vector3(end * (a + 0.04f), h + 0.02f, ey), gw * 0.8f, gw * 0.8f, 8, 1f, 0.5f, true);
+                    wood.Rod(new Vector3(end * (a + 0.04f), -0.1f, endZ), new Vector3(end * (a + 0.04f), h + 0.02f, endZ), gw * 0.8f, gw * 0.8f, 8, 1f, 0.5f, true);
                 }
                 foreach (float right in new[] { -1f, 1f })
                 {
                     // barge board along the gable edge, the right one set a little further out
-                    float seamZ = ey + Mathf.Sign(ey) * (gz + 0.01f + (right > 0f ? 0.047f : 0f));
-                    Vector3 eave = new Vector3(right * (a + ov + 0.04f), lowerRidge - 0.06f, seamZ);
+                    float seamZ = endZ + Mathf.Sign(endZ) * (gz + 0.01f + (right > 0f ? 0.047f : 0f));
+                    Vector3 eave = new Vector3(right * (a + ov + 0.04f), eaveY - 0.06f, seamZ);
                     // Direction runs up the slope toward the centre. len is the slant run from the
                     // board's foot to the ridge plus 0.62 m, so each board passes the ridge and
                     // crosses its partner.
@@ -655,10 +654,10 @@ namespace FeelGood.Camp
                     // Box is turned so its local x runs along the slope, making size.x the board
                     // length.
                     Quaternion ro = Quaternion.FromToRotation(Vector3.right, along);
-                    cm.Box(mid, new Vector3(len, 0.17f, 0.045f), ro, 0.35f);
+                    boards.Box(mid, new Vector3(len, 0.17f, 0.045f), ro, 0.35f);
                     // rounded end past the ridge
-                    Vector3 toolink = eave + along * len + new Vector3(0f, 0.09f, 0f);
-                    cm.Ellipsoid(toolink, new Vector3(0.12f, 0.10f, 0.035f), ro, 10, 6);
+                    Vector3 tip = eave + along * len + new Vector3(0f, 0.09f, 0f);
+                    boards.Ellipsoid(tip, new Vector3(0.12f, 0.10f, 0.035f), ro, 10, 6);
                 }
             }
             foreach (float sd in new[] { -1f, 1f })
@@ -699,10 +698,10 @@ namespace FeelGood.Camp
                 (u, v) =>
                 {
                     float zz = -b - gz + u * len;
-                    float mj = Mathf.Abs(Mathf.Sin(Mathf.PI * (zz + b + gz) / 0.36f));
+                    float scallop = Mathf.Abs(Mathf.Sin(Mathf.PI * (zz + b + gz) / 0.36f));
                     // Scallops 13 to 25 cm deep, one every 0.36 m, counted from the back edge so
                     // both sides match.
-                    float down = 0.13f + 0.12f * Mathf.Sqrt(mj);
+                    float down = 0.13f + 0.12f * Mathf.Sqrt(scallop);
                     return new Vector3(x + side * 0.01f * v, ye + 0.01f - v * down, zz);
                 },
                 (u, v, p) => new Vector2(p.z / 0.32f, 1f - (ye + 0.01f - p.y) / 0.32f), true);
@@ -718,9 +717,9 @@ namespace FeelGood.Camp
                 {
                     float len = 0.62f * u;
                     float half = 0.17f * (1f - u);
-                    float cord = (v - 0.5f) * 2f * half;
+                    float y = (v - 0.5f) * 2f * half;
                     float wave = 0.04f * Mathf.Sin(u * 5f) * u;
-                    return at + new Vector3(len, cord, wave);
+                    return at + new Vector3(len, y, wave);
                 },
                 (u, v, p) => new Vector2(u * 0.62f / 0.32f, 0.3f + v * 0.34f / 0.32f), true);
         }
@@ -731,7 +730,7 @@ namespace FeelGood.Camp
             // Draws the rolled-back door cloth at the front in the tent's dye, with two rope ties
             // on each roll.
             float a = A(k), b = B(k);
-            MeshBuild cu = m.Of(k.Cloth);
+            MeshBuild cloth = m.Of(k.Cloth);
             MeshBuild rope = m.Of(CampMats.Rope);
             if (k.Hw <= 0f)
             {
@@ -740,12 +739,12 @@ namespace FeelGood.Camp
                 foreach (float left in new[] { -1f, 1f })
                 {
                     Vector3 lift = new Vector3(left * 0.12f, k.DoorTop + 0.02f, b + 0.07f);
-                    Vector3 firm = new Vector3(left * (k.DoorHalf + 0.07f), 0.18f, b + 0.07f);
-                    cu.Rod(firm, lift, 0.07f, 0.05f, 10, 1f, 0.9f, true);
+                    Vector3 foot = new Vector3(left * (k.DoorHalf + 0.07f), 0.18f, b + 0.07f);
+                    cloth.Rod(foot, lift, 0.07f, 0.05f, 10, 1f, 0.9f, true);
                     foreach (float f in new[] { 0.30f, 0.70f })
                     {
-                        Vector3 tie = Vector3.Lerp(firm, lift, f);
-                        Vector3 along = (lift - firm).normalized;
+                        Vector3 tie = Vector3.Lerp(foot, lift, f);
+                        Vector3 along = (lift - foot).normalized;
                         // Tie radius falls with f: 0.072 at 30% and 0.064 at 70% of the way up.
                         // Each tie is 4 cm long along the roll.
                         rope.Rod(tie - along * 0.02f, tie + along * 0.02f, 0.072f - 0.02f * f + 0.006f, 0.072f - 0.02f * f + 0.006f, 10, 1f, 4f, true);
@@ -760,7 +759,7 @@ namespace FeelGood.Camp
             foreach (float left in new[] { -1f, 1f })
             {
                 Vector3 floor = new Vector3(left * door, 0.35f, b + 0.07f), lift = new Vector3(left * door, top, b + 0.07f);
-                cu.Rod(floor, lift, 0.085f, 0.085f, 12, 1f, 0.9f, true);
+                cloth.Rod(floor, lift, 0.085f, 0.085f, 12, 1f, 0.9f, true);
                 foreach (float f in new[] { 0.30f, 0.75f })
                 {
                     Vector3 p = Vector3.Lerp(floor, lift, f);
@@ -782,10 +781,10 @@ namespace FeelGood.Camp
         private static Vector3 BackPoint(TentKind k, float u, float v)   // u across the opening, v down the back sheet
         {
             float ax = k.W * 0.5f, az = k.L * 0.5f;
-            float mj = 0.80f + 0.28f * Mathf.Abs(Mathf.Sin(u * 3f * Mathf.PI));
-            float back = Mathf.Lerp(AwningY(k, -az), mj, v);
+            float hemY = 0.80f + 0.28f * Mathf.Abs(Mathf.Sin(u * 3f * Mathf.PI));
+            float y = Mathf.Lerp(AwningY(k, -az), hemY, v);
             float z = -az - 0.03f - 0.12f * v + 0.065f * Mathf.Sin(u * 18f * Mathf.PI) * Mathf.Sin(v * Mathf.PI * 0.5f);
-            return new Vector3(Mathf.Lerp(-ax, ax, u), back, z);
+            return new Vector3(Mathf.Lerp(-ax, ax, u), y, z);
         }
 
         /// <summary>
@@ -828,20 +827,20 @@ namespace FeelGood.Camp
                 return;
             }
 
-            MeshBuild front = m.Of(CampMats.AwningLining);
+            MeshBuild lining = m.Of(CampMats.AwningLining);
             // Five strips across the width alternate Leather and Hide, each passed to Lined with
             // the AwningLining builder as its second side.
             for (int i = 0; i < 5; i++)
             {
                 float x0 = -xs + 2f * xs * i / 5f, x1 = -xs + 2f * xs * (i + 1) / 5f;
-                m.Of(i % 2 == 0 ? CampMats.Leather : CampMats.Hide).Lined(front, 6, Mathf.CeilToInt(k.L / 0.15f),
+                m.Of(i % 2 == 0 ? CampMats.Leather : CampMats.Hide).Lined(lining, 6, Mathf.CeilToInt(k.L / 0.15f),
                     (u, v) => Sheet(Mathf.Lerp(x0, x1, u), Mathf.Lerp(-zs, zs, v)),
                     (u, v, p) => new Vector2(p.x / 1.1f, p.z / 1.1f), _ => Vector3.up);
                 // back sheet, same strip of the width
                 float u0 = i / 5f, u1 = (i + 1) / 5f;
                 // Back-sheet strip uses the same width fraction u0..u1, so its seams line up with
                 // the roof's.
-                m.Of(i % 2 == 0 ? CampMats.Leather : CampMats.Hide).Lined(front, 12, 10,
+                m.Of(i % 2 == 0 ? CampMats.Leather : CampMats.Hide).Lined(lining, 12, 10,
                     (u, v) => BackPoint(k, Mathf.Lerp(u0, u1, u), v),
                     (u, v, p) => new Vector2(p.x / 1.1f, p.y / 1.1f), _ => Vector3.back);
             }
@@ -911,8 +910,8 @@ namespace FeelGood.Camp
                 // Cross beams lie 8 cm below the roof line at the back posts, the middle and the
                 // front posts. The middle one is a further 12 cm lower, and each reaches 15 cm
                 // past the posts.
-                float z2 = AwningY(k, zz) - GableOverhang - (zz == 0 ? 0.12f : 0f);
-                pst.Rod(new Vector3(-ax - 0.15f, z2, zz), new Vector3(ax + 0.15f, z2, zz), 0.045f, 0.045f, 8, 1f, 0.5f, true);
+                float beamY = AwningY(k, zz) - GableOverhang - (zz == 0 ? 0.12f : 0f);
+                pst.Rod(new Vector3(-ax - 0.15f, beamY, zz), new Vector3(ax + 0.15f, beamY, zz), 0.045f, 0.045f, 8, 1f, 0.5f, true);
             }
             // side beams
             foreach (float sz in new[] { -1f, 1f })
@@ -958,11 +957,11 @@ namespace FeelGood.Camp
             // Eave ropes per side: three for index 1 (10 cm in from each end and the middle), four
             // otherwise (10 cm in from each end and at ±b/3). With the three ridge ropes, a wall
             // tent has 9 or 11 ropes.
-            float[] ys = k.Index == 1 ? new[] { -b + 0.1f, 0f, b - 0.1f } : new[] { -b + 0.1f, -b / 3f, b / 3f, b - 0.1f };
+            float[] ropeZs = k.Index == 1 ? new[] { -b + 0.1f, 0f, b - 0.1f } : new[] { -b + 0.1f, -b / 3f, b / 3f, b - 0.1f };
             // ropes from the eaves straight out to the sides
             foreach (float sd in new[] { -1f, 1f })
             {
-                foreach (float z in ys)
+                foreach (float z in ropeZs)
                     r.Add((new Vector3(sd * (a + ov), eaveY - 0.02f, z), new Vector3(sd * (a + ov + 1.05f), 0, z)));
             }
             r.Add((new Vector3(0, H + 0.02f, -b - GableOverhang - 0.04f), new Vector3(0, 0, -b - 1.4f)));
@@ -979,8 +978,7 @@ namespace FeelGood.Camp
         {
             foreach (var rope in ropes)
             {
-                Vector3 gp = rope.from, at = rope.peg;
-                RopeAndPeg(m.Of(CampMats.Rope), m.Of(CampMats.Pine), gp, at);
+                RopeAndPeg(m.Of(CampMats.Rope), m.Of(CampMats.Pine), rope.from, rope.peg);
             }
         }
 
@@ -988,7 +986,7 @@ namespace FeelGood.Camp
         internal static void RopeAndPeg(MeshBuild rope, MeshBuild wood, Vector3 from, Vector3 peg)
         {
             // Horizontal direction from anchor to peg; it serves only to set the lean axis.
-            Vector3 dd = new Vector3(peg.x - from.x, 0, peg.z - from.z).normalized;
+            Vector3 dir = new Vector3(peg.x - from.x, 0, peg.z - from.z).normalized;
             // Rope ends 7 cm above the peg point. Its midpoint drops by 1.5% of the rope length (3
             // cm for a 2 m rope), and each half is a straight rod.
             Vector3 knot = peg + Vector3.up * 0.07f,
@@ -996,7 +994,7 @@ namespace FeelGood.Camp
             rope.Rod(from, mid, 0.012f, 0.012f, 5, 1f, 8f, false);
             rope.Rod(mid, knot, 0.012f, 0.012f, 5, 1f, 8f, false);
             // peg leaning away from the tent
-            Quaternion lean = Quaternion.AngleAxis(-18f, Vector3.Cross(Vector3.up, dd));
+            Quaternion lean = Quaternion.AngleAxis(-18f, Vector3.Cross(Vector3.up, dir));
             // Box centre is 5 cm under the peg point before the lean, with a height of 26 cm.
             wood.Box(peg + lean * new Vector3(0, -0.05f, 0), new Vector3(0.045f, 0.26f, 0.035f), lean, 2f);
         }
@@ -1012,14 +1010,14 @@ namespace FeelGood.Camp
             float ov = Overhang(k);
             float gz = GableOverhang;
             float slope = (H - h) / a;
-            float halfLen = k.L + 2f * gz;
-            float rear = a + ov;
+            float fullLen = k.L + 2f * gz;
+            float eaveX = a + ov;
             // Roof boxes span the full length, including both gable overhangs, and reach from the
             // ridge to the eave edge a + ov, where the roof height is rearHeight.
-            float rearHeight = H - slope * rear;
+            float eaveY = H - slope * eaveX;
             foreach (float sd in new[] { -1f, +1f })
             {
-                Vector3 ridge = new Vector3(0f, H, 0f), eave = new Vector3(sd * rear, rearHeight, 0f);
+                Vector3 ridge = new Vector3(0f, H, 0f), eave = new Vector3(sd * eaveX, eaveY, 0f);
                 Vector3 axis = eave - ridge;
                 Vector3 axisDir = axis.normalized;
                 Quaternion plane = Quaternion.FromToRotation(Vector3.right, axisDir);
@@ -1027,7 +1025,7 @@ namespace FeelGood.Camp
                 // so its 8 cm thickness sits under the roof line. Multiplying by sd keeps the
                 // shift inward on the left slope, where the rotation turns local up downward.
                 Box(col, "roof", (ridge + eave) * 0.5f + plane * new Vector3(0, -0.04f, 0) * sd,
-                    new Vector3(axis.magnitude, 0.08f, halfLen), plane);
+                    new Vector3(axis.magnitude, 0.08f, fullLen), plane);
                 // Wall box is GableOverhang (8 cm) thick, full wall height, and the tent length
                 // without overhangs.
                 if (h > 0) Box(col, "wall", new Vector3(sd * a, h * 0.5f, 0f),
@@ -1039,18 +1037,18 @@ namespace FeelGood.Camp
             // Side pieces beside the door exist only when the door is narrower than the tent.
             if (dt < a)
             {
-                float df = H - dt * (H - h) / a;
-                float topStruck = Mathf.Min(k.DoorTop, df);
+                float dtop = H - dt * (H - h) / a;
+                float top = Mathf.Min(k.DoorTop, dtop);
                 foreach (float sd in new[] { -1f, 1f })
                 {
-                    var piece = new List<Vector2> { new Vector2(sd * a, 0f), new Vector2(sd * dt, 0f), new Vector2(sd * dt, topStruck) };
+                    var piece = new List<Vector2> { new Vector2(sd * a, 0f), new Vector2(sd * dt, 0f), new Vector2(sd * dt, top) };
                     // Each piece runs along the ground from the side wall to the door edge, then
                     // up it. If the door top is above the wall height, it goes across to the gable
                     // edge and down to the wall top. For a = 1.5, h = 1.2, H = 2.4, dt = 0.5 and
                     // DoorTop 1.9 the points are (1.5,0), (0.5,0), (0.5,1.9), (0.625,1.9),
                     // (1.5,1.2).
-                    if (topStruck > h) { piece.Add(new Vector2(sd * GableHalf(a, h, H, topStruck), topStruck)); piece.Add(new Vector2(sd * a, h)); }
-                    else piece.Add(new Vector2(sd * a, topStruck));
+                    if (top > h) { piece.Add(new Vector2(sd * GableHalf(a, h, H, top), top)); piece.Add(new Vector2(sd * a, h)); }
+                    else piece.Add(new Vector2(sd * a, top));
                     Prism(col, "gable_front", piece, b);
                 }
             }
@@ -1058,9 +1056,9 @@ namespace FeelGood.Camp
             if (k.DoorTop < H)
                 Prism(col, "gable_top", GableOutline(k, k.DoorTop, H, -1f, 0f), b);
             // corner posts
-            if (h > 0) foreach (float sd in new[] { -b - 0.04f, b + 0.04f })
-                    foreach (float sz in new[] { -1f, 1f })
-                        Box(col, "post", new Vector3(sz * (a + 0.04f), h * 0.5f, sd), new Vector3(0.10f, h, 0.10f), Quaternion.identity);
+            if (h > 0) foreach (float z in new[] { -b - 0.04f, b + 0.04f })
+                    foreach (float sx in new[] { -1f, 1f })
+                        Box(col, "post", new Vector3(sx * (a + 0.04f), h * 0.5f, z), new Vector3(0.10f, h, 0.10f), Quaternion.identity);
             // beds
             int bi = 0;
             foreach (var s in Spots(k))
@@ -1090,10 +1088,10 @@ namespace FeelGood.Camp
         private static void AwningColliders(Transform col, TentKind k)
         {
             float ax = k.W * 0.5f - 0.25f, az = k.L * 0.5f - 0.25f, zs = k.L * 0.5f;
-            float slen = (k.Front - k.Back) / (2f * az);
+            float slope = (k.Front - k.Back) / (2f * az);
             // Extends the roof line from the posts out to the sheet ends at ±zs. With L = 4, Back
             // 1.8 and Front 2.2 this gives p1.y ≈ 1.771 and p2.y ≈ 2.229.
-            Vector3 p1 = new Vector3(0f, k.Back - (zs - az) * slen, -zs), p2 = new Vector3(0f, k.Front + (zs - az) * slen, zs);
+            Vector3 p1 = new Vector3(0f, k.Back - (zs - az) * slope, -zs), p2 = new Vector3(0f, k.Front + (zs - az) * slope, zs);
             Vector3 dir = (p2 - p1).normalized;
             Quaternion plane = Quaternion.FromToRotation(Vector3.forward, dir);
             // Cloth box has its z axis along the roof and is lifted 3 cm, so its 6 cm thickness

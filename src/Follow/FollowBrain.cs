@@ -215,14 +215,14 @@ namespace FeelGood.Follow
             foreach (var m in ai.GetComponents<MonoBehaviour>())
             {
                 if (m == null) continue;
-                string ns = m.GetType().FullName ?? "";
-                if (ns.StartsWith("Thrallhold.", System.StringComparison.Ordinal))
+                string typeName = m.GetType().FullName ?? "";
+                if (typeName.StartsWith("Thrallhold.", System.StringComparison.Ordinal))
                 {
                     st.Excluded = true;
                     continue;
                 }
 
-                if (ns == "AnimalLeash.Gameplay.Leash")
+                if (typeName == "AnimalLeash.Gameplay.Leash")
                 {
                     st.Leash = m;
                     // The PropertyInfo is looked up from the first leash seen and reused for every
@@ -231,7 +231,7 @@ namespace FeelGood.Follow
                         _leashWearing = m.GetType().GetProperty("Wearing",
                             BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 }
-                else if (ns == "BattleArena.Gameplay.Contender")
+                else if (typeName == "BattleArena.Gameplay.Contender")
                 {
                     st.NoCatchUp = true;
                 }
@@ -302,7 +302,7 @@ namespace FeelGood.Follow
             // not be on a detour or backing off, and the raw player speed must also exceed 0.7.
             // The player must not be heading back toward the creature (dot above -0.3).
             bool pacing = FollowCfg.MatchSpeed.Value && st.PlayerSpeed > PacingFrom && st.Side == 0
-                            && now >= st.BackOffUntil && v.sqrMagnitude > 0.7f * 0.7f
+                            && now >= st.BackOffUntil && v.sqrMagnitude > PacingFrom * PacingFrom
                             && Vector3.Dot(v.normalized, Flat(tp - me).normalized) > -0.3f;
             // While pacing the creature stops closer, at 60 %: with the 3 m default, 1.8 m instead
             // of 3 m. Stopping clears the run flag, the boost and the watches.
@@ -565,17 +565,17 @@ namespace FeelGood.Follow
             float ahead = look;
 
             // Sphere radius is 70 % of body radius, clamped to 0.12–0.6 m.
-            float fist = Mathf.Clamp(radius * PacingFrom, 0.12f, 0.6f);
+            float sphereRadius = Mathf.Clamp(radius * PacingFrom, 0.12f, 0.6f);
             // Two bands: knee-high and chest-high.
             float knee = Mathf.Clamp(bodyH * 0.3f, 0.3f, 0.7f);
             float chest = Mathf.Max(knee + 0.2f, bodyH * 0.55f);
             // The lower band is raised so the sphere clears the ground. Height 2 and radius 0.5
             // give a sphere of 0.35, a knee of 0.6 and a chest of max(0.8, 1.1) = 1.1, so the
             // bands sit at 0.6 and 1.1 m.
-            float[] bands = { Mathf.Max(knee, fist + 0.05f), chest };
+            float[] bands = { Mathf.Max(knee, sphereRadius + 0.05f), chest };
             foreach (float rise in bands)
             {
-                int n = Physics.SphereCastNonAlloc(origin + Vector3.up * rise - dir * 0.05f, fist, dir, Hits,
+                int n = Physics.SphereCastNonAlloc(origin + Vector3.up * rise - dir * 0.05f, sphereRadius, dir, Hits,
                     look, BaseAI.m_solidRayMask, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < n; i++)
                 {
@@ -724,8 +724,8 @@ namespace FeelGood.Follow
                     // The capsule runs from radius + 0.15 m above the spot to body height minus
                     // radius at 90 % radius. Terrain is masked out so the ground under the spot
                     // doesn't count.
-                    Vector3 top2 = at + Vector3.up * Mathf.Max(radius + 0.15f, bodyH - radius);
-                    if (Physics.OverlapCapsuleNonAlloc(bot, top2, radius * 0.9f, Overlaps,
+                    Vector3 top = at + Vector3.up * Mathf.Max(radius + 0.15f, bodyH - radius);
+                    if (Physics.OverlapCapsuleNonAlloc(bot, top, radius * 0.9f, Overlaps,
                             BaseAI.m_solidRayMask & ~LayerMask.GetMask("terrain"),
                             QueryTriggerInteraction.Ignore) > 0)
                     {

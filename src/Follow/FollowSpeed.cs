@@ -92,9 +92,9 @@ namespace FeelGood.Follow
                 }
 
                 // A client that does not own a tamed creature uses the animation speed its ZDO holds.
-                var mine = view.GetZDO();
-                if (mine == null || !c.IsTamed()) return;
-                var rate = mine.GetFloat(ZDOVars.s_animationSpeed, 1f);
+                var zdo = view.GetZDO();
+                if (zdo == null || !c.IsTamed()) return;
+                var rate = zdo.GetFloat(ZDOVars.s_animationSpeed, 1f);
                 // Only values above 1 and up to 4 are applied, the same range the owner clamps to;
                 // any other value leaves the game's rate.
                 if (rate > 1.001f && rate <= 4f) anim.speed = rate;

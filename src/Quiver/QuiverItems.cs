@@ -302,9 +302,9 @@ namespace FeelGood.Quiver
 
             // The box spans x -0.38 to 0.38 and y 0 to 0.12, which covers the laid tube and much
             // of the arrows standing out past its mouth.
-            var col_ = go.AddComponent<BoxCollider>();
-            col_.center = new Vector3(0f, 0.06f, 0f);
-            col_.size = new Vector3(0.76f, 0.12f, 0.14f);
+            var box = go.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 0.06f, 0f);
+            box.size = new Vector3(0.76f, 0.12f, 0.14f);
 
             // …and the same tube on the player's back.
             var anchor = new GameObject("attach_" + QuiverOnBack.Bone);

@@ -80,7 +80,7 @@ namespace FeelGood.Quiver
             Material cloth = new[] { CampMats.Leather, CampMats.DarkHide, CampMats.Hide, CampMats.Leather }[tier];
             // Tier 0 gets DarkHide for its wraps and bands; every higher tier gets Tarred.
             Material wrap  = tier == 0 ? CampMats.DarkHide : CampMats.Tarred;
-            Material iron  = CampMats.DarkHide;
+            Material ring  = CampMats.DarkHide;
 
             const float rb = 0.054f; // radius at the foot
             const float rt = 0.070f; // radius at the mouth, a little wider
@@ -94,7 +94,7 @@ namespace FeelGood.Quiver
             // A closed base.
             set.Of(cloth).Rod(Vector3.zero,                new Vector3(0f, 0.002f, 0f), rb, rb, 16, 1f, 1.3f, true);
             // Ring just below the mouth.
-            set.Of(iron).Rod(new Vector3(0f, 0.525f, 0f), new Vector3(0f, 0.527f, 0f), R(0.525f) - 0.002f, R(0.525f) - 0.002f, 16, 1f, 1.3f, true);
+            set.Of(ring).Rod(new Vector3(0f, 0.525f, 0f), new Vector3(0f, 0.527f, 0f), R(0.525f) - 0.002f, R(0.525f) - 0.002f, 16, 1f, 1.3f, true);
 
             // The top wrap starts at 0.530, where R is about 0.069, and widens to 0.077 at the
             // mouth, 7 mm outside the shell.

@@ -145,7 +145,7 @@ namespace FeelGood.Quiver
         {
             // Only items carrying stored quiver contents.
             if (__instance.m_customData == null
-                || !__instance.m_customData.ContainsKey("zap.feelgood.quiver")) return;
+                || !__instance.m_customData.ContainsKey(QuiverStore.KeyContent)) return;
             if (!QuiverItems.IsQuiver(__instance)) return;
             __result = __result + QuiverStore.ContentWeight(__instance);
         }

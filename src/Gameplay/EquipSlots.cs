@@ -51,7 +51,7 @@ public static class EquipSlots
     /// the first extra row and also the count of grid rows above it.
     /// </summary>
     public static int GridRows => Inv.m_height - Extra;
-    public static int Row      => Inv.m_height - 2;
+    public static int Row      => Inv.m_height - Extra;
     public static int QuiverRow => Inv.m_height - 1;
 
     /// <summary>

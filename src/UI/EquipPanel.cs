@@ -113,7 +113,7 @@ namespace FeelGood.UI
 
             // The layout requires a grid exactly 8 wide and as tall as the inventory, since
             // Element finds cells at y * width + x.
-            bool mine = (EquipSlots.Active && inv == EquipSlots.Inv && grid.m_height == inv.m_height && grid.m_width == 8);
+            bool mine = (EquipSlots.Active && inv == EquipSlots.Inv && grid.m_height == inv.m_height && grid.m_width == EquipSlots.Cells);
             if (!mine)
             {
                 if (_panel != null) _panel.gameObject.SetActive(false);
@@ -141,7 +141,7 @@ namespace FeelGood.UI
             ItemDrop.ItemData qv = QuiverStore.Live(EquipSlots.Owner);
             int capacity = qv != null ? QuiverStore.Capacity(qv) : 0;
             // Cells that still hold something are shown even past the quiver's capacity
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < EquipSlots.Cells; i++)
             {
                 // Example: a quiver of capacity 3 with an item still in cell 5 gives a capacity of
                 // 6, so the cells in between show as well.
@@ -155,7 +155,7 @@ namespace FeelGood.UI
 
             // Move any of the extra rows' elements not yet in the panel into it, hidden
             for (int y = row; y <= qr; y++)
-            for (int x = 0; x < 8; x++)
+            for (int x = 0; x < EquipSlots.Cells; x++)
             {
                 var e = Element(grid, y, x);
                 // Put with column 0 and top 0 only reparents the element the first time; the loops
@@ -174,7 +174,7 @@ namespace FeelGood.UI
             // The title sits 4 units below the panel's top, and the first cell row starts Header
             // (30) units down.
             if (sideRows > 0) { _title.rectTransform.anchoredPosition = new Vector2(0f, -4f); top = Header; }
-            for (int x = 0; x < 8; x++)
+            for (int x = 0; x < EquipSlots.Cells; x++)
             {
                 var e = Element(grid, row, x);
                 // Stops at the end of the element list if the grid has fewer cells than expected.
@@ -219,7 +219,7 @@ namespace FeelGood.UI
                 _quiverTitle.rectTransform.anchoredPosition = new Vector2(0f, -(top + 4f));
                 top += Header;
             }
-            for (int x = 0; x < 8; x++)
+            for (int x = 0; x < EquipSlots.Cells; x++)
             {
                 var e = Element(grid, qr, x);
                 if (e == null) break;

@@ -313,8 +313,8 @@ internal static class TransmorphPanel
             h = h * 31 + item.m_quality;
             // Stored look and variant entries are folded in, so applying or resetting a look
             // changes the signature even when nothing else does.
-            if (item.m_customData.TryGetValue("zap.feelgood.look", out var look)) h = h * 31 + look.GetHashCode();
-            if (item.m_customData.TryGetValue("zap.feelgood.lookvariant", out var look2)) h = h * 31 + look2.GetHashCode();
+            if (item.m_customData.TryGetValue(Transmorph.KeyLook, out var look)) h = h * 31 + look.GetHashCode();
+            if (item.m_customData.TryGetValue(Transmorph.KeyVariant, out var variant)) h = h * 31 + variant.GetHashCode();
         }
         return h;
     }
@@ -458,9 +458,9 @@ internal static class TransmorphPanel
             var s = _sources[i];
             string name = Transmorph.LookName(s.Prefab);
             // Prefabs with several variants: the row says which one it picks.
-            var sharedItem = s.Prefab.GetComponent<ItemDrop>();
-            if (sharedItem != null && sharedItem.m_itemData.m_shared.m_icons != null
-                && sharedItem.m_itemData.m_shared.m_icons.Length > 1) name += " (" + (s.Variant + 1) + ")";
+            var lookDrop = s.Prefab.GetComponent<ItemDrop>();
+            if (lookDrop != null && lookDrop.m_itemData.m_shared.m_icons != null
+                && lookDrop.m_itemData.m_shared.m_icons.Length > 1) name += " (" + (s.Variant + 1) + ")";
             // The item's own look is labelled with the original-look text; rows with no backing
             // item are greyed.
             if (s.Item == _target) name = Lang.T("fg_tm_original", name);
@@ -700,12 +700,12 @@ internal static class TransmorphPanel
             {
                 var node = Object.Instantiate(slotPrefab, _root);
                 node.name = "cost" + i;
-                var rt2 = (RectTransform)node.transform;
-                rt2.anchorMin = rt2.anchorMax = new Vector2(0f, 1f);
+                var rt = (RectTransform)node.transform;
+                rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
                 // The bottom-left pivot lays slots out left to right, slot width plus 6 apart,
                 // above costY.
-                rt2.pivot = new Vector2(0f, 0f);
-                rt2.anchoredPosition = new Vector2(Margin + i * (slotSize + 6f), costY + 8f);
+                rt.pivot = new Vector2(0f, 0f);
+                rt.anchoredPosition = new Vector2(Margin + i * (slotSize + 6f), costY + 8f);
                 node.SetActive(false);
                 _costSlots.Add(node);
             }

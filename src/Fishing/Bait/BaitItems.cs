@@ -147,7 +147,7 @@ namespace FeelGood.Fishing.Bait
                     // Max(1) keeps the station level and output amount at least 1, even when the
                     // vanilla recipe holds 0.
                     RecipeKeeper.Make(db, Ours, b.Prefab, cost, b.Recipe,
-                        old?.m_craftingStation != null ? old.m_craftingStation.name : "piece_preptable",
+                        old?.m_craftingStation != null ? old.m_craftingStation.name : FishTables.PrepTable,
                         old != null ? Mathf.Max(1, old.m_minStationLevel) : 1,
                         old != null ? Mathf.Max(1, old.m_amount) : 20, FishingCfg.Baits.Value);
                 }

@@ -227,7 +227,7 @@ namespace FeelGood.Fishing.Bait
                         human.GetInventory().AddItem( item.m_dropPrefab, item.m_stack );
                     else
                         Object.Instantiate( item.m_dropPrefab, fish.transform.position, Quaternion.identity ).GetComponent< ItemDrop >()?.SetStack( item.m_stack );
-                    ( (Character) human ).Message( MessageHud.MessageType.TopLeft, Lang.T( "fg_bait_find", Localization.instance.Localize( item.m_shared.m_name ) ) );
+                    human.Message( MessageHud.MessageType.TopLeft, Lang.T( "fg_bait_find", Localization.instance.Localize( item.m_shared.m_name ) ) );
                 }
             }
         }

@@ -151,7 +151,7 @@ namespace FeelGood.Fishing.Display
 
             // Quality stays 1 when there is no fish, or when the fish has no ItemDrop.
             int quality = 1;
-            if (fish != null && fish.GetComponent<ItemDrop>() is ItemDrop icon) quality = icon.m_itemData.m_quality;
+            if (fish != null && fish.GetComponent<ItemDrop>() is ItemDrop drop) quality = drop.m_itemData.m_quality;
 
             _fish.gameObject.SetActive(fish != null);
             float length = f.m_lineLength;
@@ -169,7 +169,7 @@ namespace FeelGood.Fishing.Display
                 _line.Set(0f, Water, Lang.T("fg_fish_line", Mathf.CeilToInt(length)));
             }
 
-            _stamina.Set(stamina, stamina < 0.18f ? Fight : Breath, Lang.T("fg_fish_stamina", Mathf.CeilToInt(me.GetStamina())));
+            _stamina.Set(stamina, stamina < FishingRules.TiredShare ? Fight : Breath, Lang.T("fg_fish_stamina", Mathf.CeilToInt(me.GetStamina())));
 
             // 逃げている時は逃げる残り時間を、そうでなければ糸の張力を出す。
             float tension = Mathf.Clamp01((Vector3.Distance(RodTop(me), f.transform.position) - length) / Mathf.Max(0.1f, f.m_breakDistance));

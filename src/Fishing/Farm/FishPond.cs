@@ -364,7 +364,7 @@ namespace FeelGood.Fishing.Farm
             {
                 if (pond == null || pond.m_nview == null || !pond.m_nview.IsValid()) continue;
                 float d = Utils.DistanceXZ(point, pond.transform.position);
-                if (d > 1.24f + slack) continue;
+                if (d > PondModel.WaterRadius + slack) continue;
                 if (Mathf.Abs(point.y - pond.transform.position.y) > 3f) continue;
                 if (d < bestD) { best = pond; bestD = d; }
             }

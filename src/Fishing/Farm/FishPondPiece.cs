@@ -63,7 +63,7 @@ public static class FishPondPiece
         if (own.Count > 0) return own;
         FeelGoodPlugin.Log.LogWarning($"No valid entry in the recipe of {Prefab}; using the default.");
         // The default never passes through the config, so it is always Stone 20, Wood 6, Resin 4.
-        return Pieces.ParseRecipe("Stone:20,Wood:6,Resin:4", Prefab);
+        return Pieces.ParseRecipe(FishingCfg.PondDefaultRecipe, Prefab);
     }
     /// <summary>Pushes the recipe, pond toggle and station onto an already built piece.</summary>
     public static void ApplyConfig()
@@ -189,7 +189,7 @@ public static class FishPondPiece
             // at 0.235, half its 0.47 height, so it rests on the base.
             var box = CampUtil.Child(col, "wall" + i, Quaternion.Euler(0f, ang, 0f) * new Vector3(0f, 0.235f, wr), Quaternion.Euler(0f, ang, 0f));
             var bc = box.gameObject.AddComponent<BoxCollider>();
-            bc.size = new Vector3(segLen, 0.47f, wallThick);
+            bc.size = new Vector3(segLen, PondModel.WallTop, wallThick);
         }
         var fc = CampUtil.Child(col, "floor", new Vector3(0f, 0f, 0f), Quaternion.identity);
         var fb = fc.gameObject.AddComponent<BoxCollider>();

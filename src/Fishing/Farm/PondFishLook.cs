@@ -217,7 +217,7 @@ internal sealed class PondFishLook : MonoBehaviour
             // The orbit radius slowly swells and shrinks by up to 12%.
             var run = sw.Radius * (1f + 0.12f * Mathf.Sin(t * 0.3f + sw.Bob));
             // Below the water line at its depth, with a slight bob.
-            var pos = new Vector3(Mathf.Cos(a) * run, 0.34f - sw.Depth + 0.015f * Mathf.Sin(t * 1.7f + sw.Bob), Mathf.Sin(a) * run);
+            var pos = new Vector3(Mathf.Cos(a) * run, PondModel.WaterY - sw.Depth + 0.015f * Mathf.Sin(t * 1.7f + sw.Bob), Mathf.Sin(a) * run);
             // Tangent to the circle, flipped for negative speed, so each fish faces the way it
             // travels.
             var dir = new Vector3(-Mathf.Sin(a), 0f, Mathf.Cos(a)) * Mathf.Sign(sw.Speed);

@@ -103,7 +103,7 @@ namespace FeelGood.Fishing.Net
             List<Jotunn.Configs.RequirementConfig> reqs = Pieces.ParseRecipe(FishingCfg.NetRecipe.Value, Prefab);
             if (reqs.Count > 0) return reqs;
             FeelGoodPlugin.Log.LogWarning("No valid entry in the recipe of fg_net; using the default.");
-            return Pieces.ParseRecipe("Wood:8,LeatherScraps:6,Resin:3", Prefab);
+            return Pieces.ParseRecipe(FishingCfg.NetDefaultRecipe, Prefab);
         }
 
         private static void Add()
@@ -217,13 +217,12 @@ namespace FeelGood.Fishing.Net
             tb.size = new Vector3(2.08f, 0.14f, 0.54f);
 
             // The net trains the fishing skill.
-            ItemDrop.ItemData.SharedData s1 = ci.ItemDrop.m_itemData.m_shared;
+            ItemDrop.ItemData.SharedData sd = ci.ItemDrop.m_itemData.m_shared;
             // The same skill is raised on each catch in Swing, and its factor feeds the catch
             // chance.
-            s1.m_skillType = Skills.SkillType.Fishing;
+            sd.m_skillType = Skills.SkillType.Fishing;
 
             // No damage of any kind.
-            ItemDrop.ItemData.SharedData sd = s1;
             // default zeroes every damage type, both the base values and the per-level gains.
             sd.m_damages = default;
             sd.m_damagesPerLevel = default;
@@ -319,16 +318,16 @@ namespace FeelGood.Fishing.Net
                 }
             }
             if (!any) { along = Vector3.up; head = Vector3.forward; return; }
-            int a1 = 0, o = 1;
-            // With sizes (0.2, 1.5, 0.6), a1 becomes 1, o is reset to 0, then axis 2 beats 0.2, so
-            // o is 2: the pole runs along y and the head along z.
-            for (int i = 1; i < 3; i++) if (b.size[i] > b.size[a1]) a1 = i;
-            if (o == a1) o = 0;
-            for (int i = 0; i < 3; i++) if (i != a1) if (b.size[i] > b.size[o]) o = i;
+            int poleAxis = 0, headAxis = 1;
+            // With sizes (0.2, 1.5, 0.6), poleAxis becomes 1, headAxis is reset to 0, then axis 2
+            // beats 0.2, so headAxis is 2: the pole runs along y and the head along z.
+            for (int i = 1; i < 3; i++) if (b.size[i] > b.size[poleAxis]) poleAxis = i;
+            if (headAxis == poleAxis) headAxis = 0;
+            for (int i = 0; i < 3; i++) if (i != poleAxis) if (b.size[i] > b.size[headAxis]) headAxis = i;
             // The sign comes from the centre's side of the origin: a centre at y = 0.4 gives +y,
             // one at -0.4 gives -y, and exactly 0 counts as positive.
-            along = Axis(a1, b.center[a1] >= 0f);
-            head = Axis(o, b.center[o] >= 0f);
+            along = Axis(poleAxis, b.center[poleAxis] >= 0f);
+            head = Axis(headAxis, b.center[headAxis] >= 0f);
             FeelGoodPlugin.Log.LogInfo($"[net] pickaxe in the hand: centre {b.center}, size {b.size}; pole {along}, bag {head}");
         }
         private static Vector3 Axis(int i, bool positive)
@@ -412,10 +411,9 @@ namespace FeelGood.Fishing.Net
         /// <summary>The circle's centre, in front of the player.</summary>
         public static Vector3 ScoopPoint(Player p)
         {
-            Vector3 f = Ahead(p);
             // Uses the flattened forward direction, so looking up or down does not lift the point
             // off the horizontal.
-            return p.transform.position + f * Reach;
+            return p.transform.position + Ahead(p) * Reach;
         }
 
         private static Vector3 Ahead(Player p)
@@ -443,7 +441,7 @@ namespace FeelGood.Fishing.Net
 
             Vector3 origin = p.transform.position;
             Vector3 ahead = Ahead(p);
-            // right lies on the ground at a right angle to ahead, so across and up below are the
+            // right lies on the ground at a right angle to ahead, so across and forward below are the
             // fish's sideways and forward offsets in the player's frame.
             Vector3 right = Vector3.Cross(Vector3.up, ahead);
             Vector3 centre = origin + ahead * Reach;
@@ -462,10 +460,10 @@ namespace FeelGood.Fishing.Net
                 // checks.
                 if (Mathf.Abs(d.y) > MaxStep) continue;
                 float across = Vector3.Dot(d, right);
-                float up = Vector3.Dot(d, ahead);
+                float forward = Vector3.Dot(d, ahead);
                 // UnderScoop receives the two offsets together with Reach and Radius and decides
                 // whether the fish lies under the circle.
-                if (!FishingRules.UnderScoop(across, up, Reach, Radius)) continue;
+                if (!FishingRules.UnderScoop(across, forward, Reach, Radius)) continue;
 
                 if (Taken.TryGetValue(f, out float t) && Time.time - t < Cooldown) continue;
                 NetVerdict v = Judge(f);

@@ -114,7 +114,7 @@ namespace FeelGood.Fishing.Recipes
                     string text = FishingCfg.DishRecipes.TryGetValue(d.Key, out ConfigEntry<string> entry)
                         ? entry.Value : d.Recipe;
                     Bait.RecipeKeeper.Make(odb, Ours, d.Prefab, text, d.Recipe,
-                        "piece_cauldron", d.Tier, d.Amount, FishingCfg.Dishes.Value);
+                        FishTables.Cauldron, d.Tier, d.Amount, FishingCfg.Dishes.Value);
                 }
                 Bait.RecipeKeeper.Refresh();
             }

@@ -81,8 +81,8 @@ namespace FeelGood
         {
             _nview = GetComponent<ZNetView>();
             _piece = GetComponent<Piece>();
-            Transform ft = transform.Find(AreaName);
-            _col = ft != null ? ft.GetComponent<CapsuleCollider>() : null;
+            Transform area = transform.Find(AreaName);
+            _col = area != null ? area.GetComponent<CapsuleCollider>() : null;
             Transform glow = transform.Find(GlowName);
             _light = glow != null ? glow.GetComponent<Light>() : null;
             if (_nview != null && _nview.IsValid())
@@ -95,7 +95,7 @@ namespace FeelGood
             if (_col == null) { return; }
             // the area's local scale undoes the post's own scale, so the collider's radius stays in world metres
             float host = Mathf.Max(0.0001f, transform.lossyScale.x);
-            ft.localScale = Vector3.one / host;
+            area.localScale = Vector3.one / host;
             ApplyRadius();
             ApplyLight();
             All.Add(this);

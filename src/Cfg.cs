@@ -38,13 +38,13 @@ namespace FeelGood
         public static ConfigEntry<bool> PostLight;
 
         // the default radius of tier N (post, obelisk and warden chest) is Radius[N]; every level has its own bind
-        public static ConfigEntry<float>[] TotemRadius = new ConfigEntry<float>[7];
+        public static ConfigEntry<float>[] TotemRadius = new ConfigEntry<float>[CalmTiers.Count];
         /// <summary>
-        /// Indexed [form][tier]: three forms by seven tiers; the literal sizes have to match
-        /// CalmTiers.Forms and CalmTiers.Count, because Bind writes every index up to those limits.
+        /// Indexed [form][tier]: three forms by seven tiers, sized by CalmTiers.Forms and
+        /// CalmTiers.Count, because Bind writes every index up to those limits.
         /// </summary>
-        public static ConfigEntry<string>[][] PostRecipe = new ConfigEntry<string>[3][] { new ConfigEntry<string>[7], new ConfigEntry<string>[7], new ConfigEntry<string>[7] };
-        public static ConfigEntry<string>[][] PostStation = new ConfigEntry<string>[3][] { new ConfigEntry<string>[7], new ConfigEntry<string>[7], new ConfigEntry<string>[7] };
+        public static ConfigEntry<string>[][] PostRecipe = new ConfigEntry<string>[CalmTiers.Forms][] { new ConfigEntry<string>[CalmTiers.Count], new ConfigEntry<string>[CalmTiers.Count], new ConfigEntry<string>[CalmTiers.Count] };
+        public static ConfigEntry<string>[][] PostStation = new ConfigEntry<string>[CalmTiers.Forms][] { new ConfigEntry<string>[CalmTiers.Count], new ConfigEntry<string>[CalmTiers.Count], new ConfigEntry<string>[CalmTiers.Count] };
         /// <summary>
         /// Returns the CalmTiers.Radius array itself rather than a copy, so a write through this
         /// property changes the defaults CalmTiers uses.
@@ -105,7 +105,7 @@ namespace FeelGood
         {
             // One instance is shared by all admin-only entries; Jotunn treats entries with
             // IsAdminOnly as synced from the server and changeable only by admins.
-            ConfigurationManagerAttributes ExpertOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            ConfigurationManagerAttributes adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
 
             // Bound without the admin-only attribute, like EquipSlots, QuiverPickup, DiaryTone and
             // DiaryReminder, so each player keeps their own value.
@@ -120,31 +120,31 @@ namespace FeelGood
                 new ConfigDescription("Adds the tailor's dummy: armour and weapons can take on the look of another item of the same kind (same"
                 + " equipment slot; for weapons the same weapon type). Stats, quality, durability, set bonus and enchantments stay. The dummy"
                 + " needs a restart to appear or go; switched off, items show their own look again.",
-                null, ExpertOnly));
+                null, adminOnly));
             TransmorphRecipe = c.Bind("3 - Transmorph", "Recipe", TransmorphDefaultRecipe,
                 new ConfigDescription("Build cost of the tailor's dummy, \"Item:amount,Item:amount\".",
-                null, ExpertOnly));
+                null, adminOnly));
             TransmorphStation = c.Bind("3 - Transmorph", "Station", "piece_workbench",
                 new ConfigDescription("Crafting station that has to be near to build the tailor's dummy (prefab name, empty for none).",
-                null, ExpertOnly));
+                null, adminOnly));
             TransmorphCost = c.Bind("3 - Transmorph", "Cost", "",
                 new ConfigDescription("Cost of giving one item a new look, \"Item:amount,Item:amount\" (for example \"Coins:20\"). Empty means"
                 + " free. Going back to the item's own look is always free.",
-                null, ExpertOnly));
+                null, adminOnly));
             TransmorphKnownSources = c.Bind("3 - Transmorph", "KnownSources", false,
                 new ConfigDescription("When off, a look can only be taken from an item you carry. When on, also from every armour piece or"
                 + " weapon you have ever picked up or know the recipe of.",
-                null, ExpertOnly));
+                null, adminOnly));
 
             Totems = c.Bind("4 - Calm posts", "Enabled", true,
                 new ConfigDescription("Adds the calm posts (seven levels in three forms: post, obelisk and warden chest) that keep monsters"
-                + " from spawning around them, as a workbench does. Needs a restart to take effect.", null, ExpertOnly));
+                + " from spawning around them, as a workbench does. Needs a restart to take effect.", null, adminOnly));
             PostRegulator = c.Bind("4 - Calm posts", "Regulator", true,
                 new ConfigDescription("Use (E) on a calm post steps its radius through 100 %, 75 % and 50 % of its level's radius. Only whoever"
-                + " may build there (ward) can do it. Off: posts always keep the full radius.", null, ExpertOnly));
+                + " may build there (ward) can do it. Off: posts always keep the full radius.", null, adminOnly));
             PostLight = c.Bind("4 - Calm posts", "Light", true,
                 new ConfigDescription("AltPlace + Use (Shift+E) on a calm post switches a soft light on it on or off. Off: the posts have no"
-                + " light.", null, ExpertOnly));
+                + " light.", null, adminOnly));
 
             // Display names per tier, indexed like CalmTiers.Radius; the seven names must cover
             // every index below CalmTiers.Count.
@@ -159,10 +159,10 @@ namespace FeelGood
                     new ConfigDescription("Radius in metres in which the " + tier[i] + " calm posts (level " + i + ": post, obelisk and warden"
                     + " chest) keep monsters from spawning. A workbench keeps 20 m. The upper limit of "
                     + CalmTiers.MaxRadius + " m is deliberate: every spawn attempt asks the game for the areas around it, and nothing needs"
-                    + " more than a whole base.", new AcceptableValueRange<float>(CalmTiers.MinRadius, CalmTiers.MaxRadius), ExpertOnly));
-                // The literal 3 walks the forms Totem, Obelisk and Chest, matching CalmTiers.Forms
-                // and the outer size of PostRecipe and PostStation.
-                for (int f = 0; f < 3; f++)
+                    + " more than a whole base.", new AcceptableValueRange<float>(CalmTiers.MinRadius, CalmTiers.MaxRadius), adminOnly));
+                // Walks the forms Totem, Obelisk and Chest, the outer size of PostRecipe and
+                // PostStation.
+                for (int f = 0; f < CalmTiers.Forms; f++)
                 {
                     // The post's suffix is empty, so tier 3 gives the keys Recipe3 and Station3
                     // for the post, RecipeObelisk3 for the obelisk and StationChest3 for the
@@ -170,10 +170,10 @@ namespace FeelGood
                     string s = CalmTiers.CfgSuffix[f] + i;
                     PostRecipe[f][i] = c.Bind("4 - Calm posts", "Recipe" + s, CalmTiers.Recipe[f][i],
                         new ConfigDescription("Build cost of the " + tier[i] + " " + form[f] + ", \"Item:amount,Item:amount\".",
-                        null, ExpertOnly));
+                        null, adminOnly));
                     PostStation[f][i] = c.Bind("4 - Calm posts", "Station" + s, CalmTiers.Station[f][i],
                         new ConfigDescription("Crafting station that has to be near to build the " + tier[i] + " " + form[f]
-                        + " (prefab name, empty for none).", null, ExpertOnly));
+                        + " (prefab name, empty for none).", null, adminOnly));
                 }
             }
 
@@ -181,7 +181,7 @@ namespace FeelGood
                 new ConfigDescription("Adds four quivers for the utility slot. A worn quiver holds several stacks of arrows or bolts beside"
                 + " the equipment slots, the bow takes its ammunition from there and moves on to the next stack by itself, and every quiver"
                 + " gives a passive bonus. Switched off, quivers cannot be made, give no bonus and keep their arrows inside until switched on"
-                + " again (nothing is lost).", null, ExpertOnly));
+                + " again (nothing is lost).", null, adminOnly));
             QuiverPickup = c.Bind("5 - Quivers", "PickUpIntoQuiver", true,
                 new ConfigDescription("Arrows and bolts you pick up, take from a chest or craft go into the worn quiver first (onto a stack of"
                 + " the same kind, else into a free quiver slot)."));
@@ -190,38 +190,38 @@ namespace FeelGood
             string[] qrName = { "hunter's", "iron-banded", "lox hide", "carapace" };
             for (int i = 0; i < 4; i++)
             {
-                // lvl is the one-based level used in keys and text, and b is the zero-based array
+                // lvl is the one-based level used in keys and text, and i is the zero-based array
                 // index; for i = 2 the keys end in 3 and the defaults are "forge" at station level
                 // 3 with 4 stacks.
-                int lvl = i + 1, b = i;
-                string q = "the " + qrName[b] + " quiver (level " + lvl + ")";
-                QuiverRecipe[b] = c.Bind("5 - Quivers", "Recipe" + lvl, QuiverDefaultRecipe[b],
-                    new ConfigDescription("Crafting cost of " + q + ", \"Item:amount,Item:amount\".", null, ExpertOnly));
-                QuiverStation[b] = c.Bind("5 - Quivers", "Station" + lvl, QuiverDefaultStation[b],
-                    new ConfigDescription("Crafting station for " + q + " (prefab name, empty for none).", null, ExpertOnly));
-                QuiverStationLevel[b] = c.Bind("5 - Quivers", "StationLevel" + lvl, QuiverDefaultStationLevel[b],
-                    new ConfigDescription("Station level needed to craft " + q + ".", new AcceptableValueRange<int>(1, 10), ExpertOnly));
+                int lvl = i + 1;
+                string q = "the " + qrName[i] + " quiver (level " + lvl + ")";
+                QuiverRecipe[i] = c.Bind("5 - Quivers", "Recipe" + lvl, QuiverDefaultRecipe[i],
+                    new ConfigDescription("Crafting cost of " + q + ", \"Item:amount,Item:amount\".", null, adminOnly));
+                QuiverStation[i] = c.Bind("5 - Quivers", "Station" + lvl, QuiverDefaultStation[i],
+                    new ConfigDescription("Crafting station for " + q + " (prefab name, empty for none).", null, adminOnly));
+                QuiverStationLevel[i] = c.Bind("5 - Quivers", "StationLevel" + lvl, QuiverDefaultStationLevel[i],
+                    new ConfigDescription("Station level needed to craft " + q + ".", new AcceptableValueRange<int>(1, 10), adminOnly));
                 // Limited to 1 through 8 stacks by the acceptable range.
-                QuiverCapacity[b] = c.Bind("5 - Quivers", "Stacks" + lvl, QuiverDefaultCapacity[b],
-                    new ConfigDescription("How many stacks of arrows or bolts " + q + " holds.", new AcceptableValueRange<int>(1, 8), ExpertOnly));
-                QuiverSkill[b] = c.Bind("5 - Quivers", "BowSkill" + lvl, QuiverDefaultSkill[b],
-                    new ConfigDescription("Bonus to the bow and crossbow skill while " + q + " is worn (skill levels; it adds to set bonuses).", new AcceptableValueRange<float>(0f, 50f), ExpertOnly));
-                QuiverDrawStamina[b] = c.Bind("5 - Quivers", "DrawStaminaReduction" + lvl, QuiverDefaultDrawStamina[b],
-                    new ConfigDescription("Less stamina used while drawing a bow when " + q + " is worn, in percent.", new AcceptableValueRange<float>(0f, 90f), ExpertOnly));
-                QuiverArrowWeight[b] = c.Bind("5 - Quivers", "ArrowWeightReduction" + lvl, QuiverDefaultArrowWeight[b],
-                    new ConfigDescription("Arrows and bolts inside " + q + " weigh this much less, in percent.", new AcceptableValueRange<float>(0f, 100f), ExpertOnly));
+                QuiverCapacity[i] = c.Bind("5 - Quivers", "Stacks" + lvl, QuiverDefaultCapacity[i],
+                    new ConfigDescription("How many stacks of arrows or bolts " + q + " holds.", new AcceptableValueRange<int>(1, 8), adminOnly));
+                QuiverSkill[i] = c.Bind("5 - Quivers", "BowSkill" + lvl, QuiverDefaultSkill[i],
+                    new ConfigDescription("Bonus to the bow and crossbow skill while " + q + " is worn (skill levels; it adds to set bonuses).", new AcceptableValueRange<float>(0f, 50f), adminOnly));
+                QuiverDrawStamina[i] = c.Bind("5 - Quivers", "DrawStaminaReduction" + lvl, QuiverDefaultDrawStamina[i],
+                    new ConfigDescription("Less stamina used while drawing a bow when " + q + " is worn, in percent.", new AcceptableValueRange<float>(0f, 90f), adminOnly));
+                QuiverArrowWeight[i] = c.Bind("5 - Quivers", "ArrowWeightReduction" + lvl, QuiverDefaultArrowWeight[i],
+                    new ConfigDescription("Arrows and bolts inside " + q + " weigh this much less, in percent.", new AcceptableValueRange<float>(0f, 100f), adminOnly));
             }
 
             Camp = c.Bind("6 - Camp", "Enabled", true,
                 new ConfigDescription("Adds three tents (one, two and six sleeping places) and a fire awning as items made at the workbench."
                 + " Equip one like the hammer to pitch it, and press Shift+E on it to pack it up again. Switched off, they can no longer be"
-                + " made; pitched ones stay and can still be packed up.", null, ExpertOnly));
+                + " made; pitched ones stay and can still be packed up.", null, adminOnly));
             TentNeedsFire = c.Bind("6 - Camp", "TentNeedsFire", true,
                 new ConfigDescription("Sleeping in a tent needs a fire nearby, as for a bed. A fire near the door or anywhere around the"
-                + " tent warms every place in it.", null, ExpertOnly));
+                + " tent warms every place in it.", null, adminOnly));
             TentWarmTogether = c.Bind("6 - Camp", "WarmTogether", true,
                 new ConfigDescription("Warm together: whoever wakes while someone lies on another place of the same tent (couple's or group"
-                + " tent) gets +1 comfort for the Rested bonus. Never more than 1.", null, ExpertOnly));
+                + " tent) gets +1 comfort for the Rested bonus. Never more than 1.", null, adminOnly));
 
             // Paired by index with Camp.TentKind.All, which supplies the defaults, so campKey and
             // campName must keep the same order as that list.
@@ -233,11 +233,11 @@ namespace FeelGood
                 // ConfigEntry field above, not to the Camp type.
                 FeelGood.Camp.TentKind k = FeelGood.Camp.TentKind.All[i];
                 CampRecipe[i] = c.Bind("6 - Camp", "Recipe" + campKey[i], k.DefaultRecipe,
-                    new ConfigDescription("Crafting cost of " + campName[i] + ", \"Item:amount,Item:amount\".", null, ExpertOnly));
+                    new ConfigDescription("Crafting cost of " + campName[i] + ", \"Item:amount,Item:amount\".", null, adminOnly));
                 CampStation[i] = c.Bind("6 - Camp", "Station" + campKey[i], k.DefaultStation,
-                    new ConfigDescription("Crafting station for " + campName[i] + " (prefab name, empty for none).", null, ExpertOnly));
+                    new ConfigDescription("Crafting station for " + campName[i] + " (prefab name, empty for none).", null, adminOnly));
                 CampStationLevel[i] = c.Bind("6 - Camp", "StationLevel" + campKey[i], k.DefaultLevel,
-                    new ConfigDescription("Station level needed to craft " + campName[i] + ".", new AcceptableValueRange<int>(1, 10), ExpertOnly));
+                    new ConfigDescription("Station level needed to craft " + campName[i] + ".", new AcceptableValueRange<int>(1, 10), adminOnly));
             }
 
             // Enabled switch of the diary section; like the other feature switches it is
@@ -246,17 +246,17 @@ namespace FeelGood
                 new ConfigDescription("Adds the diary, an item made at the workbench that belongs to the player who made it. Every day is"
                 + " noted by itself: the diary offers an entry written from what happened (fights, bosses, finds, building, deaths,"
                 + " travels, other players), which can be changed before it is written in for good, or an entry of your own. Switched off,"
-                + " diaries can no longer be made and nothing new is noted; written diaries keep every page.", null, ExpertOnly));
+                + " diaries can no longer be made and nothing new is noted; written diaries keep every page.", null, adminOnly));
             DiaryRecipe = c.Bind("7 - Diary", "Recipe", DiaryDefaultRecipe,
-                new ConfigDescription("Crafting cost of the diary, \"Item:amount,Item:amount\".", null, ExpertOnly));
+                new ConfigDescription("Crafting cost of the diary, \"Item:amount,Item:amount\".", null, adminOnly));
             DiaryStation = c.Bind("7 - Diary", "Station", "piece_workbench",
-                new ConfigDescription("Crafting station for the diary (prefab name, empty for none).", null, ExpertOnly));
+                new ConfigDescription("Crafting station for the diary (prefab name, empty for none).", null, adminOnly));
             // Limited to station levels 1 through 10 by the acceptable range.
             DiaryStationLevel = c.Bind("7 - Diary", "StationLevel", 1,
-                new ConfigDescription("Station level needed to craft the diary.", new AcceptableValueRange<int>(1, 10), ExpertOnly));
+                new ConfigDescription("Station level needed to craft the diary.", new AcceptableValueRange<int>(1, 10), adminOnly));
             DiaryOthersRead = c.Bind("7 - Diary", "OthersMayRead", true,
                 new ConfigDescription("Other players who get hold of a diary may read its written pages (never write in it or see drafts)."
-                + " When off, only its owner can open it.", null, ExpertOnly));
+                + " When off, only its owner can open it.", null, adminOnly));
             // AcceptableValueList allows only these five tone names; this entry is per player.
             DiaryTone = c.Bind("7 - Diary", "DefaultTone", "Cheerful",
                 new ConfigDescription("Tone in which new automatic entries are written; each entry can be switched in the diary.",

@@ -267,13 +267,13 @@ namespace FeelGood
         /// </summary>
         private static IEnumerable<(string id, string en, string de)> PostTexts()
         {
-            // The upper bound of 3 must equal the number of rows in the name tables and the number
-            // of entries in both description tables, or indexing throws.
-            for (int family = 0; family < 3; family++)
+            // The upper bound, CalmTiers.Forms, must equal the number of rows in the name tables
+            // and the number of entries in both description tables, or indexing throws.
+            for (int family = 0; family < CalmTiers.Forms; family++)
             {
-                // The upper bound of 7 must equal the length of every row in PostNameEn and
-                // PostNameDe.
-                for (int tier = 0; tier < 7; tier++)
+                // The upper bound, CalmTiers.Count, must equal the length of every row in
+                // PostNameEn and PostNameDe.
+                for (int tier = 0; tier < CalmTiers.Count; tier++)
                 {
                     // The key comes from CalmTiers.Id rather than being built here. The key of a
                     // post's name is therefore whatever that method returns for the family and

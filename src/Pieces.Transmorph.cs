@@ -52,7 +52,7 @@ namespace FeelGood
 
             FeelGoodPlugin.Log.LogWarning($"No valid entry in the recipe of {TransmorphPrefab}; using the default.");
             // The default recipe is parsed the same way as the config entry.
-            return ParseRecipe("Wood:10,LeatherScraps:8,DeerHide:4", TransmorphPrefab);
+            return ParseRecipe(Cfg.TransmorphDefaultRecipe, TransmorphPrefab);
         }
 
         // The stand's recipe and station re-read on a change, the Pieces.ApplyConfig rule:

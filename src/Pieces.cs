@@ -101,7 +101,7 @@ namespace FeelGood
         /// </summary>
         public static readonly string[] Prefabs = new[]
         {
-            CalmTiers.Id(0, 1), CalmTiers.Id(0, 2), CalmTiers.Id(0, 3),
+            CalmTiers.Id(CalmTiers.Totem, 1), CalmTiers.Id(CalmTiers.Totem, 2), CalmTiers.Id(CalmTiers.Totem, 3),
         };
 
         // Registered prefabs by id.
@@ -114,18 +114,18 @@ namespace FeelGood
         private static List<Def> BuildDefs()
         {
             var list = new List<Def>();
-            for (int tier = 0; tier < 7; tier++)
-            for (int form = 0; form < 3; form++)
+            for (int tier = 0; tier < CalmTiers.Count; tier++)
+            for (int form = 0; form < CalmTiers.Forms; form++)
             {
                 var d = new Def { Form = form, Tier = tier, Id = CalmTiers.Id(form, tier) };
                 // Form 1 always starts from stone, form 2 from wood poles below tier 2 and stave
                 // poles from tier 2, form 0 from its tier's TotemBases row.
-                d.Bases = form == 0 ? TotemBases[tier]
-                    : form == 1 ? new[] { "stone_pillar", "stone_pile" }
+                d.Bases = form == CalmTiers.Totem ? TotemBases[tier]
+                    : form == CalmTiers.Obelisk ? new[] { "stone_pillar", "stone_pile" }
                     : tier >= 2 ? new[] { "stave_pole_2m", "darkwood_pole" }
                     : new[] { "wood_pole2", "wood_pole" };
-                d.Compare = form == 0 ? TotemCompare[tier]
-                    : form == 1 ? new[] { "stone_pillar", "stone_wall_1x1" }
+                d.Compare = form == CalmTiers.Totem ? TotemCompare[tier]
+                    : form == CalmTiers.Obelisk ? new[] { "stone_pillar", "stone_wall_1x1" }
                     : tier >= 2 ? new[] { "piece_chest" }
                     : new[] { "piece_chest_wood" };
                 list.Add(d);
@@ -150,11 +150,11 @@ namespace FeelGood
             // A synchronized configuration can change every recipe at once, so all posts are
             // re-applied.
             SynchronizationManager.OnConfigurationSynchronized += (_, __) => ApplyConfig();
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < CalmTiers.Count; i++)
             {
                 // Radius changes need no new recipe, only CalmPost.ApplyAll.
                 Cfg.TotemRadius[i].SettingChanged += (_, __) => CalmPost.ApplyAll();
-                for (int form = 0; form < 3; form++)
+                for (int form = 0; form < CalmTiers.Forms; form++)
                 {
                     // Any recipe or station change re-applies every post, not only the one whose
                     // entry changed.
@@ -352,20 +352,20 @@ namespace FeelGood
             SetupSupport(prefab);
 
             // The protected area: a tall vertical trigger capsule with the tier's radius.
-            var areaObj = new GameObject("FG_Area") { layer = LayerMask.NameToLayer("character_trigger") };
+            var areaObj = new GameObject(CalmPost.AreaName) { layer = LayerMask.NameToLayer("character_trigger") };
             areaObj.transform.SetParent(prefab.transform, false);
             // Direction 1 is Unity's Y axis, so the 200 m capsule stands upright around the post.
             var col = areaObj.AddComponent<CapsuleCollider>();
             col.isTrigger = true;
             col.direction = 1;
-            col.height = 200f;
+            col.height = CalmPost.AreaHeight;
             col.radius = CalmTiers.Radius[d.Tier];
             // The trigger is marked as a player base area.
             areaObj.AddComponent<EffectArea>().m_type = EffectArea.Type.PlayerBase;
 
             // Small glow above the top of the post, off by default.
             var bounds = LocalBounds(prefab.transform);
-            var glowObj = new GameObject("FG_Glow");
+            var glowObj = new GameObject(CalmPost.GlowName);
             glowObj.transform.SetParent(prefab.transform, false);
             glowObj.transform.localPosition = new Vector3(bounds.center.x, bounds.max.y + 0.25f, bounds.center.z);
             var light = glowObj.AddComponent<Light>();
@@ -374,8 +374,8 @@ namespace FeelGood
             // Range grows with tier: 5 m at tier 0, 8.6 m at tier 6.
             light.range = 5f + d.Tier * 0.6f;
             light.intensity = 1.1f;
-            light.color = d.Form == 1 ? new Color(0.55f, 0.75f, 1f)
-                : d.Form == 2 ? new Color(1f, 0.78f, 0.45f) : new Color(1f, 0.62f, 0.3f);
+            light.color = d.Form == CalmTiers.Obelisk ? new Color(0.55f, 0.75f, 1f)
+                : d.Form == CalmTiers.Chest ? new Color(1f, 0.78f, 0.45f) : new Color(1f, 0.62f, 0.3f);
             light.enabled = false;
 
             // Tier and Form are stored on the prefab's component, so every built post carries

@@ -169,9 +169,9 @@ namespace FeelGood
         internal static Part[] Parts(int form, int tier)
         {
             tier = Mathf.Clamp(tier, 0, 6);
-            if (form == 0)
+            if (form == CalmTiers.Totem)
                 return TotemParts(tier);
-            return form == 1 ? ObeliskParts(tier) : ChestParts(tier);
+            return form == CalmTiers.Obelisk ? ObeliskParts(tier) : ChestParts(tier);
         }
 
         /// <summary>
@@ -522,14 +522,14 @@ namespace FeelGood
             top = at.y + (ty - by);
             halfZ = bz;
 
-            GameObject part2 = new GameObject("fg_" + part.Name) { layer = state.gameObject.layer };
-            part2.transform.SetParent(state, false);
-            part2.transform.localRotation = q;
-            part2.transform.localScale = sz;
+            GameObject partObj = new GameObject("fg_" + part.Name) { layer = state.gameObject.layer };
+            partObj.transform.SetParent(state, false);
+            partObj.transform.localRotation = q;
+            partObj.transform.localScale = sz;
             // Maps the scaled bounds centre to (at.x, at.y - by, at.z), which puts the lowest
             // corner exactly at at.y and centres the model over at's x and z.
-            part2.transform.localPosition = new Vector3(at.x, at.y - by, at.z) - q * Vector3.Scale(local.center, sz);
-            var root = new Dictionary<Transform, Transform> { { src.transform, part2.transform } };
+            partObj.transform.localPosition = new Vector3(at.x, at.y - by, at.z) - q * Vector3.Scale(local.center, sz);
+            var root = new Dictionary<Transform, Transform> { { src.transform, partObj.transform } };
             foreach (var row in meshes)
             {
                 // Rebuilds the renderer's chain of parents below the new part object, so the
@@ -541,7 +541,7 @@ namespace FeelGood
                 mr.shadowCastingMode = row.src.shadowCastingMode;
                 mr.receiveShadows = row.src.receiveShadows;
             }
-            return part2.transform;
+            return partObj.transform;
         }
 
         /// <summary>

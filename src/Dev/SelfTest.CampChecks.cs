@@ -33,7 +33,7 @@ namespace FeelGood.Dev
             ClearArea(wallAt, 8f);
             // The wall is offset 0.6 m and 0.3 m from wallAt, so a ghost aimed at wallAt overlaps
             // it.
-            GameObject wall = Object.Instantiate(ZNetScene.instance.GetPrefab("stone_wall_2x1"), wallAt + new Vector3(0.6f, 0f, 0.3f), Quaternion.Euler(0f, FishWater, 0f));
+            GameObject wall = Object.Instantiate(ZNetScene.instance.GetPrefab("stone_wall_2x1"), wallAt + new Vector3(0.6f, 0f, 0.3f), Quaternion.Euler(0f, 30f, 0f));
             Stand(p, wallAt + new Vector3(0f, 0f, -6f));
             // Resets the highest airborne height to the new position, so the jump made by Stand is
             // not counted as a fall.

@@ -114,14 +114,14 @@ namespace FeelGood.Dev
         static float Depth(Vector3 p) => FishWater - ZoneSystem.instance.GetGroundHeight(p);
 
         /// <summary>
-        /// Searches rings around from, starting at radius FishWater and growing by 12 m up to 1500
+        /// Searches rings around from, starting at radius 30 m and growing by 12 m up to 1500
         /// m, with 48 points per ring (7.5° apart), and returns the first match. Nearer rings
         /// therefore win, and within a ring the angle counts from +x.
         /// </summary>
         bool FindShore(Vector3 from, out Shore shore)
         {
             shore = default;
-            for (var r = FishWater; r < 1500f; r += 12f)
+            for (var r = 30f; r < 1500f; r += 12f)
             {
                 for (var a = 0; a < 48; a++)
                 {
@@ -226,7 +226,7 @@ namespace FeelGood.Dev
             while ((p.IsTeleporting() || !ZNetScene.instance.IsAreaReady(shore.Stand)) && Time.realtimeSinceStartup < until) yield return null;
             yield return new WaitForSecondsRealtime(6f);
             p.m_maxAirAltitude = p.transform.position.y; // so SetControls does not launch into space
-            ClearArea(shore.Stand, FishWater);
+            ClearArea(shore.Stand, 30f);
             // Removes every Fish already in the scene, not only the spawned ones, so only test
             // fish take part.
             foreach (var leftover in UnityEngine.Object.FindObjectsByType<Fish>(FindObjectsSortMode.None)) { leftover.m_nview.ClaimOwnership(); ZNetScene.instance.Destroy(leftover.gameObject); }

@@ -67,7 +67,7 @@ namespace FeelGood.Dev
       // In the water: prime bait in the rod, a fish next to it. The size comes from the bait, and only the bait.
       ItemDrop.ItemData primeBait = p.GetInventory().AddItem("fg_bait_meadows", 20, 1, 0, 0L, "", false, false);
       ItemDrop.ItemData vanillaBait = p.GetInventory().AddItem("FishingBait", 20, 1, 0, 0L, "", false, false);
-      Vector3 air = c + new Vector3(20, FishWater, 20);
+      Vector3 air = c + new Vector3(20, 30, 20);
       FishingFloat Rod(ItemDrop.ItemData with)
       {
         // The float is created at air, and its network data gets the owner ID of p and the bait

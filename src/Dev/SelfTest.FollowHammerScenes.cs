@@ -232,8 +232,8 @@ namespace FeelGood.Dev
         {
             // The pen first: four walls on flat ground off to the side of the start.
             Vector3 away = Vector3.Cross(Vector3.up, _fDir);
-            // The pen is offset sideways across _fDir by FishWater from the start.
-            Vector3 pen = FlatNear(c0 - away * FishWater, 6f);
+            // The pen is offset sideways across _fDir by 30 m from the start.
+            Vector3 pen = FlatNear(c0 - away * 30f, 6f);
             ClearArea(pen, 12f);
             // Drops whatever an earlier scene left in _fScene before the walls are added.
             FClearScene();

@@ -111,7 +111,7 @@ namespace FeelGood.Dev
                 p.m_maxAirAltitude = p.transform.position.y;
                 p.SetLookDir(-f, 0f);
                 yield return StartCoroutine(FWait(p, 8f));
-                yield return StartCoroutine(MainShot("follow_" + obstacle, Look(shelter, Quaternion.LookRotation(across).eulerAngles.y + FishWater, 18f, 12f), 50));
+                yield return StartCoroutine(MainShot("follow_" + obstacle, Look(shelter, Quaternion.LookRotation(across).eulerAngles.y + 30f, 18f, 12f), 50));
 
                 foreach (var name in new[] { "Wolf", "Boar", "Lox" })
                 {
@@ -131,7 +131,7 @@ namespace FeelGood.Dev
                         // nextCull starts at zero so the area is culled on the first frame.
                         float t0 = Time.time, onPlayer = -1f, nextCull = 0f;
                         float reach = FollowBrain.StopDistance(c) + 1.5f;
-                        while (Time.time - t0 < FishWater)
+                        while (Time.time - t0 < 30f)
                         {
                             p.AddStamina(999f);
                             if (Time.time > nextCull) { FCull(shelter, 90f); nextCull = Time.time + 1f; }
@@ -153,7 +153,7 @@ namespace FeelGood.Dev
                             onPlayer >= 0 ? string.Format("with the player after {0:0.0} s", onPlayer) : "not there after 30 s",
                             Utils.DistanceXZ(c.transform.position, p.transform.position)));
                         if (obstacle == "deadend" && name == "Wolf" && mod)
-                            yield return StartCoroutine(MainShot("follow_deadend_after", Look(shelter, Quaternion.LookRotation(across).eulerAngles.y + FishWater, 18f, 12f), 50));
+                            yield return StartCoroutine(MainShot("follow_deadend_after", Look(shelter, Quaternion.LookRotation(across).eulerAngles.y + 30f, 18f, 12f), 50));
                         Remove(c);
                         yield return StartCoroutine(FWait(p, 0.5f));
                     }

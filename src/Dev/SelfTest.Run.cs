@@ -81,7 +81,7 @@ namespace FeelGood.Dev
             // Unequips before dropping so the item is not still held when it goes to the ground.
             p.UnequipItem(item, true);
             ItemDrop dropped = ItemDrop.DropItem(item, 1, p.transform.position + p.transform.forward * 1.5f
-                + Vector3.up * 0.3f, Quaternion.Euler(0f, FishWater, 0f));
+                + Vector3.up * 0.3f, Quaternion.Euler(0f, 30f, 0f));
             // Takes the dropped stack out of the inventory, so the ground copy is the only one
             // left.
             inv.RemoveItem(item);
@@ -107,7 +107,7 @@ namespace FeelGood.Dev
             {
                 GameObject pf = ZNetScene.instance.GetPrefab(ew);
                 if (pf == null) continue;
-                var g = Instantiate(pf, c + new Vector3(40f, FishWater, 40f), Quaternion.identity);
+                var g = Instantiate(pf, c + new Vector3(40f, 30f, 40f), Quaternion.identity);
                 g.GetComponent<WearNTear>().enabled = false;
                 // One frame lets the new instance finish setting up before its meshes are
                 // measured.
@@ -189,7 +189,7 @@ namespace FeelGood.Dev
                 // The same at dusk.
                 EnvMan.instance.m_debugTime = 0.78f;
                 yield return new WaitForSeconds(.5f);
-                yield return StartCoroutine(MainShot(name + "_dusk", Look(mid, FishWater, d, .3f), 45f, false));
+                yield return StartCoroutine(MainShot(name + "_dusk", Look(mid, 30f, d, .3f), 45f, false));
                 EnvMan.instance.m_debugTime = 0.50f;
                 Destroy(g); Destroy(bed);
                 foreach (var w in vanilla) Destroy(w);

@@ -347,9 +347,9 @@ public partial class SelfTest : MonoBehaviour
         // Terrain is added only for the ground rays. The overlap sphere uses BuildBlockers alone,
         // so the ground itself never counts as in the way.
         int mask = BuildBlockers | LayerMask.GetMask("terrain");
-        // Rings grow from 0 to FishWater in 2 m steps. The first ring is the wished point alone;
+        // Rings grow from 0 to 30 m in 2 m steps. The first ring is the wished point alone;
         // every later ring tries 16 bearings, 22.5 degrees apart.
-        for (float dist = 0f; dist <= FishWater; dist += 2f)
+        for (float dist = 0f; dist <= 30f; dist += 2f)
         {
             for (int step = 0; step < (dist == 0f ? 1 : 16); step++)
             {
@@ -371,8 +371,8 @@ public partial class SelfTest : MonoBehaviour
                 {
                     Vector3 p = turn == 0 ? at : at + Quaternion.Euler(0f, turn * 45f, 0f) *
                                 Vector3.forward * radius;
-                    clear = Physics.Raycast(p + Vector3.up * FishWater, Vector3.down, out RaycastHit hit,
-                        FishWater + 30f, mask, QueryTriggerInteraction.Ignore) &&
+                    clear = Physics.Raycast(p + Vector3.up * 30f, Vector3.down, out RaycastHit hit,
+                        60f, mask, QueryTriggerInteraction.Ignore) &&
                         hit.collider.GetComponent<Heightmap>() != null && hit.normal.y > 0.95f &&
                         Mathf.Abs(hit.point.y - at.y) < 0.35f;
                 }

@@ -36,7 +36,7 @@ namespace FeelGood.Dev
             EnvMan.instance.m_debugTime = 0.5f;
             EnvMan.instance.SetForceEnvironment("Clear");
             Vector3 clear = FlatSpot(player.transform.position);
-            ClearArea(clear, FishWater);
+            ClearArea(clear, 30f);
             player.m_godMode = true;
             Stand(player, clear + new Vector3(0f, 0f, -3f));
             // Sets the stored air altitude to the new standing height, so the teleport is not

@@ -456,9 +456,9 @@ namespace FeelGood.Dev
         /// </summary>
         private void CampComfort(Tent t)
         {
-            Piece bed = mc("bed");
-            Piece dragonBed = mc("piece_bed02");
-            Piece[] tents = TentKind.All.Select(k => mc(k.Piece)).ToArray();
+            Piece bed = PieceOf("bed");
+            Piece dragonBed = PieceOf("piece_bed02");
+            Piece[] tents = TentKind.All.Select(k => PieceOf(k.Piece)).ToArray();
             bool ok = tents[0].m_comfort <= bed.m_comfort && tents[1].m_comfort <= bed.m_comfort && tents[2].m_comfort <= dragonBed.m_comfort && tents[3].m_comfort == 0
                 && tents.Take(3).All(x => x.m_comfortGroup == Piece.ComfortGroup.Bed)
                 && bed.m_comfortGroup == Piece.ComfortGroup.Bed;

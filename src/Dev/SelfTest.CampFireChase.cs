@@ -35,7 +35,7 @@ namespace FeelGood.Dev
             if (at == null || at2 == null) { this.Check(false, "two awnings pitched"); yield break; }
 
             var a1 = Ground(at.transform.position);
-            var hp = Ground(at2.transform.position);
+            var a2 = Ground(at2.transform.position);
             // The fire pit and the cooking station share the point a1, so the station sits over
             // the pit's fire.
             var fa = this.PlacePiece("fire_pit", a1, 0f);
@@ -43,16 +43,16 @@ namespace FeelGood.Dev
             // The hearth and oven are offset along the second awning's own right and forward axes,
             // so their layout follows the awning whichever way it faces; the oven also takes the
             // awning's yaw.
-            var b1 = this.PlacePiece("hearth", hp + at2.transform.forward * 0.2f, 0f);
-            var ob = this.PlacePiece("piece_oven", hp + at2.transform.right * 1.7f - at2.transform.forward * 1.2f, at2.transform.eulerAngles.y);
+            var b1 = this.PlacePiece("hearth", a2 + at2.transform.forward * 0.2f, 0f);
+            var ob = this.PlacePiece("piece_oven", a2 + at2.transform.right * 1.7f - at2.transform.forward * 1.2f, at2.transform.eulerAngles.y);
 
             // A spot a little way off for the open-air control fire.
             var fc = EvenSpot(c + new Vector3(20f, 0f, -7f), 1.5f, 1.5f, .6f, new List<ValueTuple<Vector3, float>>());
             this.ClearArea(fc, 4f);
-            var fb = this.PlacePiece("fire_pit", fc, 0f);
+            var openPit = this.PlacePiece("fire_pit", fc, 0f);
             // Only the three fires get fuel, written straight into their ZDOs; the oven is fuelled
             // separately by RPC below.
-            foreach (var f in new[] { fa, b1, fb }) f.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 10f);
+            foreach (var f in new[] { fa, b1, openPit }) f.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 10f);
             yield return new WaitForSeconds(1f);
 
             var oven = ob.GetComponent<ZNetView>();
@@ -60,12 +60,11 @@ namespace FeelGood.Dev
             // meat.
             for (var i = 0; i < 6; i++) oven.InvokeRPC("RPC_AddFuel");
             oven.InvokeRPC("RPC_AddItem", "BreadDough", false);
-            var ser = sa.GetComponent<ZNetView>();
-            ser.InvokeRPC("RPC_AddItem", "RawMeat", false);
+            sa.GetComponent<ZNetView>().InvokeRPC("RPC_AddItem", "RawMeat", false);
 
             var fireA = fa.GetComponent<Fireplace>();
             var fireB = b1.GetComponent<Fireplace>();
-            var fireC = fb.GetComponent<Fireplace>();
+            var fireC = openPit.GetComponent<Fireplace>();
             // Health taken before the rain is the baseline for the damage check after it.
             var roofA = at.GetComponent<WearNTear>().GetHealthPercentage();
             var roofB = at2.GetComponent<WearNTear>().GetHealthPercentage();
@@ -78,13 +77,13 @@ namespace FeelGood.Dev
             EnvMan.instance.SetForceEnvironment("Rain");
             this.Note("rain on; waiting");
 
-            // Each counter tallies looks, not time; slow counts looks on which the player was wet.
-            int smoked = 0, looks = 0, fireAwet = 0, fireBwet = 0, fireCwet = 0, fireAout = 0, fireBout = 0, slow = 0, puffs = 0;
+            // Each counter tallies looks, not time; wet counts looks on which the player was wet.
+            int smoked = 0, looks = 0, fireAwet = 0, fireBwet = 0, fireCwet = 0, fireAout = 0, fireBout = 0, wet = 0, puffs = 0;
             // 75 s at one look per 2.5 s gives about 30 looks. The shots below pause sampling, so
             // the real number is lower, and looks is the denominator used in the checks.
-            float t0 = Time.time + 75f;
-            bool gusted = false;   // the rain shots are taken once, mid-run
-            while (Time.time < t0)
+            float rainEnd = Time.time + 75f;
+            bool rainShotsTaken = false;   // the rain shots are taken once, mid-run
+            while (Time.time < rainEnd)
             {
                 yield return new WaitForSeconds(2.5f);
                 looks++;
@@ -98,7 +97,7 @@ namespace FeelGood.Dev
                         .Where(s => Vector3.Distance(s.transform.position, head) < 1f);
                     this.Note("smoked at look " + looks + ": " + string.Join("; ", near.Select(s => this.DescribeSmoke(s))));
                 }
-                if (p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)) slow++;
+                if (p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)) wet++;
                 if (fireA.m_wet) fireAwet++;
                 if (fireB.m_wet) fireBwet++;
                 // The open fire counts on a look if it is wet or not burning, so a fire the rain
@@ -121,18 +120,18 @@ namespace FeelGood.Dev
                     }
                 }
                 puffs = Mathf.Max(puffs, under);
-                // The shots run once, on the first look more than 25 s into the rain (t0 - 50 with
-                // t0 = start + 75). Both shots finish before sampling resumes.
-                if (!gusted && Time.time > t0 - 50f)
+                // The shots run once, on the first look more than 25 s into the rain (rainEnd - 50
+                // with rainEnd = start + 75). Both shots finish before sampling resumes.
+                if (!rainShotsTaken && Time.time > rainEnd - 50f)
                 {
-                    gusted = true;
+                    rainShotsTaken = true;
                     yield return this.StartCoroutine(this.MainShot("camp_awning_rain", Look(a1 + Vector3.up * 1.2f, 160f + at.transform.eulerAngles.y, 7f, 2f), 55f, false));
-                    yield return this.StartCoroutine(this.MainShot("camp_awning_hearth_rain", Look(hp + Vector3.up * 1.2f, 200f + at2.transform.eulerAngles.y, 7f, 2f), 55f, false));
+                    yield return this.StartCoroutine(this.MainShot("camp_awning_hearth_rain", Look(a2 + Vector3.up * 1.2f, 200f + at2.transform.eulerAngles.y, 7f, 2f), 55f, false));
                 }
             }
 
             this.Note(
-                $"rain {looks} samples: pit wet {fireAwet}, hearth wet {fireBwet}, open fire wet/out {fireCwet}, pit out {fireAout}, hearth out {fireBout}, smoke trapped under the cloth max {puffs}, player smoked {smoked}, player wet {slow}");
+                $"rain {looks} samples: pit wet {fireAwet}, hearth wet {fireBwet}, open fire wet/out {fireCwet}, pit out {fireAout}, hearth out {fireBout}, smoke trapped under the cloth max {puffs}, player smoked {smoked}, player wet {wet}");
             this.Check(fireAwet == 0 && fireAout == 0, $"camp fire under the awning burns through the rain ({looks} looks, never wet or out; smoke spawner blocked {fireA.m_smokeSpawner?.IsBlocked()})");
             this.Check(fireBwet == 0 && fireBout == 0, $"hearth under the awning burns through the rain (smoke spawner blocked {fireB.m_smokeSpawner?.IsBlocked()})");
             // The open fire must be wet or out on more than half the looks. With 30 looks, looks /
@@ -141,7 +140,7 @@ namespace FeelGood.Dev
             this.Check(fireCwet > looks / 2, $"control: the same camp fire without the awning is wet in the rain ({fireCwet}/{looks})");
             this.Check(smoked == 0 && puffs < 25,
                 $"no smoke gathers under the cloth (at most {puffs} puffs at a time), the player beside the fire never smoked ({smoked}/{looks})");
-            this.Check(slow == 0, $"the player under the awning stays dry ({slow}/{looks})");
+            this.Check(wet == 0, $"the player under the awning stays dry ({wet}/{looks})");
 
             var serv = sa.GetComponent<CookingStation>();
             // Slot 0 gives the item, the seconds cooked and the status. The station passes if its
@@ -180,8 +179,8 @@ namespace FeelGood.Dev
             // sk counts smoked looks and uk counts all looks; this figure is only logged, never
             // checked.
             int sk = 0, uk = 0;
-            float t2 = Time.time + 75f;
-            while (Time.time < t2)
+            float controlEnd = Time.time + 75f;
+            while (Time.time < controlEnd)
             {
                 yield return new WaitForSeconds(2.5f);
                 uk++;
@@ -191,7 +190,7 @@ namespace FeelGood.Dev
             this.Note($"control: beside the open camp fire (no awning) smoked {sk}/{uk}");
             // All six placed pieces, including the station at the open fire, are stored in
             // _campFires; this coroutine removes none of them.
-            this._campFires = new[] { fa, sa, b1, ob, fb, unlit };
+            this._campFires = new[] { fa, sa, b1, ob, openPit, unlit };
             yield return new WaitForSeconds(1f);
         }
 
@@ -248,9 +247,9 @@ namespace FeelGood.Dev
             // of horizontal travel for a walk, 45 m otherwise, or after 40 s, whichever comes
             // first.
             var fast = r.Gait == "sprint";
-            var dwell = r.Gait == "walk" ? 22f : 45f;
-            var plies = new List<Vector3>();
-            var cres  = new List<Vector3>();
+            var runLength = r.Gait == "walk" ? 22f : 45f;
+            var playerPath = new List<Vector3>();
+            var creaturePath  = new List<Vector3>();
             var yaws  = new List<float>();
             var cSpd  = new List<float>();
             var scale = new List<float>();
@@ -262,7 +261,7 @@ namespace FeelGood.Dev
             var gnrm  = new List<float>();
             var from  = p.transform.position;
             var t0 = Time.time;
-            while (Utils.DistanceXZ(from, p.transform.position) < dwell && Time.time - t0 < 40f)
+            while (Utils.DistanceXZ(from, p.transform.position) < runLength && Time.time - t0 < 40f)
             {
                 p.m_walk = r.Gait == "walk";
                 FDrive(p, this._fDir, fast);
@@ -280,8 +279,8 @@ namespace FeelGood.Dev
                 yield return new WaitForFixedUpdate();
                 if (tame == null) { break; }
 
-                plies.Add(p.transform.position);
-                cres.Add(tame.transform.position);
+                playerPath.Add(p.transform.position);
+                creaturePath.Add(tame.transform.position);
                 yaws.Add(tame.transform.eulerAngles.y);
 
                 // open holds only while a brain exists for this AI and its boost window is
@@ -300,7 +299,7 @@ namespace FeelGood.Dev
             p.m_walk = false;
             FStop(p);
 
-            var n = plies.Count;
+            var n = playerPath.Count;
             // With 10 or fewer samples, or no tame left, r keeps whatever figures it had.
             if (tame != null && n > 10)
             {
@@ -309,10 +308,10 @@ namespace FeelGood.Dev
                 var i0 = n / 2;
                 // For example, with n = 100 the span is indices 50 to 99: the path length over it
                 // divided by 49 steps times fixedDeltaTime.
-                r.PlayerSpeed   = PathLen(plies, i0, n - 1) / ((n - 1 - i0) * step);
-                r.CreatureSpeed = PathLen(cres,  i0, n - 1) / ((n - 1 - i0) * step);
-                r.Gap0   = Utils.DistanceXZ(plies[0], cres[0]);
-                r.GapEnd = Utils.DistanceXZ(plies[n - 1], cres[n - 1]);
+                r.PlayerSpeed   = PathLen(playerPath, i0, n - 1) / ((n - 1 - i0) * step);
+                r.CreatureSpeed = PathLen(creaturePath,  i0, n - 1) / ((n - 1 - i0) * step);
+                r.Gap0   = Utils.DistanceXZ(playerPath[0], creaturePath[0]);
+                r.GapEnd = Utils.DistanceXZ(playerPath[n - 1], creaturePath[n - 1]);
                 // Second difference of the creature's path: a straight line at a steady pace scores near
                 // zero whatever the step length, so what shows here is the kinks and breaks. The first
                 // quarter is left out.
@@ -321,7 +320,7 @@ namespace FeelGood.Dev
                 {
                     // With steady 0.30 m steps the result is zero; a step of 0.30 followed by 0.32
                     // gives 0.02 m, scored as 20.
-                    var k = cres[i + 1] - 2f * cres[i] + cres[i - 1];
+                    var k = creaturePath[i + 1] - 2f * creaturePath[i] + creaturePath[i - 1];
                     k.y = 0f;
                     kicks.Add(k.magnitude * 1000f);
                 }
@@ -347,7 +346,7 @@ namespace FeelGood.Dev
                 // The rate is divided by n steps, the full run length, though the kicks above skip
                 // the first quarter.
                 r.YawRev = revs / (n * step);
-                r.Split  = JitterSplit(cres, yaws, floor, reps, held, scale, look, gnrm, Math.Max(1, n / 4));
+                r.Split  = JitterSplit(creaturePath, yaws, floor, reps, held, scale, look, gnrm, Math.Max(1, n / 4));
                 // MaxRatio is 1 if the boost was never open.
                 r.MaxRatio = scale.Max();
                 // How far the animator speed strays from the boost ratio (capped at 4) while the ratio holds

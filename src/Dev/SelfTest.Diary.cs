@@ -94,14 +94,14 @@ namespace FeelGood.Dev
             // place when known recipes are recomputed.
             yield return null;
             p.UpdateKnownRecipesList();
-            bool knownOnePoint = p.IsRecipeKnown("$fg_diary");
+            bool knownWithThree = p.IsRecipeKnown("$fg_diary");
             inv.AddItem(recipe.m_resources[recipe.m_resources.Length - 1].m_resItem.gameObject.name, 1, 1, 0, 0, "");
             yield return null;
             p.UpdateKnownRecipesList();
             // Passes only if the recipe was hidden with none and with three materials, and became
             // known once the fourth was added.
-            Check(!knownBefore && !knownOnePoint && p.IsRecipeKnown("$fg_diary"),
-                  $"A1: diary recipe unknown before ({knownBefore}), with 3 of 4 materials ({knownOnePoint}), known with all four");
+            Check(!knownBefore && !knownWithThree && p.IsRecipeKnown("$fg_diary"),
+                  $"A1: diary recipe unknown before ({knownBefore}), with 3 of 4 materials ({knownWithThree}), known with all four");
 
             // Emptying the inventory leaves the new diary as the only item that DiaryItem.IsDiary
             // can match in later lookups.
@@ -116,7 +116,7 @@ namespace FeelGood.Dev
             // Today's record must match the world's current day number; without it the log stages
             // cannot run.
             Diary.Core.DiaryDay day = DiaryLog.Today();
-            Check(day != null && day.Day == (int)EnvMan.instance.GetDay(), $"log: today's record exists (day {day?.Day}, world {day?.World})");
+            Check(day != null && day.Day == EnvMan.instance.GetDay(), $"log: today's record exists (day {day?.Day}, world {day?.World})");
             if (day == null) yield break;
             PlayerProfile profile = Game.instance.GetPlayerProfile();
 

@@ -15,7 +15,7 @@ using UnityEngine;
 namespace FeelGood.Dev
 {
   /// <summary>
-  /// Equipment slots: clothes and armour live in the equipment row, weapons do not. A.3.
+  /// Equipment slots: clothes and armour live in the equipment row, weapons do not.
   /// </summary>
   public partial class SelfTest
   {
@@ -30,7 +30,7 @@ namespace FeelGood.Dev
 
       // Eight wide by six high is the four grid rows plus the equipment and quiver rows; with
       // slots inactive nothing else in this test can hold, so it stops here.
-      Check(EquipSlots.Active && inv.GetWidth() == 8 && inv.GetHeight() == 6, $"equip: slots active, player inventory {inv.GetWidth()}x{inv.GetHeight()} " + "(4 grid rows + equipment row + quiver row)");
+      Check(EquipSlots.Active && inv.GetWidth() == EquipSlots.Cells && inv.GetHeight() == 6, $"equip: slots active, player inventory {inv.GetWidth()}x{inv.GetHeight()} " + "(4 grid rows + equipment row + quiver row)");
       if (!EquipSlots.Active) yield break;
 
       // Starting unequipped and empty means every later count, weight and position check compares

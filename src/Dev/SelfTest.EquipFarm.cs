@@ -80,7 +80,7 @@ namespace FeelGood.Dev
         }
 
         /// <summary>
-        /// 3) What is in the file: the equipped item stays in its cell, and without the slots
+        /// What is in the file: the equipped item stays in its cell, and without the slots
         /// the file is vanilla 8x4 with every item in its normal spot.
         /// </summary>
         private IEnumerator EquipSaveTest(Player p, Inventory inv)
@@ -136,7 +136,7 @@ namespace FeelGood.Dev
             return probe;
         }
         /// <summary>
-        /// 5) Logout and back in: what is in the file has to come back into the same cells, for
+        /// Logout and back in: what is in the file has to come back into the same cells, for
         /// every kind of slot and with or without the slots.
         /// </summary>
         private static List<Worn> WornNow(Player p)
@@ -145,7 +145,7 @@ namespace FeelGood.Dev
             // empty ones. Comparing two such lists tells whether the same things are worn in the
             // same slots across a relog, even though the item objects are new.
             List<Worn> list = new List<Worn>();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < EquipSlots.Count; i++)
             {
                 ItemDrop.ItemData it = EquipSlots.Desired(p, i);
                 if (it != null) list.Add(new Worn { Prefab = Name(it), Slot = i });
@@ -276,7 +276,7 @@ namespace FeelGood.Dev
         }
 
         /// <summary>
-        /// 6) Then die with the slots on and check everything: the grave behaves exactly like
+        /// Then die with the slots on and check everything: the grave behaves exactly like
         /// vanilla (4 rows, all items unworn in the normal grid), and the whole main inventory
         /// comes back from the grave after the respawn.
         /// </summary>

@@ -25,11 +25,11 @@ namespace FeelGood.Dev
       ObjectDB odb = ObjectDB.instance;
       foreach (PrimeBait pb in FishTables.Baits)
       {
-        GameObject bl = odb.GetItemPrefab(pb.Prefab);
+        GameObject primePrefab = odb.GetItemPrefab(pb.Prefab);
         // A missing prefab makes the whole ?. chain null, so the check below fails instead of
         // throwing.
         ItemDrop.ItemData.SharedData real = odb.GetItemPrefab(pb.Vanilla)?.GetComponent<ItemDrop>().m_itemData.m_shared;
-        ItemDrop.ItemData.SharedData copy = bl?.GetComponent<ItemDrop>().m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData copy = primePrefab?.GetComponent<ItemDrop>().m_itemData.m_shared;
         // Ammo type, stack size, weight and teleport flag must match the vanilla bait so the rod
         // and inventory treat both alike; an icon must also be set.
         Check(copy != null && real != null && copy.m_ammoType == real.m_ammoType && copy.m_maxStackSize == real.m_maxStackSize && Mathf.Approximately(copy.m_weight, real.m_weight) && copy.m_teleportable == real.m_teleportable && copy.m_icons != null && copy.m_icons.Length > 0 && copy.m_icons[0] != null, $"BAIT {pb.Prefab}: '{Localization.instance.Localize(copy?.m_name)}' ammo {copy?.m_ammoType}, stack {copy?.m_maxStackSize}, " + $"weight {copy?.m_weight} like {pb.Vanilla}, icon");

@@ -45,7 +45,7 @@ public partial class SelfTest : MonoBehaviour
             r => r.m_resItem.name + " " + r.m_amount)) + " at " + recipe.m_craftingStation.name + " "
             + recipe.m_minStationLevel);
         if (shared.m_icons.Length > 0) SaveIcon(shared.m_icons[0], "net_icon");
-        // Availability tracks the known ingredients (A1): known recipe, half the stuff known -> not.
+        // Availability tracks the known ingredients: known recipe, half the stuff known -> not.
         var recipeName = "$fg_net";
         // Forget every material and the recipe so the unlock starts from nothing.
         foreach (var req in recipe.m_resources) p.m_knownMaterial.Remove(req.m_resItem.m_itemData.m_shared.m_name);
@@ -82,7 +82,7 @@ public partial class SelfTest : MonoBehaviour
         // The fish sits 0.4 m above the ground, but never lower than 28.4. Ground at 26.0 gives
         // 28.4, and ground at 28.2 gives 28.6.
         var fishPos = new Vector3(spot.x, Mathf.Max(ground0 + 0.4f, 28.4f), spot.z);
-        var blosser = ZNetScene.instance.GetPrefab("Fish1").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        var perchName = ZNetScene.instance.GetPrefab("Fish1").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         Note($"scoop depth {FishWater - ground0:0.0} m, fish {FishWater - fishPos.y:0.0} m under the surface");
         var perchFish = SpawnFish("Fish1", fishPos, 1);
         yield return new WaitForSecondsRealtime(1f);
@@ -98,7 +98,7 @@ public partial class SelfTest : MonoBehaviour
         var staminaAfterSwing = stamina0 - p.m_stamina;
         // Unity's == reports a destroyed object as null, so a caught fish makes perchFish compare
         // equal to null.
-        Check(p.GetInventory().CountItems(blosser) == 1 && perchFish == null, $"net: perch in the inventory ({p.GetInventory().CountItems(blosser)}), gone from the water");
+        Check(p.GetInventory().CountItems(perchName) == 1 && perchFish == null, $"net: perch in the inventory ({p.GetInventory().CountItems(perchName)}), gone from the water");
         Check(net.m_durability == durBefore - 1 && Game.instance.GetPlayerProfile().GetStat(PlayerStatType.FishCaught) == statBefore + 1,
             $"net: durability {durBefore} -> {net.m_durability}, fish caught counted (stamina bar after the swing {staminaAfterSwing:0.0} down)");
 
@@ -121,21 +121,21 @@ public partial class SelfTest : MonoBehaviour
         Check(perchFish != null && NetCatch.LastFitting == 1 && NetCatch.LastCaught == null, "net: a bad roll, the fish slips past");
         NetCatch.ForceRoll = 0f;
 
-        // D5: a fish of another player's claim. It is not taken and not duplicated while that player does
+        // A fish of another player's claim. It is not taken and not duplicated while that player does
         // not hand it over; here it is simply when the owner has handed it over.
         HoldForeign(perchFish.m_nview.GetZDO());
-        var perchBefore = p.GetInventory().CountItems(blosser);
+        var perchBefore = p.GetInventory().CountItems(perchName);
         yield return StartCoroutine(SwingNet(p));
-        Check(perchFish != null && p.GetInventory().CountItems(blosser) == perchBefore,
-            $"net D5: another's fish is asked for, not taken while the owner has not given it (fish there {perchFish != null}, perch {perchBefore} -> {p.GetInventory().CountItems(blosser)})");
+        Check(perchFish != null && p.GetInventory().CountItems(perchName) == perchBefore,
+            $"net D5: another's fish is asked for, not taken while the owner has not given it (fish there {perchFish != null}, perch {perchBefore} -> {p.GetInventory().CountItems(perchName)})");
         ReleaseForeign();
         // Taking ownership stands in for the owner handing the fish over. The next check expects
         // the fish in the inventory with no further swing, so the earlier swing's request must
         // complete once ownership arrives.
         if (perchFish != null) perchFish.m_nview.GetZDO().SetOwner(ZDOMan.GetSessionID());
         yield return new WaitForSecondsRealtime(1.5f);
-        Check(perchFish == null && p.GetInventory().CountItems(blosser) == perchBefore + 1,
-            $"net D5: handed over, the fish arrives (perch {p.GetInventory().CountItems(blosser)})");
+        Check(perchFish == null && p.GetInventory().CountItems(perchName) == perchBefore + 1,
+            $"net D5: handed over, the fish arrives (perch {p.GetInventory().CountItems(perchName)})");
         ClearFish();
 
         // Off: the net catches nothing and has no recipe; on again the fish comes.
@@ -184,12 +184,12 @@ public partial class SelfTest : MonoBehaviour
         // Level turn, a touch to the right: front.
         yield return StartCoroutine(MainShot("net_hand_front", Look(gazeAt, shore.Yaw + 20f, 2.6f, 0.4f), 45f, false));
         // Side: turned further to the right and tilted up a little (2.6, 0.5).
-        var sideRot = Look(gazeAt, shore.Yaw + 120f, 2.6f, 0.5f);
+        var sidePose = Look(gazeAt, shore.Yaw + 120f, 2.6f, 0.5f);
         // GameCamera would otherwise overwrite the camera pose set by hand. It is turned back on
         // after the swing stills.
         if (GameCamera.instance != null) GameCamera.instance.enabled = false;
         var cam = Utils.GetMainCamera();
-        cam.transform.SetPositionAndRotation(sideRot.position, sideRot.rotation);
+        cam.transform.SetPositionAndRotation(sidePose.position, sidePose.rotation);
         yield return Snap("net_hand_side");
         // A gallery swing: stamina refilled first, then a few frames through with the camera held at the
         // side view.
@@ -208,7 +208,7 @@ public partial class SelfTest : MonoBehaviour
             }
             // The pose is set again before every still, in case anything moved the camera during
             // the frames in between.
-            cam.transform.SetPositionAndRotation(sideRot.position, sideRot.rotation);
+            cam.transform.SetPositionAndRotation(sidePose.position, sidePose.rotation);
             yield return Snap("net_swing_" + stills++);
         }
         if (GameCamera.instance != null) GameCamera.instance.enabled = true;
@@ -217,8 +217,8 @@ public partial class SelfTest : MonoBehaviour
         p.UnequipAllItems();
         // 5 m back from the water, 0.4 m above the ground, so the item falls and settles before
         // the 2.5 s wait ends.
-        var aheadGround = Ground(shore.Stand - shore.Out * 5f) + Vector3.up * 0.4f;
-        var dropped = Instantiate(prefab, aheadGround, Quaternion.Euler(0, shore.Yaw, 0)).GetComponent<ItemDrop>();
+        var dropAt = Ground(shore.Stand - shore.Out * 5f) + Vector3.up * 0.4f;
+        var dropped = Instantiate(prefab, dropAt, Quaternion.Euler(0, shore.Yaw, 0)).GetComponent<ItemDrop>();
         yield return new WaitForSecondsRealtime(2.5f);
         // Photographed once the item has settled on the ground.
         yield return StartCoroutine(MainShot("net_ground", Look(dropped.transform.position, shore.Yaw, 1.8f, 1.2f), 45f, false));

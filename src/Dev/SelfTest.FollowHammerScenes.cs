@@ -328,15 +328,15 @@ namespace FeelGood.Dev
                     }
                 }
                 // Measured either just after the catch-up or once the full wait has run out.
-                float t = Utils.DistanceXZ(w.transform.position, p.transform.position);
+                float gap = Utils.DistanceXZ(w.transform.position, p.transform.position);
                 Note($"FOLLOW catch-up {label}: " + (at >= 0f
-                    ? $"caught up after {at:0.0} s to {t:0.0} m, behind the player {behind}, in sight {seenThen}"
-                    : $"stayed ({t:0.0} m away after {wait:0} s)"));
+                    ? $"caught up after {at:0.0} s to {gap:0.0} m, behind the player {behind}, in sight {seenThen}"
+                    : $"stayed ({gap:0.0} m away after {wait:0} s)"));
                 // A pass needs a catch-up no later than CatchUpAfter plus 8 s, ending within 12 m
                 // of the player and behind them.
                 if (expect)
-                    Check(at >= 0f && at <= FeelGood.Follow.FollowCfg.CatchUpAfter.Value + 8f && t < 12f && behind,
-                        $"FOLLOW a wolf shut in a pen 40 m away catches up out of sight: after {at:0.0} s, {t:0.0} m from the player, behind {behind}");
+                    Check(at >= 0f && at <= FeelGood.Follow.FollowCfg.CatchUpAfter.Value + 8f && gap < 12f && behind,
+                        $"FOLLOW a wolf shut in a pen 40 m away catches up out of sight: after {at:0.0} s, {gap:0.0} m from the player, behind {behind}");
                 else
                     Check(at < 0f, "FOLLOW no catching up when " + label);
                 Remove(w);
@@ -432,8 +432,8 @@ namespace FeelGood.Dev
                 // Two frames pass so the game camera follows the new look before the ray is cast.
                 yield return null;
                 yield return null;
-                Transform cam2 = GameCamera.instance.transform;
-                RaycastHit[] hits = Physics.RaycastAll(cam2.position, cam2.forward, 50f,
+                Transform gameCam = GameCamera.instance.transform;
+                RaycastHit[] hits = Physics.RaycastAll(gameCam.position, gameCam.forward, 50f,
                     p.m_placeRayMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance).ToArray();
                 // With no hit the next round repeats the same aim.
                 if (hits.Length == 0)
@@ -500,13 +500,13 @@ namespace FeelGood.Dev
             post.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, p.GetPlayerID());
             post.GetComponent<Piece>().m_creator = p.GetPlayerID();
             yield return new WaitForSeconds(1f);
-            Piece post2 = ZNetScene.instance.GetPrefab(names[1]).GetComponent<Piece>();
+            Piece placing = ZNetScene.instance.GetPrefab(names[1]).GetComponent<Piece>();
             List<Vector3> aSnaps = SnapWorld(post);
             // The loop below indexes A's snap points 0 to 4, which this count check covers.
             Check(aSnaps.Count == 6, "HAMMER snap: post A has 6 snap points");
             Stand(p, aPos + new Vector3(0f, 0f, -5f));
             p.m_maxAirAltitude = p.transform.position.y;
-            p.SetSelectedPiece(post2);   // no inventory needed in a test
+            p.SetSelectedPiece(placing);   // no inventory needed in a test
             yield return new WaitForSeconds(0.3f);
             // Walk the ghost to each point of its own diagram with Q/E and aim the crosshair
             // at the matching snap of post A: every point must meet a snap point of A.
@@ -549,17 +549,17 @@ namespace FeelGood.Dev
             yield return new WaitForSeconds(0.6f);
             // Built posts are named after the prefab with "(Clone)", and the one nearest the
             // recorded ghost position is taken.
-            Piece post3 = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
+            Piece builtPost = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
                 .Where(x => x.name.StartsWith(names[1] + "(Clone)"))
                 .OrderBy(x => Vector3.Distance(x.transform.position, ghostPos)).FirstOrDefault();
-            if (post3 != null)
+            if (builtPost != null)
             {
                 // The smallest distance between any snap point of the built post and any of post
                 // A's.
-                float best = SnapWorld(post3.gameObject).Min(m => aSnaps.Min(s => Vector3.Distance(s, m)));
+                float best = SnapWorld(builtPost.gameObject).Min(m => aSnaps.Min(s => Vector3.Distance(s, m)));
                 // A pass needs the built post within 2 cm of the ghost and a snap point within 1
                 // cm of one of A's.
-                Check(Vector3.Distance(post3.transform.position, ghostPos) < 0.02f && best < 0.01f,
+                Check(Vector3.Distance(builtPost.transform.position, ghostPos) < 0.02f && best < 0.01f,
                     $"HAMMER snap: the built post sits on the ghost and its snap point meets post A's (distance {best * 100f:0.0} cm)");
             }
             else Check(false, "HAMMER snap: snapped post built");

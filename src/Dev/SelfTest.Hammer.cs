@@ -162,21 +162,21 @@ public partial class SelfTest : MonoBehaviour
             }
             // Lists the names of the piece's place effect prefabs, "-" for an entry without a
             // prefab and nothing when the piece has no effect list.
-            string where = string.Join(", ", (prefab.m_placeEffect?.m_effectPrefabs ?? new EffectList.EffectData[0])
+            string effects = string.Join(", ", (prefab.m_placeEffect?.m_effectPrefabs ?? new EffectList.EffectData[0])
                 .Select(e => e.m_prefab != null ? e.m_prefab.name : "-"));
-            Note(pieces[i] + ": place effect " + where + "; message '" + Localization.instance.Localize(MessageHud.instance != null ? MessageHud.instance.m_messageCenterText.text : "") + "'");
+            Note(pieces[i] + ": place effect " + effects + "; message '" + Localization.instance.Localize(MessageHud.instance != null ? MessageHud.instance.m_messageCenterText.text : "") + "'");
         }
 
         // the start area is a no-build zone: the ghost must turn red there
         // and a click must build nothing
-        Piece feuerstelle = ZNetScene.instance.GetPrefab(pieces[1]).GetComponent<Piece>();
+        Piece noBuildPiece = ZNetScene.instance.GetPrefab(pieces[1]).GetComponent<Piece>();
         Vector3 noBuild = Ground(new Vector3(-149.3f, 0f, -4.75f));
         Stand(player, noBuild + new Vector3(0f, 0f, -4f));
         player.m_maxAirAltitude = player.transform.position.y;
         // -1 leaves no manual snap point selected, so the ghost is placed at the aim itself.
         player.m_manualSnapPoint = -1;
         player.m_placeRotation = 0;
-        player.SetSelectedPiece(feuerstelle);
+        player.SetSelectedPiece(noBuildPiece);
         yield return new WaitForSeconds(0.3f);
         yield return StartCoroutine(HAim(player, noBuild));
         yield return new WaitForSeconds(0.3f);

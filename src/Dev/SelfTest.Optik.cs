@@ -97,8 +97,8 @@ public partial class SelfTest : MonoBehaviour
             {
                 // Skips materials whose total triangle weight is under 0.02.
                 if (byTex.Value.T.Sum(x => x.a) < 0.02f) continue; // wafer chips, not readable detail
-                float don = Pct(byTex.Value.T, 0.5f), dmin = Pct(byTex.Value.T, 0.05f);
-                float oben = byTex.Value.T.Where(x => !x.wide && x.tex > 2f).Sum(x => x.a) / byTex.Value.T.Sum(x => x.a) * 100;
+                float median = Pct(byTex.Value.T, 0.5f), dmin = Pct(byTex.Value.T, 0.05f);
+                float stretched = byTex.Value.T.Where(x => !x.wide && x.tex > 2f).Sum(x => x.a) / byTex.Value.T.Sum(x => x.a) * 100;
                 float zero = byTex.Value.T.Where(x => x.wide).Sum(x => x.a) / byTex.Value.T.Sum(x => x.a) * 100;
                 string name = byTex.Key.Replace("(Instance)", "").Trim();
                 // Pairs the custom material with the first stock material whose Baseline name
@@ -110,19 +110,19 @@ public partial class SelfTest : MonoBehaviour
                     // Finds the pool entry again through reference equality with the matched stat.
                     List<(float med, float min, float stretched)> vp = pool[vAll.First(x => x.Value == vs).Key];
                     float lo = vp.Min(x => x.med), hi = vp.Max(x => x.med);
-                    float vmin = vp.Min(x => x.min), vob = vp.Max(x => x.stretched);
+                    float vmin = vp.Min(x => x.min), vanillaStretchedMax = vp.Max(x => x.stretched);
                     // With stock medians of 100 and 160 px/m, the accepted median is 75 to 240
                     // px/m.
-                    Check(don >= 0.75f * lo && don <= 1.5f * hi,
-                        $"{tag}: density median {don:0.0} px/m, vanilla {lo:0.0}..{hi:0.0} (band {0.75f * lo:0.0}..{1.5f * hi:0.0})");
+                    Check(median >= 0.75f * lo && median <= 1.5f * hi,
+                        $"{tag}: density median {median:0.0} px/m, vanilla {lo:0.0}..{hi:0.0} (band {0.75f * lo:0.0}..{1.5f * hi:0.0})");
                     // With a lowest stock 5% value of 40 px/m, the custom 5% value must be at
                     // least 20.
                     Check(dmin >= 0.5f * vmin, $"{tag}: density 5% {dmin:0.0} px/m, vanilla lowest {vmin:0.0} (limit {0.5f * vmin:0.0})");
                     // The stretched share may reach the stock maximum plus 2 points, but never
                     // less than 5%: a stock maximum of 1% gives 5%, and 6% gives 8%.
-                    Check(oben <= Math.Max(5f, vob + 2), $"{tag}: stretched>2 {oben:0.0}% (vanilla up to {vob:0.0}%)");
+                    Check(stretched <= Math.Max(5f, vanillaStretchedMax + 2), $"{tag}: stretched>2 {stretched:0.0}% (vanilla up to {vanillaStretchedMax:0.0}%)");
                 }
-                else Note($"{tag}: no vanilla piece with this material to compare ({don:0.0} px/m median, stretched {oben:0.0}%)");
+                else Note($"{tag}: no vanilla piece with this material to compare ({median:0.0} px/m median, stretched {stretched:0.0}%)");
                 // The zero-UV check runs whether or not a matching stock material was found.
                 Check(zero < 2, $"{tag}: uv-zero {zero:0.0}%");
             }

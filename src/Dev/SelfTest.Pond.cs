@@ -42,7 +42,7 @@ namespace FeelGood.Dev
             // Logged only for the record: each requirement as prefab name and amount, the crafting
             // station or "none", and the place effect prefabs with "-" for empty slots.
             Note("cost " + string.Join(", ", piece.m_resources.Select(r =>
-                ((Object)r.m_resItem).name + " " + r.m_amount))
+                r.m_resItem.name + " " + r.m_amount))
                 + "; station " + (piece.m_craftingStation != null ? piece.m_craftingStation.name : "none")
                 + "; place effect " + string.Join(", ", piece.m_placeEffect.m_effectPrefabs.Select(
                     e => e.m_prefab != null ? e.m_prefab.name : "-")));
@@ -108,8 +108,7 @@ namespace FeelGood.Dev
 
             // Blockers are logged before the click so a failed build can be traced to whatever was
             // holding input.
-            string blockers = InputBlockers(p);
-            Note("POND input blockers before the click: " + blockers);
+            Note("POND input blockers before the click: " + InputBlockers(p));
             // An open inventory is hidden, and two frames pass before the click so the closed
             // state is in effect.
             if (InventoryGui.IsVisible() && InventoryGui.instance != null)
@@ -161,9 +160,9 @@ namespace FeelGood.Dev
                 "POND turn stored in the ZDO");
             // Counts the snap points under the pond, inactive ones included, and expects exactly
             // ten.
-            var pick = pond.GetComponentsInChildren<Transform>(true)
+            var snapCount = pond.GetComponentsInChildren<Transform>(true)
                 .Count(z => z.CompareTag("snappoint"));
-            Check(pick == 10, "POND 10 snap points");
+            Check(snapCount == 10, "POND 10 snap points");
 
             // feed it, drop fish in and watch breeding over networked day transitions
             p.UnequipItem(hammer);
@@ -272,8 +271,8 @@ namespace FeelGood.Dev
                 + " (" + caught.Serialize() + ")");
             Check(caught.Total <= FishingCfg.PondCapacity.Value, "POND never above the cap");
             // At most eight fish are drawn, whatever the stored total.
-            Check(pond.GetComponent<PondFishLook>().Shown == Mathf.Min(8, caught.Total),
-                "POND drawn fish capped at " + 8);
+            Check(pond.GetComponent<PondFishLook>().Shown == Mathf.Min(PondFishLook.MaxShown, caught.Total),
+                "POND drawn fish capped at " + PondFishLook.MaxShown);
             // No Fish objects may be within 4 m, because the pond keeps its fish as stored state
             // only.
             Check(UnityEngine.Object.FindObjectsByType<Fish>(FindObjectsSortMode.None)
@@ -386,19 +385,19 @@ namespace FeelGood.Dev
             Stand(p, pc0 + new Vector3(0f, 0f, -12f));
             // Drops that already exist are recorded so that only what the removal spawns is
             // counted.
-            var before2 = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToList();
+            var dropsBefore = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToList();
             var atRemove = pond.State;
             var cost = pond.GetComponent<Piece>().m_resources.ToDictionary(
                 r => r.m_resItem.m_itemData.m_shared.m_name, r => r.m_amount);
             pond.GetComponent<Piece>().m_creator = p.GetPlayerID();
-            int fishy = atRemove.Total;
+            int fishExpected = atRemove.Total;
             // The small margin stops a float such as 2.9995 from flooring to 2; 3.5 food still
             // gives 3 bait.
-            int baity = Mathf.FloorToInt(atRemove.Food + 0.001f);
+            int baitExpected = Mathf.FloorToInt(atRemove.Food + 0.001f);
             wear.Remove();
             yield return new WaitForSeconds(2f);
             var returns = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-                .Where(z => !before2.Contains(z)).ToList();
+                .Where(z => !dropsBefore.Contains(z)).ToList();
             // Drops are grouped by shared name and their stacks summed, so two drops of 5 wood
             // count as 10.
             var byName = returns.GroupBy(d => d.m_itemData.m_shared.m_name)
@@ -408,13 +407,13 @@ namespace FeelGood.Dev
                 "POND removal returns " + string.Join(", ", byName.Select(g => g.Key + " " + g.Value)));
             // Returned fish are counted as drops carrying a Fish component and must match the
             // total stored before removal.
-            int byCloth = returns.Count(d => d.GetComponent<Fish>() != null);
-            Check(byCloth == fishy, "POND every fish comes out (" + byCloth + " of " + fishy + ")");
+            int fishBack = returns.Count(d => d.GetComponent<Fish>() != null);
+            Check(fishBack == fishExpected, "POND every fish comes out (" + fishBack + " of " + fishExpected + ")");
             // && binds tighter than ||: either no bait came back and none was expected, or the
             // returned bait matches the floored food exactly.
-            Check(!byName.ContainsKey("$item_fishingbait") && baity == 0
-                  || byName.TryGetValue("$item_fishingbait", out int baitBack) && baitBack == baity,
-                "POND the food comes back as bait (" + baity + ")");
+            Check(!byName.ContainsKey("$item_fishingbait") && baitExpected == 0
+                  || byName.TryGetValue("$item_fishingbait", out int baitBack) && baitBack == baitExpected,
+                "POND the food comes back as bait (" + baitExpected + ")");
             // The returned drops are destroyed through ZNetScene so that later tests do not find
             // them.
             foreach (var d in returns)

@@ -81,9 +81,9 @@ namespace FeelGood.Dev
               && x.m_item.name == QuiverItems.Prefabs[0]);
             // IsRecipeKnown is queried with the item's shared name token, not with its prefab
             // name.
-            string gp = r0.m_item.m_itemData.m_shared.m_name;
+            string quiverName = r0.m_item.m_itemData.m_shared.m_name;
             p.UpdateKnownRecipesList();
-            bool known0 = p.IsRecipeKnown(gp);
+            bool known0 = p.IsRecipeKnown(quiverName);
             bool afterMaterials = false;
             // Each material is taught on its own, and the known list is rebuilt after each one.
             // afterMaterials records whether any partial set was already enough to unlock the
@@ -92,29 +92,29 @@ namespace FeelGood.Dev
             {
                 p.AddKnownItem(r0.m_resources[i].m_resItem.m_itemData);
                 p.UpdateKnownRecipesList();
-                if (p.IsRecipeKnown(gp))
+                if (p.IsRecipeKnown(quiverName))
                     afterMaterials = true;
             }
-            bool afterMadeOf = p.IsRecipeKnown(gp);
+            bool afterMadeOf = p.IsRecipeKnown(quiverName);
             // Setting the station to one level below the minimum (for example 1 when the minimum
             // is 2) must keep the recipe hidden, and setting it exactly to the minimum must reveal
             // it.
             p.m_knownStations[r0.m_craftingStation.m_name] = r0.m_minStationLevel - 1;
             p.UpdateKnownRecipesList();
-            bool atLevel0 = p.IsRecipeKnown(gp);
+            bool belowMinLevel = p.IsRecipeKnown(quiverName);
             p.m_knownStations[r0.m_craftingStation.m_name] = r0.m_minStationLevel;
             p.UpdateKnownRecipesList();
-            bool atLevel1 = p.IsRecipeKnown(gp);
+            bool atMinLevel = p.IsRecipeKnown(quiverName);
             // The tier 2 recipe has to stay unknown even though tier 1's station level is now met.
             Recipe r1 = ObjectDB.instance.m_recipes.First(x => x.m_item != null
               && x.m_item.name == QuiverItems.Prefabs[1]);
-            Check(!known0 && !afterMaterials && !afterMadeOf && !atLevel0 && atLevel1
+            Check(!known0 && !afterMaterials && !afterMadeOf && !belowMinLevel && atMinLevel
               && !p.IsRecipeKnown(r1.m_item.m_itemData.m_shared.m_name),
               string.Format("unlock: hunter's quiver unknown on a fresh character "
               + "(known {0}), after the materials alone (known {1}) and with workbench level "
               + "{2} (known {3}), known with level {4} (known {5}); level 2 still unknown",
-              known0, afterMadeOf, r0.m_minStationLevel - 1, atLevel0, r0.m_minStationLevel,
-              atLevel1));
+              known0, afterMadeOf, r0.m_minStationLevel - 1, belowMinLevel, r0.m_minStationLevel,
+              atMinLevel));
             // Clears the equipment and items left over from the unlock phase before the bonus
             // measurements start.
             p.UnequipAllItems();
@@ -178,12 +178,12 @@ namespace FeelGood.Dev
             ItemDrop.ItemData quiver = quivers[0];
             inv.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 100);
             inv.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 20);
-            // wood0 is found by its size of 100, so the two adds above must have stayed separate
+            // woodArrows is found by its size of 100, so the two adds above must have stayed separate
             // stacks.
-            ItemDrop.ItemData wood0 = inv.GetAllItems().First(i => i.m_dropPrefab.name == "ArrowWood"
+            ItemDrop.ItemData woodArrows = inv.GetAllItems().First(i => i.m_dropPrefab.name == "ArrowWood"
               && i.m_stack == 100);
             // Plain wood is given as an item that is not an arrow, for the refusal test.
-            ItemDrop.ItemData wood1 = Give(inv, "Wood");
+            ItemDrop.ItemData plainWood = Give(inv, "Wood");
             yield return null;
 
             p.UseItem(inv, quiver, true);
@@ -201,8 +201,8 @@ namespace FeelGood.Dev
             // cell.
             int empty0 = inv.GetEmptySlots();
             // (1) arrows dragged onto the bare quiver slot
-            ui.OnSelectedItem(grid, wood0, wood0.m_gridPos, InventoryGrid.Modifier.Select);
-            // The click before this one picked up wood0 as the drag item, and this click drops it
+            ui.OnSelectedItem(grid, woodArrows, woodArrows.m_gridPos, InventoryGrid.Modifier.Select);
+            // The click before this one picked up woodArrows as the drag item, and this click drops it
             // on column 0 of the quiver row, which is slot 1.
             ui.OnSelectedItem(grid, null, new Vector2i(0, quiver_row), InventoryGrid.Modifier.Select);
             yield return null;
@@ -210,31 +210,31 @@ namespace FeelGood.Dev
             // The total of 120 wood arrows must stay the same across the grid and the quiver,
             // while the grid gains one free cell.
             Check(slot1 != null && Name(slot1) == "ArrowWood" && slot1.m_stack == 100
-                  && !inv.ContainsItem(wood0) && Arrows(inv, "ArrowWood") == 120
+                  && !inv.ContainsItem(woodArrows) && Arrows(inv, "ArrowWood") == 120
                   && inv.GetEmptySlots() == empty0 + 1,
               string.Format("load: 100 wood arrows dragged into quiver slot 1 ({0} x{1}), "
               + "one grid slot more free ({2} -> {3})", Name(slot1), slot1?.m_stack, empty0,
               inv.GetEmptySlots()));
             // (2) something that is no arrow is refused on a quiver slot
-            ui.OnSelectedItem(grid, wood1, wood1.m_gridPos, InventoryGrid.Modifier.Select);
+            ui.OnSelectedItem(grid, plainWood, plainWood.m_gridPos, InventoryGrid.Modifier.Select);
             ui.OnSelectedItem(grid, null, new Vector2i(1, quiver_row), InventoryGrid.Modifier.Select);
             yield return null;
             // A refused drop leaves the item above the equipment row.
-            Check(wood1.m_gridPos.y < EquipSlots.Row, "load: wood (no arrow) is refused on "
-              + "a quiver slot " + Pos(wood1));
+            Check(plainWood.m_gridPos.y < EquipSlots.Row, "load: wood (no arrow) is refused on "
+              + "a quiver slot " + Pos(plainWood));
             // Clears the drag item that the refused drop left in hand, so the next click starts
             // from nothing held.
             ui.SetupDragItem(null, null, 1);
             // (3) a third slot is refused: the hunter's quiver holds two
-            ItemDrop.ItemData a0 = inv.GetAllItems().First(i => i.m_dropPrefab.name == "ArrowWood"
+            ItemDrop.ItemData arrows20 = inv.GetAllItems().First(i => i.m_dropPrefab.name == "ArrowWood"
               && i.m_gridPos.y < EquipSlots.Row);
-            // a0 is the 20-arrow stack still in the grid. Column 2 is slot 3, which lies beyond
+            // arrows20 is the 20-arrow stack still in the grid. Column 2 is slot 3, which lies beyond
             // the hunter's quiver's capacity.
-            ui.OnSelectedItem(grid, a0, a0.m_gridPos, InventoryGrid.Modifier.Select);
+            ui.OnSelectedItem(grid, arrows20, arrows20.m_gridPos, InventoryGrid.Modifier.Select);
             ui.OnSelectedItem(grid, null, new Vector2i(2, quiver_row), InventoryGrid.Modifier.Select);
             yield return null;
-            Check(a0.m_gridPos.y < EquipSlots.Row, string.Format("load: slot 3 is refused, the "
-              + "hunter's quiver holds {0} stacks {1}", QuiverStore.Capacity(quiver), Pos(a0)));
+            Check(arrows20.m_gridPos.y < EquipSlots.Row, string.Format("load: slot 3 is refused, the "
+              + "hunter's quiver holds {0} stacks {1}", QuiverStore.Capacity(quiver), Pos(arrows20)));
             ui.SetupDragItem(null, null, 1);
             // (4) a dropped stack joins the one already in the quiver
             ItemDrop.ItemData flint = ObjectDB.instance.GetItemPrefab("ArrowFlint")

@@ -107,7 +107,7 @@ namespace FeelGood.Dev
             var cam = Utils.GetMainCamera();
             var camera = GameCamera.instance;
             var worn = p.m_utilityItem;
-            var root = p.m_nview.GetZDO();
+            var zdo = p.m_nview.GetZDO();
             // Pass 0 reuses the quiver already worn; passes 1 to 3 hand out the other prefabs.
             for (var i = 0; i < 4; ++i) {
                 var q = i == 0 ? worn : Give(inv, QuiverItems.Prefabs[i]);
@@ -116,7 +116,7 @@ namespace FeelGood.Dev
                 yield return new WaitForSecondsRealtime(0.6f);
                 // This is the value that other clients read from the player's ZDO, so matching the
                 // prefab's stable hash shows the item is synced.
-                var hash = root.GetInt(ZDOVars.s_utilityItem);
+                var hash = zdo.GetInt(ZDOVars.s_utilityItem);
                 var list = p.m_visEquipment.m_utilityItemInstances;
                 var model = list != null && list.Count > 0 ? list[0].transform.Find("quiver") : null;
                 var any = false;
@@ -166,9 +166,9 @@ namespace FeelGood.Dev
                 if (i == 0) {
                     // The prefab's item data is cloned so that the dropped item does not share
                     // that data object.
-                    var prefab = ObjectDB.instance.GetItemPrefab(QuiverItems.Prefabs[0]).GetComponent<ItemDrop>().m_itemData.Clone();
-                    prefab.m_dropPrefab = ObjectDB.instance.GetItemPrefab(QuiverItems.Prefabs[0]);
-                    var dropped = ItemDrop.DropItem(prefab, 1, p.transform.position + p.transform.forward * 2.5f + Vector3.up * 0.5f, Quaternion.identity);
+                    var itemCopy = ObjectDB.instance.GetItemPrefab(QuiverItems.Prefabs[0]).GetComponent<ItemDrop>().m_itemData.Clone();
+                    itemCopy.m_dropPrefab = ObjectDB.instance.GetItemPrefab(QuiverItems.Prefabs[0]);
+                    var dropped = ItemDrop.DropItem(itemCopy, 1, p.transform.position + p.transform.forward * 2.5f + Vector3.up * 0.5f, Quaternion.identity);
                     // The drop lands 2.5 m in front of the player, so auto pickup is turned off to
                     // keep it on the ground for the shot.
                     dropped.m_autoPickup = false;

@@ -52,7 +52,7 @@ namespace FeelGood.Dev
 			Time.timeScale = 3f;
 			float t0 = Time.time;
 			var floatAt = new List<Vector3>();
-			var fishAt2 = new List<Vector3>();
+			var fishPath = new List<Vector3>();
 			var lag = new List<float>();
 			Transform tip = Utils.FindChild(p.transform, "_RodTop",
 				Utils.IterativeSearchType.DepthFirst);
@@ -63,7 +63,7 @@ namespace FeelGood.Dev
 				if (fish != null)
 				{
 					floatAt.Add(f.m_body.position);
-					fishAt2.Add(fish.m_body.position);
+					fishPath.Add(fish.m_body.position);
 					lag.Add(Vector3.Distance(fish.m_body.position, f.m_body.position));
 					r.Left = Vector3.Distance(fish.m_body.position, tip.position);
 				}
@@ -85,7 +85,7 @@ namespace FeelGood.Dev
 			}
 			r.Seconds = Time.time - t0;
 			r.FloatShake = Shake(floatAt);
-			r.FishShake = Shake(fishAt2);
+			r.FishShake = Shake(fishPath);
 			// The first 25 samples are treated as settling, so at least 31 samples are needed,
 			// leaving a tail of at least 6.
 			if (lag.Count > 30)
@@ -475,27 +475,27 @@ namespace FeelGood.Dev
 			// the worst few percent, placed: what else was true of those seconds
 			var worst = Enumerable.Range(0, idx.Count).OrderByDescending(i => mag[i]).Take(Mathf.Max(5, idx.Count / 20))
 				.Select(i => idx[i]).ToList();
-			int air = 0, repath = 0, horizon = 0, gate = 0, sn = 0, swirl = 0, roof = 0;
+			int air = 0, repath = 0, ceilingHeld = 0, ratioSet = 0, groundedAround = 0, lookOff = 0, yawJumps = 0;
 			foreach (int i in worst)
 			{
 				if (ground[i] == false) air++;
 				if (repaths[i] > 0) repath++;
-				if (pacing[i]) horizon++;
-				if (Mathf.Abs(ratio[i]) > 0.01f) gate++;
+				if (pacing[i]) ceilingHeld++;
+				if (Mathf.Abs(ratio[i]) > 0.01f) ratioSet++;
 				int d = Mathf.Min(3, i);
 				bool s = true;
-				// sn counts worst steps where the ground flag was true at every sample from up to
-				// 3 before through 3 after.
+				// groundedAround counts worst steps where the ground flag was true at every sample
+				// from up to 3 before through 3 after.
 				for (int i2 = i - d; i2 <= Mathf.Min(i + 3, ground.Count - 1); i2++) if (ground[i2] == false) s = false;
-				if (s) sn++;
-				if (Mathf.Abs(look[i]) > 3f) swirl++;
+				if (s) groundedAround++;
+				if (Mathf.Abs(look[i]) > 3f) lookOff++;
 				int lo = Mathf.Max(from + 1, i - 25);
-				// roof counts worst steps where the yaw changed by more than 8 degrees between
+				// yawJumps counts worst steps where the yaw changed by more than 8 degrees between
 				// neighbours anywhere from up to 25 steps before through one after; lo stays at
 				// from + 1 or above, so i2 - 1 never drops below from.
-				for (int i2 = lo; i2 <= i + 1; i2++) if (Mathf.Abs(Mathf.DeltaAngle(yaw[i2 - 1], yaw[i2])) > 8f) { roof++; break; }
+				for (int i2 = lo; i2 <= i + 1; i2++) if (Mathf.Abs(Mathf.DeltaAngle(yaw[i2 - 1], yaw[i2])) > 8f) { yawJumps++; break; }
 			}
-			return $"split p95 along {w95:0.0} / across {t95:0.0} mm; worst {worst.Count} steps: airborne {air}, re-planned {repath}, pace ceiling switched {horizon}, speed-up changed {gate}, body turned >3 deg {sn}, told heading jumped >3 deg {swirl}, ground tilt >5 deg {roof}";
+			return $"split p95 along {w95:0.0} / across {t95:0.0} mm; worst {worst.Count} steps: airborne {air}, re-planned {repath}, pace ceiling switched {ceilingHeld}, speed-up changed {ratioSet}, body turned >3 deg {groundedAround}, told heading jumped >3 deg {lookOff}, ground tilt >5 deg {yawJumps}";
 		}
 
 		static float PathLen(List<Vector3> l, int from, int to)

@@ -69,7 +69,7 @@ namespace FeelGood.Dev
                 yield return StartCoroutine(MainShot("camp_" + k.Item + "_near", Look(center + Vector3.up * 0.3f,
                         yaw + 15f, d * 0.55f, 0.6f), 55f, false));
             }
-            // The item in the hand and on the ground (A14).
+            // The item in the hand and on the ground.
             Inventory inv = p.GetInventory();
             ItemDrop.ItemData item = Give(inv, TentKind.All[1].Item);
             Stand(p, mid + new Vector3(0f, 0f, -16f));
@@ -103,9 +103,9 @@ namespace FeelGood.Dev
             // Shots named "optik/..." land in this subfolder of the output directory.
             Directory.CreateDirectory(Path.Combine(_out, "optik"));
             // Vanilla pieces give reference rows to compare the tent statistics against.
-            foreach (string ew in new[] { "bed", "rug_deer", "woodwall" })
+            foreach (string vanillaName in new[] { "bed", "rug_deer", "woodwall" })
             {
-                GameObject pf = ZNetScene.instance.GetPrefab(ew);
+                GameObject pf = ZNetScene.instance.GetPrefab(vanillaName);
                 if (pf == null) continue;
                 var g = Instantiate(pf, c + new Vector3(40f, 30f, 40f), Quaternion.identity);
                 g.GetComponent<WearNTear>().enabled = false;
@@ -113,7 +113,7 @@ namespace FeelGood.Dev
                 // measured.
                 yield return null;
                 foreach (var e in OptikStats(g))
-                    Note(OptikRow(ew, e.Key, e.Value));
+                    Note(OptikRow(vanillaName, e.Key, e.Value));
                 Destroy(g);
             }
             for (int k = 0; k < TentKind.All.Length; k++)
@@ -199,7 +199,7 @@ namespace FeelGood.Dev
             }
         }
 
-        /// <summary>Packing the tents up again, and the hammer removing one (A14).</summary>
+        /// <summary>Packing the tents up again, and the hammer removing one.</summary>
         IEnumerator CampPack(Player p, Inventory inv)
         {
             // Fire entries that are already null are skipped.
@@ -247,15 +247,15 @@ namespace FeelGood.Dev
                 foreach (var m in inv.GetAllItems().Where(x => x.m_shared.m_name == $"${k.Item}").ToList())
                     inv.RemoveItem(m);
             }
-            // The couple's tent: the hammer takes it apart, back to the one item it is made of (A14).
-            Piece g0 = CampPiece(1);
-            if (g0 != null)
+            // The couple's tent: the hammer takes it apart, back to the one item it is made of.
+            Piece coupleTent = CampPiece(1);
+            if (coupleTent != null)
             {
-                Vector3 at = g0.transform.position;
+                Vector3 at = coupleTent.transform.position;
                 // Snapshot of existing drops, so only drops that appear after the removal are
                 // counted.
                 var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
-                g0.GetComponent<WearNTear>().Remove(false);
+                coupleTent.GetComponent<WearNTear>().Remove(false);
                 yield return new WaitForSeconds(1.5f);
                 var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                     .Where(d => !before.Contains(d) && Vector3.Distance(d.transform.position, at) < 6f).ToList();

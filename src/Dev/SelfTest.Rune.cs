@@ -88,8 +88,8 @@ namespace FeelGood.Dev
             Vector3 spotTwo = BuildSpot(ground + new Vector3(14f, 0f, 0f), 1.5f, spotOne, 10f);
             // Both are built by the hammer's wheel key, exactly as a
             // player would.
-            RuneCircle bonded = null;
-            RuneCircle xmas = null;
+            RuneCircle circleOne = null;
+            RuneCircle circleTwo = null;
             Vector3[] spots = { spotOne, spotTwo };
             for (int n = 0; n < spots.Length; n++)
             {
@@ -118,17 +118,17 @@ namespace FeelGood.Dev
                 // The placeRotation of 3 above, at 22.5° a step, gives 67.5°. DeltaAngle wraps, so
                 // a yaw of -292.5 also passes.
                 Check(Mathf.Abs(Mathf.DeltaAngle(built.transform.eulerAngles.y, 67.5f)) < 1f, "RUNE turned 3 steps with the wheel: " + built.transform.eulerAngles.y.ToString("0.0"));
-                // The first circle built becomes bonded and the second becomes xmas.
-                if (bonded == null) bonded = built;
-                else xmas = built;
+                // The first circle built becomes circleOne and the second becomes circleTwo.
+                if (circleOne == null) circleOne = built;
+                else circleTwo = built;
             }
             player.UnequipItem(hammerItem, true);
             // Passing true to GetComponentsInChildren also counts inactive children whose name
             // starts with the prefix.
-            Check(bonded.GetComponentsInChildren<Transform>(true).Count(m => m.name.StartsWith("snap_")) == 10, "RUNE 10 snap points (corners, bottom, top, side middles)");
+            Check(circleOne.GetComponentsInChildren<Transform>(true).Count(m => m.name.StartsWith("snap_")) == 10, "RUNE 10 snap points (corners, bottom, top, side middles)");
 
-            TeleportWorld marker = bonded.GetComponent<TeleportWorld>();
-            TeleportWorld mark = xmas.GetComponent<TeleportWorld>();
+            TeleportWorld portalOne = circleOne.GetComponent<TeleportWorld>();
+            TeleportWorld portalTwo = circleTwo.GetComponent<TeleportWorld>();
             yield return new WaitForSeconds(1.5f);
 
             // Only a tag both carry connects the two. Anything that simply
@@ -138,24 +138,24 @@ namespace FeelGood.Dev
             // The wooden portal stands 9 m aside and gets the same tag as the first circle.
             GameObject portal = Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), Ground(ground + new Vector3(-9f, 0f, 3f)), Quaternion.identity);
             TeleportWorld lonePortal = portal.GetComponent<TeleportWorld>();
-            marker.SetText("rt");
+            portalOne.SetText("rt");
             lonePortal.SetText("rt");
             // The 7 s waits give the portal pairing time to run before the connections are read.
             yield return new WaitForSeconds(7f);
-            Check(!marker.HaveTarget() && !lonePortal.HaveTarget(), "RUNE a circle and a portal with the same tag do not connect");
+            Check(!portalOne.HaveTarget() && !lonePortal.HaveTarget(), "RUNE a circle and a portal with the same tag do not connect");
             yield return StartCoroutine(MainShot("rune_unconnected", Look(spotOne + Vector3.up * 0.1f, 180f, 3.5f, 2.2f), 45f, false));
             // The other circle carries the tag now too, and the pair is
             // both ways around.
-            mark.SetText("rt");
+            portalTwo.SetText("rt");
             yield return new WaitForSeconds(7f);
-            ZDOID one = bonded.GetComponent<ZNetView>().GetZDO().m_uid;
-            ZDOID other = xmas.GetComponent<ZNetView>().GetZDO().m_uid;
+            ZDOID one = circleOne.GetComponent<ZNetView>().GetZDO().m_uid;
+            ZDOID other = circleTwo.GetComponent<ZNetView>().GetZDO().m_uid;
             // Each circle's ZDO must name the other as its portal connection, in both directions.
-            Check(bonded.GetComponent<ZNetView>().GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == other && xmas.GetComponent<ZNetView>().GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == one && !lonePortal.HaveTarget(), "RUNE the two circles are partners, the portal stays alone");
+            Check(circleOne.GetComponent<ZNetView>().GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == other && circleTwo.GetComponent<ZNetView>().GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == one && !lonePortal.HaveTarget(), "RUNE the two circles are partners, the portal stays alone");
             // The portal is destroyed so that it plays no part in the travel steps.
             ZNetScene.instance.Destroy(portal);
             yield return new WaitForSeconds(1f);
-            Check(bonded.Brightness > 0.5f, "RUNE connected runes glow (" + bonded.Brightness.ToString("0.00") + ")");
+            Check(circleOne.Brightness > 0.5f, "RUNE connected runes glow (" + circleOne.Brightness.ToString("0.00") + ")");
             yield return StartCoroutine(MainShot("rune_connected", Look(spotOne + Vector3.up * 0.1f, 180f, 3.5f, 2.2f), 45f, false));
             yield return StartCoroutine(MainShot("rune_top", Look(spotOne, 180f, 0.4f, 3.2f), 45f, false));
             yield return StartCoroutine(MainShot("rune_low", Look(spotOne + Vector3.up * 0.05f, 140f, 2f, 0.5f), 45f, false));
@@ -168,7 +168,7 @@ namespace FeelGood.Dev
             // what runs the journey.
             Stand(player, spotOne + new Vector3(0f, 0f, -2.6f));
             yield return StartCoroutine(HudShot("rune_hover", player, spotOne + Vector3.up * 0.08f, 1.2f));
-            string hover = Plain(marker.GetHoverText());
+            string hover = Plain(portalOne.GetHoverText());
             Check(hover.Contains("Rune Circle") && hover.Contains("rt") && hover.Contains("Stand on it"), "RUNE hover: " + hover);
             Stand(player, spotOne + new Vector3(0f, 0f, -3f));
             yield return new WaitForSeconds(2.5f);
@@ -199,12 +199,12 @@ namespace FeelGood.Dev
             Check(!player.IsTeleporting(), "RUNE not at once");
             yield return new WaitForSeconds(0.2f);
             yield return StartCoroutine(MainShot("rune_near", Look(spotOne + Vector3.up * 0.4f, 160f, 3.5f, 1.8f), 45f, false));
-            // wait3 marks one start time: up to 3 s for the journey to begin, and up to 60 s
+            // stepOnAt marks one start time: up to 3 s for the journey to begin, and up to 60 s
             // counted from that same moment for it to end.
-            float wait3 = Time.realtimeSinceStartup;
-            while (!player.IsTeleporting() && Time.realtimeSinceStartup - wait3 < 3f) yield return null;
+            float stepOnAt = Time.realtimeSinceStartup;
+            while (!player.IsTeleporting() && Time.realtimeSinceStartup - stepOnAt < 3f) yield return null;
             Check(player.IsTeleporting(), "RUNE after the standing time the journey starts");
-            while (player.IsTeleporting() && Time.realtimeSinceStartup - wait3 < 60f) yield return null;
+            while (player.IsTeleporting() && Time.realtimeSinceStartup - stepOnAt < 60f) yield return null;
             // Six seconds of staying on the partner shows the player isn't sent straight back.
             yield return new WaitForSeconds(6f);
             Check(Utils.DistanceXZ(player.transform.position, spotTwo) < 1f && !player.IsTeleporting(), "RUNE arrived on the partner and stays there 6 s (" + Utils.DistanceXZ(player.transform.position, spotTwo).ToString("0.00") + " m from its middle, no bounce back)");
@@ -241,11 +241,11 @@ namespace FeelGood.Dev
             Localization.instance.SetLanguage("German");
             yield return new WaitForSeconds(0.5f);
             yield return StartCoroutine(HudShot("rune_hover_de", player, spotOne + Vector3.up * 0.08f, 1.2f));
-            string hoverG = Plain(marker.GetHoverText());
-            Check(hoverG.Contains("Runenkreis") && hoverG.Contains("Draufstellen"), "RUNE German hover: " + hoverG);
+            string hoverDe = Plain(portalOne.GetHoverText());
+            Check(hoverDe.Contains("Runenkreis") && hoverDe.Contains("Draufstellen"), "RUNE German hover: " + hoverDe);
             Localization.instance.SetLanguage("English");
 
-            WearNTear wear = bonded.GetComponent<WearNTear>();
+            WearNTear wear = circleOne.GetComponent<WearNTear>();
             // Health goes to 20% in the ZDO, and the RPC tells every client, which lets the broken
             // visual show. A result of 0.2 is below the 0.3 limit.
             wear.m_nview.GetZDO().Set(ZDOVars.s_health, wear.m_health * 0.2f);
@@ -257,13 +257,13 @@ namespace FeelGood.Dev
             Check(wear.Repair(), "RUNE repair accepted");
             // Both circles must still be at full health after 60 s.
             yield return new WaitForSeconds(60f);
-            WearNTear wear2 = xmas.GetComponent<WearNTear>();
+            WearNTear wear2 = circleTwo.GetComponent<WearNTear>();
             Check(wear.GetHealthPercentage() > 0.99f && wear2.GetHealthPercentage() > 0.99f, "RUNE both stand after 60 s (" + wear.GetHealthPercentage().ToString("0.00") + " / " + wear2.GetHealthPercentage().ToString("0.00") + ")");
             Stand(player, spotOne + new Vector3(0f, 0f, -15f));
             List<ItemDrop> before = FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToList();
-            Dictionary<string, int> cost = bonded.GetComponent<Piece>().m_resources.ToDictionary(r => r.m_resItem.m_itemData.m_shared.m_name, r => r.m_amount);
-            Vector3 gone = bonded.transform.position;
-            bonded.GetComponent<Piece>().m_creator = player.GetPlayerID();
+            Dictionary<string, int> cost = circleOne.GetComponent<Piece>().m_resources.ToDictionary(r => r.m_resItem.m_itemData.m_shared.m_name, r => r.m_amount);
+            Vector3 gone = circleOne.transform.position;
+            circleOne.GetComponent<Piece>().m_creator = player.GetPlayerID();
             wear.Remove(false);
             yield return new WaitForSeconds(2f);
             // Drops within 3 m of the removed circle are summed by item name. Two stacks of 6 and
@@ -275,7 +275,7 @@ namespace FeelGood.Dev
             yield return new WaitForSeconds(7f);
             // After the removal, the remaining circle must lose its target once pairing has had 7
             // s.
-            Check(!mark.HaveTarget(), "RUNE the partner is unconnected again after the removal");
+            Check(!portalTwo.HaveTarget(), "RUNE the partner is unconnected again after the removal");
             // The controller and placement cost are restored only when every step before them
             // passed.
             if (controller != null) controller.enabled = true;

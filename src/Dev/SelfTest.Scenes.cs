@@ -304,7 +304,7 @@ public partial class SelfTest : MonoBehaviour
         foreach (var n in probe)
         {
             // A name not found among scene prefabs is looked up as an item prefab.
-            var go = (ZNetScene.instance.GetPrefab(n) ?? ObjectDB.instance.GetItemPrefab(n)) as GameObject;
+            var go = ZNetScene.instance.GetPrefab(n) ?? ObjectDB.instance.GetItemPrefab(n);
             if (go == null) { Note("PART missing " + n); continue; }
             var lg = go.GetComponent<LODGroup>();
             var l0 = lg != null ? lg.GetLODs()[0].renderers.Where(r => r != null).ToList() : null;
@@ -351,13 +351,13 @@ public partial class SelfTest : MonoBehaviour
         // alphabetically.
         var names = ZNetScene.instance.m_prefabs.Where(p => p != null && p.GetComponent<Piece>() != null).Select(p => p.name).Where(x => Regex.IsMatch(x, "pole|pillar|column|chest|totem|rune|obelisk|stone|brazier|sign|rock|trophy|shrine|crate|barrel|carved|dverger|totem", RegexOptions.IgnoreCase)).OrderBy(x => x);
         Note("pieces: " + string.Join(", ", names));
-        var inv = InventoryGui.instance;
+        var gui = InventoryGui.instance;
         // InventoryGui and Hud are checked for existence before their UI trees are dumped.
-        if (inv != null)
+        if (gui != null)
         {
-            Dump(inv.m_recipeListRoot, 5, "recipeListRoot");
-            Dump(inv.m_crafting, 2, "crafting");
-            Dump(inv.m_recipeEnsureVisible.transform, 1, "ensureVisible");
+            Dump(gui.m_recipeListRoot, 5, "recipeListRoot");
+            Dump(gui.m_crafting, 2, "crafting");
+            Dump(gui.m_recipeEnsureVisible.transform, 1, "ensureVisible");
         }
         if (Hud.instance != null && Hud.instance.m_buildUi != null)
         {

@@ -291,7 +291,7 @@ namespace FeelGood.Dev
             // into one sequence; trees count only when they spawn something on damage.
             foreach (MonoBehaviour m in ((MonoBehaviour[])FindObjectsOfType<Radiator>())
                 .Concat(FindObjectsOfType<Turret>()).Concat(FindObjectsOfType<Catapult>())
-                .Concat(((TreeBase[])FindObjectsOfType<TreeBase>()).Where(t => t.m_spawnOnDamage != null)))
+                .Concat(FindObjectsOfType<TreeBase>().Where(t => t.m_spawnOnDamage != null)))
             {
                 float dist = Vector3.Distance(m.transform.position, c);
                 if (dist < 200)
@@ -385,8 +385,7 @@ namespace FeelGood.Dev
                 who = "none (environment/support)";
             else
             {
-                ZDOID attacker = hitData.m_attacker;
-                who = attacker + " " + hitData.GetTotalDamage();
+                who = hitData.m_attacker + " " + hitData.GetTotalDamage();
             }
             // Only damage with hitData is added to s_bsHits, keyed by piece; TryGetValue yields 0
             // for a new key, so hits of 10 and then 5 sum to 15.

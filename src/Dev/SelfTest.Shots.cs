@@ -102,8 +102,7 @@ namespace FeelGood.Dev
             // IsSpawnPointGood is non-public, so it is found and invoked through reflection on
             // this SpawnSystem instance.
             var t = typeof(SpawnSystem).GetMethod("IsSpawnPointGood", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            var r = at;
-            return (bool)t.Invoke(ss, new object[] { data, r });
+            return (bool)t.Invoke(ss, new object[] { data, at });
         }
         private static int H(string prefab) => StringExtensionMethods.GetStableHashCode(prefab);
         private IEnumerator PlayerShot(string name, Player p)
@@ -182,7 +181,7 @@ namespace FeelGood.Dev
         /// <summary>
         /// Looks up a prefab by name in ZNetScene and returns its Piece component.
         /// </summary>
-        internal static Piece mc(string prefab) => ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+        internal static Piece PieceOf(string prefab) => ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
         private static void Flying(HashSet<Projectile> seen)
         {
             // With no seen collection this does nothing; otherwise every Projectile currently in
@@ -194,9 +193,9 @@ namespace FeelGood.Dev
         {
             // Adds the stack sizes of all inventory items that QuiverStore.Fits accepts: stacks of
             // 20 and 35 give 55.
-            int eFits = 0;
-            foreach (var i in inv.GetAllItems()) if (QuiverStore.Fits(i)) eFits += i.m_stack;
-            return eFits;
+            int count = 0;
+            foreach (var i in inv.GetAllItems()) if (QuiverStore.Fits(i)) count += i.m_stack;
+            return count;
         }
 
         private class Worn { public string Prefab; public int Slot; }

@@ -204,25 +204,25 @@ public partial class SelfTest : MonoBehaviour
                 }
             }
 
-            int dead = 0, wornDuringWait = 0, movedPast10 = 0, supportSet = 0, offGround = 0;
+            int dead = 0, wornDuringWait = 0, moved = 0, badSupport = 0, offGround = 0;
             float furthest = 0f;
-            foreach (StabItem go in items)
+            foreach (StabItem item in items)
             {
-                if (go.Go == null)                                  // the object itself is gone
+                if (item.Go == null)                                  // the object itself is gone
                 {
                     dead++;
-                    Check(false, $"BSTAB {gname} {go.Name} still standing after 60 s");
+                    Check(false, $"BSTAB {gname} {item.Name} still standing after 60 s");
                     continue;
                 }
-                ZDO z = go.Go.GetComponent<ZNetView>().GetZDO();
-                float after = z != null ? z.GetFloat(ZDOVars.s_health, go.Wnt != null ? go.Wnt.m_health : 0f) : 0f;
-                float drift = Vector3.Distance(go.Go.transform.position, go.Pos);
+                ZDO z = item.Go.GetComponent<ZNetView>().GetZDO();
+                float after = z != null ? z.GetFloat(ZDOVars.s_health, item.Wnt != null ? item.Wnt.m_health : 0f) : 0f;
+                float drift = Vector3.Distance(item.Go.transform.position, item.Pos);
                 furthest = Mathf.Max(furthest, drift);
                 float sup = z != null ? z.GetFloat(ZDOVars.s_support, -1f) : -1f;
 
                 // Any health loss greater than 0.01 counts as wear unless one of the two excuses
                 // below applies.
-                bool noWear = after >= go.Health - 0.01f;
+                bool noWear = after >= item.Health - 0.01f;
                 // The pillars and plates are vanilla control pieces, so this is true when any
                 // surviving control piece lost health.
                 bool anyWorn = items.Any(o => o.Go != null && o.Wnt != null &&
@@ -230,18 +230,18 @@ public partial class SelfTest : MonoBehaviour
                     o.Go.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, o.Health) < o.Health - 0.01f);
                 // A loss under 5% is excused while a control piece also wore. From 400 health, 385
                 // is excused because 385 >= 380, but 370 is not.
-                if (!noWear && after >= go.Health * 0.95f && anyWorn)
+                if (!noWear && after >= item.Health * 0.95f && anyWorn)
                 {
-                    Note($"BSTAB {gname} {go.Name}: lost {go.Health - after:0.#} health like the vanilla " +
+                    Note($"BSTAB {gname} {item.Name}: lost {item.Health - after:0.#} health like the vanilla " +
                          "control pieces of the group (game wear, not the mod)");
                     noWear = true;
                 }
                 // Excused when the damage the hooks recorded for this piece covers the loss. From
                 // 400 health, ending at 350 with 50 recorded damage gives 400 >= 399.99.
-                if (!noWear && go.Wnt != null && s_bsHits.TryGetValue(go.Wnt, out float other) &&
-                    after + other >= go.Health - 0.01f)
+                if (!noWear && item.Wnt != null && s_bsHits.TryGetValue(item.Wnt, out float other) &&
+                    after + other >= item.Health - 0.01f)
                 {
-                    Note($"BSTAB {gname} {go.Name}: lost {go.Health - after:0.#} health only by hits from " +
+                    Note($"BSTAB {gname} {item.Name}: lost {item.Health - after:0.#} health only by hits from " +
                          "outside (projectile, see 'BSTAB projectile'), not wear or support");
                     noWear = true;
                 }
@@ -249,30 +249,30 @@ public partial class SelfTest : MonoBehaviour
                 if (!noWear)
                 {
                     wornDuringWait++;
-                    Check(false, $"BSTAB {gname} {go.Name} health kept ({go.Health:0.#} -> {after:0.#})");
+                    Check(false, $"BSTAB {gname} {item.Name} health kept ({item.Health:0.#} -> {after:0.#})");
                 }
                 // Any drift of 1 cm or more fails, whatever the counter's name suggests.
-                if (drift >= 0.01f) { movedPast10++; Check(false, $"BSTAB {gname} {go.Name} did not move ({drift * 100f:0.0} cm)"); }
-                if (z != null && sup < -1f) { supportSet++; Check(false, $"BSTAB {gname} {go.Name} support plausible ({sup:0.##})"); }
+                if (drift >= 0.01f) { moved++; Check(false, $"BSTAB {gname} {item.Name} did not move ({drift * 100f:0.0} cm)"); }
+                if (z != null && sup < -1f) { badSupport++; Check(false, $"BSTAB {gname} {item.Name} support plausible ({sup:0.##})"); }
                 // For ground pieces, the base must be at most 0.5 m above and at most 1 m below
                 // the terrain. With ground at 30, a bottom of 30.6 fails and one of 29.2 passes.
-                if (go.Ground)
+                if (item.Ground)
                 {
-                    float ground = ZoneSystem.instance.GetGroundHeight(go.Go.transform.position);
-                    float bottom = RenderBounds(go.Go).min.y;
+                    float ground = ZoneSystem.instance.GetGroundHeight(item.Go.transform.position);
+                    float bottom = RenderBounds(item.Go).min.y;
                     if (bottom > ground + 0.5f || bottom < ground - 1f)
                     {
                         offGround++;
-                        Check(false, $"BSTAB {gname} {go.Name} stays on the ground (bottom {bottom - ground:0.00} m from terrain)");
+                        Check(false, $"BSTAB {gname} {item.Name} stays on the ground (bottom {bottom - ground:0.00} m from terrain)");
                     }
                 }
-                Note($"BSTAB {gname} {go.Name}: health {after:0.#}/{go.Health:0.#}, moved {drift * 100f:0.0} cm, " +
+                Note($"BSTAB {gname} {item.Name}: health {after:0.#}/{item.Health:0.#}, moved {drift * 100f:0.0} cm, " +
                      $"support {(sup < 0f ? "unset" : sup.ToString("0.#"))}");
             }
             // The group passes only when all five counters are zero.
-            Check(dead == 0 && wornDuringWait == 0 && movedPast10 == 0 && supportSet == 0 && offGround == 0,
+            Check(dead == 0 && wornDuringWait == 0 && moved == 0 && badSupport == 0 && offGround == 0,
                 $"BSTAB {gname}: {items.Count} pieces after 60 s: destroyed {dead}, health lost {wornDuringWait}, " +
-                $"moved {movedPast10} (max {furthest * 100f:0.0} cm), bad support {supportSet}, " +
+                $"moved {moved} (max {furthest * 100f:0.0} cm), bad support {badSupport}, " +
                 $"off ground {offGround} [BS {(bs ? "on" : "off")}]");
 
             // The next group uses the same positions, so everything left is destroyed, with a
@@ -510,10 +510,10 @@ public partial class SelfTest : MonoBehaviour
 
     private Character SpawnTame(string prefab, Vector3 at, int level, float yaw = 0f)
     {
-        GameObject prefab0 = ZNetScene.instance.GetPrefab(prefab);
-        if (prefab0 == null) { Note("spawn: missing " + prefab); return null; }
+        GameObject prefabGo = ZNetScene.instance.GetPrefab(prefab);
+        if (prefabGo == null) { Note("spawn: missing " + prefab); return null; }
         // Spawns 0.2 m above the terrain, turned yaw degrees about the vertical axis.
-        GameObject go = UnityEngine.Object.Instantiate(prefab0, Ground(at) + Vector3.up * 0.2f, Quaternion.Euler(0f, yaw, 0f));
+        GameObject go = UnityEngine.Object.Instantiate(prefabGo, Ground(at) + Vector3.up * 0.2f, Quaternion.Euler(0f, yaw, 0f));
         Character c = go.GetComponent<Character>();
         c.SetTamed(true);
         // Level is set only for values above 1.

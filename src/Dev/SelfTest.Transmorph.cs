@@ -174,15 +174,15 @@ namespace FeelGood.Dev
                 .Where(r => r.enabled && r.gameObject.activeInHierarchy && r is not ParticleSystemRenderer).ToList();
             // Starts the box from the first segment and grows it over all segments, giving one
             // world-space box around the visible model.
-            Bounds size = segments[0].bounds;
-            foreach (var r in segments) size.Encapsulate(r.bounds);
+            Bounds bounds = segments[0].bounds;
+            foreach (var r in segments) bounds.Encapsulate(r.bounds);
             float spread = 0f;
             // SqrDistance is zero for a point inside the box, so spread ends as the squared
             // distance of the snap point lying farthest outside the model. For example, a spread
             // of 0.0004 gives 0.02 m, reported as 2.0 cm and within the 3 cm limit.
-            foreach (Transform point in snaps) spread = Mathf.Max(spread, size.SqrDistance(point.position));
+            foreach (Transform point in snaps) spread = Mathf.Max(spread, bounds.SqrDistance(point.position));
             Note(string.Format("station: size {0:0.00}x{1:0.00}x{2:0.00}, rotation {3:0.0}, snap points {4}",
-                size.size.x, size.size.y, size.size.z, dummy.transform.eulerAngles.y,
+                bounds.size.x, bounds.size.y, bounds.size.z, dummy.transform.eulerAngles.y,
                 string.Join(",", snaps.Select(s => s.name))));
             Check(snaps.Count == 6 && Mathf.Sqrt(spread) < 0.03f, "TM station has 6 snap points on the model (max " + (Mathf.Sqrt(spread) * 100f).ToString("0.0") + " cm off)");
             // DeltaAngle compares the placed yaw with 202.5 while handling wrap-around, so a yaw
@@ -223,7 +223,7 @@ namespace FeelGood.Dev
             VisEquipment visEquipment = player.m_visEquipment;
             float swordDamage = sword.GetDamage().GetTotalDamage();
             ItemDrop.ItemData.SharedData ownShared = sword.m_shared;
-            string troopsSet = chestTroll.m_shared.m_setName;
+            string trollSet = chestTroll.m_shared.m_setName;
             // Effect names are sorted, so the later SequenceEqual compares the sets of effects and
             // not the order they were added in.
             List<string> setBonusBefore = player.m_equipmentStatusEffects.Select(e => e.name).OrderBy(x => x).ToList();
@@ -267,8 +267,8 @@ namespace FeelGood.Dev
             }
 
             // The debug: where the player stands, what the ray finds.
-            Camera ray = Utils.GetMainCamera();
-            Vector3 from = ray != null ? ray.transform.position : player.m_eye.position;
+            Camera cam = Utils.GetMainCamera();
+            Vector3 from = cam != null ? cam.transform.position : player.m_eye.position;
             Note(string.Format("hover debug: player {0}, eye {1}, camera {2}, dummy {3}, visual {4}, crouch {5}",
                 player.transform.position, player.m_eye.position, from,
                 atDummy, player.m_visual.activeInHierarchy, player.IsCrouching()));
@@ -381,8 +381,8 @@ namespace FeelGood.Dev
             List<string> setBonusAfter = player.m_equipmentStatusEffects.Select(e => e.name).OrderBy(x => x).ToList();
             // The troll set name and the sorted effect list must match the snapshot, and the list
             // must not be empty, so the troll set bonus is still there under the bronze looks.
-            Check(setBonusBefore.SequenceEqual(setBonusAfter) && setBonusAfter.Count > 0 && chestTroll.m_shared.m_setName == troopsSet,
-                "TM set '" + troopsSet + "' bonus and equipment effects unchanged: " + string.Join(", ", setBonusAfter));
+            Check(setBonusBefore.SequenceEqual(setBonusAfter) && setBonusAfter.Count > 0 && chestTroll.m_shared.m_setName == trollSet,
+                "TM set '" + trollSet + "' bonus and equipment effects unchanged: " + string.Join(", ", setBonusAfter));
             yield return StartCoroutine(PlayerShot("tm_after", player));
 
             // Compatibility: a look of another group, and a look not carried.

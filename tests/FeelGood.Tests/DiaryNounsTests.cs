@@ -24,5 +24,15 @@ namespace FeelGood.Tests
             Assert.Equal("a, b and more", DiaryNouns.List(en, new[] { "a", "b" }, true));
             Assert.Equal("anderes", DiaryNouns.List(de, new string[0], true));
         }
+
+        [Fact]
+        public void BuildWhatCountsStationsAsWorkshopPieces()
+        {
+            var d = new DiaryDay();
+            d.Add("build", "$piece_workbench");
+            d.Add("build", "$piece_tanningrack");
+            d.Add("build", "$piece_chair");
+            Assert.Equal("workshop pieces and furniture", DiaryNouns.BuildWhat(new Lang(), d));
+        }
     }
 }

@@ -92,12 +92,12 @@ namespace FeelGood.Diary.Core
                 (new[] { "wall", "window", "arch" }, "walls", "Wände"),
                 (new[] { "beam", "pole", "pillar", "column", "post", "rafter" }, "beams and posts", "Balken und Pfosten"),
                 (new[] { "fence", "stake", "palisade", "sharp", "spike", "ballista", "turret", "trap", "shield" }, "defences", "Wehranlagen"),
+                (new[] { "workbench", "forge", "stonecutter", "smelter", "kiln", "anvil", "grindstone", "tanning", "spinning", "artisan", "blackforge", "galdr", "furnace", "windmill", "fermenter", "beehive" }, "workshop pieces", "Werkstattzubehör"),
                 (new[] { "chest", "barrel", "crate", "box", "rack", "shelf", "itemstand", "armorstand" }, "chests and racks", "Truhen und Gestelle"),
                 (new[] { "torch", "brazier", "lamp", "sconce", "candle", "lantern", "jackoturnip" }, "lights", "Lichter"),
                 (new[] { "fire", "hearth", "cauldron", "oven", "spit", "cooking", "grill" }, "a cooking place", "eine Kochstelle"),
                 (new[] { "bed", "chair", "bench", "table", "throne", "stool", "seat" }, "furniture", "Möbel"),
                 (new[] { "rug", "banner", "flag", "trophy", "statue", "deco", "curtain", "tapestry", "pot", "plant" }, "decorations", "Schmuck"),
-                (new[] { "workbench", "forge", "stonecutter", "smelter", "kiln", "anvil", "grindstone", "tanning", "spinning", "artisan", "blackforge", "galdr", "furnace", "windmill", "fermenter", "beehive" }, "workshop pieces", "Werkstattzubehör"),
                 (new[] { "cart", "karve", "raft", "longship", "boat", "ship" }, "a boat or a cart", "ein Boot oder einen Karren")
             };
             EnNum = new[] { "no", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten", "eleven", "twelve" };
